@@ -1,0 +1,90 @@
+/*
+ * Runs one lobby of the bot self-test as a coroutine. It waits for the shop to open and takes a
+ * baseline for each active bot: item count, chests opened and options chosen. After the shop
+ * closes, it compares each bot's gains with its remaining gold and the cheapest available offer.
+ * It then sums and logs the duel bets, and in round 1 it also runs bet, hub and training dummy
+ * checks.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UltimateCombatArena.Actors;
+using UltimateCombatArena.Arenas;
+using UltimateCombatArena.Bots;
+using UltimateCombatArena.Controls;
+using UltimateCombatArena.Core.Betting;
+using UltimateCombatArena.Core.Gauntlet;
+using UltimateCombatArena.Core.Items;
+using UltimateCombatArena.Core.Progression;
+using UltimateCombatArena.Core.Scoring;
+using UltimateCombatArena.Duels;
+using UltimateCombatArena.Infrastructure;
+using UltimateCombatArena.Match;
+using UltimateCombatArena.Modding;
+using UltimateCombatArena.Network;
+using UltimateCombatArena.Rewards;
+using UltimateCombatArena.Shop;
+using UltimateCombatArena.UI;
+using UltimateCombatArena.UI.Hud;
+using UnityEngine;
+
+namespace UltimateCombatArena.Diagnostics;
+
+internal sealed partial class DevScenario : MonoBehaviour
+{
+    /// <summary>
+    /// Follows the bots through one lobby: waits for the shop, checks what every bot bought or why it
+    /// could not, and logs the bots' bets on the duel.
+    /// </summary>
+    private System.Collections.IEnumerator BotLobby(UcaMatchController c, int round)
+    {
+        yield return WaitFor(() => c.Shop.Phase != ShopPhase.Off, 30);
+        // The bot list is fixed once the shop has opened, so a bot that becomes active later in
+        // this lobby is not checked.
+        var bots = c.Registry.Bots.Where(b => b.Core.IsActive).ToList();
+        yield return new WaitForSecondsRealtime(0.5f);
+        CheckMonsterLevelHud(c, round, false);
+        // These baselines are subtracted after shopping, so each bot's counts cover only this
+        // lobby.
+        var items = bots.ToDictionary(b => b, ItemCount);
+        var brains = bots.ToDictionary(b => b, b => b.Master.GetComponent<BotBrain>());
+        var purchases = bots.ToDictionary(b => b, b => brains[b].Shopper.Purchases);
+        var picks = bots.ToDictionary(b => b, b => brains[b].Shopper.Picks);
+        var start = Time.realtimeSinceStartup;
+        yield return WaitFor(() => c.Shop.Phase == ShopPhase.Off, 60);
+        Line($"     round {round} lobby: bots finished shopping after {Time.realtimeSinceStartup - start:0.0} s");
+        foreach (var b in bots)
+        {   var shopper = brains[b].Shopper;
+            var bought = shopper.Purchases - purchases[b];
+            var picked = shopper.Picks - picks[b];
+            var gained = ItemCount(b) - items[b];
+            var balance = c.Rewards.Ledger.GetBalance(b.Id);
+            Check(shopper.Done && c.Shop.Purchases.GetOpenOffer(b.Id) == null,
+                $"round {round} lobby: {b.Core.DisplayName} finished shopping: {brains[b].Status.Shopping}");
+            // Either it opened a chest and took an option itself, or it could not afford the cheapest one.
+            var cheapest = c.Shop.ViewFor(b).Where(v => v.Available).Select(v => v.Price).DefaultIfEmpty(int.MaxValue).Min();
+            // The counts must match because every opened chest must end with an option the bot
+            // chose itself. For example, bought 2, picked 2 and gained 3 passes, but bought 2 and
+            // picked 1 fails.
+            Check((bought >= 1 && picked == bought && gained >= 1) || (bought == 0 && balance < cheapest),
+                $"round {round} lobby: {b.Core.DisplayName} opened {bought} chests, chose {picked} options itself, inventory +{gained}, {balance} gold left (cheapest {cheapest})");
+        }
+        var bets = c.Duels.Bets;
+        // When there are no bets, the total is 0 and outOfTheDuel is false.
+        var bet = bets?.Books.Sum(BetWorth) ?? 0;
+        // Only participants with Id above 0 are counted. A book whose count differs from the
+        // number of bots marks a bot as out of the duel.
+        var outOfTheDuel = bets != null && bets.Books.Any(b => b.Affordable.Participants.Where(p => p.Id > 0).Count() != bots.Count);
+        Line($"     round {round} bets by bots: {bet} ({(outOfTheDuel ? "a bot is not in the duel" : "every bot fights")})");
+        if (round == 1)
+        {
+            // This passes if every bot fights, if any bet was placed, or if every bot evaluated
+            // its first duel.
+            Check(!outOfTheDuel || bet > 0 || bots.All(p => BotBrain.EvaluatedDuelBets(p, UcaDuel.FirstOf(p))),
+                $"bots evaluated the round's duel for a bet ({bet} bets placed; reasons in the log)");
+            yield return Capture("16-bots-hub");
+            yield return CheckHubBoards(c);
+            yield return CheckTrainingDummy(c);
+        }
+    }
+}
