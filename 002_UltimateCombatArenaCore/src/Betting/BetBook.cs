@@ -221,9 +221,9 @@ namespace UltimateCombatArena.Core.Betting
             IsOpen = false;
             IsSettled = true;
 
-            // A cancel always refunds. Any other kind that is not Won refunds only with
+            // A cancel always refunds. Any other kind that is not Win refunds only with
             // RefundOnDraw; otherwise the debited stakes are not returned.
-            if (outcome.Kind != DuelResultKind.Won)
+            if (outcome.Kind != DuelResultKind.Win)
             {
                 if (outcome.Kind == DuelResultKind.Cancelled || _rules.RefundOnDraw)
                 {
@@ -233,7 +233,7 @@ namespace UltimateCombatArena.Core.Betting
                 return;
             }
 
-            // A Won outcome must carry a winner; reading Value from an empty one throws
+            // A Win outcome must carry a winner; reading Value from an empty one throws
             // InvalidOperationException.
             var winner = outcome.Winner!.Value;
             // The bonus goes to the winning duelist, not to bettors, and is paid before the

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UltimateCombatArena.Core.Skills;
 
 namespace UltimateCombatArena.Core.Bots
 {
@@ -72,7 +71,7 @@ namespace UltimateCombatArena.Core.Bots
             }
 
             // Generic combatant for bodies without a profile.
-            return new SurvivorProfile(body, CombatStyle.Hybrid, 6d, 20d, MeleeFraction: 0.3)
+            return new SurvivorProfile(body, CombatStyle.Hybrid, 6d, 20d, fleeHealth: 0.3)
                 .Note("no profile: skills are used from their game data (generic behaviour)")
                 .MarkGeneric();
         }
@@ -112,7 +111,7 @@ namespace UltimateCombatArena.Core.Bots
         {
             // CommandoBody: two State rules sit beside the slot rules, and the grenade state is
             // the only rule here with Feet.
-            yield return new SurvivorProfile("CommandoBody", CombatStyle.Ranged, 8d, 22d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("CommandoBody", CombatStyle.Ranged, 8d, 22d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 35d).Hold())                       // DoubleTap fires while held
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Tap())
                 .State("Commando.CommandoWeapon.FireShotgunBlast", SkillRule.Damage(0d, 12d).Tap())  // Phase Round primer
@@ -122,7 +121,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // HuntressBody: Confirm counts appear on both State rules (1 and 3) and on the Special
             // slot.
-            yield return new SurvivorProfile("HuntressBody", CombatStyle.Ranged, 12d, 28d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("HuntressBody", CombatStyle.Ranged, 12d, 28d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 45d).Hold())
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 35d).Tap())
                 .Slot(SkillSlotKind.Utility, SkillRule.Mobility(10d, 30d))
@@ -132,7 +131,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // Bandit2Body: the only profile using WhenTargetBelow, on its Special with 0.5; three
             // State rules cover separate weapon states.
-            yield return new SurvivorProfile("Bandit2Body", CombatStyle.Hybrid, 6d, 18d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("Bandit2Body", CombatStyle.Hybrid, 6d, 18d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 20d).Tap())                        // barrel
                 .State("Bandit2.Weapon.Bandit2FireRifle", SkillRule.Damage(0d, 45d).Tap())           // Six Shooter sweet spot
                 .State("Bandit2.Weapon.SlashBlade", SkillRule.Damage(0d, 5d).Tap())                  // close-range blade pokes
@@ -143,7 +142,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // ToolbotBody: the stance swap state gets an Ignore rule, matching the Note; the
             // dual-wield state is a Buff with a single value.
-            yield return new SurvivorProfile("ToolbotBody", CombatStyle.Hybrid, 4d, 18d, MeleeFraction: 0.25)
+            yield return new SurvivorProfile("ToolbotBody", CombatStyle.Hybrid, 4d, 18d, fleeHealth: 0.25)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 30d).Hold())                       // pulse spear / stance buzzsaw
                 .State("Toolbot.FireSpear", SkillRule.Damage(0d, 60d).Tap())                         // Retract Spear
                 .State("Toolbot.FireBuzzsaw", SkillRule.Damage(0d, 4d).Hold())
@@ -155,7 +154,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // EngiBody: the only Builder style here; Secondary and Special use Deploy rules, and
             // the missile painter state is ignored.
-            yield return new SurvivorProfile("EngiBody", CombatStyle.Builder, 10d, 24d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("EngiBody", CombatStyle.Builder, 10d, 24d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 30d).Charge(0.9))                  // grenade launcher
                 .State("Engi.EngiWeapon.EnterEngiLaserCutter", SkillRule.Damage(0d, 25d).Hold())     // horizon cutter
                 .Slot(SkillSlotKind.Secondary, SkillRule.Deploy(20d, 2d).Feet())                     // first turret, then bubble
@@ -167,7 +166,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // MageBody: two Charge rules (1.2 on Secondary, 0.35 on Utility), and FlyUpState maps
             // to Escape.
-            yield return new SurvivorProfile("MageBody", CombatStyle.Ranged, 10d, 25d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("MageBody", CombatStyle.Ranged, 10d, 25d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 40d).Hold())                       // ice barrage / letters
                 .Slot(SkillSlotKind.Secondary, SkillRule.Burst(0d, 35d).Charge(1.2))                 // explosive fireball
                 .Slot(SkillSlotKind.Utility, SkillRule.Damage(0d, 20d).Charge(0.35).Feet())          // lightning line
@@ -177,7 +176,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // MercBody: Melee with the constructor values 0 and 5, the same as LoaderBody;
             // FocusedAssaultPrep gets its own charged Mobility rule.
-            yield return new SurvivorProfile("MercBody", CombatStyle.Melee, 0d, 5d, MeleeFraction: 0.2)
+            yield return new SurvivorProfile("MercBody", CombatStyle.Melee, 0d, 5d, fleeHealth: 0.2)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 6d).Hold())                        // extended slash (canceled by the evis too)
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 8d).Tap())                       // hops back
                 .Slot(SkillSlotKind.Utility, SkillRule.Mobility(5d, 30d))
@@ -187,7 +186,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // TreebotBody: WhenHealthAbove gates Secondary at 0.5 and Special at 0.35, the figures
             // its Note states.
-            yield return new SurvivorProfile("TreebotBody", CombatStyle.Ranged, 10d, 25d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("TreebotBody", CombatStyle.Ranged, 10d, 25d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 40d).Hold())                       // syringe stream (costs health)
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 45d).Charge(0.5).Feet().WhenHealthAbove(0.5))
                 .Slot(SkillSlotKind.Utility, SkillRule.Damage(0d, 20d).Tap())
@@ -197,7 +196,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // LoaderBody: Secondary is Mobility with the widest mobility range in the table (10 to
             // 50), while the yank hook state is a Damage rule out to 40.
-            yield return new SurvivorProfile("LoaderBody", CombatStyle.Melee, 0d, 5d, MeleeFraction: 0.25)
+            yield return new SurvivorProfile("LoaderBody", CombatStyle.Melee, 0d, 5d, fleeHealth: 0.25)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 6d).Hold())                        // heavy swing
                 .Slot(SkillSlotKind.Secondary, SkillRule.Mobility(10d, 50d))                         // pulverizing sprint (closes much faster than the hook)
                 .State("Loader.FireYankHook", SkillRule.Damage(0d, 40d).Tap())                       // grapple
@@ -208,7 +207,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // CrocoBody: the Bite and Breath State rules have shorter ranges than the slot rules
             // they sit beside.
-            yield return new SurvivorProfile("CrocoBody", CombatStyle.Melee, 0d, 6d, MeleeFraction: 0.25)
+            yield return new SurvivorProfile("CrocoBody", CombatStyle.Melee, 0d, 6d, fleeHealth: 0.25)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 6d).Hold())
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Tap())
                 .State("Croco.Bite", SkillRule.Damage(0d, 5d).Tap())                                 // Savage Bite ends in a bleed
@@ -218,7 +217,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // CaptainBody: Utility is a Burst confirmed three times and Special a Buff confirmed
             // once, both with Feet.
-            yield return new SurvivorProfile("CaptainBody", CombatStyle.Hybrid, 6d, 20d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("CaptainBody", CombatStyle.Hybrid, 6d, 20d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 25d).Charge(0.5))                  // executioner: punishes attacking the locked target
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 20d).Tap())
                 .Slot(SkillSlotKind.Utility, SkillRule.Burst(0d, 40d).Confirm(3).Feet())             // USP ammo (3-charge projectile)
@@ -227,14 +226,14 @@ namespace UltimateCombatArena.Core.Bots
 
             // RailgunnerBody: highest constructor values (15 and 45) and the only HoldConfirm, on
             // Secondary with 0.8; both Burst rules reach 120.
-            yield return new SurvivorProfile("RailgunnerBody", CombatStyle.Ranged, 15d, 45d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("RailgunnerBody", CombatStyle.Ranged, 15d, 45d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 50d).Hold())
                 .Slot(SkillSlotKind.Secondary, SkillRule.Burst(15d, 120d).HoldConfirm(0.8))          // held aim lock
                 .Slot(SkillSlotKind.Utility, SkillRule.Escape())
                 .Slot(SkillSlotKind.Special, SkillRule.Burst(10d, 120d).Tap());
 
             // VoidSurvivorBody: Special is a Heal with 0.5, the 50 % the Note names.
-            yield return new SurvivorProfile("VoidSurvivorBody", CombatStyle.Hybrid, 5d, 20d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("VoidSurvivorBody", CombatStyle.Hybrid, 5d, 20d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 25d).Hold())                       // corrupt seekers (they return home)
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Charge(0.6))
                 .Slot(SkillSlotKind.Utility, SkillRule.Mobility(5d, 40d))
@@ -242,7 +241,7 @@ namespace UltimateCombatArena.Core.Bots
                 .Note("Void Fiend: corruption is not managed on purpose; Suppress is used to heal below 50 %");
 
             // SeekerBody: Meditate is ignored, as the Note says, and Reprieve maps to Escape.
-            yield return new SurvivorProfile("SeekerBody", CombatStyle.Hybrid, 4d, 15d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("SeekerBody", CombatStyle.Hybrid, 4d, 15d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 20d).Hold())                       // charge cancels
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Charge(0.4).Feet())
                 .State("Seeker.SoulSpiral", SkillRule.Damage(0d, 20d).Tap())                         // charge cancels
@@ -254,7 +253,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // FalseSonBody: Special has the longest charge in the table (1.5) and a minimum range
             // of 10.
-            yield return new SurvivorProfile("FalseSonBody", CombatStyle.Melee, 0d, 6d, MeleeFraction: 0.25)
+            yield return new SurvivorProfile("FalseSonBody", CombatStyle.Melee, 0d, 6d, fleeHealth: 0.25)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 6d).Hold())                        // long melee or Mark of Offering
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(1d, 20d).Tap())                      // Lunar Stake (the delay-on-press feeds the fire grace)
                 .State("FalseSon.LunarStake", SkillRule.Damage(0d, 30d).Tap())
@@ -264,7 +263,7 @@ namespace UltimateCombatArena.Core.Bots
                 .State("FalseSon.LaserFatherBurstPrep", SkillRule.Burst(0d, 20d).Tap());
 
             // ChefBody: Utility is a charged Mobility rule (0.8), and YesChef is a Buff with 15.
-            yield return new SurvivorProfile("ChefBody", CombatStyle.Hybrid, 4d, 15d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("ChefBody", CombatStyle.Hybrid, 4d, 15d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 20d).Hold())                       // air slice / cast charges into the combo primaries
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 12d).Tap())
                 .Slot(SkillSlotKind.Utility, SkillRule.Mobility(8d, 20d).Charge(0.8))
@@ -274,7 +273,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // DroneTechBody: the same Defensive(0.6) utility as EngiBody; the paint state is
             // ignored and DroneLeap maps to Escape.
-            yield return new SurvivorProfile("DroneTechBody", CombatStyle.Ranged, 10d, 25d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("DroneTechBody", CombatStyle.Ranged, 10d, 25d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 36d).Hold())
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Tap())
                 .State("DroneTech.Weapon.Paint.Paint",
@@ -286,7 +285,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // DrifterBody: both the Utility and Special slots are Ignore rules, leaving Primary,
             // Secondary and the tornado state as the usable entries.
-            yield return new SurvivorProfile("DrifterBody", CombatStyle.Melee, 0d, 6d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("DrifterBody", CombatStyle.Melee, 0d, 6d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 6d).Hold())                        // half volume swing (close attacks)
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(15d, 40d).Charge(0.4).Feet())        // fling down
                 .Slot(SkillSlotKind.Utility, SkillRule.Ignore("Repossess grabs and carries targets: not supported"))
@@ -296,7 +295,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // Enforcer2Body: the Secondary shield stance is ignored, and the two grenade states
             // get their own rules.
-            yield return new SurvivorProfile("Enforcer2Body", CombatStyle.Hybrid, 4d, 20d, MeleeFraction: 0.3)
+            yield return new SurvivorProfile("Enforcer2Body", CombatStyle.Hybrid, 4d, 20d, fleeHealth: 0.3)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 25d).Hold())
                 .State("Enforcer.FireClusterGrenade", SkillRule.Damage(0d, 30d).Hold())
                 .Slot(SkillSlotKind.Secondary, SkillRule.Ignore("the shield stance changes every other skill: not supported"))
@@ -307,7 +306,7 @@ namespace UltimateCombatArena.Core.Bots
 
             // AcolyteBody: two transformation states are ignored, and the soul jar state is a
             // charged Damage rule with Feet.
-            yield return new SurvivorProfile("AcolyteBody", CombatStyle.Melee, 0d, 8d, MeleeFraction: 0.35)
+            yield return new SurvivorProfile("AcolyteBody", CombatStyle.Melee, 0d, 8d, fleeHealth: 0.35)
                 .Slot(SkillSlotKind.Primary, SkillRule.Damage(0d, 8d).Hold())                        // hold = melee only (the ranged attack is the Mark skill)
                 .Slot(SkillSlotKind.Secondary, SkillRule.Damage(0d, 30d).Tap())                      // pound the ground
                 .State("Acolyte.AimSoulJar", SkillRule.Damage(0d, 25d).Charge(0.4).Feet())           // Prepare the Sacrifice

@@ -30,11 +30,11 @@ public static class DuelResolver
     }
 
     /// <summary>
-    /// Under any rule but OpponentWins the duel is cancelled, which in a classic match records
+    /// Under any rule but Forfeit the duel is cancelled, which in a classic match records
     /// nothing and costs no lives. A disconnected id outside the pair throws.
     /// </summary>
     public static DuelOutcome OnDisconnect(DuelPair pair, ParticipantId disconnected,
-        DisconnectRule rule) => rule == DisconnectRule.OpponentWins
+        DisconnectRule rule) => rule == DisconnectRule.Forfeit
         ? DuelOutcome.Win(pair, pair.Opponent(disconnected), DuelEndReason.Disconnect)
         : DuelOutcome.Cancelled(pair, DuelEndReason.Disconnect);
 }

@@ -41,7 +41,7 @@ namespace UltimateCombatArena.Core.Visuals
             // 84 wide and 10 tall, blurred by 12, under every base.
             var canvas = new IconCanvas(size);
             canvas.Fill((x, y) => Sdf.Ellipse(x, y, 128, 238, 84, 10),
-                new Rgba(0, 0, 0, 0.40), blur: 12);
+                new Rgba(0, 0, 0, 0.40), softness: 12);
 
             // Main, Bonus and Joke share Cup and differ only in colours and the two flags. Any
             // other value, including one not named here, draws the champion's relic.
@@ -79,7 +79,7 @@ namespace UltimateCombatArena.Core.Visuals
 
             // This is a shadow disc 6 units below the seal centre, blurred, followed by an Ink
             // disc of the same radius 112 that becomes the seal's dark outer edge.
-            canvas.Fill((x, y) => Sdf.Circle(x, y, 128, 134, 112), new Rgba(0, 0, 0, 0.45), blur: 10);
+            canvas.Fill((x, y) => Sdf.Circle(x, y, 128, 134, 112), new Rgba(0, 0, 0, 0.45), softness: 10);
             canvas.Fill((x, y) => Sdf.Circle(x, y, 128, 128, 112), Ink);
             // In the accent ring, the gradient parameter runs from 0 at y 22 to 1 at y 234,
             // exactly the top and bottom of this radius-106 disc. It goes from the accent times
@@ -115,7 +115,7 @@ namespace UltimateCombatArena.Core.Visuals
 
             // A soft sheen toward the upper left is painted last, so it also lies over the glyph.
             canvas.Fill((x, y) => Sdf.Ellipse(x, y, 100, 70, 52, 24), new Rgba(1, 1, 1, 0.10),
-                blur: 20);
+                softness: 20);
             return canvas;
         }
 
@@ -157,7 +157,7 @@ namespace UltimateCombatArena.Core.Visuals
             // All glows go down before any solid stroke, so a later mark's glow never dims an
             // earlier mark's stroke.
             foreach (var m in marks)
-                canvas.Fill((x, y) => Sdf.Segment(x, y, m.Ax, m.Ay, m.Bx, m.By, 14), glow, blur: 16);
+                canvas.Fill((x, y) => Sdf.Segment(x, y, m.Ax, m.Ay, m.Bx, m.By, 14), glow, softness: 16);
             foreach (var m in marks)
                 canvas.Fill((x, y) => Sdf.Segment(x, y, m.Ax, m.Ay, m.Bx, m.By, 7), color);
             // The stem is the same for every id: it runs from y 30 to 226 down the middle column,
@@ -181,7 +181,7 @@ namespace UltimateCombatArena.Core.Visuals
 
             // Soft band between the two rim lines, then the rim lines and the inner ring.
             canvas.Fill((x, y) => Math.Max(Sdf.Circle(x, y, 128, 128, 120), -Sdf.Circle(x, y, 128, 128, 104)),
-                white.WithAlpha(0.18), blur: 6);
+                white.WithAlpha(0.18), softness: 6);
             // The band above takes the max of the outer disc and the negated inner disc, which is
             // negative only between radii 104 and 120. These strokes then mark radii 118, 102 and
             // 62; the last one bounds the star.
@@ -247,7 +247,7 @@ namespace UltimateCombatArena.Core.Visuals
             // Hardness 0 gives radius 40 blurred by 128, and hardness 1 gives radius 110 blurred
             // by 8. At 0.5 the radius is 75 and the blur 68.
             canvas.Fill((x, y) => Sdf.Circle(x, y, 128, 128, 40 + 70 * hardness),
-                new Rgba(1, 1, 1, 1), blur: 120 * (1 - hardness) + 8);
+                new Rgba(1, 1, 1, 1), softness: 120 * (1 - hardness) + 8);
             return canvas;
         }
 
@@ -348,7 +348,7 @@ namespace UltimateCombatArena.Core.Visuals
             c.Fill((x, y) => Sdf.Intersect(bowl(x, y), Math.Abs(y - 124) - 2), dark.WithAlpha(0.6));
 
             // The crystal gem on the bowl's front, with its glow and a glint.
-            c.Fill((x, y) => Sdf.Diamond(x, y, 128, 100, 30, 0), crystal.WithAlpha(0.35), blur: 18);
+            c.Fill((x, y) => Sdf.Diamond(x, y, 128, 100, 30, 0), crystal.WithAlpha(0.35), softness: 18);
             // Over its blurred glow of size 30, the gem is an Ink diamond of size 20 with the
             // coloured diamond of size 16 on top, all centred at (128, 100).
             c.Fill((x, y) => Sdf.Diamond(x, y, 128, 100, 20, 2), Ink);
@@ -370,7 +370,7 @@ namespace UltimateCombatArena.Core.Visuals
 
             // Bowl highlight.
             c.Fill((x, y) => Sdf.Ellipse(x, y, 98, 84, 12, 26), new Rgba(1, 1, 1, 0.28),
-                blur: 10);
+                softness: 10);
         }
 
         /// <summary>Two laurel sprigs of five leaves flanking the cup, from the base up.</summary>
@@ -414,10 +414,10 @@ namespace UltimateCombatArena.Core.Visuals
                 double a = i * Math.PI / 6 - Math.PI / 2;
                 double x = 128 + 118 * Math.Cos(a);
                 double y = 112 + 118 * Math.Sin(a);
-                c.Fill((u, v) => Sdf.Segment(u, v, 128, 112, x, y, 5), GoldLight.WithAlpha(0.35), blur: 10);
+                c.Fill((u, v) => Sdf.Segment(u, v, 128, 112, x, y, 5), GoldLight.WithAlpha(0.35), softness: 10);
             }
             // The halo and the rays are drawn before the base and crown, so they stay behind them.
-            c.Fill((x, y) => Sdf.Circle(x, y, 128, 112, 70), glow.WithAlpha(0.25), blur: 40);
+            c.Fill((x, y) => Sdf.Circle(x, y, 128, 112, 70), glow.WithAlpha(0.25), softness: 40);
 
             // Stone base.
             c.Fill((x, y) => Sdf.RoundBox(x, y, 128, 218, 76, 14, 5), Ink);
@@ -450,7 +450,7 @@ namespace UltimateCombatArena.Core.Visuals
             c.Fill((x, y) => Sdf.Circle(x, y, 128, 30, 6), Rgba.Hex(0x7FD8FF));
 
             // The heart jewel with its facet lines and a glint.
-            c.Fill((x, y) => Sdf.Diamond(x, y, 128, 128, 52, 0), glow.WithAlpha(0.45), blur: 26);
+            c.Fill((x, y) => Sdf.Diamond(x, y, 128, 128, 52, 0), glow.WithAlpha(0.45), softness: 26);
             // The heart jewel, centred at (128, 128) over the band and spires, is an Ink diamond
             // of size 38 with the jewel of size 33 on top, above its blurred glow of size 52.
             c.Fill((x, y) => Sdf.Diamond(x, y, 128, 128, 38, 3), Ink);

@@ -22,7 +22,7 @@ public sealed class WaveGenerationSettings
     /// Defaults apply only to directly constructed instances; FromSettings overwrites each one with
     /// the stored value and does no clamping or validation of its own.
     /// </summary>
-    public WaveSpawnMode Mode { get; set; } = WaveSpawnMode.Standard;
+    public WaveSpawnMode Mode { get; set; } = WaveSpawnMode.ArenaWeights;
     public int WaveCount { get; set; } = 3;
     public double IntervalSeconds { get; set; } = 30;
     public int MonstersPerWave { get; set; } = 6;

@@ -279,9 +279,9 @@ public static class WavePlanGenerator
 
     private static SpawnPointKind KindFor(MonsterDefinition m, ArenaSpawnLayout layout)
     {
-        // champions and every monster above the default size stand on the boss point
-        var kind = m.IsChampion || m.Size != default ? SpawnPointKind.Boss
-            : m.IsFlying ? SpawnPointKind.Flying : SpawnPointKind.Ground;
+        // champions and every monster above the default size stand on the large point
+        var kind = m.IsChampion || m.Size != default ? SpawnPointKind.Large
+            : m.IsFlying ? SpawnPointKind.Air : SpawnPointKind.Ground;
         // A layout with no points of the chosen kind falls back to Ground. If Ground is also
         // empty, Next returns index 0.
         if (layout.Count(kind) == 0) kind = SpawnPointKind.Ground;

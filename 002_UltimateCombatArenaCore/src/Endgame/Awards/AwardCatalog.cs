@@ -90,7 +90,7 @@ public static class AwardCatalog
         Add("lastStand", AwardCategory.Survival, s => Stat(s, StatKind.LowHealthWins), true, 1, 1, AwardValueFormat.Integer, "Play_UI_achievementUnlock_enhanced"); // comebacks: one
 
         // Extra.
-        Add("comebackKing", AwardCategory.Hunters, s => s[StatKind.RankImprovement] + 0.01 * s[StatKind.BrokenLossStreak], true, 1, default, AwardValueFormat.Integer, "Play_UI_achievementUnlock_enhanced"); // rank comeback, then losing streaks broken
+        Add("comebackKing", AwardCategory.Extra, s => s[StatKind.RankImprovement] + 0.01 * s[StatKind.BrokenLossStreak], true, 1, default, AwardValueFormat.Integer, "Play_UI_achievementUnlock_enhanced"); // rank comeback, then losing streaks broken
         Add("armyCommander", AwardCategory.Extra, s => Stat(s, StatKind.MinionDamage), true, 1, 5000, AwardValueFormat.Integer, "Play_UI_item_land_tier3");      // minion damage: 5k
         Add("abilityMaster", AwardCategory.Extra, s => Stat(s, StatKind.EffectiveAbilityUses), true, 10, 100, AwardValueFormat.Integer, "Play_UI_shrineActivate"); // ability uses: 100
         Add("speedDemon", AwardCategory.Extra, s => Stat(s, StatKind.Distance), true, 100, 5000, AwardValueFormat.Metres, "Play_UI_shrineActivate");               // distance: 5000 m

@@ -42,7 +42,7 @@ public static class AwardResolver
             if (award == null)
                 continue;
 
-            var kind = award.IsJoke ? TrophyKind.Joke : TrophyKind.Trophy;
+            var kind = award.IsJoke ? TrophyKind.Joke : TrophyKind.Bonus;
             var candidates = new List<AwardStanding>();
             foreach (var participant in entrants)
             {
@@ -93,7 +93,7 @@ public static class AwardResolver
             // and every candidate level with the top value counts as a leader.
             var leaders = candidates.Where(c => award.Equal(c.Value, top)).Select(c => c.Participant).ToList();
             IReadOnlyList<ParticipantId> winners;
-            if (leaders.Count == 1 || rules.TieRule == AwardTieRule.All)
+            if (leaders.Count == 1 || rules.TieRule == AwardTieRule.Shared)
                 winners = leaders;
             else if (rules.TieRule == AwardTieRule.NoAward)
             {

@@ -32,13 +32,13 @@ public sealed class AwardRules
     /// <summary>
     /// Not read by the resolver, which always walks the plan in the order it is given.
     /// </summary>
-    public AwardOrder Order { get; set; } = AwardOrder.Fixed;
+    public AwardOrder Order { get; set; } = AwardOrder.AsSelected;
 
     /// <summary>
-    /// With All, every tied leader wins; with NoAward, the award is skipped as a tie; with any
+    /// With Shared, every tied leader wins; with NoAward, the award is skipped as a tie; with any
     /// other value, the resolver's tiebreak picks a single winner.
     /// </summary>
-    public AwardTieRule TieRule { get; set; } = AwardTieRule.All;
+    public AwardTieRule TieRule { get; set; } = AwardTieRule.Shared;
 
     /// <summary>Whether randomly chosen awards are hidden.</summary>
     public bool HideRandom { get; set; } = true;

@@ -39,7 +39,7 @@ public static class AwardSelection
             // Ids missing from the pool are skipped rather than counted, and Take stops at the
             // slot count, so extra manual picks are ignored.
             foreach (var id in ids.Where(id => pool.Any(a => a.Id == id)).Take(rules.Count))
-                chosen.Add(new PlannedAward(id, RandomlyChosen: false, Hidden: false));
+                chosen.Add(new PlannedAward(id, randomlyChosen: false, hidden: false));
         }
 
         // Random picks fill the remaining slots from the rest of the pool, by weight.
@@ -59,7 +59,7 @@ public static class AwardSelection
                 // A negative index ends the draws early, which can leave fewer awards than the
                 // count.
                 if (index < 0) break;
-                chosen.Add(new PlannedAward(rest[index].Id, RandomlyChosen: true, Hidden: rules.HideRandom));
+                chosen.Add(new PlannedAward(rest[index].Id, randomlyChosen: true, hidden: rules.HideRandom));
                 rest.RemoveAt(index);
             }
         }

@@ -4,7 +4,7 @@
  * CelebrationRules answers each question as a pure function of that snapshot. Movement and
  * abilities apply in both the Celebration and FinalResults phases, while damage is only ever let
  * through during Celebration. ControlsLocked compares MatchPhase values by their numeric order, so
- * every phase declared between EndGameTransition and ResumingPlay counts as locked.
+ * every phase declared from MatchEnding up to, but not including, Celebration counts as locked.
  */
 using UltimateCombatArena.Core.Configuration;
 using UltimateCombatArena.Core.Match;
@@ -92,6 +92,6 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
         /// the match proper resumes.
         /// </summary>
         public static bool ControlsLocked(MatchPhase phase)
-            => phase >= MatchPhase.EndGameTransition && phase <= MatchPhase.ResumingPlay;
+            => phase >= MatchPhase.MatchEnding && phase < MatchPhase.Celebration;
     }
 }

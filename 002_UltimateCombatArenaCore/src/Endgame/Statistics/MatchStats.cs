@@ -293,12 +293,12 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
 
                 DeriveDuels(id, line);
 
-                // These values overwrite anything recorded for Earned, Spent or Left through Add.
+                // These values overwrite anything recorded for GoldEarned, GoldSpent or GoldLeft through Add.
                 // The long totals are stored as doubles.
                 var money = economy(id);
-                line[(int)StatKind.Earned] = money.Earned;
-                line[(int)StatKind.Spent] = money.Spent;
-                line[(int)StatKind.Left] = money.Left;
+                line[(int)StatKind.GoldEarned] = money.Earned;
+                line[(int)StatKind.GoldSpent] = money.Spent;
+                line[(int)StatKind.GoldLeft] = money.Left;
                 line[(int)StatKind.MainTrophies] = mainTrophies(id);
 
                 result[id] = new StatLine(id, line);
@@ -336,7 +336,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
                     longestLossRun = Math.Max(longestLossRun, curLoss); curLoss = 0;
                     var min = d.MinHealthOf(id);
                     // A win at 0.75 minimum health or above counts as a CleanWin, and one at 0.2
-                    // or below as a GreatestComeback. A win in between counts as neither.
+                    // or below as a LowHealthWin. A win in between counts as neither.
                     if (min >= 0.75) close++;
                     if (min <= 0.2) greatest++;
                 }
@@ -348,13 +348,13 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
 
             // Example: W W L L D W gives wins 3, losses 2, draws 1, duels played 6, longest win
             // streak 2 and longest loss run 2.
-            values[(int)StatKind.Wins] = wins;
-            values[(int)StatKind.Losses] = losses;
+            values[(int)StatKind.DuelWins] = wins;
+            values[(int)StatKind.DuelLosses] = losses;
             values[(int)StatKind.Draws] = draws;
             values[(int)StatKind.DuelsPlayed] = wins + losses + draws;
-            values[(int)StatKind.LongestWinStreak] = longest;
+            values[(int)StatKind.BestWinStreak] = longest;
             values[(int)StatKind.CleanWins] = close;
-            values[(int)StatKind.GreatestComeback] = greatest;
+            values[(int)StatKind.LowHealthWins] = greatest;
             values[(int)StatKind.LongestLossRun] = longestLossRun;
         }
 
