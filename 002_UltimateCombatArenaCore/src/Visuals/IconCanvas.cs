@@ -4,7 +4,7 @@
  * outside, in a 256-unit design space. The canvas samples it at each pixel center, turns the
  * distance into coverage over one pixel or a wider softness band, and composites the paint over
  * its premultiplied buffer. Layers pile up in call order, and ToRgba32 converts the buffer to
- * straight-alpha bytes at the end.
+ * straight- or premultiplied-alpha bytes at the end.
  */
 using System;
 
@@ -236,8 +236,13 @@ namespace UltimateCombatArena.Core.Visuals
         /// </summary>
         public double AlphaAt(int x, int y) => _px[(y * Size + x) * 4 + 3];
 
-        /// <summary>Straight-alpha RGBA32 bytes; <paramref name="bottomUp"/> flips the row order.</summary>
-        public byte[] ToRgba32(bool bottomUp)
+        /// <summary>
+        /// RGBA32 bytes, four per pixel. Rows run bottom to top by default, the order texture
+        /// uploads take; <paramref name="bottomUp"/> false keeps the canvas's top-down order.
+        /// Colour is straight alpha unless <paramref name="premultiply"/> asks for the buffer's
+        /// premultiplied values.
+        /// </summary>
+        public byte[] ToRgba32(bool bottomUp = true, bool premultiply = false)
         {
             var bytes = new byte[Size * Size * 4];
             for (int row = 0; row < Size; row++)
@@ -248,11 +253,13 @@ namespace UltimateCombatArena.Core.Visuals
                 {
                     int from = (row * Size + x) * 4, to = (src * Size + x) * 4;
                     double a = _px[from + 3];
-                    // Dividing by alpha returns to straight alpha, e.g. alpha 0.5 with stored R
-                    // 0.2 exports R 0.4, byte 102; fully transparent pixels export as zero.
-                    bytes[to] = ToByte(a > 0 ? _px[from] / a : 0);
-                    bytes[to + 1] = ToByte(a > 0 ? _px[from + 1] / a : 0);
-                    bytes[to + 2] = ToByte(a > 0 ? _px[from + 2] / a : 0);
+                    // Straight alpha divides by alpha, e.g. alpha 0.5 with stored R 0.2 exports R
+                    // 0.4, byte 102, where premultiplied keeps 0.2, byte 51; fully transparent
+                    // pixels export as zero either way.
+                    double Colour(double v) => premultiply ? v : (a > 0 ? v / a : 0);
+                    bytes[to] = ToByte(Colour(_px[from]));
+                    bytes[to + 1] = ToByte(Colour(_px[from + 1]));
+                    bytes[to + 2] = ToByte(Colour(_px[from + 2]));
                     bytes[to + 3] = ToByte(a);
                 }
             }
