@@ -8,24 +8,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UltimateCombatArena.Actors;
 using UltimateCombatArena.Arenas;
 using UltimateCombatArena.Bots;
-using UltimateCombatArena.Controls;
 using UltimateCombatArena.Core.Betting;
-using UltimateCombatArena.Core.Gauntlet;
-using UltimateCombatArena.Core.Items;
-using UltimateCombatArena.Core.Progression;
-using UltimateCombatArena.Core.Scoring;
-using UltimateCombatArena.Duels;
-using UltimateCombatArena.Infrastructure;
 using UltimateCombatArena.Match;
-using UltimateCombatArena.Modding;
-using UltimateCombatArena.Network;
-using UltimateCombatArena.Rewards;
-using UltimateCombatArena.Shop;
 using UltimateCombatArena.UI;
-using UltimateCombatArena.UI.Hud;
 using UnityEngine;
 
 namespace UltimateCombatArena.Diagnostics;

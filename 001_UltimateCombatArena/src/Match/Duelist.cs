@@ -1,7 +1,5 @@
 using RoR2;
 using UnityEngine;
-using UltimateCombatArena.Core;
-using UltimateCombatArena.Duels;
 
 namespace UltimateCombatArena.Match
 {

@@ -9,14 +9,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using UltimateCombatArena.Diagnostics;
 using UltimateCombatArena.Match;
-using UltimateCombatArena.Systems;
 
 namespace UltimateCombatArena.Networking
 {
