@@ -285,6 +285,8 @@ namespace RoR2
     {
         public bool godMode;
         public float health;
+        /// <summary>Temporary extra health that a hit spends before health.</summary>
+        public float barrier;
 
         private bool died;
 
@@ -334,7 +336,9 @@ namespace RoR2
             {
                 damage = Mathf.Min(damage, Mathf.Max(0f, health - 1f));
             }
-            health -= damage;
+            float absorbed = Mathf.Min(barrier, damage);
+            barrier -= absorbed;
+            health -= damage - absorbed;
             DamageReport report = new DamageReport(damageInfo, this, damage, before);
             GlobalEventManager.RaiseDamageDealt(report, damageInfo);
             if (health <= 0f)
@@ -365,10 +369,20 @@ namespace RoR2
 
         public void HealFraction(float fraction, ProcChainMask procChainMask)
         {
-            if (alive)
+            Heal(fraction * fullHealth, procChainMask);
+        }
+
+        /// <summary>Raises health by up to the amount, never past full; answers what was gained.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
+        {
+            if (!alive || amount <= 0f)
             {
-                health = Mathf.Min(fullHealth, health + fraction * fullHealth);
+                return 0f;
             }
+            float before = health;
+            health = Mathf.Min(fullHealth, health + amount);
+            return health - before;
         }
 
         /// <summary>Bodies have no shield here, so there is nothing to recharge.</summary>

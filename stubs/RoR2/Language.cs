@@ -15,7 +15,8 @@ namespace RoR2
     /// <summary>
     /// Texts by token. Each language root folder holds one folder per language, named like
     /// <see cref="currentLanguageName"/> ("en"); every file in it has lines <c>TOKEN = text</c>
-    /// (blank lines and lines starting with '#' are skipped; <c>\n</c> in a text is a line break).
+    /// (blank lines and lines starting with '#' are skipped; <c>\n</c> in a text is a line break; a text in
+    /// double quotes keeps its outer spaces).
     /// The files are read again whenever the set of root folder collectors has changed.
     /// </summary>
     public class Language
@@ -81,7 +82,12 @@ namespace RoR2
                         {
                             continue;
                         }
-                        strings[trimmed.Substring(0, split).Trim()] = trimmed.Substring(split + 1).Trim().Replace("\\n", "\n");
+                        string text = trimmed.Substring(split + 1).Trim();
+                        if (text.Length >= 2 && text[0] == '"' && text[text.Length - 1] == '"')
+                        {
+                            text = text.Substring(1, text.Length - 2);
+                        }
+                        strings[trimmed.Substring(0, split).Trim()] = text.Replace("\\n", "\n");
                     }
                 }
             }

@@ -276,6 +276,8 @@ namespace UnityEngine
 
         public Vector2[] uv { get; set; } = new Vector2[0];
 
+        public Vector3[] normals { get; set; } = new Vector3[0];
+
         public Color[] colors { get; set; } = new Color[0];
 
         public Bounds bounds { get; set; }
@@ -897,6 +899,8 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public bool convex { get; set; }
+
+        public Mesh sharedMesh { get; set; }
     }
 
     /// <summary>A physics body; holds its velocity (nothing moves it).</summary>

@@ -25,6 +25,25 @@ namespace UnityEngine
         LowerCenter,
         LowerRight,
     }
+
+    /// <summary>
+    /// Screen and rectangle conversions. With no camera (an overlay canvas) screen and world
+    /// positions are the same.
+    /// </summary>
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            return new Vector2(worldPoint.x, worldPoint.y);
+        }
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            Vector3 local = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, 0f));
+            localPoint = new Vector2(local.x, local.y);
+            return true;
+        }
+    }
 }
 
 namespace UnityEngine.Events

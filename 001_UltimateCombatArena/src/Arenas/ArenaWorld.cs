@@ -38,7 +38,7 @@ namespace UltimateCombatArena.Arenas
         /// </summary>
         public static Core.Arenas.ArenaTemplate Template { get; private set; } = ArenaTemplates.Standard(80);
         public static Core.Arenas.ArenaTemplate HubTemplate { get; } = ArenaTemplates.HubTemplate(46);
-        public static Core.Arenas.ArenaTemplate PvpTemplate { get; private set; } = ArenaTemplates.PvpFlat(PvpArenaKind.Flat);
+        public static Core.Arenas.ArenaTemplate PvpTemplate { get; private set; } = ArenaTemplates.PvpFlat(PvpArenaKind.MediumFlat);
 
         public static ArenaInstance Hub { get; private set; }
         public static ArenaInstance Pvp { get; private set; }

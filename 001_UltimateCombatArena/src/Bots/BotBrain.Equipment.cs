@@ -122,9 +122,9 @@ namespace UltimateCombatArena.Bots
                 IncomingThreat = _threat,
                 DamageReady = skills.Count == 0
                     ? 1
-                    : (double)skills.Count(s => s.Ready && s.Rule.Role is SkillRole.Damage or SkillRole.Resource) /
-                      Math.Max(1, skills.Count(s => s.Rule.Role is SkillRole.Damage or SkillRole.Resource)),
-                EscapeReady = skills.Any(s => s.Ready && s.Rule.Role is SkillRole.Control or SkillRole.Movement or SkillRole.Transform),
+                    : (double)skills.Count(s => s.Ready && s.Rule.Role is SkillRole.Damage or SkillRole.Burst) /
+                      Math.Max(1, skills.Count(s => s.Rule.Role is SkillRole.Damage or SkillRole.Burst)),
+                EscapeReady = skills.Any(s => s.Ready && s.Rule.Role is SkillRole.Mobility or SkillRole.Escape or SkillRole.Transform),
                 IsDuel = mode == Mode.Duel
             };
             var decision = BotTactics.Choose(situation, Tuning, Rng);
@@ -172,7 +172,7 @@ namespace UltimateCombatArena.Bots
                 // triggered. A missing def is treated as Consumable.
                 var role = def
                     ? BotEquipment.Role(def.name, def.canBeRandomlyTriggered)
-                    : EquipmentRole.Consumable;
+                    : EquipmentRole.Ignore;
                 _pressEquipment = BotEquipment.ShouldUse(role, _target != null, distance, situation.TargetVisible,
                         health, _threat) &&
                     Rng.Chance(Tuning.EquipmentUse);

@@ -46,9 +46,9 @@ namespace UltimateCombatArena.Bots
             if (!allowAction && _sequence != null)
             {
                 var pressed = _sequence.Step(dt);
-                Press(_sequence.Slot, pressed.down, ref s1, ref s2, ref s3, ref s4);
-                s1 |= pressed.aim;
-                if (pressed.done)
+                Press(_sequence.Slot, pressed.Press, ref s1, ref s2, ref s3, ref s4);
+                s1 |= pressed.Release;
+                if (pressed.Ended)
                 {
                     _sequence = null;
                 }
@@ -80,15 +80,15 @@ namespace UltimateCombatArena.Bots
                 if (_sequence != null)
                 {
                     var pressed = _sequence.Step(dt);
-                    Press(_sequence.Slot, pressed.down, ref s1, ref s2, ref s3, ref s4);
-                    s1 |= pressed.aim;
+                    Press(_sequence.Slot, pressed.Press, ref s1, ref s2, ref s3, ref s4);
+                    s1 |= pressed.Release;
                     // The primary is not added while the sequence runs on the primary slot itself
                     // or in a hold-until mode. There, primary presses come only from the
                     // sequence's own aim output.
                     usePrimary &= _sequence.Slot != SkillSlotKind.Primary &&
-                                  _sequence.Rule.Press != PressMode.HoldUntilReady &&
-                                  _sequence.Rule.Press != PressMode.HoldUntilConfirmed;
-                    if (pressed.done)
+                                  _sequence.Rule.Press != PressMode.HoldConfirm &&
+                                  _sequence.Rule.Press != PressMode.Confirm;
+                    if (pressed.Ended)
                     {
                         _sequence = null;
                     }
@@ -114,7 +114,7 @@ namespace UltimateCombatArena.Bots
                     goal = new UnityEngine.Vector3((float)plan.X, footPosition.y, (float)plan.Z);
                     // Sprint only while chasing without firing the primary, and only beyond
                     // PreferredMax + 8. With PreferredMax 20, that means beyond 28.
-                    sprint = _tactic == Tactic.Chase && !usePrimary &&
+                    sprint = _tactic == Tactic.Approach && !usePrimary &&
                              Vector3.Distance(footPosition, _target.footPosition) > Profile.PreferredMax + 8;
                 }
                 else if (_tactic == Tactic.Retreat)

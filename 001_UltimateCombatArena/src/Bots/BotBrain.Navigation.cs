@@ -252,8 +252,8 @@ namespace UltimateCombatArena.Bots
 
             var feet = _sequence?.Rule.AimAtFeet == true;
             var facesTarget = _sequence != null &&
-                              (_sequence.Rule.Role == SkillRole.Movement ||
-                               _sequence.Rule.Role == SkillRole.Control && _tactic == Tactic.Flee);
+                              (_sequence.Rule.Role == SkillRole.Escape ||
+                               _sequence.Rule.Role == SkillRole.Mobility && _tactic == Tactic.Retreat);
             var aimOrigin = body.inputBank.aimOrigin;
             var targetPoint = feet
                 ? _target.footPosition

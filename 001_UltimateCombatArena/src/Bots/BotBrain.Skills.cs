@@ -76,7 +76,7 @@ namespace UltimateCombatArena.Bots
                 var generic = Slot(locator, kind);
                 if (generic && generic.skillDef &&
                     Profile.Resolve(kind, generic.skillDef.activationState.typeName,
-                            null).Rule.Press is PressMode.HoldUntilReady or PressMode.HoldUntilConfirmed)
+                            null).Rule.Press is PressMode.HoldConfirm or PressMode.Confirm)
                 {
                     return true;
                 }

@@ -141,7 +141,7 @@ namespace UltimateCombatArena.Bots
             var controller = UcaMatchController.Instance;
             // Shopping is ticked before the body checks, so the bot can shop while it is dead or
             // has no body.
-            if (controller != null && controller.Phase == MatchPhase.Shopping)
+            if (controller != null && controller.Phase == MatchPhase.Preparation)
             {
                 Shopper.Tick(controller, Time.fixedDeltaTime);
             }
@@ -218,7 +218,7 @@ namespace UltimateCombatArena.Bots
             // The duel case comes first. It applies only when this participant is side A or B, the
             // phase is Countdown or Duel, and the PvP arena exists.
             if (duels != null && (duels.A?.Participant == Participant || duels.B?.Participant == Participant) &&
-                phase is MatchPhase.Countdown or MatchPhase.Duel &&
+                phase is MatchPhase.DuelCountdown or MatchPhase.DuelActive &&
                 ArenaWorld.Pvp != null)
             {
                 area = Area(ArenaWorld.Pvp, ArenaWorld.PvpTemplate);
@@ -250,7 +250,7 @@ namespace UltimateCombatArena.Bots
                     }
                 }
 
-                return phase == MatchPhase.Duel
+                return phase == MatchPhase.DuelActive
                     ? Mode.Duel
                     : Mode.Countdown;
             }
@@ -259,7 +259,7 @@ namespace UltimateCombatArena.Bots
             // Farming needs the Fight phase, an active participant, an existing arena, and the
             // controller saying the bot still farms. Enemies are then the live monsters on the
             // bot's own arena.
-            if (phase == MatchPhase.Fight && Participant.Core.IsActive && arena != null && !controller.LeftFarming(Participant) && controller.Farms(Participant))
+            if (phase == MatchPhase.Farming && Participant.Core.IsActive && arena != null && !controller.LeftFarming(Participant) && controller.Farms(Participant))
             {
                 area = Area(arena, ArenaWorld.Template);
                 safePoint = arena.ToWorld(ArenaWorld.Template.ParticipantSpawn);
@@ -285,7 +285,7 @@ namespace UltimateCombatArena.Bots
                 : new ArenaArea(Flat(transform.position), 1000);
             // IndexOf may return -1, and Max clamps that to spawn 0.
             safePoint = ArenaWorld.HubSpawn(Math.Max(0, controller.Registry?.IndexOf(Participant) ?? 0));
-            return phase == MatchPhase.Shopping
+            return phase == MatchPhase.Preparation
                 ? Mode.Lobby
                 : Mode.Wait;
         }

@@ -216,7 +216,7 @@ internal sealed class BotShopper
         var owned = 0;
         // Equipment options skip the catalog lookup and go out with no tags and an owned count of
         // 0.
-        if (option.Category is not DropCategory.Equipment and not DropCategory.RareEquipment)
+        if (option.Category is not DropCategory.Equipment and not DropCategory.LunarEquipment)
         {
             var index = RoR2.ItemCatalog.FindItemIndex(option.ItemKey);
             // An unknown key gives ItemIndex.None and so no definition, and the Unity bool test on
@@ -283,7 +283,7 @@ internal sealed class BotShopper
                 continue;
             }
 
-            var on = decision.Side == DuelSide.Champion ? champion.Id : challenger.Id;
+            var on = decision.Side == DuelSide.A ? champion.Id : challenger.Id;
             var result = controller.Duels.PlaceBet(me, i, on, decision.Amount);
             // Only BetFailure.None counts as placed, and a failed bet is dropped without a log
             // line.
@@ -291,7 +291,7 @@ internal sealed class BotShopper
             {
                 BetsPlaced++;
                 Log.Info($"[Bots] {me.Core.DisplayName} bets {decision.Amount}g on " +
-                         $"{(decision.Side == DuelSide.Champion ? champion : challenger).Core.DisplayName}: {decision.Reason}.");
+                         $"{(decision.Side == DuelSide.A ? champion : challenger).Core.DisplayName}: {decision.Reason}.");
             }
         }
     }

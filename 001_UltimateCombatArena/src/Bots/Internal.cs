@@ -96,7 +96,7 @@ namespace UltimateCombatArena.Bots
                     return (press, release, _t >= 0.30f + Rule.ConfirmPresses * 0.40f);
                 }
 
-                case PressMode.ReleaseCharged:
+                case PressMode.HoldConfirm:
                 {
                     // ReleaseCharged holds until hold + 0.25 s and pulses release at the hold
                     // time. For example, with HoldSeconds 1 and dt 0.02, release is true while _t
@@ -197,7 +197,7 @@ namespace UltimateCombatArena.Bots
         public static List<(CharacterMaster Master, string DisplayName, BotPick Pick)> Spawn(
             SettingsStore settings, ulong matchSeed, int humans, Vector3 near)
         {
-            var spawned = new List<(CharacterMaster, string, BotPick)>();
+            var spawned = new List<(CharacterMaster Master, string DisplayName, BotPick Pick)>();
             // Caps the requested count by the free participant slots. For example, 6 requested, a
             // maximum of 8 and 4 humans gives a ceiling of 4, so 4 bots spawn and a warning is
             // logged; a negative ceiling clamps to 0.
@@ -215,7 +215,7 @@ namespace UltimateCombatArena.Bots
             }
 
             var bans = CharacterBans.FromSettings(settings);
-            var available = bans.AllowedBodies(AvailableBodies(), noFallback: true);
+            var available = bans.AllowedBodies(AvailableBodies(), bot: true);
             // This LINQ query is deferred, so the human bodies are read when Resolve enumerates
             // it.
             var humanBodies = PlayerCharacterMasterController.instances
@@ -226,9 +226,7 @@ namespace UltimateCombatArena.Bots
             // reproduce the same picks.
             var rng = SeedDeriver.Create(matchSeed, "uca.bots", 0);
             var picks = BotLineup.Resolve(
-                BotLineup.Parse(settings.Get(UcaSettings.Bots.Lineup)),
-                wanted,
-                settings.Get(UcaSettings.Bots.Difficulty),
+                BotLineup.Parse(settings.Get(UcaSettings.Bots.Lineup), wanted, settings.Get(UcaSettings.Bots.Difficulty)),
                 available,
                 humanBodies,
                 rng);
@@ -386,7 +384,7 @@ namespace UltimateCombatArena.Bots
                     // One name per variant, with "variant" + index for missing defs, so list
                     // positions match the variant indices the bans work with.
                     names.Add(def ? SurvivorData.SkillName(def) : "variant" + v);
-                    if (def && (!slotMatters || profile.Resolve(slot, def.activationState.typeName).Rule.IsUsable))
+                    if (def && (!slotMatters || profile.Resolve((SkillSlotKind)slot, def.activationState.typeName).Rule.IsUsable))
                     {
                         candidates.Add(v);
                     }

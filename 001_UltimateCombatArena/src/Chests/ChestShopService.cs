@@ -163,7 +163,7 @@ namespace UltimateCombatArena.Chests
             {
                 var rules = Purchases.GetRules(type);
                 var refusal = Purchases.CheckAvailability(buyer.Id, type, context, buyer.Arena);
-                var buyable = refusal == PurchaseFailure.None || refusal == PurchaseFailure.OpenOfferExists;
+                var buyable = refusal == PurchaseFailure.None || refusal == PurchaseFailure.ChoicePending;
                 views.Add(new ChestView(type, Purchases.GetPrice(type, context.Round), buyable, rules.CategoryWeights));
             }
             return views;
@@ -274,7 +274,7 @@ namespace UltimateCombatArena.Chests
                 _rewards.SyncMoney(buyer);
                 Log.Warning($"Could not give {option.ItemKey} to {buyer.Core.DisplayName}; {offer.Price}g refunded.");
             }
-            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 2, Success = granted, Failure = (byte)(granted ? PurchaseFailure.None : PurchaseFailure.GrantFailed) }, offer);
+            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 2, Success = granted, Failure = (byte)(granted ? OfferActionFailure.None : OfferActionFailure.InventoryFull) }, offer);
         }
 
         /// <summary>
@@ -335,7 +335,7 @@ namespace UltimateCombatArena.Chests
             if (master == null || !master || master.inventory == null) return false;
             // Only the two equipment categories go to the equipment slot; every other category is
             // looked up as an item.
-            if (option.Category == DropCategory.Equipment || option.Category == DropCategory.UncommonEquipment)
+            if (option.Category == DropCategory.Equipment || option.Category == DropCategory.LunarEquipment)
             {
                 var equipment = EquipmentCatalog.FindEquipmentIndex(option.ItemKey);
                 if (equipment == EquipmentIndex.None) return false;

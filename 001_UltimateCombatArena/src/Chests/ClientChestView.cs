@@ -161,10 +161,10 @@ internal static class RarityColors
     /// </summary>
     public static string Hex(DropCategory category) => category switch
     {
-        DropCategory.Common => "e8e8e8",
-        DropCategory.Uncommon => "77d34f",
-        DropCategory.Legendary => "e9493a",
-        DropCategory.Boss => "ff9a26",
+        DropCategory.White => "e8e8e8",
+        DropCategory.Green => "77d34f",
+        DropCategory.Red => "e9493a",
+        DropCategory.Equipment => "ff9a26",
         _ => "5b8cff"
     };
 }

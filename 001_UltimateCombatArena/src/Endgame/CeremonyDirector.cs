@@ -107,7 +107,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
     private string _musicTrack = string.Empty;
     /// <summary>
     /// The phase rendered in the previous frame. Stop reads it to let the ending theme run on after
-    /// a Finished phase, then resets it to NotStarted.
+    /// a ReturnToLobby phase, then resets it to Lobby.
     /// </summary>
     private MatchPhase _lastPhase;
     /// <summary>
@@ -351,10 +351,10 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
     /// </summary>
     private void Stop()
     {
-        // Only after the Finished phase is the current music object given an eight-second delayed
+        // Only after the ReturnToLobby phase is the current music object given an eight-second delayed
         // destroy. Dropping the reference and the track here keeps the SetMusic(null) below from
         // cutting it off.
-        if (_lastPhase == MatchPhase.Finished && _music != null)
+        if (_lastPhase == MatchPhase.ReturnToLobby && _music != null)
         {
             // Let the ending theme finish rather than cutting it.
             UnityEngine.Object.Destroy(_music, 8f);
@@ -362,8 +362,8 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
             _musicTrack = string.Empty;
         }
 
-        // Reset here so a later Stop does not treat an old Finished phase as current.
-        _lastPhase = MatchPhase.NotStarted;
+        // Reset here so a later Stop does not treat an old ReturnToLobby phase as current.
+        _lastPhase = MatchPhase.Lobby;
         _camera.Release(0.6f);
         _atmosphere.Exit();
         ShowAllModels();
@@ -546,7 +546,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
             // While results are evaluated, the screen is fully faded and the camera stays with the
             // game, because cinematic is false. Entrants are hidden so the introduction can reveal
             // them.
-            case MatchPhase.Evaluation:
+            case MatchPhase.CeremonyTransition:
                 pose = IntroPose(0, 0, coreColor);
                 shot = IntroShot(scene, 0);
                 cinematic = false;
@@ -556,7 +556,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
             // The introduction splits its fraction into beats. The pose, the camera move, the
             // figures' appearances and the cues all follow that one clock.
-            case MatchPhase.Intro:
+            case MatchPhase.CeremonyIntroduction:
             {
                 #region The introduction
                 (IntroBeat beat, double bp) = CeremonyBeats.IntroAt(fraction);
@@ -575,7 +575,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
             // Each award gets an equal share of the phase. For example, 60 s with 4 awards gives
             // 15 s each. Without a duration, or with no awards, each share is 5 s.
-            case MatchPhase.Awards:
+            case MatchPhase.AwardsPresentation:
             {
                 #region The awards
                 ShowAllModels();
@@ -656,7 +656,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
             // The ranking reveals places from the last upward. It also clears any award trophies
             // still present.
-            case MatchPhase.Recap:
+            case MatchPhase.FinalRanking:
             {
                 #region The ranking
                 ShowAllModels();
@@ -697,7 +697,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
             // The champion sequence has its own beats, which drive the dimming, the door, the
             // stream, the relic and the camera.
-            case MatchPhase.Champion:
+            case MatchPhase.ChampionReveal:
             {
                 #region The champion
                 ShowAllModels();
@@ -721,7 +721,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
             }
 
             // The podium has a different beat list depending on whether a prisoner is caged.
-            case MatchPhase.Podium:
+            case MatchPhase.PodiumPresentation:
             {
                 #region The podium
                 ShowAllModels();
@@ -761,7 +761,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
             }
 
             // The outro hands the camera back to the game and shows the whole room lit.
-            case MatchPhase.Outro:
+            case MatchPhase.Celebration:
                 ShowAllModels();
                 pose = Final(coreColor);
                 pose.ChampionRise = 0;
@@ -811,7 +811,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
         // From the podium onward the cage is sized to its prisoner. This depends on the declared
         // order of MatchPhase.
-        if (phase >= MatchPhase.Podium)
+        if (phase >= MatchPhase.PodiumPresentation)
         {
             SizeCage(scene, prisoner);
         }
@@ -854,7 +854,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
         Log.Info($"[Ceremony] The cage is sized for {prisoner?.Name ?? "nobody"}: x{scale:0.00} (body radius {(body != null ? body.bestFitRadius : 0f):0.00}).");
     }
 
-    private static UnityEngine.Color ToColor(Rgba c) => new UnityEngine.Color(c.R, c.G, c.B, c.A);
+    private static UnityEngine.Color ToColor(Rgba c) => new UnityEngine.Color((float)c.R, (float)c.G, (float)c.B, (float)c.A);
 
     /// <summary>
     /// Gold, silver and bronze for the top three places. Below that, the caged prisoner is shown in
@@ -1634,7 +1634,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
         {
             ClearFlying();
             _flyingFor = index;
-            TrophyArt art = def?.IsJoke == true ? TrophyArt.Joke : TrophyArt.Award;
+            TrophyArt art = def?.IsJoke == true ? TrophyArt.Joke : TrophyArt.Bonus;
             foreach (ParticipantId winner in award.Winners)
             {
                 UnityEngine.GameObject model = TrophyModels.Build(art, DungeonWorld.Root.transform, 0.9f);
@@ -1756,7 +1756,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
         if (_relic == null)
         {
             // Built once and reused until destroyed.
-            _relic = TrophyModels.Build(TrophyArt.Grand, DungeonWorld.Root.transform, 0.75f);
+            _relic = TrophyModels.Build(TrophyArt.Champion, DungeonWorld.Root.transform, 0.75f);
         }
 
         // Above the champion's body when it is in the dungeon, else above their platform.
@@ -2007,7 +2007,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
     {
         switch (beat)
         {
-            case PodiumBeat.Board:
+            case PodiumBeat.Podium:
                 Cue("podium", "Play_UI_levelUp_player", p);
                 break;
             // The guard keeps the cue key unused until 36 percent of the beat. Progress is counted
@@ -2079,15 +2079,15 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
             return;
         }
 
-        // Evaluation has no track. Intro, Awards and Recap share one track, Champion has its own,
-        // and every later phase uses the ending track.
+        // CeremonyTransition has no track. The introduction, awards and ranking share one track,
+        // ChampionReveal has its own, and every later phase uses the ending track.
         string path = phase switch
         {
-            MatchPhase.Evaluation => string.Empty,
-            MatchPhase.Intro => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
-            MatchPhase.Awards => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
-            MatchPhase.Recap => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
-            MatchPhase.Champion => "RoR2/Base/Common/MusicTrackDefs/muNone.asset",
+            MatchPhase.CeremonyTransition => string.Empty,
+            MatchPhase.CeremonyIntroduction => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
+            MatchPhase.AwardsPresentation => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
+            MatchPhase.FinalRanking => "RoR2/Base/Common/MusicTrackDefs/muLogbook.asset",
+            MatchPhase.ChampionReveal => "RoR2/Base/Common/MusicTrackDefs/muNone.asset",
             _ => "RoR2/Base/Common/MusicTrackDefs/muMainEndingOutroA.asset",
         };
 
@@ -2240,11 +2240,11 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
     private UnityEngine.Texture2D IconFor(string awardId, AwardDefinition? def)
     {
-        // A 256-pixel icon is built once per award id. A missing definition falls back to the Any
+        // A 256-pixel icon is built once per award id. A missing definition falls back to the Extra
         // category.
         if (!_icons.TryGetValue(awardId, out UnityEngine.Texture2D? tex))
         {
-            tex = DungeonMaterials.ToTexture(TrophyIcons.Award(awardId, def?.Category ?? AwardCategory.Any, 256), "UCA_Award_" + awardId);
+            tex = DungeonMaterials.ToTexture(TrophyIcons.Award(awardId, def?.Category ?? AwardCategory.Extra, 256), "UCA_Award_" + awardId);
             _icons[awardId] = tex;
         }
 

@@ -695,8 +695,8 @@ internal static class DungeonBuilder
         }
 
         // The niche above is always built; the cage and every scene field about it exist only when
-        // the outcome is Caged, and are left as they were otherwise.
-        if (outcome.Cage != CageDecision.Caged)
+        // the outcome is Cage, and are left as they were otherwise.
+        if (outcome.Cage != CageDecision.Cage)
         {
             return;
         }

@@ -255,7 +255,7 @@ namespace UltimateCombatArena.Endgame
                 // A zero or negative setting grants nothing.
                 if (amount <= 0) continue;
                 if (Trophies.Grant(winner.Id, TrophyKind.Main, amount, TrophyReason.FirstClear, round,
-                                   opponent: "firstClear", key: $"firstclear:{round}:{winner.Id.Value}"))
+                                   detail: "firstClear", key: $"firstclear:{round}:{winner.Id.Value}"))
                     Log.Info($"{winner.Core.DisplayName}: +{amount} main trophy for the first clear of round {round}.");
             }
         }
@@ -264,9 +264,9 @@ namespace UltimateCombatArena.Endgame
         public void OnDuelFinished(Duelist a, Duelist b, DuelOutcome outcome, int round)
         {
             // Canceled duels are neither logged nor counted in _duelIndex.
-            if (outcome.Kind == DuelResultKind.Canceled) return;
+            if (outcome.Kind == DuelResultKind.Cancelled) return;
             _duelIndex++;
-            bool timeLimit = outcome.Kind == DuelResultKind.TimeLimit;
+            bool timeLimit = outcome.Kind == DuelResultKind.Draw;
             // Time-limit duels are logged even when there is no winner.
             Recorder.RecordDuel(new DuelLogEntry(round, a.Participant.Id, b.Participant.Id,
                 outcome.Winner, timeLimit, a.MinHealth, b.MinHealth));
@@ -281,7 +281,7 @@ namespace UltimateCombatArena.Endgame
             // Grant returns false for a refused bot or a repeated key. The bot message is written
             // only when the winner is not human, so a refused grant to a human logs nothing.
             if (amount > 0 && Trophies.Grant(winner.Id, TrophyKind.Main, amount, TrophyReason.DuelWin, round,
-                                             opponent: loser.Core.DisplayName,
+                                             detail: loser.Core.DisplayName,
                                              key: $"duel:{round}:{_duelIndex}"))
                 Log.Info($"{winner.Core.DisplayName}: +{amount} main trophy for beating {loser.Core.DisplayName} (round {round}).");
             else if (amount > 0 && !winner.IsHuman)
@@ -335,11 +335,11 @@ namespace UltimateCombatArena.Endgame
             if (!Active || amount <= 0f || !target || !target.body) return;
             CharacterMaster? master = target.body.master;
             if (master && _byMaster.TryGetValue(master, out var p))
-                Recorder.Add(p.Id, StatKind.HealingReceived, amount, SourceOf(p));
+                Recorder.Add(p.Id, StatKind.Healing, amount, SourceOf(p));
         }
 
         /// <summary>
-        /// Absorbed damage shares the DamageMitigated stat with the armor reduction recorded in
+        /// Absorbed damage shares the DamagePrevented stat with the armor reduction recorded in
         /// OnDamageDealt.
         /// </summary>
         public void OnAbsorbed(HealthComponent target, float amount)
@@ -347,7 +347,7 @@ namespace UltimateCombatArena.Endgame
             if (!Active || amount <= 0f || !target || !target.body) return;
             CharacterMaster? master = target.body.master;
             if (master && _byMaster.TryGetValue(master, out var p))
-                Recorder.Add(p.Id, StatKind.DamageMitigated, amount, SourceOf(p));
+                Recorder.Add(p.Id, StatKind.DamagePrevented, amount, SourceOf(p));
         }
 
         private void OnBodyStart(CharacterBody body)
@@ -401,7 +401,7 @@ namespace UltimateCombatArena.Endgame
             if (victim is not null)
             {
                 Recorder.Add(victim.Id, StatKind.DamageTaken, taken, SourceOf(victim));
-                Recorder.Add(victim.Id, StatKind.DamageMitigated, Mathf.Max(0f, report.damageReducedByArmor), SourceOf(victim));
+                Recorder.Add(victim.Id, StatKind.DamagePrevented, Mathf.Max(0f, report.damageReducedByArmor), SourceOf(victim));
             }
 
             // Self-hits and hits that removed no health give the attacker nothing.
@@ -418,15 +418,15 @@ namespace UltimateCombatArena.Endgame
             // A participant victim counts as player damage. A non-participant outside the player
             // team counts as enemy damage, and one on the player team counts only in DamageDealt.
             if (victim is not null)
-                Recorder.Add(attacker.Id, StatKind.DamageDealtToPlayers, taken, source);
+                Recorder.Add(attacker.Id, StatKind.DamageToParticipants, taken, source);
             else if (report.victimTeamIndex != TeamIndex.Player)
-                Recorder.Add(attacker.Id, StatKind.DamageDealtToEnemies, taken, source);
+                Recorder.Add(attacker.Id, StatKind.DamageToMonsters, taken, source);
 
             // Own hits are logged only for body-controlled attackers; disconnected humans and
             // participants reached through ownership have an Ai source.
             if (viaAuxiliary)
                 Recorder.Add(attacker.Id, StatKind.MinionDamage, taken, source);
-            else if (source == ControlSource.Body)
+            else if (source == ControlSource.Self)
                 Recorder.RecordOwnHit(attacker.Id, Time.time);
         }
 
@@ -446,7 +446,7 @@ namespace UltimateCombatArena.Endgame
             // Boss or champion outranks elite, and elite outranks a plain kill, so an elite boss
             // counts only as a boss kill.
             var stat = report.victimIsBoss || report.victimIsChampion ? StatKind.BossKills
-                     : report.victimIsElite ? StatKind.EliteKills : StatKind.Kills;
+                     : report.victimIsElite ? StatKind.EliteKills : StatKind.MonsterKills;
             // Keyed by the victim master's network id, so several death reports for one master
             // credit the kill once, and minion kills follow only that first credit.
             string key = "kill:" + report.victimMaster.netId.Value;
@@ -468,7 +468,7 @@ namespace UltimateCombatArena.Endgame
             // When the report names only an owner master, that owner is used and the hit counts as
             // auxiliary.
             var master = report.attackerMaster ? report.attackerMaster : report.attackerOwnerMaster;
-            if (master is null || !master) return (null, false, ControlSource.Body);
+            if (master is null || !master) return (null, false, ControlSource.Self);
 
             var root = OwnershipService.RootOwner(master);
             // Auxiliary means the hit came from something owned by the root, or from a report with
@@ -493,9 +493,9 @@ namespace UltimateCombatArena.Endgame
         }
 
         /// <summary>
-        /// Disconnected humans count as Ai; bots and connected humans count as Body.
+        /// Disconnected humans count as Ai; bots and connected humans count as Self.
         /// </summary>
         private static ControlSource SourceOf(MatchParticipant p)
-            => p.IsHuman && !p.Core.IsConnected ? ControlSource.Ai : ControlSource.Body;
+            => p.IsHuman && !p.Core.IsConnected ? ControlSource.Ai : ControlSource.Self;
     }
 }

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace UltimateCombatArena.Endgame
 {
     /// <summary>
-    /// Trophy geometry. The regular awards are a chalice on a dark base, on iron for runner-up and
+    /// Trophy geometry. The regular awards are a chalice on a dark base, on iron for the joke cup and
     /// tinted gold for the others; the relic stands on a plinth with a spiked crown, a glowing heart,
     /// two orbiting rings and drifting sparks. Every trophy turns slowly as a whole.
     /// </summary>
@@ -21,7 +21,7 @@ namespace UltimateCombatArena.Endgame
     {
         public static GameObject Build(TrophyArt art, Transform parent, float scale = 1f)
         {
-            // The name ends with the enum's text, for example UCA_Trophy_Relic, so each trophy can
+            // The name ends with the enum's text, for example UCA_Trophy_Champion, so each trophy can
             // be told apart in the hierarchy.
             GameObject root = new GameObject("UCA_Trophy_" + art);
             // Passing false keeps the new root's local values as they are, so the trophy sits at
@@ -31,7 +31,7 @@ namespace UltimateCombatArena.Endgame
             // units of a trophy at scale 1.
             root.transform.localScale = Vector3.one * scale;
             // Relic takes no art value, because it has only one look.
-            if (art == TrophyArt.Relic) Relic(root.transform); else Cup(root.transform, art);
+            if (art == TrophyArt.Champion) Relic(root.transform); else Cup(root.transform, art);
             // This is added last, at its default speed, so every part built above turns with the
             // root about its up axis.
             root.AddComponent<TrophySpin>();
@@ -40,18 +40,18 @@ namespace UltimateCombatArena.Endgame
 
         private static void Cup(Transform t, TrophyArt art)
         {
-            // Metal: runner-up iron, the others gold; the tint shifts its colour per award.
-            Material metal = art == TrophyArt.Runnerup ? DungeonMaterials.Iron : DungeonMaterials.Gold;
-            // Historic gets a warm orange tint and runner-up a pale green one. Every other award
+            // Metal: joke iron, the others gold; the tint shifts its colour per award.
+            Material metal = art == TrophyArt.Joke ? DungeonMaterials.Iron : DungeonMaterials.Gold;
+            // Bonus gets a warm orange tint and Joke a pale green one. Every other award
             // keeps white, which Tinted treats as no tint, so it returns the shared metal itself.
-            Color tint = art == TrophyArt.Historic ? new Color(1f, 0.62f, 0.42f)
-                       : art == TrophyArt.Runnerup ? new Color(0.75f, 0.85f, 0.6f)
+            Color tint = art == TrophyArt.Bonus ? new Color(1f, 0.62f, 0.42f)
+                       : art == TrophyArt.Joke ? new Color(0.75f, 0.85f, 0.6f)
                        : Color.white;
             Material gold = Tinted(metal, tint);
-            // Historic glows violet, MVP light blue and the rest orange. This colour feeds the
+            // Bonus glows violet, Main light blue and the rest orange. This colour feeds the
             // engraving, the crystal and the light.
-            Color glow = art == TrophyArt.Historic ? new Color(0.78f, 0.55f, 1f)
-                       : art == TrophyArt.MVP ? new Color(0.45f, 0.85f, 1f)
+            Color glow = art == TrophyArt.Bonus ? new Color(0.78f, 0.55f, 1f)
+                       : art == TrophyArt.Main ? new Color(0.45f, 0.85f, 1f)
                        : new Color(1f, 0.6f, 0.25f);
 
             // Dark two-tier base with a lip, so the cup reads against any backdrop.
@@ -68,15 +68,15 @@ namespace UltimateCombatArena.Endgame
                 new Vector2(0.35f, 0.95f), new Vector2(0.31f, 0.95f), new Vector2(0.28f, 0.85f),
                 new Vector2(0.2f, 0.72f), new Vector2(0f, 0.68f),
             };
-            // Index 9 is the bowl's outer rim point at (0.35, 0.95). Runner-up moves it to (0.37,
+            // Index 9 is the bowl's outer rim point at (0.35, 0.95). Joke moves it to (0.37,
             // 0.9), which is wider and lower than the inner rim at (0.31, 0.95).
-            if (art == TrophyArt.Runnerup) profile[9] = new Vector2(0.37f, 0.9f); // runner-up: flared lip
+            if (art == TrophyArt.Joke) profile[9] = new Vector2(0.37f, 0.9f); // joke: flared lip
             // The chalice profile starts at height 0.2, the top of the base profile, so the two
             // meet without a gap.
             Part(t, "Cup", MeshKit.Lathe(profile, 28, 1.5f, "UCA_Lathe"), gold);
 
             // Loop handles, mirrored either side, when the art carries them.
-            if (art != TrophyArt.Runnerup)
+            if (art != TrophyArt.Joke)
                 foreach (float side in new[] { -1f, 1f })
                     for (int i = 0; i < 5; i++)
                     {

@@ -69,10 +69,10 @@ namespace UltimateCombatArena.Items
             // other tier yields null, and Build skips that item.
             switch (item.tier)
             {
-                case ItemTier.Tier1: return DropCategory.ItemCommon;
-                case ItemTier.Tier2: return DropCategory.ItemUncommon;
-                case ItemTier.Tier3: return DropCategory.ItemRare;
-                case ItemTier.Lunar: return DropCategory.ItemVeryRare;
+                case ItemTier.Tier1: return DropCategory.White;
+                case ItemTier.Tier2: return DropCategory.Green;
+                case ItemTier.Tier3: return DropCategory.Red;
+                case ItemTier.Lunar: return DropCategory.LunarItem;
                 default: return null;   // every other tier: drop from no game chest
             }
         }
@@ -80,7 +80,7 @@ namespace UltimateCombatArena.Items
         public static DropCategory CategoryOf(EquipmentDef equipment)
         {
             // Lunar equipment gets its own pool; every other equipment def counts as regular.
-            return equipment.isLunar ? DropCategory.EquipmentLunar : DropCategory.EquipmentRegular;
+            return equipment.isLunar ? DropCategory.LunarEquipment : DropCategory.Equipment;
         }
 
         /// <summary>

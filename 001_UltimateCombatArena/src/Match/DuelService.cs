@@ -111,7 +111,7 @@ namespace UltimateCombatArena.Match
         {
             // With no RoundBets, because betting is disabled or the round has no pairs, nothing
             // can be placed.
-            if (Bets == null) return BetFailure.BettingClosed;
+            if (Bets == null) return BetFailure.Closed;
             BetFailure failure = Bets.Place(index, bettor.Id, pick, amount);
             // Only an accepted bet pushes the bettor's money to the client, is logged and raises
             // BetsChanged.
@@ -442,7 +442,7 @@ namespace UltimateCombatArena.Match
                 // Each gain gets a key from round, history count and participant id, such as
                 // duel:3:5:7. The reason is DuelWin only for the outcome's winner, DuelLoss for
                 // everyone else.
-                _rewards.Ledger.Credit(p.Id, gain.Value, outcome.Winner == gain.Key ? GoldReason.DuelWin : GoldReason.DuelLoss, $"duel:{Match.Round}:{Match.History.Count}:{gain.Key.Value}");
+                _rewards.Ledger.Credit(p.Id, gain.Value, outcome.Winner == gain.Key ? GoldReason.DuelWin : GoldReason.DuelCompensation, $"duel:{Match.Round}:{Match.History.Count}:{gain.Key.Value}");
                 _rewards.SyncMoney(p);
             }
 

@@ -40,7 +40,7 @@ internal sealed class ParticipantRegistry
             // Destroyed controllers and controllers without a master are skipped without using up
             // an index, so no gaps appear in the ids.
             if (!pc || !pc.master) continue;
-            registry.Add(new Participant(new ParticipantId(index + 1), pc.GetDisplayName(), ParticipantKind.Player),
+            registry.Add(new Participant(new ParticipantId(index + 1), pc.GetDisplayName(), ParticipantKind.Human),
                 pc.master, index + 1, startingLives);
             index++;
         }

@@ -60,7 +60,7 @@ internal sealed class RewardService : IDisposable
         foreach (var participant in _registry.All)
         {
             // The key names the participant, so each account receives one keyed starting credit.
-            Ledger.Credit(participant.Id, amount, GoldReason.MatchStart, $"start:{participant.Id.Value}");
+            Ledger.Credit(participant.Id, amount, GoldReason.StartingGold, $"start:{participant.Id.Value}");
             SyncMoney(participant);
         }
     }
@@ -130,7 +130,7 @@ internal sealed class RewardService : IDisposable
         // A key that was already processed gives 0 and changes nothing. Negative xp is clamped to
         // 0 before the ulong cast, because a negative value would otherwise wrap to a huge number.
         if (Ledger.HasProcessed(key)) return 0;
-        var given = Ledger.Credit(participant.Id, gold, GoldReason.FarmingClear, key);
+        var given = Ledger.Credit(participant.Id, gold, GoldReason.FarmAutoClear, key);
         SyncMoney(participant);
         AddExperience(participant, (ulong)Math.Max(0L, xp));
         return given;
@@ -168,7 +168,7 @@ internal sealed class RewardService : IDisposable
         // Compensation gold of zero or less skips the ledger, but the body is still synced and the
         // xp is still added.
         var given = compensation.Gold > 0L
-            ? Ledger.Credit(participant.Id, compensation.Gold, GoldReason.FarmingDeathComp, key) : 0L;
+            ? Ledger.Credit(participant.Id, compensation.Gold, GoldReason.FarmDeathCompensation, key) : 0L;
         SyncMoney(participant);
         AddExperience(participant, (ulong)Math.Max(0L, compensation.Xp));
         return given;
@@ -187,7 +187,7 @@ internal sealed class RewardService : IDisposable
         // Gold of zero or less returns 0 without touching the ledger or the round totals.
         if (gold <= 0) return 0;
         // Farm gold paid now still counts toward this round's farmed total.
-        if (reason == GoldReason.FarmingKill && !Ledger.HasProcessed(key)) Add(_roundFarmGold, participant.Id.Value, gold);
+        if (reason == GoldReason.MonsterKill && !Ledger.HasProcessed(key)) Add(_roundFarmGold, participant.Id.Value, gold);
         var given = Ledger.Credit(participant.Id, gold, reason, key);
         SyncMoney(participant);
         return given;

@@ -338,14 +338,14 @@ namespace UltimateCombatArena.Match
             }
             switch (Phase)
             {
-                case MatchPhase.DungeonTransition:
+                case MatchPhase.CeremonyTransition:
                     MovePlayersIntoDungeon(dt);
                     break;
-                case MatchPhase.CeremonyGathering:
-                case MatchPhase.PlatformsEnter:
-                case MatchPhase.Podiums:
-                case MatchPhase.NumbersPresentation:
-                case MatchPhase.Medals:
+                case MatchPhase.CeremonyIntroduction:
+                case MatchPhase.ChampionReveal:
+                case MatchPhase.PodiumPresentation:
+                case MatchPhase.FinalRanking:
+                case MatchPhase.AwardsPresentation:
                     KeepPlayersOnSpots(dt);
                     break;
                 case MatchPhase.Celebration:
@@ -355,13 +355,13 @@ namespace UltimateCombatArena.Match
                     _celebrationTime += dt;
                     if (!_settings.Get(UcaSettings.Ceremony.FreeMovement))
                         KeepPlayersOnSpots(dt);
-                    else if (Ceremony?.Cage == CageDecision.CageGame && !_cageOpen
+                    else if (Ceremony?.Cage == CageDecision.Cage && !_cageOpen
                         && Ceremony.Prisoner is CeremonyEntrant prisoner)
                         KeepPlayersOnSpots(dt, p => p.Id == prisoner.Id);
                     // Automatic release: for example, with PrisonSeconds 30 the cage opens on the
                     // first tick where the celebration time reaches 30. _cageOpen then stops any
                     // repeat.
-                    if (!_cageOpen && Ceremony?.Cage == CageDecision.CageGame
+                    if (!_cageOpen && Ceremony?.Cage == CageDecision.Cage
                         && _settings.Get(UcaSettings.Ceremony.PrisonAutoRelease)
                         && _celebrationTime >= _settings.Get(UcaSettings.Ceremony.PrisonSeconds))
                         OpenCage("time served");
@@ -374,8 +374,8 @@ namespace UltimateCombatArena.Match
         /// StartingMatch, every finished phase and Ending report false to the statistics tick.
         /// </summary>
         private static bool IsPlayingPhase(MatchPhase phase) =>
-            phase != MatchPhase.Idle && phase != MatchPhase.StartingMatch
-            && !PhaseRules.IsMatchFinished(phase) && phase != MatchPhase.Ending;
+            phase != MatchPhase.Lobby && phase != MatchPhase.MatchInitialization
+            && !PhaseRules.IsMatchFinished(phase) && phase != MatchPhase.Cleanup;
 
         /// <summary>
         /// Handles the phases after the match is finished; OnPhaseChanged routes here for every
@@ -385,7 +385,7 @@ namespace UltimateCombatArena.Match
         {
             switch (e.To)
             {
-                case MatchPhase.VictoryLap:
+                case MatchPhase.MatchEnding:
                     // The monsters and duel state are cleared before the statistics are frozen,
                     // and the gold ledger is passed in when the reward service exists.
                     Runner?.Cleanup();
@@ -394,24 +394,24 @@ namespace UltimateCombatArena.Match
                     MatchAnnouncer.MatchComplete();
                     BroadcastStandings();
                     break;
-                case MatchPhase.PreparingCeremony:
+                case MatchPhase.StatisticsFinalization:
                     FinalizeCeremony();
                     break;
-                case MatchPhase.DungeonTransition:
+                case MatchPhase.CeremonyTransition:
                     BeginTransition();
                     break;
-                case MatchPhase.CeremonyGathering:
+                case MatchPhase.CeremonyIntroduction:
                     LockPlayersOnPlatforms();
                     break;
-                case MatchPhase.Podiums:
+                case MatchPhase.PodiumPresentation:
                     MoveToPodium();
                     break;
                 case MatchPhase.Celebration:
                     // Coming back from the leaderboard keeps the celebration time running.
-                    if (e.From != MatchPhase.Leaderboard) _celebrationTime = 0f;
+                    if (e.From != MatchPhase.FinalResults) _celebrationTime = 0f;
                     MatchAnnouncer.Celebration(_settings.Get(UcaSettings.Ceremony.CelebrationMode));
                     break;
-                case MatchPhase.Leaderboard:
+                case MatchPhase.FinalResults:
                     // Enum order decides this: only a move into Leaderboard from a phase before
                     // Celebration whose reason starts with "ceremony failed" announces the match
                     // winner here.
@@ -419,7 +419,7 @@ namespace UltimateCombatArena.Match
                         && e.Reason.StartsWith("ceremony failed", StringComparison.Ordinal))
                         MatchAnnouncer.Winner(Duels.Match, Registry);
                     break;
-                case MatchPhase.FinalLeaderboard:
+                case MatchPhase.ReturnToLobby:
                     MatchAnnouncer.CeremonyEnd();
                     break;
             }
@@ -626,7 +626,7 @@ namespace UltimateCombatArena.Match
             // The spot is raised 0.6 units so the body does not start inside the platform; the yaw
             // turns the player the way the layout says.
             var position = DungeonWorld.ToWorld(spot.Position) + Vector3.up * 0.6f;
-            var rotation = Quaternion.Euler(0f, spot.Yaw, 0f);
+            var rotation = Quaternion.Euler(0f, (float)spot.Yaw, 0f);
             // Gear does not follow into the dungeon: whatever the matches gave stays at the gate.
             int dropped = StripItems(p.Master.inventory);
             foreach (var minion in OwnershipService.MinionsOf(p.Master).ToList())
@@ -716,7 +716,7 @@ namespace UltimateCombatArena.Match
                 offset.y = 0f;
                 if (offset.magnitude > KeepOnSpotDistance || body.footPosition.y < target.y - 3f)
                     BodyMover.Move(body, target + Vector3.up * 0.6f,
-                        Quaternion.Euler(0f, item.Value.Yaw, 0f), DungeonWorld.Contains, "the ceremony spot");
+                        Quaternion.Euler(0f, (float)item.Value.Yaw, 0f), DungeonWorld.Contains, "the ceremony spot");
             }
         }
 
@@ -726,8 +726,8 @@ namespace UltimateCombatArena.Match
         private void MoveToPodium()
         {
             if (Ceremony == null || Registry == null) return;
-            bool throwIn = _settings.Get(UcaSettings.Ceremony.PrisonStyle) == PrisonStyle.ThrowIn;
-            CeremonyEntrant prisoner = Ceremony.Cage == CageDecision.CageGame ? Ceremony.Prisoner : null;
+            bool throwIn = _settings.Get(UcaSettings.Ceremony.PrisonStyle) == PrisonStyle.Hanging;
+            CeremonyEntrant prisoner = Ceremony.Cage == CageDecision.Cage ? Ceremony.Prisoner : null;
             foreach (var entrant in Ceremony.Entrants)
             {
                 var p = Registry.Get(entrant.Id);
@@ -738,7 +738,7 @@ namespace UltimateCombatArena.Match
                 var body = p.Body;
                 if (body != null && body && _inDungeon.Contains(p))
                     BodyMover.Move(body, DungeonWorld.ToWorld(spot.Position) + Vector3.up * 0.6f,
-                        Quaternion.Euler(0f, spot.Yaw, 0f), DungeonWorld.Contains, "the podium");
+                        Quaternion.Euler(0f, (float)spot.Yaw, 0f), DungeonWorld.Contains, "the podium");
             }
             // The next spot check comes 1.5 s later (3 × 0.5), giving the podium moves time to
             // settle before anyone is corrected.
@@ -801,7 +801,7 @@ namespace UltimateCombatArena.Match
                 _respawnTimers.Remove(p);
                 var spot = item.Value;
                 p.Master.Respawn(DungeonWorld.ToWorld(spot.Position) + Vector3.up * 0.6f,
-                    Quaternion.Euler(0f, spot.Yaw, 0f), false);
+                    Quaternion.Euler(0f, (float)spot.Yaw, 0f), false);
                 Log.Info($"{p.Core.DisplayName} respawned in the dungeon.");
             }
         }
@@ -836,11 +836,11 @@ namespace UltimateCombatArena.Match
                 victimInDungeon);
             switch (decision)
             {
-                case DungeonDamage.Win:
+                case DungeonDamage.NonLethal:
                     damageInfo.damageType.damageType |= DamageType.NonLethal;
                     damageInfo.damageType.damageType &= ~WinStrippedDamageTypes;
                     return true;
-                case DungeonDamage.KeepDying:
+                case DungeonDamage.Full:
                     return true;
                 default: // Block
                     BlockedHits++;
@@ -898,7 +898,7 @@ namespace UltimateCombatArena.Match
                 "continue" => _machine.ContinueCelebration(),
                 "results" => _machine.EndCelebration(),
                 "return" => _machine.ReturnToLobbyNow("host"),
-                "release" => !_cageOpen && Ceremony?.Cage == CageDecision.CageGame
+                "release" => !_cageOpen && Ceremony?.Cage == CageDecision.Cage
                              && (int)Phase >= (int)MatchPhase.Celebration && ReleaseCage(),
                 _ => false
             };
@@ -955,7 +955,7 @@ namespace UltimateCombatArena.Match
         /// Idle until StartMatch creates the machine, so every phase check works before the match
         /// starts.
         /// </summary>
-        public MatchPhase Phase => _machine?.Phase ?? MatchPhase.Idle;
+        public MatchPhase Phase => _machine?.Phase ?? MatchPhase.Lobby;
         public int Round => _machine?.Round ?? 0;
         public int PhaseSerial => _machine?.PhaseSerial ?? 0;
 
@@ -1103,7 +1103,7 @@ namespace UltimateCombatArena.Match
                 }
             }
             if (Duels != null
-                && (Phase == MatchPhase.DuelSetup || Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.Dueling))
+                && (Phase == MatchPhase.DuelSetup || Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.DuelActive))
             {
                 _duelTeamCheck -= dt;
                 if (_duelTeamCheck <= 0f)
@@ -1114,9 +1114,9 @@ namespace UltimateCombatArena.Match
             }
             // Duels.Tick returning true ends the fight, and the machine then moves to the duel
             // results.
-            if (Phase == MatchPhase.Dueling && Duels != null && Duels.Tick())
+            if (Phase == MatchPhase.DuelActive && Duels != null && Duels.Tick())
                 _machine.FinishDuel();
-            if (Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.Dueling)
+            if (Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.DuelActive)
             {
                 _duelBroadcast -= dt;
                 if (_duelBroadcast <= 0f)
@@ -1225,10 +1225,10 @@ namespace UltimateCombatArena.Match
                 Shop?.AutoPickOpenOffers();
                 switch (e.To)
                 {
-                    case MatchPhase.StartingMatch:
+                    case MatchPhase.MatchInitialization:
                         InitializeMatch();
                         break;
-                    case MatchPhase.StartingRound:
+                    case MatchPhase.RoundInitialization:
                         InitializeRound();
                         // At the round start the used-up items of active embodied participants are
                         // restored, with the round-start flag set.
@@ -1242,7 +1242,7 @@ namespace UltimateCombatArena.Match
                     // Remaining monsters are removed without reward. Skipped-farming credit and
                     // consolations are paid only when the lobby follows Farming, not for the
                     // opening lobby.
-                    case MatchPhase.Lobby:
+                    case MatchPhase.Preparation:
                         if (Runner != null)
                         {
                             Log.Info($"Farming ended; {Runner.Cleanup()} remaining monsters removed without reward.");
@@ -1265,7 +1265,7 @@ namespace UltimateCombatArena.Match
                     case MatchPhase.DuelCountdown:
                         Duels.SetStage(DuelStage.Countdown);
                         break;
-                    case MatchPhase.Dueling:
+                    case MatchPhase.DuelActive:
                         Duels.Fight();
                         break;
                     case MatchPhase.DuelResults:
@@ -1294,9 +1294,9 @@ namespace UltimateCombatArena.Match
                         break;
                     // The run end is scheduled only after MatchResults or FinalLeaderboard, two
                     // unscaled seconds later; other routes into Ending just clean up.
-                    case MatchPhase.Ending:
+                    case MatchPhase.Cleanup:
                         Runner?.Cleanup();
-                        if (e.From == MatchPhase.MatchResults || e.From == MatchPhase.FinalLeaderboard)
+                        if (e.From == MatchPhase.MatchResults || e.From == MatchPhase.ReturnToLobby)
                         {
                             MatchAnnouncer.MatchEnd();
                             _endRunAt = Time.unscaledTime + 2f;
@@ -1315,7 +1315,7 @@ namespace UltimateCombatArena.Match
                 _machine.Abort("phase error");
             }
             BroadcastState();
-            if (e.To == MatchPhase.DuelSetup || e.To == MatchPhase.DuelCountdown || e.To == MatchPhase.Dueling
+            if (e.To == MatchPhase.DuelSetup || e.To == MatchPhase.DuelCountdown || e.To == MatchPhase.DuelActive
                 || e.To == MatchPhase.DuelResults || e.To == MatchPhase.RoundResults)
                 BroadcastDuel();
         }
@@ -1579,7 +1579,7 @@ namespace UltimateCombatArena.Match
             {
                 if (bonus > 0 && Rewards != null)
                 {
-                    Rewards.Ledger.Credit(p.Id, bonus, GoldReason.FirstClear, $"firstclear:{Round}:{p.Id.Value}");
+                    Rewards.Ledger.Credit(p.Id, bonus, GoldReason.FarmFirstClear, $"firstclear:{Round}:{p.Id.Value}");
                     Rewards.SyncMoney(p);
                 }
                 MatchAnnouncer.FirstClear(p, bonus);
@@ -1663,10 +1663,10 @@ namespace UltimateCombatArena.Match
                 bool moved;
                 switch (spot)
                 {
-                    case BodySpot.Arena:
+                    case BodySpot.OwnArena:
                         moved = ParticipantRegistry.TeleportToArena(p);
                         break;
-                    case BodySpot.Duel:
+                    case BodySpot.DuelStart:
                         moved = Duels.PlaceDuelist(p);
                         break;
                     default:
@@ -1719,18 +1719,18 @@ namespace UltimateCombatArena.Match
         /// </summary>
         private void HandleRespawns(float dt)
         {
-            if (Registry == null || Phase == MatchPhase.Idle || Phase == MatchPhase.StartingMatch
-                || Phase == MatchPhase.StartingRound)
+            if (Registry == null || Phase == MatchPhase.Lobby || Phase == MatchPhase.MatchInitialization
+                || Phase == MatchPhase.RoundInitialization)
             {
                 _respawnTimers.Clear();
                 return;
             }
-            if (PhaseRules.IsCeremony(Phase) && Phase != MatchPhase.DungeonTransition)
+            if (PhaseRules.IsCeremony(Phase) && Phase != MatchPhase.CeremonyTransition)
             {
                 HandleCeremonyRespawns(dt);
                 return;
             }
-            bool dueling = Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.Dueling;
+            bool dueling = Phase == MatchPhase.DuelCountdown || Phase == MatchPhase.DuelActive;
             foreach (var p in Registry.Embodied)
             {
                 bool duelist = dueling && (ReferenceEquals(Duels?.A?.Participant, p) || ReferenceEquals(Duels?.B?.Participant, p));
@@ -1739,7 +1739,7 @@ namespace UltimateCombatArena.Match
                 if (alive && Phase == MatchPhase.Farming && Farms(p))
                     _farmAlive.Add(p);
                 if (!alive && Phase == MatchPhase.Farming && p.Core.IsActive && !LeftFarming(p) && _farmAlive.Contains(p)
-                    && _settings.Get(UcaSettings.General.FarmingDeathRule) == FarmingDeathRule.OutOfRound)
+                    && _settings.Get(UcaSettings.General.FarmingDeathRule) == FarmingDeathRule.ReturnToLobby)
                     OnFarmingDeath(p);
                 if (p.Master == null || !p.Master || p.Master.GetBody() || duelist)
                 {
@@ -1918,7 +1918,7 @@ namespace UltimateCombatArena.Match
         private RequestReplyMessage ToggleReady(NetworkConnection conn)
         {
             var p = Registry?.Humans.FirstOrDefault(h => h.ConnectionId == conn.connectionId);
-            if (p == null || Phase != MatchPhase.Lobby)
+            if (p == null || Phase != MatchPhase.Preparation)
                 return new RequestReplyMessage { Accepted = false, Info = "ready is only possible in the lobby" };
             bool ready = _readyParticipants.Add(p.Id.Value) || !_readyParticipants.Remove(p.Id.Value);
             Log.Info($"{p.Core.DisplayName} is {(ready ? "ready" : "not ready")} " +
@@ -1954,7 +1954,7 @@ namespace UltimateCombatArena.Match
             if (Runner == null || Rewards == null) return;
             long gold = FarmRewards.WaveClearReward(Runner.Plan, wave,
                 _settings.Get(UcaSettings.Economy.WaveClearPercent));
-            long credited = Rewards.Pay(p, gold, GoldReason.WaveClear,
+            long credited = Rewards.Pay(p, gold, GoldReason.FarmWaveClear,
                 $"waveclear:{Runner.Plan.Round}:{wave}:{p.Id.Value}");
             if (credited > 0)
             {
@@ -1986,7 +1986,7 @@ namespace UltimateCombatArena.Match
             {
                 var p = Registry.Get(item.Key);
                 if (p == null) continue;
-                long credited = Rewards.Pay(p, item.Value, GoldReason.Consolation,
+                long credited = Rewards.Pay(p, item.Value, GoldReason.FarmConsolation,
                     $"consolation:{runner.Plan.Round}:{p.Id.Value}");
                 if (credited <= 0) continue;
                 paid[p.Id] = credited;
@@ -2025,7 +2025,7 @@ namespace UltimateCombatArena.Match
                          : "nobody"));
             var outsider = decision.Outsider.HasValue ? Registry.Get(decision.Outsider.Value) : null;
             if (outsider == null) return;
-            long credited = Rewards.Pay(outsider, decision.Support, GoldReason.Outsider,
+            long credited = Rewards.Pay(outsider, decision.Support, GoldReason.OutsiderSupport,
                 $"outsider:{Round}:{outsider.Id.Value}");
             Outsider = outsider;
             bool duels = Duels?.Match.Pairing?.Pairs.Any(pair => pair.Contains(outsider.Id)) ?? false;
@@ -2049,10 +2049,10 @@ namespace UltimateCombatArena.Match
             var outcome = settlement.Outcome;
             if (Outsider == null || LastOutsider == null || Rewards == null || OutsiderRound != Round
                 || outcome.Kind != DuelResultKind.Win || outcome.Winner != Outsider.Id
-                || outcome.Reason == DuelEndReason.Forfeit)
+                || outcome.Reason == DuelEndReason.Disconnect)
                 return;
             long comeback = OutsiderRule.Comeback(LastOutsider.Support, OutsiderRules.FromSettings(_settings));
-            long credited = Rewards.Pay(Outsider, comeback, GoldReason.Comeback, $"comeback:{Round}:{Outsider.Id.Value}");
+            long credited = Rewards.Pay(Outsider, comeback, GoldReason.OutsiderComeback, $"comeback:{Round}:{Outsider.Id.Value}");
             if (credited > 0)
             {
                 MatchAnnouncer.Comeback(Outsider, credited);

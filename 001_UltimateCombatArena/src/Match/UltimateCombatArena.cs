@@ -231,7 +231,7 @@ internal static class HostPresetFile
 
         // Lists only definitions whose Status is Active. Each one gets a line with its Affects
         // text, then a key=value line read through GetAsString.
-        foreach (var definition in UcaSettings.Schema.All.Where(d => d.Status == ImplementationStatus.Active))
+        foreach (var definition in UcaSettings.Schema.All.Where(d => d.Status == ImplementationStatus.InGame))
         {
             builder.AppendLine("# " + definition.Affects);
             builder.AppendLine(definition.Key + "=" + store.GetAsString(definition.Key));
@@ -250,7 +250,7 @@ internal static class MatchAnnouncer
         switch (phase)
         {
             case MatchPhase.Farming: Send("UCA_CHAT_FARMING", round.ToString(System.Globalization.CultureInfo.InvariantCulture)); break;
-            case MatchPhase.Preparing: Send("UCA_CHAT_PREPARATION", round.ToString(System.Globalization.CultureInfo.InvariantCulture)); break;
+            case MatchPhase.Preparation: Send("UCA_CHAT_PREPARATION", round.ToString(System.Globalization.CultureInfo.InvariantCulture)); break;
         }
     }
 
@@ -274,7 +274,7 @@ internal static class MatchAnnouncer
         string Name(ParticipantId id) => registry.Get(id)?.Core.DisplayName ?? id.ToString();
         var outcome = settlement.Outcome;
 
-        if (outcome.Kind == UltimateCombatArena.Core.Rounds.DuelResultKind.Decided)
+        if (outcome.Kind == UltimateCombatArena.Core.Rounds.DuelResultKind.Win)
         {
             // The loser's lives are read from the registry when this runs, so they show the count
             // after the settlement was applied to that entry.
@@ -634,7 +634,7 @@ internal static class OwnershipService
         // else.
         return new UltimateCombatArena.Core.Ownership.EntityInfo(
             root == master ? UltimateCombatArena.Core.Ownership.EntityKind.Participant
-                           : UltimateCombatArena.Core.Ownership.EntityKind.Summon,
+                           : UltimateCombatArena.Core.Ownership.EntityKind.Minion,
             owner, arena, ownerArena);
     }
 

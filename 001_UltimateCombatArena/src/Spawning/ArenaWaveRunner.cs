@@ -69,7 +69,7 @@ namespace UltimateCombatArena.Spawning
             _perArena = syncMode == WaveSyncMode.PerArena;
             // In per-arena mode the shared scheduler is built as Sync and is never ticked, but
             // SecondsUntilNextWave still reads it.
-            _scheduler = new WaveScheduler(plan, _perArena ? WaveSyncMode.Sync : syncMode, maxWaitSeconds, firstWaveDelay);
+            _scheduler = new WaveScheduler(plan, _perArena ? WaveSyncMode.AllClear : syncMode, maxWaitSeconds, firstWaveDelay);
             _maxAlivePerArena = maxAlivePerArena;
             _globalMaxAlive = globalMaxAlive;
 

@@ -76,7 +76,7 @@ namespace UltimateCombatArena.Spawning
                 // are Large, and all others are Medium.
                 MonsterSize size = champion || card.hullSize == HullClassification.BeetleQueen ? MonsterSize.Huge
                     : card.hullSize == HullClassification.Golem ? MonsterSize.Large
-                    : MonsterSize.Medium;
+                    : MonsterSize.Small;
                 // A card cost of 0 or less is raised to 1.
                 int cost = Math.Max(1, card.directorCreditCost);
 

@@ -63,7 +63,7 @@ namespace UltimateCombatArena.UI
         private const float EntryFadeDelaySeconds = 0.9f;
         private const float EntryFadeSeconds = 1.8f;
         /// <summary>
-        /// In WaitAny the match-complete title fades out over this time before the transition title
+        /// In CeremonyTransition the match-complete title fades out over this time before the transition title
         /// fades in; WaitBlackMaxSeconds bounds how long later phases are held black while the
         /// ceremony is not running; TransitionTitleOutSeconds is the tail of the intro phase that
         /// shows the transition title.
@@ -194,10 +194,10 @@ namespace UltimateCombatArena.UI
         private void Update()
         {
             MatchPhase phase = ClientMatchState.Phase;
-            // The entry card only shows in the Victory and MatchResults phases of an active mode
+            // The entry card only shows in the MatchEnding and MatchResults phases of an active mode
             // with state.
             bool inMatch = UcaMode.IsActive && ClientMatchState.HasState
-                && (phase == MatchPhase.Victory || phase == MatchPhase.MatchResults);
+                && (phase == MatchPhase.MatchEnding || phase == MatchPhase.MatchResults);
             CeremonyOutcome outcome = CeremonyClient.Outcome;
 
             // The ceremony clock as the client's director runs it.
@@ -211,21 +211,21 @@ namespace UltimateCombatArena.UI
             UpdateCurtain(phase, running);
 
             float now = Time.unscaledTime;
-            // WaitAny keeps the entry clock latched, so Transition can continue the entry darkness
+            // CeremonyTransition keeps the entry clock latched, so Transition can continue the entry darkness
             // instead of restarting it.
-            bool showsResult = inMatch || phase == MatchPhase.WaitAny;
+            bool showsResult = inMatch || phase == MatchPhase.CeremonyTransition;
             _entryStart = showsResult ? (_entryStart < 0.0f ? now : _entryStart) : -1.0f;
-            _transitionStart = phase == MatchPhase.WaitAny ? (_transitionStart < 0.0f ? now : _transitionStart) : -1.0f;
+            _transitionStart = phase == MatchPhase.CeremonyTransition ? (_transitionStart < 0.0f ? now : _transitionStart) : -1.0f;
 
-            // The phase range test relies on the enum order from WaitAny through Podium. It covers
+            // The phase range test relies on the enum order from CeremonyTransition through PodiumPresentation. It covers
             // the ceremony phases reached before the client's ceremony is running.
             bool waiting = UcaMode.IsActive && ClientMatchState.HasState && !running && !CeremonyClient.Failed
-                && phase >= MatchPhase.WaitAny && phase <= MatchPhase.Podium;
+                && phase >= MatchPhase.CeremonyTransition && phase <= MatchPhase.PodiumPresentation;
             _waitStart = waiting ? (_waitStart < 0.0f ? now : _waitStart) : -1.0f;
-            // WaitAny is held black without limit. Later phases are held black for at most 8 s
-            // from when waiting began; after that the HUD hides. For example, reaching Awards with
+            // CeremonyTransition is held black without limit. Later phases are held black for at most 8 s
+            // from when waiting began; after that the HUD hides. For example, reaching AwardsPresentation with
             // no outcome gives 8 s of black and then nothing.
-            bool held = waiting && (phase == MatchPhase.WaitAny || now - _waitStart < WaitBlackMaxSeconds);
+            bool held = waiting && (phase == MatchPhase.CeremonyTransition || now - _waitStart < WaitBlackMaxSeconds);
 
             if (!inMatch && !running && !held)
             {
@@ -243,7 +243,7 @@ namespace UltimateCombatArena.UI
             }
             _root.SetActive(true);
             // Everything is blanked first, so any element the current branch does not set
-            // disappears; for example, the award card is gone once the phase moves to Ranking.
+            // disappears; for example, the award card is gone once the phase moves to FinalRanking.
             Clear();
 
             if (inMatch)
@@ -258,9 +258,9 @@ namespace UltimateCombatArena.UI
 
             if (!running)
             {
-                // Held but not running: WaitAny plays the transition, and any later phase is solid
+                // Held but not running: CeremonyTransition plays the transition, and any later phase is solid
                 // black until the wait limit expires.
-                if (phase == MatchPhase.WaitAny)
+                if (phase == MatchPhase.CeremonyTransition)
                 {
                     Transition(now);
                     return;
@@ -276,12 +276,12 @@ namespace UltimateCombatArena.UI
             // elements on top.
             switch (phase)
             {
-                case MatchPhase.WaitAny:
+                case MatchPhase.CeremonyTransition:
                     Transition(now);
                     break;
 
-                case MatchPhase.Intro:
-                    if (view.Intro == IntroBeat.Title)
+                case MatchPhase.CeremonyIntroduction:
+                    if (view.Intro == IntroBeat.Dark)
                     {
                         // The alpha rises over the first third of the beat and falls over its last
                         // quarter. For example, progress 0.1 gives 0.3, progress 0.5 gives 1 and
@@ -292,7 +292,8 @@ namespace UltimateCombatArena.UI
                     else
                     {
                         // The transition card fades out as the phase's remaining time runs down.
-                        float left = (float)CeremonyClient.PhaseClock().remaining;
+                        (double Fraction, double Elapsed, double? Duration) clock = CeremonyClient.PhaseClock();
+                        float left = clock.Duration.HasValue ? (float)(clock.Duration.Value - clock.Elapsed) : 0.0f;
                         // Outside the last 0.9 s no title is drawn. Inside it, 0.45 s left gives
                         // ratio 0.5, SmoothStep 0.5 and alpha 0.5; 0 s left gives alpha 1.
                         if (left < TransitionTitleOutSeconds)
@@ -304,24 +305,24 @@ namespace UltimateCombatArena.UI
                     Plates(outcome, phase, view);
                     break;
 
-                case MatchPhase.Awards:
+                case MatchPhase.AwardsPresentation:
                     Card(outcome, view);
                     Plates(outcome, phase, view);
                     break;
 
-                case MatchPhase.Ranking:
-                    // Passing false keeps first place hidden, because only Champion reveals the
+                case MatchPhase.FinalRanking:
+                    // Passing false keeps first place hidden, because only ChampionReveal reveals the
                     // winner.
                     Ranking(outcome, view.PlacesRevealed, false);
                     Plates(outcome, phase, view);
                     break;
 
-                case MatchPhase.Champion:
+                case MatchPhase.ChampionReveal:
                     // No plates here, so the labels do not compete with the champion title.
                     Champion(outcome, view);
                     break;
 
-                case MatchPhase.Podium:
+                case MatchPhase.PodiumPresentation:
                     Podium(outcome, view);
                     Plates(outcome, phase, view);
                     break;
@@ -331,10 +332,10 @@ namespace UltimateCombatArena.UI
                     Plates(outcome, phase, view);
                     break;
 
-                case MatchPhase.Release:
+                case MatchPhase.FinalResults:
                 // Only the labels remain; the curtain for the lobby load is handled by
                 // UpdateCurtain.
-                case MatchPhase.LobbyReady:
+                case MatchPhase.ReturnToLobby:
                     Plates(outcome, phase, view);
                     break;
             }
@@ -354,7 +355,7 @@ namespace UltimateCombatArena.UI
             if (_curtainStart < 0.0f)
             {
                 // The curtain only starts while the ceremony runs and has reached the lobby phase.
-                if (!running || phase != MatchPhase.LobbyReady)
+                if (!running || phase != MatchPhase.ReturnToLobby)
                 {
                     // Idle state: the curtain is held at zero, which hides it.
                     SetCurtain(0.0f);
@@ -400,7 +401,7 @@ namespace UltimateCombatArena.UI
 
         private void Transition(float now)
         {
-            // since counts from the first WaitAny frame, when _transitionStart latched.
+            // since counts from the first CeremonyTransition frame, when _transitionStart latched.
             float since = now - _transitionStart;
             // The screen's own fade carries on from the entry darkness.
             float held = _entryStart < 0.0f ? 1.0f : EntryDarkness(now - _entryStart);
@@ -508,17 +509,17 @@ namespace UltimateCombatArena.UI
 
             AwardResult award = presented[view.AwardIndex];
             AwardDefinition definition = AwardCatalog.Find(award.AwardId);
-            // An award id missing from the catalog falls back to the Special category for colour
+            // An award id missing from the catalog falls back to the Extra category for colour
             // and icon.
-            AwardCategory category = definition != null ? definition.Category : AwardCategory.Special;
+            AwardCategory category = definition != null ? definition.Category : AwardCategory.Extra;
             Rgba rgb = TrophyIcons.CategoryColor(category);
-            Color accent = new Color(rgb.R, rgb.G, rgb.B, 1.0f);
+            Color accent = new Color((float)rgb.R, (float)rgb.G, (float)rgb.B, 1.0f);
 
             _card.SetActive(true);
             // During the nominee beat, reveal climbs over the first quarter, growing the card from
             // 0.92 to 1.0 scale and fading in the icon. For example, progress 0.125 gives reveal
             // 0.5 and scale 0.96.
-            float reveal = view.Award == AwardBeat.Nominee ? Mathf.Clamp01((float)view.BeatProgress * 4.0f) : 1.0f;
+            float reveal = view.Award == AwardBeat.Approach ? Mathf.Clamp01((float)view.BeatProgress * 4.0f) : 1.0f;
             _card.transform.localScale = Vector3.one * (0.92f + 0.08f * reveal);
 
             _cardIcon.sprite = IconSprites.Award(award.AwardId, category);
@@ -533,8 +534,8 @@ namespace UltimateCombatArena.UI
             _cardDesc.text = CeremonyText.AwardDescription(award.AwardId);
 
             // The award is shown first; the winner only once the envelope is opened.
-            bool named = view.Award >= AwardBeat.Winner;
-            if (view.Award == AwardBeat.Envelope)
+            bool named = view.Award >= AwardBeat.Reveal;
+            if (view.Award == AwardBeat.Pulse)
             {
                 // The cast binds before % 3, so the count cycles 1, 2, 3 six times per beat. For
                 // example, progress 0.2 gives 1 % 3 + 1 = 2 dots, and progress 0.5 gives 3 % 3 + 1
@@ -557,17 +558,17 @@ namespace UltimateCombatArena.UI
 
             // The result line respects the result-stats toggle; the trophy reward is always shown.
             bool showStats = ClientSettings.Store.Get(UcaSettings.Ceremony.ShowStats);
-            if (view.Award >= AwardBeat.Trophy)
+            if (view.Award >= AwardBeat.Present)
             {
-                // Ironic awards use the joke text and the hourglass art; all others use the bonus
-                // text and the coin.
-                string reward = Language.GetStringFormatted(award.Kind == TrophyKind.Ironic ? "UCA_CER_TROPHIES_JOKE" : "UCA_CER_TROPHIES_BONUS", award.TrophiesEach);
+                // Joke awards use the joke text and the joke art; all others use the bonus
+                // text and the bonus art.
+                string reward = Language.GetStringFormatted(award.Kind == TrophyKind.Joke ? "UCA_CER_TROPHIES_JOKE" : "UCA_CER_TROPHIES_BONUS", award.TrophiesEach);
                 // Stats appear only in the Result beat and only when the setting is on; the reward
-                // text shows from Trophy onward either way.
+                // text shows from Present onward either way.
                 string result = showStats && view.Award == AwardBeat.Result ? CeremonyText.AwardResult(award, definition) : string.Empty;
                 _cardResult.text = result.Length > 0 ? result + "   ·   " + reward : reward;
                 _cardTrophy.gameObject.SetActive(true);
-                _cardTrophy.sprite = IconSprites.Trophy(award.Kind == TrophyKind.Ironic ? TrophyArt.Hourglass : TrophyArt.Coin);
+                _cardTrophy.sprite = IconSprites.Trophy(award.Kind == TrophyKind.Joke ? TrophyArt.Joke : TrophyArt.Bonus);
             }
             else
             {
@@ -576,7 +577,7 @@ namespace UltimateCombatArena.UI
             }
 
             // A field of one wins every award; say so once, quietly, under the title.
-            if (outcome.Solo && view.Award == AwardBeat.Nominee)
+            if (outcome.Solo && view.Award == AwardBeat.Approach)
             {
                 // Card runs after Clear, so this subtitle is the only one on screen during the
                 // nominee beat.
@@ -632,16 +633,16 @@ namespace UltimateCombatArena.UI
                 return;
             }
 
-            // The Main and Leading beats show a teaser title at a fixed 0.75 alpha.
-            if (view.Champion == ChampionBeat.Main || view.Champion == ChampionBeat.Leading)
+            // The Winner and Suspense beats show a teaser title at a fixed 0.75 alpha.
+            if (view.Champion == ChampionBeat.Winner || view.Champion == ChampionBeat.Suspense)
             {
                 ShowTitle(Language.GetString("UCA_CER_CHAMPION_COMING"), string.Empty, new Color(0.85f, 0.8f, 0.7f), 0.75f);
                 return;
             }
 
-            if (view.Champion == ChampionBeat.Total)
+            if (view.Champion == ChampionBeat.Crowned)
             {
-                // The Total beat fades the champion in over its first quarter; any other beat
+                // The Crowned beat fades the champion in over its first quarter; any other beat
                 // draws nothing.
                 float reveal = Mathf.Clamp01((float)view.BeatProgress * 4.0f);
                 string rule = CeremonyText.Enum(outcome.Rule);
@@ -671,7 +672,7 @@ namespace UltimateCombatArena.UI
                 ShowTitle(Language.GetString("UCA_CER_LAST_PLACE").ToUpperInvariant(), outcome.Prisoner.Name, ShameColor, reveal);
                 return;
             }
-            if (view.Podium == PodiumBeat.Trophies)
+            if (view.Podium == PodiumBeat.Podium)
             {
                 float reveal = Mathf.Clamp01((float)view.BeatProgress * 4.0f);
                 // The podium title tops out at 0.9 alpha.
@@ -695,7 +696,7 @@ namespace UltimateCombatArena.UI
 
             // Cage lines appear only when the prisoner stays caged. An opened cage takes priority
             // over the auto-release countdown.
-            if (outcome.Cage == CageDecision.StayCaged && outcome.Prisoner != null)
+            if (outcome.Cage == CageDecision.Cage && outcome.Prisoner != null)
             {
                 if (CeremonyClient.CageOpened)
                 {
@@ -726,10 +727,10 @@ namespace UltimateCombatArena.UI
                 return;
             }
 
-            // Relies on phase order: Podium and every later phase show all places.
-            bool full = phase >= MatchPhase.Podium;
+            // Relies on phase order: PodiumPresentation and every later phase show all places.
+            bool full = phase >= MatchPhase.PodiumPresentation;
             // During the ranking, places show as they are revealed.
-            bool ladder = phase == MatchPhase.Ranking;
+            bool ladder = phase == MatchPhase.FinalRanking;
 
             // placed counts only plates actually used, so skipped entrants do not waste one.
             int placed = 0;
@@ -740,7 +741,7 @@ namespace UltimateCombatArena.UI
                     break;
                 }
                 // No labels before the spotlights.
-                if (phase == MatchPhase.Intro && view.Intro < IntroBeat.Spotlights)
+                if (phase == MatchPhase.CeremonyIntroduction && view.Intro < IntroBeat.Platforms)
                 {
                     break;
                 }
@@ -768,9 +769,9 @@ namespace UltimateCombatArena.UI
                 plate.gameObject.SetActive(true);
                 plate.rectTransform.anchoredPosition = local;
 
-                bool prisoner = outcome.Cage == CageDecision.StayCaged && outcome.Prisoner?.Id == entrant.Id;
-                // Uses the same reveal rule as the ladder during Ranking, and shows every place
-                // from Podium on.
+                bool prisoner = outcome.Cage == CageDecision.Cage && outcome.Prisoner?.Id == entrant.Id;
+                // Uses the same reveal rule as the ladder during FinalRanking, and shows every place
+                // from PodiumPresentation on.
                 bool reveal = full || ladder && entrant.Place > 1 && entrant.Place > outcome.Entrants.Count - view.PlacesRevealed;
 
                 string label = entrant.Connected ? entrant.Name : entrant.Name + " <size=75%>" + Language.GetString("UCA_CER_DISCONNECTED") + "</size>";
@@ -958,7 +959,7 @@ namespace UltimateCombatArena.UI
 
             public void Set(CeremonyEntrant e, bool shown, CeremonyOutcome outcome)
             {
-                bool prisoner = outcome.Cage == CageDecision.StayCaged && outcome.Prisoner?.Id == e.Id;
+                bool prisoner = outcome.Cage == CageDecision.Cage && outcome.Prisoner?.Id == e.Id;
                 // Hidden rows are muted; shown rows are shame for the caged prisoner, silver and
                 // bronze for places 2 and 3, and otherwise white, including first place.
                 Color accent = !shown ? UiKit.TextMuted

@@ -31,15 +31,15 @@ namespace UltimateCombatArena.UI
         }
 
         /// <summary>
-        /// A null definition falls back to Int, i.e. grouped whole numbers. Percent expects a
-        /// fraction, so 0.456 becomes 46. Factor is the only format with no unit key.
+        /// A null definition falls back to Integer, i.e. grouped whole numbers. Percent expects a
+        /// fraction, so 0.456 becomes 46. Decimal is the only format with no unit key.
         /// </summary>
-        public static string Value(AwardDefinition def, double value) => (def?.Format ?? AwardValueFormat.Int) switch
+        public static string Value(AwardDefinition def, double value) => (def?.Format ?? AwardValueFormat.Integer) switch
         {
             AwardValueFormat.Seconds => Language.GetStringFormatted("UCA_UNIT_SECONDS", value.ToString("0.0", CultureInfo.InvariantCulture)),
             AwardValueFormat.Percent => Language.GetStringFormatted("UCA_UNIT_PERCENT", System.Math.Round(value * 100d).ToString(CultureInfo.InvariantCulture)),
             AwardValueFormat.Metres => Language.GetStringFormatted("UCA_UNIT_METRES", Number(value)),
-            AwardValueFormat.Factor => value.ToString("0.00", CultureInfo.InvariantCulture),
+            AwardValueFormat.Decimal => value.ToString("0.00", CultureInfo.InvariantCulture),
             _ => Number(value),
         };
 

@@ -719,13 +719,13 @@ namespace UltimateCombatArena.UI
         {
             switch (category)
             {
-                case DropCategory.Blue:
-                case DropCategory.Purple:
+                case DropCategory.LunarItem:
+                case DropCategory.Green:
                     return "Play_UI_achievementUnlock";
-                case DropCategory.Yellow:
+                case DropCategory.LunarEquipment:
                     return "Play_UI_achievementUnlock_enhanced";
                 case DropCategory.Red:
-                case DropCategory.Orange:
+                case DropCategory.Equipment:
                     return "Play_ui_artifact_delusion_success";
             }
 
@@ -999,8 +999,8 @@ namespace UltimateCombatArena.UI
             {
                 var card = UiKit.Button("Card" + index, parent, new Vector2(300, CardHeight),
                     Vector2.zero, UiKit.CardDark, string.Empty, 10f, onClick);
-                Root = card.background.rectTransform;
-                _background = card.background;
+                Root = card.image.rectTransform;
+                _background = card.image;
                 Group = Root.gameObject.AddComponent<CanvasGroup>();
                 Glow = UiKit.Image("Glow", Root, new Vector2(300, 210), new Vector2(0, 85),
                     Color.clear, UiKit.VerticalFade());

@@ -122,20 +122,20 @@ namespace UltimateCombatArena.UI
             bool active = UcaMode.IsActive && ClientMatchState.HasState;
             DuelStateMessage duel = ClientDuelState.Duel;
 
-            // WarmUp through RoundEnded all keep the bar up, so it stays visible across countdown,
+            // DuelSetup through DuelResults all keep the bar up, so it stays visible across countdown,
             // fight and result.
-            bool inFight = phase == MatchPhase.WarmUp || phase == MatchPhase.Countdown ||
-                           phase == MatchPhase.Round || phase == MatchPhase.RoundEnded;
+            bool inFight = phase == MatchPhase.DuelSetup || phase == MatchPhase.DuelCountdown ||
+                           phase == MatchPhase.DuelActive || phase == MatchPhase.DuelResults;
 
             bool showDuel = active && inFight && duel != null;
 
-            // TrialVote counts as finished only while CeremonyClient.Outcome is null; once an
+            // MatchEnding counts as finished only while CeremonyClient.Outcome is null; once an
             // outcome exists, the standings hide during that phase.
-            bool finished = phase == MatchPhase.MatchEnded ||
-                            (phase == MatchPhase.TrialVote && CeremonyClient.Outcome == null);
+            bool finished = phase == MatchPhase.MatchResults ||
+                            (phase == MatchPhase.MatchEnding && CeremonyClient.Outcome == null);
 
             bool showStandings = active &&
-                                 (phase == MatchPhase.Break || finished) &&
+                                 (phase == MatchPhase.RoundResults || finished) &&
                                  ClientDuelState.Standings != null;
 
             // With nothing to show, an existing root is hidden, and the canvas is never built just
@@ -193,15 +193,15 @@ namespace UltimateCombatArena.UI
             // ceil(25.7) = 26, and the clamp at 0 keeps it from going negative.
             int remaining = Mathf.CeilToInt(Mathf.Max(0f,
                 ClientMatchState.Remaining - (Time.unscaledTime - ClientMatchState.ReceivedAt)));
-            // The timer shows only during Round, as minutes and zero-padded seconds, e.g. 26 gives
+            // The timer shows only during DuelActive, as minutes and zero-padded seconds, e.g. 26 gives
             // "0:26" and 125 gives "2:05".
-            _timer.text = phase == MatchPhase.Round
+            _timer.text = phase == MatchPhase.DuelActive
                 ? $"{remaining / 60}:{remaining % 60:00}"
                 : string.Empty;
 
             switch (phase)
             {
-                case MatchPhase.Countdown:
+                case MatchPhase.DuelCountdown:
                     // When the count reaches 0 the number disappears rather than showing a zero.
                     _big.text = remaining > 0 ? remaining.ToString(CultureInfo.InvariantCulture) : string.Empty;
                     _big.color = Color.white;
@@ -215,8 +215,8 @@ namespace UltimateCombatArena.UI
 
                     break;
 
-                case MatchPhase.Round:
-                    // The sound and the banner start only on the first frame of a new Round
+                case MatchPhase.DuelActive:
+                    // The sound and the banner start only on the first frame of a new DuelActive
                     // serial.
                     if (_fightSerial != ClientMatchState.PhaseSerial)
                     {
@@ -225,7 +225,7 @@ namespace UltimateCombatArena.UI
                         PlaySound("Play_UI_achievementUnlock");
                     }
 
-                    // The fight banner stays for one unscaled second after the Round was first
+                    // The fight banner stays for one unscaled second after the DuelActive was first
                     // seen.
                     _big.text = Time.unscaledTime - _fightShownAt < 1f
                         ? Language.GetString("UCA_DUEL_FIGHT").ToUpperInvariant()
@@ -237,7 +237,7 @@ namespace UltimateCombatArena.UI
                     _lastSecond = -1;
                     break;
 
-                case MatchPhase.RoundEnded:
+                case MatchPhase.DuelResults:
                     ShowResult(duel);
                     break;
 
@@ -291,9 +291,9 @@ namespace UltimateCombatArena.UI
 
         private void UpdateStandings(MatchPhase phase, StandingsMessage standings)
         {
-            // TrialVote counts as final here, although Update shows standings in that phase only
+            // MatchEnding counts as final here, although Update shows standings in that phase only
             // while there is no ceremony outcome.
-            bool final = phase == MatchPhase.MatchEnded || phase == MatchPhase.TrialVote;
+            bool final = phase == MatchPhase.MatchResults || phase == MatchPhase.MatchEnding;
             _standingsTitle.text = (final
                 ? Language.GetString("UCA_MATCH_OVER")
                 : Language.GetStringFormatted("UCA_ROUND_RESULTS", standings.Round)).ToUpperInvariant();

@@ -135,7 +135,7 @@ namespace UltimateCombatArena.UI
         // During the duel, for anyone not fighting in it.
         private static bool CanSpectate(DuelStateMessage duel)
             => duel != null && UcaMode.IsActive
-                && (ClientMatchState.Phase == MatchPhase.Duel || ClientMatchState.Phase == MatchPhase.Countdown)
+                && (ClientMatchState.Phase == MatchPhase.DuelActive || ClientMatchState.Phase == MatchPhase.DuelCountdown)
                 && ClientMatchState.LocalParticipantId != duel.IdA
                 && ClientMatchState.LocalParticipantId != duel.IdB;
 

@@ -154,12 +154,12 @@ namespace UltimateCombatArena.UI
             // Nothing shows unless the mode is active, match state has arrived and a ceremony
             // outcome exists; outcome is dereferenced below only after this check has passed.
             bool eligible = UcaMode.IsActive && ClientMatchState.HasState && outcome != null;
-            bool inCeremony = eligible && phase == MatchPhase.RoundEnded;
-            bool inBook = eligible && phase == MatchPhase.FinalResults;
-            bool inArbitration = eligible && phase == MatchPhase.MatchEnded;
-            // Phase entry resets the open state: entering RoundEnded opens the window
-            // automatically, entering MatchEnded keeps it open only if it was already open, and
-            // entering FinalResults starts it closed until the key is pressed.
+            bool inCeremony = eligible && phase == MatchPhase.FinalResults;
+            bool inBook = eligible && phase == MatchPhase.Celebration;
+            bool inArbitration = eligible && phase == MatchPhase.ReturnToLobby;
+            // Phase entry resets the open state: entering FinalResults opens the window
+            // automatically, entering ReturnToLobby keeps it open only if it was already open, and
+            // entering Celebration starts it closed until the key is pressed.
             if (phase != _lastPhase)
             {
                 _lastPhase = phase;
@@ -229,28 +229,28 @@ namespace UltimateCombatArena.UI
                 _tabs[i].Label.color = active ? Color.white : UiKit.TextMuted;
             }
 
-            (double Elapsed, double Duration, double? Remaining) clock = CeremonyClient.PhaseClock();
-            // The countdown appears only in RoundEnded when the phase clock reports a remaining
-            // time; in RoundEnded without one it shows the waiting-for-host text, and in the other
+            (double Fraction, double Elapsed, double? Duration) clock = CeremonyClient.PhaseClock();
+            // The countdown appears only in FinalResults when the phase clock reports a remaining
+            // time; in FinalResults without one it shows the waiting-for-host text, and in the other
             // phases it is blank.
-            _timer.text = phase == MatchPhase.RoundEnded && clock.Remaining.HasValue
-                ? Language.GetStringFormatted("UCA_RES_RETURN_IN", CeremonyText.Time(clock.Remaining.Value - clock.Duration))
-                : phase == MatchPhase.RoundEnded ? Language.GetString("UCA_RES_WAITING_HOST") : string.Empty;
+            _timer.text = phase == MatchPhase.FinalResults && clock.Duration.HasValue
+                ? Language.GetStringFormatted("UCA_RES_RETURN_IN", CeremonyText.Time(clock.Duration.Value - clock.Elapsed))
+                : phase == MatchPhase.FinalResults ? Language.GetString("UCA_RES_WAITING_HOST") : string.Empty;
 
             // Only the buttons the local player may press right now, for the host alone.
             bool host = NetworkServer.active;
             foreach (var (button, label, action) in _hostButtons)
             {
-                // An unknown action string is always disabled. For example, in FinalResults with
+                // An unknown action string is always disabled. For example, in Celebration with
                 // no cage release pending, continue, results and return are enabled and release is
                 // disabled.
                 bool enabled = host && action switch
                 {
-                    "continue" => phase == MatchPhase.RoundEnded || phase == MatchPhase.FinalResults,
-                    "results" => phase == MatchPhase.FinalResults,
-                    "release" => phase != MatchPhase.MatchEnded
-                        && outcome.Cage == CageDecision.ReleasePrisoner && !CeremonyClient.CageOpened,
-                    "return" => phase != MatchPhase.MatchEnded,
+                    "continue" => phase == MatchPhase.FinalResults || phase == MatchPhase.Celebration,
+                    "results" => phase == MatchPhase.Celebration,
+                    "release" => phase != MatchPhase.ReturnToLobby
+                        && outcome.Cage == CageDecision.Cage && !CeremonyClient.CageOpened,
+                    "return" => phase != MatchPhase.ReturnToLobby,
                     _ => false
                 };
                 // Non-host clients never see the buttons at all; the host sees all four, with the
@@ -289,13 +289,13 @@ namespace UltimateCombatArena.UI
                     return new List<Column>
                     {
                         place, player,
-                        new Column("UCA_RES_COL_DAMAGE", 150f, e => N(e, StatKind.DamageDone)),
-                        new Column("UCA_RES_COL_DAMAGE_PLAYERS", 150f, e => N(e, StatKind.DamageDealtToPlayers)),
-                        new Column("UCA_RES_COL_DAMAGE_MONSTERS", 150f, e => N(e, StatKind.DamageDealtToMonsters)),
-                        new Column("UCA_RES_COL_ARMY", 130f, e => N(e, StatKind.ArmyKills)),
+                        new Column("UCA_RES_COL_DAMAGE", 150f, e => N(e, StatKind.DamageDealt)),
+                        new Column("UCA_RES_COL_DAMAGE_PLAYERS", 150f, e => N(e, StatKind.DamageToParticipants)),
+                        new Column("UCA_RES_COL_DAMAGE_MONSTERS", 150f, e => N(e, StatKind.DamageToMonsters)),
+                        new Column("UCA_RES_COL_ARMY", 130f, e => N(e, StatKind.MinionKills)),
                         new Column("UCA_RES_COL_TAKEN", 130f, e => N(e, StatKind.DamageTaken)),
-                        new Column("UCA_RES_COL_PREVENTED", 130f, e => N(e, StatKind.PreventedDamage)),
-                        new Column("UCA_RES_COL_HEALING", 120f, e => N(e, StatKind.HealingReceived)),
+                        new Column("UCA_RES_COL_PREVENTED", 130f, e => N(e, StatKind.DamagePrevented)),
+                        new Column("UCA_RES_COL_HEALING", 120f, e => N(e, StatKind.Healing)),
                         new Column("UCA_RES_COL_DEATHS", 90f, e => N(e, StatKind.Deaths))
                     };
                 // FARMING: the wave-time column shows the average time per cleared wave, and shows
@@ -305,23 +305,23 @@ namespace UltimateCombatArena.UI
                     return new List<Column>
                     {
                         place, player,
-                        new Column("UCA_RES_COL_MONSTERS", 140f, e => N(e, StatKind.RegularMonstersKilled)),
+                        new Column("UCA_RES_COL_MONSTERS", 140f, e => N(e, StatKind.MonsterKills)),
                         new Column("UCA_RES_COL_ELITES", 120f, e => N(e, StatKind.EliteKills)),
                         new Column("UCA_RES_COL_BOSSES", 120f, e => N(e, StatKind.BossKills)),
                         new Column("UCA_RES_COL_WAVES", 120f, e => N(e, StatKind.WavesCleared)),
                         new Column("UCA_RES_COL_WAVE_TIME", 170f, e =>
                             e.Stat(StatKind.WavesCleared) > 0
                                 ? Language.GetStringFormatted("UCA_UNIT_SECONDS",
-                                    (e.Stat(StatKind.TotalTimeToClearWaves) / e.Stat(StatKind.WavesCleared))
+                                    (e.Stat(StatKind.WaveClearSeconds) / e.Stat(StatKind.WavesCleared))
                                     .ToString("0.0", CultureInfo.InvariantCulture))
                                 : "-"),
-                        new Column("UCA_RES_COL_ROUNDS", 110f, e => N(e, StatKind.SurvivedRounds)),
+                        new Column("UCA_RES_COL_ROUNDS", 110f, e => N(e, StatKind.RoundsPlayed)),
                         new Column("UCA_RES_COL_DISTANCE", 160f, e =>
-                            Language.GetStringFormatted("UCA_UNIT_METRES", N(e, StatKind.DistanceTravelled)))
+                            Language.GetStringFormatted("UCA_UNIT_METRES", N(e, StatKind.Distance)))
                     };
-                // ECONOMY: luck is the average of ChestLuckSum over ChestLuckCount to two
+                // ECONOMY: luck is the average of ChestLuck over ChestLuckSamples to two
                 // decimals, and "-" when the count is zero; a sum of 6 over 3 shows "2.00". Wins
-                // read common / special / final, for example "3 / 1 / 0".
+                // read duel wins / clean wins / low-health wins, for example "3 / 1 / 0".
                 case 3:
                     return new List<Column>
                     {
@@ -331,28 +331,28 @@ namespace UltimateCombatArena.UI
                         new Column("UCA_RES_COL_LEFT", 140f, e => N(e, StatKind.GoldLeft)),
                         new Column("UCA_RES_COL_CHESTS", 130f, e => N(e, StatKind.ChestsOpened)),
                         new Column("UCA_RES_COL_LUCK", 130f, e =>
-                            e.Stat(StatKind.ChestLuckCount) > 0
-                                ? (e.Stat(StatKind.ChestLuckSum) / e.Stat(StatKind.ChestLuckCount))
+                            e.Stat(StatKind.ChestLuckSamples) > 0
+                                ? (e.Stat(StatKind.ChestLuck) / e.Stat(StatKind.ChestLuckSamples))
                                 .ToString("0.00", CultureInfo.InvariantCulture)
                                 : "-"),
                         new Column("UCA_RES_COL_WINS", 160f, e =>
-                            N(e, StatKind.CommonWins) + " / " + N(e, StatKind.SpecialWins) + " / " + N(e, StatKind.FinalWins))
+                            N(e, StatKind.DuelWins) + " / " + N(e, StatKind.CleanWins) + " / " + N(e, StatKind.LowHealthWins))
                     };
                 // ITEMS: the chests-by-type cell joins five counts with middle dots, in the order
-                // common, small, large, champion and artifact pedestals.
+                // small, medium, large, equipment and lunar.
                 case 4:
                     return new List<Column>
                     {
                         place, player,
-                        new Column("UCA_RES_COL_WHITE", 100f, e => N(e, StatKind.WhiteItems)),
-                        new Column("UCA_RES_COL_GREEN", 100f, e => N(e, StatKind.GreenItems)),
-                        new Column("UCA_RES_COL_RED", 100f, e => N(e, StatKind.RedItems)),
-                        new Column("UCA_RES_COL_LUNAR", 100f, e => N(e, StatKind.LunarItems)),
-                        new Column("UCA_RES_COL_EQUIPMENT", 120f, e => N(e, StatKind.EquipmentUses)),
+                        new Column("UCA_RES_COL_WHITE", 100f, e => N(e, StatKind.ItemsWhite)),
+                        new Column("UCA_RES_COL_GREEN", 100f, e => N(e, StatKind.ItemsGreen)),
+                        new Column("UCA_RES_COL_RED", 100f, e => N(e, StatKind.ItemsRed)),
+                        new Column("UCA_RES_COL_LUNAR", 100f, e => N(e, StatKind.ItemsLunar)),
+                        new Column("UCA_RES_COL_EQUIPMENT", 120f, e => N(e, StatKind.ItemsEquipment)),
                         new Column("UCA_RES_COL_CHESTS_BY_TYPE", 330f, e =>
-                            N(e, StatKind.CommonChestsOpened) + " · " + N(e, StatKind.SmallChestsOpened)
-                                + " · " + N(e, StatKind.LargeChestsOpened) + " · " + N(e, StatKind.ChampionChestsOpened)
-                                + " · " + N(e, StatKind.ArtifactPedestals))
+                            N(e, StatKind.ChestsSmall) + " · " + N(e, StatKind.ChestsMedium)
+                                + " · " + N(e, StatKind.ChestsLarge) + " · " + N(e, StatKind.ChestsEquipment)
+                                + " · " + N(e, StatKind.ChestsLunar))
                     };
                 // OVERVIEW: lives show "0" for an eliminated entrant whatever its stored Lives,
                 // and the awards column lists award names separated by commas and is left-aligned.
@@ -365,7 +365,7 @@ namespace UltimateCombatArena.UI
                         new Column("UCA_RES_COL_JOKE", 100f, e => e.Joke.ToString(CultureInfo.InvariantCulture)),
                         new Column("UCA_RES_COL_TOTAL", 100f, e => e.Total.ToString(CultureInfo.InvariantCulture)),
                         new Column("UCA_RES_COL_WINS", 150f, e =>
-                            N(e, StatKind.CommonWins) + " / " + N(e, StatKind.SpecialWins) + " / " + N(e, StatKind.FinalWins)),
+                            N(e, StatKind.DuelWins) + " / " + N(e, StatKind.CleanWins) + " / " + N(e, StatKind.LowHealthWins)),
                         new Column("UCA_RES_COL_LIVES", 90f, e => e.Eliminated ? "0" : e.Lives.ToString(CultureInfo.InvariantCulture)),
                         new Column("UCA_RES_COL_AWARDS", 380f, e =>
                             string.Join(", ", e.Awards.Select(CeremonyText.AwardName)), true)
@@ -383,7 +383,7 @@ namespace UltimateCombatArena.UI
             {
                 name = "<color=#FFD166>" + name + "</color>";
             }
-            else if (outcome.Cage == CageDecision.ReleasePrisoner && outcome.Prisoner?.Id == e.Id)
+            else if (outcome.Cage == CageDecision.Cage && outcome.Prisoner?.Id == e.Id)
             {
                 name = "<color=#FF5A48>" + name + "</color>";
             }
@@ -505,9 +505,9 @@ namespace UltimateCombatArena.UI
             foreach (AwardResult result in outcome.Awards)
             {
                 AwardDefinition definition = AwardCatalog.Find(result.AwardId);
-                // An award ID missing from the catalogue still draws, with the TeamResult category
+                // An award ID missing from the catalogue still draws, with the Extra category
                 // used for its icon and label.
-                AwardCategory category = definition?.Category ?? AwardCategory.TeamResult;
+                AwardCategory category = definition?.Category ?? AwardCategory.Extra;
                 RectTransform row = UiKit.Row("Award", _list, new Vector2(1500f, 64f));
                 UiKit.Image("Back", row, new Vector2(1500f, 64f), Vector2.zero, UiKit.CardDark);
                 left = -total / 2f;
@@ -550,10 +550,10 @@ namespace UltimateCombatArena.UI
                 if (result.Given)
                 {
                     // The trophy art depends on the award's kind: joke trophies get their own art,
-                    // and every other kind uses the team art.
+                    // and every other kind uses the bonus art.
                     UiKit.Image("Trophy", row, new Vector2(34f, 34f),
                         new Vector2(left + widths[3] / 2f + 34f, 0f), Color.white,
-                        IconSprites.Trophy(result.Kind == TrophyKind.Joke ? TrophyArt.Joke : TrophyArt.Team));
+                        IconSprites.Trophy(result.Kind == TrophyKind.Joke ? TrophyArt.Joke : TrophyArt.Bonus));
                 }
             }
         }

@@ -268,7 +268,7 @@ internal sealed class HubBoards : MonoBehaviour
     /// </summary>
     private void Build(ArenaInstance hub, GameObject root)
     {
-        float far = ArenaWorld.HubTemplate.SizeZ;
+        float far = (float)ArenaWorld.HubTemplate.SizeZ;
         _parts = new StandParts();
         Transform stand = HubStand.BuildStand(root.transform, hub.Origin, far, _parts);
         _built.Add(stand.gameObject);

@@ -529,8 +529,7 @@ namespace UltimateCombatArena.UI
         /// <summary>Tabs in reading order; categories not listed follow in their declared order.</summary>
         private static readonly SettingCategory[] TabOrder =
         {
-            SettingCategory.Match, SettingCategory.Timing, SettingCategory.Bots, SettingCategory.Chests,
-            SettingCategory.Drops, SettingCategory.Ui, SettingCategory.Debug,
+            SettingCategory.General, SettingCategory.Timers, SettingCategory.Bots, SettingCategory.Chests,
         };
 
         /// <summary>
@@ -539,7 +538,8 @@ namespace UltimateCombatArena.UI
         /// </summary>
         private static readonly Dictionary<SettingCategory, SettingCategory> SharedPage = new()
         {
-            [SettingCategory.CharacterRules] = SettingCategory.Characters,
+            [SettingCategory.PvPArena] = SettingCategory.FarmingArena,
+            [SettingCategory.Outsider] = SettingCategory.Economy,
         };
 
         /// <summary>
@@ -648,17 +648,17 @@ namespace UltimateCombatArena.UI
                 // A category folded into another page has no tab of its own, nor has one without
                 // implemented settings.
                 if (!SharedPage.ContainsKey(category)
-                        && PageCategories(category).Any(c => UcaSettings.Schema.InCategory(c).Any(d => d.Status == ImplementationStatus.Implemented)))
+                        && PageCategories(category).Any(c => UcaSettings.Schema.InCategory(c).Any(d => d.Status == ImplementationStatus.InGame)))
                 {
-                    // Arenas uses a tab label of its own. Every other category uses its category
+                    // FarmingArena uses a tab label of its own. Every other category uses its category
                     // name token.
-                    var label = category == SettingCategory.Arenas
+                    var label = category == SettingCategory.FarmingArena
                         ? L("UCA_UI_ARENAS_TAB")
                         : L("UCA_SETCAT_" + category.ToString().ToUpperInvariant());
                     AddTab(window, category.ToString(), label, ref y);
                 }
                 // The items tab follows Chests once the rarity setting is implemented.
-                if (category == SettingCategory.Chests && UcaSettings.Chests.ItemRarity.Status == ImplementationStatus.Implemented)
+                if (category == SettingCategory.Chests && UcaSettings.Chests.ItemRarity.Status == ImplementationStatus.InGame)
                     AddTab(window, ItemsPage, L("UCA_UI_ITEMS_TAB"), ref y);
             }
 
@@ -746,7 +746,7 @@ namespace UltimateCombatArena.UI
         /// edited only by their own pages.
         /// </summary>
         private static bool IsEditable(SettingDefinition def) =>
-            def.Status == ImplementationStatus.Implemented && !SettingSections.OwnPageKeys.Contains(def.Key);
+            def.Status == ImplementationStatus.InGame && !SettingSections.OwnPageKeys.Contains(def.Key);
 
         /// <summary>
         /// Searches the translated name, the translated description and the raw key, ignoring case,
@@ -849,7 +849,7 @@ namespace UltimateCombatArena.UI
         private void BuildSearchResults(string query)
         {
             // Walks the categories in tab order but groups hits under each setting's real
-            // category. Folded-in categories such as CharacterRules therefore get a heading of
+            // category. Folded-in categories such as PvPArena therefore get a heading of
             // their own here.
             var categories = TabOrder.Concat(Enum.GetValues(typeof(SettingCategory)).Cast<SettingCategory>().Except(TabOrder));
             var total = 0;

@@ -44,7 +44,7 @@ namespace UltimateCombatArena.UI
             switch (category)
             {
                 case DropCategory.Equipment:
-                case DropCategory.Elite:
+                case DropCategory.LunarEquipment:
                     return PickupCatalog.FindPickupIndex(EquipmentCatalog.FindEquipmentIndex(key));
                 default:
                     return PickupCatalog.FindPickupIndex(ItemCatalog.FindItemIndex(key));

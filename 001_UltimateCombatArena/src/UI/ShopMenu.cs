@@ -140,7 +140,7 @@ namespace UltimateCombatArena.UI
 
         private void OnDisable() => UcaClient.ReplyReceived -= OnReply;
 
-        private static bool InLobby => UcaMode.IsActive && ClientMatchState.Phase == MatchPhase.Lobby;
+        private static bool InLobby => UcaMode.IsActive && ClientMatchState.Phase == MatchPhase.Preparation;
 
         /// <summary>
         /// The shop opens in the lobby and during the running match phases; in any other phase, or
@@ -148,8 +148,8 @@ namespace UltimateCombatArena.UI
         /// </summary>
         private static bool CanOpen =>
             InLobby
-            || (UcaMode.IsActive && ClientMatchState.Phase is MatchPhase.Spawning or MatchPhase.Countdown
-                or MatchPhase.Fighting or MatchPhase.Revealing);
+            || (UcaMode.IsActive && ClientMatchState.Phase is MatchPhase.DuelSetup or MatchPhase.DuelCountdown
+                or MatchPhase.DuelActive or MatchPhase.DuelResults);
 
         private void Update()
         {
@@ -708,7 +708,7 @@ namespace UltimateCombatArena.UI
         /// </summary>
         private static readonly ChestType[] Order =
         {
-            ChestType.Small, ChestType.Medium, ChestType.Large, ChestType.Duplicator, ChestType.Equipment
+            ChestType.Small, ChestType.Medium, ChestType.Large, ChestType.Lunar, ChestType.Equipment
         };
     }
 }

@@ -64,7 +64,7 @@ namespace UltimateCombatArena.UI
             return Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(0.5f, 0.5f));
         }
 
-        public static Color WithAlpha(Color c, float a)
+        public static Color WithAlpha(this Color c, float a)
         {
             return new Color(c.r, c.g, c.b, a);
         }
@@ -105,7 +105,7 @@ namespace UltimateCombatArena.UI
         }
 
         // Uses the game's default language font, falling back to TextMeshPro's default font.
-        public static TextMeshProUGUI Text(string name, Transform parent, Vector2 size, Vector2 position, float fontSize, FontStyles style, TextAlignmentOptions alignment = TextAlignmentOptions.Center)
+        public static TextMeshProUGUI Text(string name, Transform parent, Vector2 size, Vector2 position, float fontSize, FontStyles style = FontStyles.Normal, TextAlignmentOptions alignment = TextAlignmentOptions.Center)
         {
             var rt = Rect(name, parent, size, position);
             var text = rt.gameObject.AddComponent<TextMeshProUGUI>();
@@ -352,10 +352,10 @@ namespace UltimateCombatArena.UI
             // gets the blue tint.
             return type switch
             {
-                ChestType.Standard => new UnityEngine.Color(0.86f, 0.86f, 0.86f),
-                ChestType.Huntress => new UnityEngine.Color(0.47f, 0.86f, 0.33f),
-                ChestType.Tactical => new UnityEngine.Color(0.93f, 0.27f, 0.23f),
-                ChestType.Fabled => new UnityEngine.Color(1f, 0.6f, 0.15f),
+                ChestType.Small => new UnityEngine.Color(0.86f, 0.86f, 0.86f),
+                ChestType.Medium => new UnityEngine.Color(0.47f, 0.86f, 0.33f),
+                ChestType.Large => new UnityEngine.Color(0.93f, 0.27f, 0.23f),
+                ChestType.Equipment => new UnityEngine.Color(1f, 0.6f, 0.15f),
                 _ => new UnityEngine.Color(0.36f, 0.56f, 1f),
             };
         }

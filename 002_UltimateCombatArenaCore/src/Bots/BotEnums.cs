@@ -72,7 +72,9 @@ namespace UltimateCombatArena.Core.Bots
         Buff,
         Heal,
         /// <summary>Never pressed; the rule's reason says why.</summary>
-        Ignore
+        Ignore,
+        /// <summary>Changes the survivor's form; counted as a ready escape.</summary>
+        Transform
     }
 
     /// <summary>How a skill's button is pressed.</summary>

@@ -89,5 +89,7 @@ public enum OfferActionFailure
     /// <summary>A reroll found nothing to roll.</summary>
     EmptyDropTable,
     /// <summary>The picked index is outside the offered options.</summary>
-    BadOption
+    BadOption,
+    /// <summary>The picked item could not be given; its price was paid back.</summary>
+    InventoryFull
 }

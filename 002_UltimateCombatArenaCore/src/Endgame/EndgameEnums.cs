@@ -38,7 +38,15 @@ namespace UltimateCombatArena.Core.Endgame
     /// <summary>The look of the ceremony hall.</summary>
     public enum DungeonVariant
     {
-        Dungeon
+        Dungeon,
+        /// <summary>A violet core colour instead of the blue one.</summary>
+        Catacomb,
+        /// <summary>A darker, bluer ambient light and fog.</summary>
+        Dark,
+        /// <summary>Moon stone floor and walls.</summary>
+        Lunar,
+        /// <summary>Blue-white flames in every torch and brazier.</summary>
+        Sanctum
     }
 
     /// <summary>How the champion is decided (FinalRanking).</summary>

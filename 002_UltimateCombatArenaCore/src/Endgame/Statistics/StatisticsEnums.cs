@@ -77,7 +77,15 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
         /// <summary>Ability uses followed by an own hit within the hit window.</summary>
         EffectiveAbilityUses,
         /// <summary>Metres moved, teleports left out.</summary>
-        Distance
+        Distance,
+
+        // Recorded by the plug-in's collector and shown in its results book.
+        /// <summary>Seconds alive while the participant was active.</summary>
+        TimeAlive,
+        /// <summary>Damage dealt to non-participants outside the player team.</summary>
+        DamageToMonsters,
+        /// <summary>Kills credited through a minion, turret or companion.</summary>
+        MinionKills
     }
 
     /// <summary>Who controlled a participant when a statistic was recorded.</summary>
