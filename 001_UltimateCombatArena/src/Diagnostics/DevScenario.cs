@@ -120,6 +120,37 @@ namespace UltimateCombatArena.Diagnostics
         private Texture2D _probeRead;
         private Camera _probeCamera;
 
+        /// <summary>Stages of the single-player scenarios; the first is where every scenario starts.</summary>
+        private enum Step
+        {
+            WaitTitle,
+            WaitLobby,
+            OpeningLobby,
+            Duel,
+            WaitFarming,
+            Measure,
+            Lobby,
+            WaitRound2,
+            EndRun,
+            Done
+        }
+
+        /// <summary>Stages of the two-instance multiplayer scenario; the first is where it starts.</summary>
+        private enum MpStep
+        {
+            Title,
+            Lobby,
+            Match
+        }
+
+        /// <summary>Which side of a two-instance multiplayer test this game is, if any.</summary>
+        internal enum MultiplayerRole
+        {
+            None,
+            Host,
+            Client
+        }
+
         #region Barriers
 
         /// <summary>
