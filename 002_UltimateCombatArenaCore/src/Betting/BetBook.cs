@@ -249,12 +249,13 @@ namespace UltimateCombatArena.Core.Betting
             }
 
             // Each stake is multiplied and floored, independent of the losers' wagers: 25 at 2.0
-            // pays 50, and 15 at 1.5 pays 22. HouseCovered is not changed in this mode.
+            // pays 50, and 15 at 1.5 pays 22. The 1e-9 matches PotentialPayout, so 100 at 1.15
+            // pays the 115 the board showed. HouseCovered is not changed in this mode.
             if (_rules.PayoutMode == BetPayoutMode.FixedOdds)
             {
                 foreach (var bet in winning)
                 {
-                    Pay(bet, (long)Math.Floor(bet.Amount * _rules.FixedOddsMultiplier));
+                    Pay(bet, (long)Math.Floor(bet.Amount * _rules.FixedOddsMultiplier + 1e-9));
                 }
 
                 return;

@@ -60,7 +60,8 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
         /// the first after one second, then one more each 1.5 s (Part 54).</summary>
         public static int PlacesRevealed(double timeInPhase, int players)
         {
-            if (players <= 1) return 0;
+            // Nothing is lit during the first second.
+            if (players <= 1 || timeInPhase < 1) return 0;
             // For example, 5 players at 4 s give floor(3 / 1.5) + 1 = 3. The count never goes
             // above players − 1.
             int revealed = (int)Math.Floor(Math.Max(0, timeInPhase - 1) / 1.5) + 1;
