@@ -26,6 +26,9 @@ using Log = UltimateCombatArena.Diagnostics.Log;
 using Scenario = UltimateCombatArena.Diagnostics.DevScenario;
 using UcaSettings = UltimateCombatArena.Core.Configuration.UcaSettings;
 
+// The game scans only opted-in assemblies for [ConCommand] and [NetworkMessageHandler] methods.
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace UltimateCombatArena
 {
     /// <summary>

@@ -484,6 +484,9 @@ namespace UnityEngine
 
         public static event LogCallback? logMessageReceived;
 
+        /// <summary>Whether the frame loop goes on while the window has no focus; only stored.</summary>
+        public static bool runInBackground { get; set; }
+
         /// <summary>Asks the frame loop to end: sets Engine.QuitRequested.</summary>
         public static void Quit() => Engine.QuitRequested = true;
 

@@ -412,7 +412,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Adds a component; Awake and OnEnable run at once when the object is active.</summary>
-        internal Component AddComponent(Type componentType)
+        public Component AddComponent(Type componentType)
         {
             if (typeof(Transform).IsAssignableFrom(componentType))
             {

@@ -64,7 +64,7 @@ namespace UltimateCombatArena.Diagnostics
             var monsterLevelSeen = false;
 
             // One pass every 0.5 s of real time, so a 30 s farm gives about 60 samples per bot.
-            while(c.Phase == MatchPhase.Match)
+            while(c.Phase == MatchPhase.Farming)
             {
                 CheckSentHome(c, bots, round, sentHome, returned);
 
@@ -72,7 +72,7 @@ namespace UltimateCombatArena.Diagnostics
                 if(!monsterLevelSeen && Time.realtimeSinceStartup - farmStart > 7f && c.Registry.All.Any(p => p.Core.IsActive && p.Body))
                 {
                     monsterLevelSeen = true;
-                    CheckMonsterLevelHud(c, round, expectMonsters: true);
+                    CheckMonsterLevelHud(c, round, true);
 
                     if(round == 2)
                         StartCoroutine(Capture("41-monster-level"));
@@ -96,9 +96,9 @@ namespace UltimateCombatArena.Diagnostics
                     {
                         var d = Vector3.Distance(body.footPosition, brain.CurrentTarget.footPosition);
                         sample.Distances.Add(d);
-                        // Only distances sampled while Pressing count as fighting distance, which
-                        // the role checks use.
-                        if(brain.CurrentTactic == Tactic.Pressing) sample.FightDistances.Add(d);
+                        // Only distances sampled while Fight is the tactic count as fighting
+                        // distance, which the role checks use.
+                        if(brain.CurrentTactic == Tactic.Fight) sample.FightDistances.Add(d);
                     }
                     // TryGetValue leaves t at 0 the first time a tactic is seen, so its count
                     // starts at 1.
@@ -132,28 +132,28 @@ namespace UltimateCombatArena.Diagnostics
             // cap is 0.
             var byTimer = farmSeconds < 5f ? 0 : System.Math.Min(c.Runner?.Plan.Waves.Count ?? 0, 1 + (int)((farmSeconds - 5f) / 30f));
             // Everyone still farming went on into the next waves:
-            Check(c.Runner != null && c.Registry.All.Where(p => c.IsActive(p) && !c.IsOnArena(p)).All(p => p.Core.WavesCompleted >= byTimer),
+            Check(c.Runner != null && c.Registry.All.Where(p => p.Core.IsActive && !c.IsOutOfFarming(p)).All(p => c.Runner.StartedWavesOn(p.Arena) >= byTimer),
                   $"round {round}: every participant still farming got at least the {byTimer} waves of the timer in {farmSeconds:0} s " +
-                  $"({string.Join(", ", c.Registry.All.Where(p => p.Core.IsActive).Select(p => $"{p.Core.DisplayName} {p.Core.WavesCompleted}"))})");
+                  $"({string.Join(", ", c.Registry.All.Where(p => p.Core.IsActive).Select(p => $"{p.Core.DisplayName} {c.Runner?.StartedWavesOn(p.Arena)}{(c.IsOutOfFarming(p) ? " died" : string.Empty)}"))})");
 
-            // A negative LastClearMatchTime marks a participant that has not cleared every wave.
-            var cleared = c.Registry.All.Where(p => p.LastClearMatchTime >= 0f).ToList();
+            // Only the winners of the first-clear race count as having cleared every wave first.
+            var cleared = c.Registry.All.Where(p => c.Runner != null && c.Runner.WonFirstClear(p.Id)).ToList();
             Line($"     round {round}: first to clear every wave: {(cleared.Count == 0 ? "nobody" : string.Join(", ", cleared.Select(p => p.Core.DisplayName)))}");
             if(round == 1)
             {
                 // If any participant cleared its arena, the bonus must have gone to the fastest of them:
-                var finished = c.Registry.All.Where(p => p.FinishedTimedWaves).ToList();
+                var finished = c.Registry.All.Where(p => c.Runner != null && c.Runner.IsFinished(p.Arena)).ToList();
                 // Passes only if someone is recorded as clearing and every such participant also
-                // finished the timed waves.
+                // finished its arena.
                 if(finished.Count > 0)
                     Check(cleared.Count > 0 && cleared.All(p => finished.Contains(p)),
                           $"round 1: the first participant to clear every wave got the bonus (cleared every wave: {string.Join(", ", finished.Select(p => p.Core.DisplayName))})");
                 else
                     Line($"     round 1: nobody cleared every wave in {farmSeconds:0} s: the first-clear bonus check is skipped");
 
-                // Needs at least one bot that finished ahead and was not among those that went
-                // back to the lobby.
-                Check(bots.Any(b => b.FinishedAhead && !returned.Contains(b)),
+                // Needs at least one bot still farming with more waves started than the timer gives
+                // and not among those that went back to the lobby.
+                Check(bots.Any(b => !c.IsOutOfFarming(b) && c.Runner.StartedWavesOn(b.Arena) > byTimer && !returned.Contains(b)),
                       $"round 1: a bot that cleared its arena got its next waves earlier than the timer ({byTimer} by timer)");
             }
 

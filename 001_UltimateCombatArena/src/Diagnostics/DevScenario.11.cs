@@ -1,7 +1,8 @@
 /*
  * Runs one lobby of the bot self-test as a coroutine. It waits for the shop to open and takes a
- * baseline for each active bot: item count, chests opened and options chosen. After the shop
- * closes, it compares each bot's gains with its remaining gold and the cheapest available offer.
+ * baseline for each active bot: item count, chests opened and options chosen. Once every bot has
+ * finished shopping, it compares each bot's gains with its remaining gold and the cheapest
+ * available offer.
  * It then sums and logs the duel bets, and in round 1 it also runs bet, hub and training dummy
  * checks.
  */
@@ -11,6 +12,7 @@ using System.Linq;
 using UltimateCombatArena.Arenas;
 using UltimateCombatArena.Bots;
 using UltimateCombatArena.Core.Betting;
+using UltimateCombatArena.Core.Match;
 using UltimateCombatArena.Match;
 using UltimateCombatArena.UI;
 using UnityEngine;
@@ -25,7 +27,7 @@ internal sealed partial class DevScenario : MonoBehaviour
     /// </summary>
     private System.Collections.IEnumerator BotLobby(UcaMatchController c, int round)
     {
-        yield return WaitFor(() => c.Shop.Phase != ShopPhase.Off, 30);
+        yield return WaitFor(() => c.Phase == MatchPhase.Preparation && c.Round == round, 30);
         // The bot list is fixed once the shop has opened, so a bot that becomes active later in
         // this lobby is not checked.
         var bots = c.Registry.Bots.Where(b => b.Core.IsActive).ToList();
@@ -38,7 +40,8 @@ internal sealed partial class DevScenario : MonoBehaviour
         var purchases = bots.ToDictionary(b => b, b => brains[b].Shopper.Purchases);
         var picks = bots.ToDictionary(b => b, b => brains[b].Shopper.Picks);
         var start = Time.realtimeSinceStartup;
-        yield return WaitFor(() => c.Shop.Phase == ShopPhase.Off, 60);
+        yield return WaitFor(() => bots.All(b => brains[b].Shopper.LobbySerial == c.PhaseSerial && brains[b].Shopper.Done
+            && c.Shop.Purchases.GetOpenOffer(b.Id) == null), 60);
         Line($"     round {round} lobby: bots finished shopping after {Time.realtimeSinceStartup - start:0.0} s");
         foreach (var b in bots)
         {   var shopper = brains[b].Shopper;
@@ -57,17 +60,18 @@ internal sealed partial class DevScenario : MonoBehaviour
                 $"round {round} lobby: {b.Core.DisplayName} opened {bought} chests, chose {picked} options itself, inventory +{gained}, {balance} gold left (cheapest {cheapest})");
         }
         var bets = c.Duels.Bets;
+        // The number of bets in a book that were placed by the bots of this lobby.
+        int BetWorth(BetBook book) => book.Bets.Count(placed => bots.Any(b => b.Id == placed.Bettor));
         // When there are no bets, the total is 0 and outOfTheDuel is false.
         var bet = bets?.Books.Sum(BetWorth) ?? 0;
-        // Only participants with Id above 0 are counted. A book whose count differs from the
-        // number of bots marks a bot as out of the duel.
-        var outOfTheDuel = bets != null && bets.Books.Any(b => b.Affordable.Participants.Where(p => p.Id > 0).Count() != bots.Count);
+        // A book whose pair leaves out one of the bots marks a bot as out of the duel.
+        var outOfTheDuel = bets != null && bets.Books.Any(book => bots.Any(b => book.Pair.A != b.Id && book.Pair.B != b.Id));
         Line($"     round {round} bets by bots: {bet} ({(outOfTheDuel ? "a bot is not in the duel" : "every bot fights")})");
         if (round == 1)
         {
-            // This passes if every bot fights, if any bet was placed, or if every bot evaluated
-            // its first duel.
-            Check(!outOfTheDuel || bet > 0 || bots.All(p => BotBrain.EvaluatedDuelBets(p, UcaDuel.FirstOf(p))),
+            // This passes if every bot fights, if any bet was placed, or if no bot placed a bet
+            // after evaluating the duel.
+            Check(!outOfTheDuel || bet > 0 || bots.All(p => brains[p].Shopper.BetsPlaced == 0),
                 $"bots evaluated the round's duel for a bet ({bet} bets placed; reasons in the log)");
             yield return Capture("16-bots-hub");
             yield return CheckHubBoards(c);

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HG;
 using RoR2;
+using UltimateCombatArena.Core.Endgame.Awards;
 using UltimateCombatArena.Core.Endgame.Ceremony;
 using UltimateCombatArena.Core.Endgame.Ranking;
 using UltimateCombatArena.Core.Match;
@@ -31,12 +32,12 @@ internal sealed partial class DevScenario : MonoBehaviour
     private IEnumerator CeremonyRoutine(ShopCheck state)
     {
         UcaMatchController? farm = null;
-        // The lambda assigns farm on every poll, so farm holds the last instance it saw. Only an
-        // authority controller in the Live phase ends the wait.
-        yield return WaitFor(() => (farm = UcaMatchController.Instance) != null && farm.IsAuthority && farm.Phase == MatchPhase.Live, 120);
+        // The lambda assigns farm on every poll, so farm holds the last instance it saw. Only a
+        // controller with a registry in the Farming phase ends the wait.
+        yield return WaitFor(() => (farm = UcaMatchController.Instance) != null && farm.Registry != null && farm.Phase == MatchPhase.Farming, 120);
         // WaitFor can return with its condition still false, so the phase is tested again before
         // anything relies on farm.
-        if (farm == null || farm.Phase != MatchPhase.Live)
+        if (farm == null || farm.Phase != MatchPhase.Farming)
         {
             Fail($"the first farm did not start (phase {farm?.Phase})");
             state.Done = true;
@@ -90,9 +91,9 @@ internal sealed partial class DevScenario : MonoBehaviour
             body.healthComponent.godMode = false;
             body.healthComponent.Suicide();
         }
-        // Any phase other than InMatch ends the wait, and the check then insists on MatchEnding in
+        // Any finished phase ends the wait, and the check then insists on MatchEnding in
         // particular.
-        yield return WaitFor(() => farm.Phase is not MatchPhase.InMatch, 30);
+        yield return WaitFor(() => PhaseRules.IsMatchFinished(farm.Phase), 30);
         Check(farm.Phase == MatchPhase.MatchEnding,
             $"the bots died on the farm with 1 life: the match is over, phase {farm.Phase} (expected MatchEnding)");
         yield return new WaitForSecondsRealtime(1f);
@@ -102,9 +103,9 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(CeremonyHud.TitleText.Length > 0, $"\"{CeremonyHud.TitleText}\" on screen");
 
         // C6: the ceremony computed its fixed long-match story
-        yield return WaitFor(() => farm.Ceremony is not null && farm.Phase == MatchPhase.Intro, 40);
+        yield return WaitFor(() => farm.Ceremony is not null && farm.Phase == MatchPhase.CeremonyTransition, 40);
         var outcome = farm.Ceremony;
-        Check(farm.Phase == MatchPhase.Intro && outcome is not null,
+        Check(farm.Phase == MatchPhase.CeremonyTransition && outcome is not null,
             $"statistics frozen, the ceremony computed: phase {farm.Phase}");
         // Every check below dereferences the outcome, so a missing ceremony ends the routine here.
         if (outcome is null)
@@ -117,8 +118,13 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(outcome.Entrants.Count == 6 && outcome.Entrants.Select(e => e.Place).OrderBy(p => p).SequenceEqual(Enumerable.Range(1, 6)),
             $"places: {string.Join(", ", outcome.Entrants.OrderBy(e => e.Place).Select(e => $"{e.Place}. {e.Name} ({e.Main}+{e.Bonus})"))}");
         Check(outcome.Champion?.Id == _player!.Id, $"champion (rule {outcome.Rule}): {outcome.Champion?.Name}; the player survived");
-        Check(outcome.Cage == CageDecision.Release && outcome.Prisoner is not null && outcome.Prisoner.Id != _player!.Id,
+        Check(outcome.Cage == CageDecision.Cage && outcome.Prisoner is not null && outcome.Prisoner.Id != _player!.Id,
             $"the cage: {outcome.Cage}, prisoner {outcome.Prisoner?.Name}");
+        // Reads like "id -> A+B 3", winners joined by "+" and named from the outcome; a skipped
+        // award reads "id -> skipped " followed by its reason.
+        string AwardDescription(AwardResult a) => a.AwardId + " -> " + (a.Given
+            ? string.Join("+", a.Winners.Select(w => outcome.Of(w)?.Name)) + " " + a.Value.ToString()
+            : "skipped " + a.Skipped.ToString());
         Line("awards: " + string.Join("; ", outcome.Awards.Select(AwardDescription)));
         // Counts distinct winners over all presented awards. Requiring 6 means every entrant wins
         // at least one award, and at least one award must be shared between two winners.
@@ -134,8 +140,8 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(CeremonyClient.Outcome?.Serial == outcome.Serial && DungeonWorld.Root != null && DungeonWorld.Built >= 1,
             $"the ceremony reached this game and the dungeon is built (serial {CeremonyClient.Outcome?.Serial}, masters {CeremonyClient.Masters.Count})");
         // KillAtSecond serves as the timeout for the bodies to be moved into the dungeon.
-        yield return WaitFor(() => farm.Phase == MatchPhase.Endgame && farm.CeremonyBodiesMoved >= 6, KillAtSecond);
-        Check(farm.Phase == MatchPhase.Endgame && farm.CeremonyBodiesMoved >= 6,
+        yield return WaitFor(() => farm.Phase == MatchPhase.CeremonyIntroduction && farm.CeremonyBodiesMoved >= 6, KillAtSecond);
+        Check(farm.Phase == MatchPhase.CeremonyIntroduction && farm.CeremonyBodiesMoved >= 6,
             $"everybody moved into the dungeon: {farm.CeremonyBodiesMoved} bodies, phase {farm.Phase}");
         var player = _player!.Body;
         Check(player != null && DungeonWorld.Contains(player.corePosition), $"the player stands in the dungeon ({(player != null ? DungeonWorld.ToLocal(player.corePosition).ToString() : "no body")})");
@@ -153,31 +159,31 @@ internal sealed partial class DevScenario : MonoBehaviour
             $"cinematic camera {CeremonyDirector.CameraEngaged}, dungeon light {CeremonyDirector.AtmosphereActive}");
 
         // C9: the walk through the dungeon, corridor to hall
-        yield return WaitBeat(farm, MatchPhase.Endgame, 0.33);
+        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.33);
         yield return Capture("c01-intro-corridor");
-        yield return WaitBeat(farm, MatchPhase.Endgame, 0.53);
+        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.53);
         yield return Capture("c02-intro-hall");
-        yield return WaitBeat(farm, MatchPhase.Endgame, 0.68);
+        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.68);
         yield return Capture("c03-intro-materialize");
-        yield return WaitBeat(farm, MatchPhase.Endgame, 0.9);
+        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.9);
         yield return Capture("c04-intro-title");
 
         // C10: the nominations, one per beat, the winners named
-        yield return WaitFor(() => farm.Phase == MatchPhase.Awards, 30);
+        yield return WaitFor(() => farm.Phase == MatchPhase.AwardsPresentation, 30);
         var nominations = outcome.Presented.Count;
         if (nominations > 0)
         {
-            Check(farm.Phase == MatchPhase.Awards, $"nominations: {nominations} presented, phase {farm.Phase}");
+            Check(farm.Phase == MatchPhase.AwardsPresentation, $"nominations: {nominations} presented, phase {farm.Phase}");
             // Each nomination gets an equal slice of the Awards phase. With 10 nominations, length
             // is 0.1, so the title, winner and trophy shots fall at 0.03, 0.05 and 0.068. All of
             // these lie inside the first card, which is why AwardIndex is expected to be 0.
             var length = 1.0 / nominations;
-            yield return WaitBeat(farm, MatchPhase.Awards, length * 0.3);
+            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.3);
             Check(CeremonyHud.CardName.Length > 0 && CeremonyDirector.View.AwardIndex == 0, $"the first nomination card: \"{CeremonyHud.CardName}\"");
             yield return Capture("c05-award-title");
-            yield return WaitBeat(farm, MatchPhase.Awards, length * 0.5);
+            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.5);
             yield return Capture("c06-award-winner");
-            yield return WaitBeat(farm, MatchPhase.Awards, length * 0.68);
+            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.68);
             yield return Capture("c07-award-trophy");
         }
         else
@@ -185,27 +191,27 @@ internal sealed partial class DevScenario : MonoBehaviour
             // With no nominations presented, the three award screenshots are skipped.
             Line("no nomination had a winner in this short match");
         }
-        yield return WaitFor(() => farm.Phase == MatchPhase.Rankings, 120);
-        yield return WaitBeat(farm, MatchPhase.Rankings, 0.9);
+        yield return WaitFor(() => farm.Phase == MatchPhase.FinalRanking, 120);
+        yield return WaitBeat(farm, MatchPhase.FinalRanking, 0.9);
         Check(CeremonyHud.RankingVisible, "the final ranking is on screen");
         yield return Capture("c08-ranking");
 
         // C11: the champion named, the door and the relic
-        yield return WaitFor(() => farm.Phase == MatchPhase.Cage, 30);
-        yield return WaitBeat(farm, MatchPhase.Cage, 0.33);
+        yield return WaitFor(() => farm.Phase == MatchPhase.ChampionReveal, 30);
+        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.33);
         yield return Capture("c09-champion-door");
-        yield return WaitBeat(farm, MatchPhase.Cage, 0.62);
+        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.62);
         yield return Capture("c10-champion-relic");
-        yield return WaitBeat(farm, MatchPhase.Cage, 0.85);
+        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.85);
         Check(CeremonyHud.TitleText.Length > 0, $"champion title: \"{CeremonyHud.TitleText}\"");
         yield return Capture("c11-champion-title");
 
         // C12: name plates over the players, the cage comes down on the last place
-        yield return WaitFor(() => farm.Phase == MatchPhase.Podium, 30);
-        yield return WaitBeat(farm, MatchPhase.Podium, 0.3);
+        yield return WaitFor(() => farm.Phase == MatchPhase.PodiumPresentation, 30);
+        yield return WaitBeat(farm, MatchPhase.PodiumPresentation, 0.3);
         Check(CeremonyHud.PlatesVisible >= 3, $"name plates over the players: {CeremonyHud.PlatesVisible}");
         yield return Capture("c12-podium");
-        yield return WaitBeat(farm, MatchPhase.Podium, 0.95);
+        yield return WaitBeat(farm, MatchPhase.PodiumPresentation, 0.95);
         // The scene is kept in a variable because the cage-open check later reuses it.
         var dungeon = DungeonWorld.Scene;
         var prisoner = outcome.Prisoner is null ? null : CeremonyDirector.BodyOf(outcome.Prisoner.Id);
@@ -238,9 +244,9 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(CeremonyClient.CageOpened && dungeon != null && dungeon!.CageOpened, "the host released the prisoner: the cage door is open");
         yield return Capture("c15-cage-open");
         UcaClient.Send(ClientRequestType.CeremonyHostAction, "results");
-        yield return WaitFor(() => farm.Phase == MatchPhase.Results, 5);
+        yield return WaitFor(() => farm.Phase == MatchPhase.FinalResults, 5);
         yield return new WaitForSecondsRealtime(1f);
-        Check(farm.Phase == MatchPhase.Results && FinalResultsPanel.Visible,
+        Check(farm.Phase == MatchPhase.FinalResults && FinalResultsPanel.Visible,
             $"the host ended the celebration: final results on screen ({farm.Phase})");
         // The array position is the tab index passed to SelectTab, so the order must follow the
         // panel's tabs. The screenshots are named c16-results-1-overview through
@@ -254,15 +260,15 @@ internal sealed partial class DevScenario : MonoBehaviour
             yield return Capture($"c16-results-{i + 1}-{Tabs[i]}");
         }
         // From here the client's view of the phase is followed rather than the controller's.
-        yield return WaitFor(() => ClientMatchState.Phase == MatchPhase.CeremonyReturn, 60);
+        yield return WaitFor(() => ClientMatchState.Phase == MatchPhase.ReturnToLobby, 60);
         // Waiting for the curtain to pass 0.45, then requiring it below 0.95, captures the results
         // mid-fade.
         yield return WaitFor(() => CeremonyHud.CurtainAlpha >= 0.45f, 5);
-        Check(ClientMatchState.Phase == MatchPhase.CeremonyReturn && FinalResultsPanel.Visible && CeremonyHud.CurtainAlpha < 0.95f,
+        Check(ClientMatchState.Phase == MatchPhase.ReturnToLobby && FinalResultsPanel.Visible && CeremonyHud.CurtainAlpha < 0.95f,
             $"return to the lobby: the results stay on screen under the fading curtain ({CeremonyHud.CurtainAlpha:0.00})");
         yield return Capture("c17-return-fade");
-        yield return WaitFor(() => ClientMatchState.Phase != MatchPhase.CeremonyReturn, 10);
-        // The curtain's alpha at the moment the phase leaves CeremonyReturn, which must already be
+        yield return WaitFor(() => ClientMatchState.Phase != MatchPhase.ReturnToLobby, 10);
+        // The curtain's alpha at the moment the phase leaves ReturnToLobby, which must already be
         // fully black.
         var curtainAtPhaseChange = CeremonyHud.CurtainAlpha;
 

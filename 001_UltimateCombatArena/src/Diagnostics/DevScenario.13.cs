@@ -347,7 +347,7 @@ namespace UltimateCombatArena.Diagnostics
                   && hostMaster.GetBody().name.StartsWith(hostPlayerBody, StringComparison.Ordinal)
                   && ArenaWorld.IsInHub(hostMaster.GetBody().footPosition),
                 "the host's new body stands in the lobby");
-            Check(bots.All(entry => entry.Core.Body != botBanned), "no bot plays " + botBanned + " (banned for bots)");
+            Check(bots.All(entry => entry.Bot?.Body != botBanned), "no bot plays " + botBanned + " (banned for bots)");
             // Bot 0 plays the first survivor, whose default variant in the multi-variant slot was
             // banned. With no master, unchecked (uint)-1 gives uint.MaxValue, which fails the
             // range check. The name lookup then prints "?" instead of indexing out of range.
@@ -359,11 +359,11 @@ namespace UltimateCombatArena.Diagnostics
 
             // The chest shop pools drop only the item of their category: the banned syringe is in no pool,
             // the hoof (red rarity) is a legendary item.
-            var burnPool = match.Shop?.Purchases.PoolOf(ChestType.Burning);
-            var legendaryPool = match.Shop?.Purchases.PoolOf(ChestType.Legendary);
+            var burnPool = match.Shop?.Purchases.PoolOf(ChestType.Small);
+            var legendaryPool = match.Shop?.Purchases.PoolOf(ChestType.Large);
             Check(burnPool != null && legendaryPool != null && !burnPool.Contains("Syringe") && !legendaryPool.Contains("Syringe")
-                  && legendaryPool.GetCandidates(DropCategory.RedItem).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof)))
-                  && !burnPool.GetCandidates(DropCategory.Item).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof))),
+                  && legendaryPool.GetCandidates(DropCategory.Red).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof)))
+                  && !burnPool.GetCandidates(DropCategory.White).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof))),
                 "chest pools: the banned syringe never drops, the hoof drops as a legendary item");
 
             yield return RunTimerAndScoreboardCheck("lobby before round 1");
@@ -384,11 +384,11 @@ namespace UltimateCombatArena.Diagnostics
                 yield return BarrierCheck(humans.Body, hostArena, ArenaWorld.Template, "farming arena", "25b-farm-barrier");
             }
             else Fail("farming arena barrier check: the host has no body or arena");
-            // After eight seconds of real time into farming, no bot may have been kicked and no
-            // bot arena may have any spawns.
+            // After eight seconds of real time into farming, every bot must still stand in the hub
+            // and no bot arena may have any spawns.
             yield return new WaitForSecondsRealtime(8f);
-            Check(bots.All(entry => !entry.Kicked.Value), "bots that do not farm stay in the lobby during farming");
-            Check(match.Runner != null && bots.All(entry => ArenaWorld.Get(entry.Participant.Arena)?.SpawnCount == 0),
+            Check(bots.All(entry => entry.Body != null && ArenaWorld.IsInHub(entry.Body.footPosition)), "bots that do not farm stay in the lobby during farming");
+            Check(match.Runner != null && bots.All(entry => match.Runner.History(entry.Arena).Count == 0 && !match.Runner.AliveOn(entry.Arena).Any()),
                 "no monster spawned on the bots' arenas");
 
             // The plan and each bot's experience are taken before the round ends, because Runner
@@ -405,8 +405,8 @@ namespace UltimateCombatArena.Diagnostics
                 // Wave gold must equal the full clear exactly, race and consolation gold must sum
                 // to 0, and the experience gained must equal the plan's TotalXp. With kills paying
                 // 0, for example, fullClear > TotalGold holds whenever the waves pay anything.
-                var wave = match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.FarmingWaves);
-                var other = match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.WaveRace) + match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.WaveConsolation);
+                var wave = match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.FarmAutoClear);
+                var other = match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.FarmFirstClear) + match.Rewards.Ledger.GetTotal(bot.Id, GoldReason.FarmConsolation);
                 var xp = bot.Experience - baseXp[bot];
                 Check(wave == fullClear && fullClear > plan.TotalGold && other == 0 && (long)xp == plan.TotalXp,
                     bot.Core.DisplayName + ": round credited as a full clear (+" + wave + " gold = " + plan.TotalGold
@@ -456,5 +456,12 @@ namespace UltimateCombatArena.Diagnostics
             // path.
             state.Done = true;
         }
+
+        /// <summary>
+        /// Whether a key from a settings list or a drop pool names the given item. Letter case is
+        /// ignored, as KeyListParser and DropPool ignore it.
+        /// </summary>
+        private static bool IsNameEntry(string key, string itemName)
+            => string.Equals(key, itemName, StringComparison.OrdinalIgnoreCase);
     }
 }

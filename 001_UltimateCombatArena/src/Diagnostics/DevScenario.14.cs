@@ -15,6 +15,7 @@ using System.Globalization;
 using System.Linq;
 using BepInEx;
 using UltimateCombatArena.Arenas;
+using UltimateCombatArena.Chests;
 using UltimateCombatArena.Compatibility;
 using UltimateCombatArena.Core.Chests;
 using UltimateCombatArena.Core.Economy;
@@ -58,13 +59,13 @@ namespace UltimateCombatArena.Diagnostics
             // against it.
             CharacterBody body = _player?.Body;
             Check(
-                controller.Phase == MatchPhase.Lobby && controller.Round == 0,
+                controller.Phase == MatchPhase.Preparation && controller.Round == 0,
                 $"opening lobby before round 1 (phase {controller.Phase}, round {controller.Round})");
             Check(
                 body != null && ArenaWorld.IsInHub(body.footPosition),
                 $"player in the hub at {(body != null ? body.footPosition.ToString() : "no body")} (hub centre {ArenaWorld.Hub?.Origin})");
             Check(
-                ClientMatchState.Phase == MatchPhase.Lobby
+                ClientMatchState.Phase == MatchPhase.Preparation
                 && ClientMatchState.ParticipantCount == 1
                 && ClientMatchState.ReadyCount == 0,
                 $"client sees the lobby: phase {ClientMatchState.Phase}, ready {ClientMatchState.ReadyCount}/{ClientMatchState.ParticipantCount}");
@@ -105,7 +106,7 @@ namespace UltimateCombatArena.Diagnostics
             yield return RunTimerAndScoreboardCheck("lobby");
 
             // Enough gold for one chest of every type.
-            Dictionary<ChestType, int> expected = ShopOrder.ToDictionary(type => type, type => ChestShop.CostOf(type));
+            Dictionary<ChestType, int> expected = ShopOrder.ToDictionary(type => type, type => ClientChestView.GetOffer(type)?.Price ?? 0);
             Check(
                 expected.Values.All(cost => cost > 0),
                 "prices shown in the menu: " + string.Join(", ", expected.Select(pair => $"{pair.Key} {pair.Value}")));
@@ -113,7 +114,7 @@ namespace UltimateCombatArena.Diagnostics
             long total = expected.Values.Sum();
             // Exactly the sum of all prices is credited; for two chests costing 25 and 50, 75 is
             // added, and spending it all must bring the ledger back to goldBefore minus 75.
-            controller.Rewards.Ledger.Credit(_player.Id, total, GoldReason.Debug, "devscenario:shop");
+            controller.Rewards.Ledger.Credit(_player.Id, total, GoldReason.DevBonus, "devscenario:shop");
             // The credit goes to the ledger; SyncMoney is called so the master's money, which the
             // final gold check compares with the ledger, reflects it.
             controller.Rewards.SyncMoney(_player);
@@ -149,7 +150,7 @@ namespace UltimateCombatArena.Diagnostics
             // The tokens of the match setting; the first two chests spend
             // one each.
             int initialTokens = ClientMatchState.RerollTokens;
-            // Two tokens are needed: the Standard and Small chests each spend one (2 to 1, then 1
+            // Two tokens are needed: the Small and Medium chests each spend one (2 to 1, then 1
             // to 0), which leaves none for the Large chest's refusal checks.
             Check(initialTokens == 2,
                 $"reroll tokens at match start: {initialTokens} (setting chests.rerollTokensStart = 2)");
@@ -181,7 +182,7 @@ namespace UltimateCombatArena.Diagnostics
 
                 // The reels spin to the offer's item; the cards show when
                 // they stop.
-                if (type == ChestType.Standard)
+                if (type == ChestType.Small)
                 {
                     yield return new WaitForSecondsRealtime(1.2f);
                     yield return Capture("04-reels-spin");
@@ -193,14 +194,14 @@ namespace UltimateCombatArena.Diagnostics
                 Check(
                     ChestOpening.IsChoosing && ChestOpening.CurrentOfferId == result.OfferId,
                     $"{type}: reels stopped, cards shown");
-                if (type == ChestType.Standard)
+                if (type == ChestType.Small)
                 {
                     yield return Capture("05-choice");
                 }
 
                 // The reroll button, end to end: a reroll request while
                 // choosing, the host's resolved offer back, the token gone.
-                if (type == ChestType.Standard || type == ChestType.Small)
+                if (type == ChestType.Small || type == ChestType.Medium)
                 {
                     int tokensBefore = ClientMatchState.RerollTokens;
                     int mark = ClientChestLog.All.Count;
@@ -218,7 +219,7 @@ namespace UltimateCombatArena.Diagnostics
                     // The rerolled offer spins again, so the routine waits for the cards before
                     // picking.
                     yield return WaitFor(() => ChestOpening.IsChoosing, 9.0f);
-                    if (type == ChestType.Small)
+                    if (type == ChestType.Medium)
                     {
                         yield return Capture("06-after-reroll");
                     }
@@ -236,23 +237,23 @@ namespace UltimateCombatArena.Diagnostics
 
                     int mark = ClientChestLog.All.Count;
                     // The request is sent straight through UcaClient, bypassing the local gate, so
-                    // the host's own token check is what produces the Rejected answer.
+                    // the host's own token check is what produces the NoTokens answer.
                     UcaClient.Send(ClientRequestType.RerollChest, result.OfferId.ToString(CultureInfo.InvariantCulture));
                     yield return WaitFor(() => ClientChestLog.All.Count > mark, 5.0f);
                     ChestOfferMessage refusal = Find(mark, ChestOfferKind.Reroll);
                     Check(
-                        refusal != null && !refusal.Success && (OfferActionFailure)refusal.Failure == OfferActionFailure.Rejected,
+                        refusal != null && !refusal.Success && (OfferActionFailure)refusal.Failure == OfferActionFailure.NoTokens,
                         $"raw reroll without tokens refused by the host: {(refusal == null ? "no answer" : ((OfferActionFailure)refusal.Failure).ToString())}");
                     yield return Capture("07-choice-large");
 
                     mark = ClientChestLog.All.Count;
                     // The Large offer is still open, so a second purchase must come back as
-                    // AlreadyChoosing.
-                    UcaClient.Send(ClientRequestType.BuyChest, ChestType.Standard.ToString());
+                    // ChoicePending.
+                    UcaClient.Send(ClientRequestType.BuyChest, ChestType.Small.ToString());
                     yield return WaitFor(() => ClientChestLog.All.Count > mark, 5.0f);
                     ChestOfferMessage second = Find(mark, ChestOfferKind.Purchase);
                     Check(
-                        second != null && !second.Success && (PurchaseFailure)second.Failure == PurchaseFailure.AlreadyChoosing,
+                        second != null && !second.Success && (PurchaseFailure)second.Failure == PurchaseFailure.ChoicePending,
                         $"second chest while choosing refused: {(second == null ? "no answer" : ((PurchaseFailure)second.Failure).ToString())}");
                     // The Large offer must still be in the choosing state after both refusals
                     // before it is picked.
@@ -292,7 +293,7 @@ namespace UltimateCombatArena.Diagnostics
                     picked.Add(new KeyValuePair<string, DropCategory>(chosen.Options[choice].Key, (DropCategory)chosen.Options[choice].Value));
                 }
 
-                if (type == ChestType.Standard)
+                if (type == ChestType.Small)
                 {
                     yield return new WaitForSecondsRealtime(0.25f);
                     yield return Capture("05b-picked");
@@ -300,7 +301,7 @@ namespace UltimateCombatArena.Diagnostics
 
                 // The offer must close and a short pause must pass before the next purchase;
                 // otherwise the host would still see a chest being chosen and answer
-                // AlreadyChoosing.
+                // ChoicePending.
                 yield return WaitFor(() => !ChestOpening.IsChoosing, 5.0f);
                 yield return new WaitForSecondsRealtime(0.4f);
             }
@@ -311,14 +312,14 @@ namespace UltimateCombatArena.Diagnostics
 
             // Only purchase answers are summed; reroll answers are not in offers, so any gold
             // taken by a reroll would make the ledger disagree with this sum.
-            long spent = offers.Sum(offer => offer?.Cost ?? 0);
+            long spent = offers.Sum(offer => offer?.Price ?? 0);
             long after = controller.Rewards.Ledger.GetBalance(_player.Id);
             // The ledger, the sum of purchase costs and the master's money must all agree; the
             // money is compared as uint because that is its type.
             Check(
                 spent == total && after == goldBefore - spent && _player.Master.money == (uint)after,
                 $"gold {goldBefore} - {spent} = ledger {after}, HUD money {_player.Master?.money} (rerolls cost no gold)");
-            // Exactly one opening per chest type, two reroll animations (Standard and Small) and
+            // Exactly one opening per chest type, two reroll animations (Small and Medium) and
             // one menu purchase request per type; the raw sends above go through UcaClient and do
             // not count as menu requests.
             Check(
@@ -352,10 +353,10 @@ namespace UltimateCombatArena.Diagnostics
             // The host closes the unanswered lunar offer by itself; the
             // offer is counted into the inventory check like a picked item.
             ShopMenu.ToggleReady();
-            yield return WaitFor(() => controller.Phase != MatchPhase.Lobby, 5.0f);
+            yield return WaitFor(() => controller.Phase != MatchPhase.Preparation, 5.0f);
 
             Check(
-                controller.Phase != MatchPhase.Lobby && remainingBefore > 10f,
+                controller.Phase != MatchPhase.Preparation && remainingBefore > 10f,
                 $"ready ended the lobby early ({remainingBefore:0} s were left): phase now {controller.Phase}");
             Check(
                 ShopMenu.ReadyRequests == readyBefore + 1,
@@ -380,7 +381,7 @@ namespace UltimateCombatArena.Diagnostics
 
             // Every picked key must be in the inventory; missing keys are listed in the message.
             List<string> missing = picked
-                .Where(pick => !_player.Inventory.HasItem(pick.Key))
+                .Where(pick => !Owns(_player.Master.inventory, pick, picked))
                 .Select(pick => pick.Key)
                 .ToList();
             Check(

@@ -121,7 +121,7 @@ internal sealed partial class DevScenario : MonoBehaviour
         foreach (MatchParticipant bot in bots.Where(b => b.Core.IsActive && !c.IsOutOfFarming(b)))
         {
             long planned = c.Rewards.RoundFarmedGold(bot);
-            long bounty = ledger.GetTotal(bot.Id, GoldReason.MonsterKill) + ledger.GetTotal(bot.Id, GoldReason.WaveCleared);
+            long bounty = ledger.GetTotal(bot.Id, GoldReason.MonsterKill) + ledger.GetTotal(bot.Id, GoldReason.FarmWaveClear);
             // Integer division truncates: at 50% a plan of 251 gold expects 125, so the check
             // holds only when the ledger used the same rounding.
             Check(planned > 0 && bounty == planned * gold / 100,
@@ -263,16 +263,16 @@ internal sealed partial class DevScenario : MonoBehaviour
         foreach ((int round, int a, int b, int winner) in duels)
         {
             bool drew = winner < 0;
-            // Every duel is logged with the same control fractions of 0.45 and 0.30; a draw has no
+            // Every duel is logged with the same lowest health fractions of 0.45 and 0.30; a draw has no
             // winner.
             e.Recorder.RecordDuel(new DuelLogEntry(round, Id(a), Id(b),
-                drew ? null : Id(winner), Draw: drew, FirstControlFraction: 0.45, SecondControlFraction: 0.30));
+                drew ? null : Id(winner), draw: drew, minHealthA: 0.45, minHealthB: 0.30));
             if (!drew)
             {
                 int loser = winner == a ? b : a;
                 // The winner gets one duel trophy naming the loser; the key built from round and
                 // indices is different for each row.
-                e.Trophies.Grant(Id(winner), TrophyKind.Duel, 1, TrophyReason.Victory,
+                e.Trophies.Grant(Id(winner), TrophyKind.Main, 1, TrophyReason.DuelWin,
                     round, all[loser].Core.DisplayName, $"longmatch:{round}:{a}:{b}");
             }
         }
@@ -288,7 +288,7 @@ internal sealed partial class DevScenario : MonoBehaviour
             foreach (int index in Enumerable.Range(0, all.Count))
             {
                 // Each entrant gains one survival round per round, so all six end with 8.
-                e.Recorder.Add(Id(index), StatKind.SurvivalRounds, 1, ControlSource.None, $"longmatch-round:{round}:{index}");
+                e.Recorder.Add(Id(index), StatKind.RoundsPlayed, 1, ControlSource.Self, $"longmatch-round:{round}:{index}");
             }
         }
         // -- Totals per entrant: the board has every column, winners and losers alike. ----------
@@ -308,25 +308,25 @@ internal sealed partial class DevScenario : MonoBehaviour
             ParticipantId id = Id(index);
             e.Recorder.Add(id, StatKind.DamageDealt, damage[index]);
             // Blocked damage is 18% of damage dealt, rounded: 184000 gives 33120.
-            e.Recorder.Add(id, StatKind.DamageBlocked, Math.Round(damage[index] * 0.18));
+            e.Recorder.Add(id, StatKind.DamagePrevented, Math.Round(damage[index] * 0.18));
             e.Recorder.Add(id, StatKind.Healing, healing[index]);
             e.Recorder.Add(id, StatKind.DamageTaken, hits[index]);
             e.Recorder.Add(id, StatKind.GoldEarned, gold[index]);
-            e.Recorder.Add(id, StatKind.TrapDamage, trapTriggers[index]);
-            e.Recorder.Add(id, StatKind.ControlPointQuadDamage, controlPointQuadDamage[index]);
-            e.Recorder.Add(id, StatKind.ControlPointQuadSeconds, controlQuadSeconds[index]);
+            e.Recorder.Add(id, StatKind.DamageToMonsters, trapTriggers[index]);
+            e.Recorder.Add(id, StatKind.DamageToParticipants, controlPointQuadDamage[index]);
+            e.Recorder.Add(id, StatKind.EliteKills, controlQuadSeconds[index]);
             // Friendly fire is floored: 18 control seconds give 10 dealt and 5 taken.
-            e.Recorder.Add(id, StatKind.FriendlyFireDealt, Math.Floor(controlQuadSeconds[index] * 0.6));
-            e.Recorder.Add(id, StatKind.FriendlyFireTaken, Math.Floor(controlQuadSeconds[index] * 0.3));
-            e.Recorder.Add(id, StatKind.AreaControlSeconds, wards[index]);
-            e.Recorder.Add(id, StatKind.HitsDealt, 12 + index);
+            e.Recorder.Add(id, StatKind.ChestsOpened, Math.Floor(controlQuadSeconds[index] * 0.6));
+            e.Recorder.Add(id, StatKind.BossKills, Math.Floor(controlQuadSeconds[index] * 0.3));
+            e.Recorder.Add(id, StatKind.Distance, wards[index]);
+            e.Recorder.Add(id, StatKind.EffectiveAbilityUses, 12 + index);
             // Hits grow by one and the largest hit by a fixed step per index: index 0 gives 12
             // hits and 480, index 5 gives 17 hits and 17 × 55 = 935.
-            e.Recorder.Add(id, StatKind.LargestHit, (12 + index) * (40 + 3 * index));
+            e.Recorder.Add(id, StatKind.MonsterKills, (12 + index) * (40 + 3 * index));
             // The credit is followed by a debit of 60% of that amount, so entrant 0 spends 21600
             // of 36000 and keeps 14400.
             ledger.Credit(id, spentGold[index], GoldReason.MonsterKill, $"longmatch-gold:{index}");
-            ledger.TryDebit(id, spentGold[index] * 6 / 10, GoldReason.Shopping, $"longmatch-spent:{index}");
+            ledger.TryDebit(id, spentGold[index] * 6 / 10, GoldReason.ChestPurchase, $"longmatch-spent:{index}");
         }
         Line($"the long match: {8} rounds, {duels.Length} duels, statistics and gold for {all.Count} entrants written before the bots die");
     }
@@ -374,7 +374,7 @@ internal sealed partial class DevScenario : MonoBehaviour
         inventory.GiveItemPermanent(consumed, 1);
         // Waits up to 90 seconds for the duel setup; the check below runs even if the phase never
         // arrives.
-        yield return WaitFor(() => c.Phase is MatchPhase.DuelStarting or MatchPhase.Duel, 90f);
+        yield return WaitFor(() => c.Phase is MatchPhase.DuelCountdown or MatchPhase.DuelActive, 90f);
         int restored = inventory.GetItemCountPermanent(original);
         int empty = inventory.GetItemCountPermanent(consumed);
         // Passes only if no empty bottle is left and exactly one elixir more is held.

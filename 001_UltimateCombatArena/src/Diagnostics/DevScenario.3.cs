@@ -256,7 +256,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                     UcaMatchController opening = UcaMatchController.Instance;
                     // The null `_shopCheck` guard starts the opening-lobby coroutine only once,
                     // and only in the round-0 lobby with a registry present.
-                    if (_shopCheck == null && opening != null && opening.Phase == MatchPhase.UcaLobby
+                    if (_shopCheck == null && opening != null && opening.Phase == MatchPhase.Preparation
                         && opening.Round == 0 && opening.Registry != null)
                     {
                         _shopCheck = new ShopCheck();
@@ -272,7 +272,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                     UcaMatchController match = UcaMatchController.Instance;
                     // Also waits one second into the step, so farming has settled before the
                     // baselines are taken.
-                    if (match != null && match.Phase == MatchPhase.UcaFarming && match.Runner != null
+                    if (match != null && match.Phase == MatchPhase.Farming && match.Runner != null
                         && match.Registry != null && match.Rewards != null && _stepTime > 1f)
                     {
                         BeginMeasure(match);
@@ -319,7 +319,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                         Check(ok, $"farm HUD: '{FarmHud.Text}' (wave {f?.Wave}/{f?.Waves}, left {f?.Remaining})");
                         // The monster level line.
                         UcaMatchController lvl = UcaMatchController.Instance;
-                        if (lvl != null) CheckMonsterLevelHud(lvl, lvl.Round, postWave: true);
+                        if (lvl != null) CheckMonsterLevelHud(lvl, lvl.Round, farming: true);
                         // A screenshot of the farm HUD.
                         StartCoroutine(Capture("15-farm-hud"));
                     }
@@ -330,7 +330,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                     }
                     // A return to the lobby phase means farming has ended: the farming results are
                     // evaluated and the lobby coroutine takes over.
-                    if (UcaMatchController.Instance?.Phase == MatchPhase.UcaLobby)
+                    if (UcaMatchController.Instance?.Phase == MatchPhase.Preparation)
                     {
                         Evaluate();
                         Next(Step.Lobby);
@@ -350,7 +350,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                     // Waits for round 2 farming, more than six seconds into the step, with at
                     // least one wave started, so the round-2 plan and spawns exist before they are
                     // evaluated.
-                    if (round2 != null && round2.Phase == MatchPhase.UcaFarming && round2.Round == 2 && round2.Runner != null
+                    if (round2 != null && round2.Phase == MatchPhase.Farming && round2.Round == 2 && round2.Runner != null
                         && _stepTime > 6f && round2.Runner.StartedWaves > 0)
                     {
                         EvaluateRound2(round2);

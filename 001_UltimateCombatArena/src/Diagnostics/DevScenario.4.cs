@@ -49,7 +49,7 @@ namespace UltimateCombatArena.Diagnostics
             // Every arena must have received the same spawns, number for
             // number as planned.
             var referenceTypes = controller.Registry.All
-                .Select(p => (p, z: SpawnHistory.TypesByZone(p.Arena.Key, runner.StartedWaves).ToList()))
+                .Select(p => (p, z: runner.History(p.Arena).OrderBy(r => r.Wave).ThenBy(r => r.Order).Select(r => r.ToString()).ToList()))
                 .ToList();
             // Only waves that actually started count toward the plan. For example, if 3 of 5 waves
             // started with 4, 5 and 6 spawns, each arena must show 15 spawns.
@@ -68,7 +68,7 @@ namespace UltimateCombatArena.Diagnostics
             Check(identical && reference.Count == plannedMonsters,
                 $"identical spawns on {referenceTypes.Count} arenas: {(identical ? "yes" : "NO")}, {reference.Count} spawned per arena, plan says {plannedMonsters}; " +
                 "elites per arena: " + string.Join("/",
-                    controller.Registry.All.Select(p => EliteCatalog.EliteOf(p.Arena.Key))));
+                    controller.Registry.All.Select(p => runner.History(p.Arena).Count(r => r.Elite != null))));
             // On a mismatch, the first 12 types of every arena are printed so the point where they
             // diverge can be seen. Otherwise only an 8-type sample of the reference is printed.
             if (!identical)
@@ -90,9 +90,9 @@ namespace UltimateCombatArena.Diagnostics
 
             // No monster left its arena; ability jumps beyond the threshold
             // are listed.
-            var jumping = _tracks.Values.Where(t => t.WorstJumpMeters > TeleportThreshold).Select(t => t.Name).ToList();
+            var jumping = _tracks.Values.Where(t => t.MaxJump > TeleportThreshold).Select(t => t.Key).ToList();
             var broken = _tracks.Values.Count(t => t.LeftArena);
-            var crossed = _tracks.Values.Count(t => t.CrossedPlayer);
+            var crossed = _tracks.Values.Count(t => t.Closest < 6f);
             Check(broken == 0,
                 $"monsters observed: {_tracks.Count}, left the arena {broken}, came within 6 m of the player {crossed}; " +
                 $"ability jumps > {TeleportThreshold} m: {(jumping.Count == 0 ? "none" : string.Join(", ", jumping))}");
@@ -103,18 +103,18 @@ namespace UltimateCombatArena.Diagnostics
             GlobalEventManager.onCharacterDeathServer -= OnPlayerKill;
 
             // Rewards only for kills the player really caused.
-            var rewarded = _rewards.Where(r => r.Monster.Rewarded).ToList();
-            // Kills credited to the player's items have origin Participant. They are reported but
-            // do not affect the pass condition.
-            var byOther = _rewards.Count(r => r.Monster.Origin == KillOrigins.Participant);
-            // A reward entry whose monster is not marked Rewarded means gold was paid for a death
-            // the player did not cause; the check requires none.
-            var ignored = _rewards.Count(r => !r.Monster.Rewarded);
+            var rewarded = _rewards.Where(r => _killedByTest.Contains(r.Spawn.Master)).ToList();
+            // Kills the player made outside the test's own kills (the player's items) are reported
+            // but do not affect the pass condition.
+            var byOther = _rewards.Count(r => !_killedByTest.Contains(r.Spawn.Master) && _killedByPlayer.Contains(r.Spawn.Master));
+            // A reward entry for a monster that neither the test nor the player killed means gold
+            // was paid for a death the player did not cause; the check requires none.
+            var ignored = _rewards.Count(r => !_killedByPlayer.Contains(r.Spawn.Master) && !_killedByTest.Contains(r.Spawn.Master));
             // earned is what was actually paid and expected is the per-monster award; the two must
             // match in the ledger check below. killedValue feeds the farm progress.
-            var earned = _rewards.Sum(r => r.Award);
-            var expected = _rewards.Sum(r => r.Monster.Award);
-            var killedValue = _rewards.Sum(r => r.Monster.Value);
+            var earned = _rewards.Sum(r => r.Reward);
+            var expected = _rewards.Sum(r => r.Spawn.Spawn.GoldReward);
+            var killedValue = _rewards.Sum(r => r.Spawn.Spawn.Value);
             // killValue holds the player's whole ledger balance, not only kill gold, and is
             // compared against the sum of all gold sources.
             var killValue = controller.Rewards.Ledger.GetBalance(_player.Id);
@@ -128,14 +128,14 @@ namespace UltimateCombatArena.Diagnostics
             var wavePercent = controller.Settings.Get(UcaSettings.Economy.WaveClearPercent);
             var cleared = runner.ClearedWaves(_player.Arena);
             // cleared holds zero-based wave indices, so the message adds 1 to each. The expected
-            // wave gold is the sum of WaveGold.WaveValue over each cleared wave's total.
-            var waveGold = cleared.Sum(index => WaveGold.WaveValue(runner.Plan.Waves[index].Total));
-            var waveLedger = ledger.GetTotal(_player.Id, GoldReason.WaveClear);
-            // The first wave must be among those cleared, and the WaveClear ledger total must be
+            // wave gold is the sum of FarmRewards.WaveClearReward over the cleared waves.
+            var waveGold = cleared.Sum(index => FarmRewards.WaveClearReward(runner.Plan, index, wavePercent));
+            var waveLedger = ledger.GetTotal(_player.Id, GoldReason.FarmWaveClear);
+            // The first wave must be among those cleared, and the FarmWaveClear ledger total must be
             // positive and equal that sum.
             Check(cleared.Contains(0) && waveLedger > 0 && waveLedger == waveGold,
                 $"wave clear: waves {string.Join(", ", cleared.Select(i => i + 1))} cleared on the own arena, +{waveLedger} gold " +
-                $"({wavePercent}% of the wave value {string.Join("/", cleared.Select(runner.WaveValue))}, expected {waveGold})");
+                $"({wavePercent}% of the wave value {string.Join("/", cleared.Select(w => FarmRewards.WaveValue(runner.Plan.Waves[w])))}, expected {waveGold})");
 
             // The farm race: whoever clears the plan on their own arena first
             // takes first place, the others get a progress-proportional
@@ -163,7 +163,7 @@ namespace UltimateCombatArena.Diagnostics
 
             // The ledger must add up: start, kills, waves, consolation,
             // first clear and outsider support.
-            long firstClearGold = ledger.GetTotal(_player.Id, GoldReason.FirstClear);
+            long firstClearGold = ledger.GetTotal(_player.Id, GoldReason.FarmFirstClear);
             long outsiderGold = ledger.GetTotal(_player.Id, GoldReason.OutsiderSupport);
             // The balance must equal the start gold plus every ledger reason listed. For example,
             // start 15 + kills 40 + waves 30 + consolation 20 + first clear 0 + outsider 0 must
@@ -201,7 +201,7 @@ namespace UltimateCombatArena.Diagnostics
                 $"experience {_xpAtStart} -> {_player.Experience}, level {RewardService.LevelForExperience(_player.Experience)}");
 
             // The sum is taken over every registered arena, not only the player's.
-            var leftoversAtStart = controller.Registry.All.Sum(p => p.Monsters.Count);
+            var leftoversAtStart = controller.Registry.All.Sum(p => runner.RemainingOn(p.Arena));
             Check(leftoversAtStart == 0,
                 $"preparation started; monsters left on all arenas: {leftoversAtStart}");
 
@@ -214,10 +214,10 @@ namespace UltimateCombatArena.Diagnostics
             var farmingBuy = _farmingBuyResultIndex >= 0
                 ? Find(_farmingBuyResultIndex, ChestOfferKind.Purchase)
                 : null;
-            // The host must refuse the request with BuyingClosed; a successful sale is reported as
+            // The host must refuse the request with WrongPhase; a successful sale is reported as
             // SOLD.
             Check(farmingBuy != null && !farmingBuy.Success &&
-                farmingBuy.Failure == (int) PurchaseFailure.BuyingClosed,
+                farmingBuy.Failure == (int) PurchaseFailure.WrongPhase,
                 "chest request during farming refused by the host: " +
                 (farmingBuy == null ? "no answer" : farmingBuy.Success ? "SOLD" : ((PurchaseFailure) farmingBuy.Failure).ToString()));
         }
@@ -233,13 +233,13 @@ namespace UltimateCombatArena.Diagnostics
             // The shop menu opens only in the shopping round; during the
             // farming round it has to stay closed.
             ShopMenu.Open();
-            Check(!ShopMenu.IsOpen && !ShopMenu.Buy(ChestType.BasicChest),
+            Check(!ShopMenu.IsOpen && !ShopMenu.Buy(ChestType.Small),
                 "the shop menu does not open during farming");
 
             // The log position is taken before sending, so the host's reply is expected at exactly
             // this index.
             _farmingBuyResultIndex = ClientChestLog.All.Count;
-            UcaClient.Send(ClientRequestType.BuyChest, ChestType.BasicChest.ToString());
+            UcaClient.Send(ClientRequestType.BuyChest, ChestType.Small.ToString());
         }
 
         // --- late bodies ---------------------------------------------------------
@@ -362,7 +362,7 @@ namespace UltimateCombatArena.Diagnostics
         /// </summary>
         private IEnumerator DuelRoutine(ShopCheck state)
         {
-            yield return WaitFor(() => ClientMatchState.Phase == UcaMatchClientPhase.Farming,
+            yield return WaitFor(() => ClientMatchState.Phase == MatchPhase.Farming,
                 90f);
             var controller = UcaMatchController.Instance;
             if (controller?.Duels == null || controller.Registry == null)
@@ -392,7 +392,7 @@ namespace UltimateCombatArena.Diagnostics
                 // copy keeps each round's value fixed for its own wait condition.
                 var r = round;
                 yield return WaitFor(
-                    () => controller.Phase == MatchPhase.FarmingRound && controller.Round == r,
+                    () => controller.Phase == MatchPhase.Farming && controller.Round == r,
                     ShortFarmSeconds);
 
                 // Keep the player alive through the farming round.
@@ -402,23 +402,23 @@ namespace UltimateCombatArena.Diagnostics
                 // Counted only for the message, to show that the farming plan covers the active
                 // participants.
                 var active = controller.Registry.All.Count(p => p.Core.IsActive);
-                Check(controller.Phase == MatchPhase.FarmingRound && controller.Runner != null,
+                Check(controller.Phase == MatchPhase.Farming && controller.Runner != null,
                     $"round {r} farming: {controller.Runner?.Plan.Waves.Count} waves for the active participants only " +
                     $"({active} active of {controller.Registry.Count})");
 
-                // Round 1 only: 300 gold is credited with reason Descent for the outsider check,
+                // Round 1 only: 300 gold is credited with reason DevBonus for the outsider check,
                 // and SyncMoney pushes the new balance to the player's money.
                 if (r == 1)
                 {
                     // Extra gold for the outsider check after round 1.
-                    controller.Rewards.Ledger.Credit(_player.Id, 300, GoldReason.Descent, "devscenario:outsider");
+                    controller.Rewards.Ledger.Credit(_player.Id, 300, GoldReason.DevBonus, "devscenario:outsider");
                     controller.Rewards.SyncMoney(_player);
 
                     yield return TurretsOnFarm(controller);
                 }
                 // Shopping follows farming within the same round. Lobby runs its checks one second
                 // after shopping begins.
-                yield return WaitFor(() => controller.Phase == MatchPhase.ShoppingRound && controller.Round == r, 90f);
+                yield return WaitFor(() => controller.Phase == MatchPhase.Preparation && controller.Round == r, 90f);
                 yield return new WaitForSecondsRealtime(1f);
                 yield return Lobby(controller, r);
 
@@ -428,17 +428,17 @@ namespace UltimateCombatArena.Diagnostics
 
                 // After the duels the match either descends to the next round or ends.
                 yield return WaitFor(() =>
-                    controller.Phase == MatchPhase.Descent ||
-                    controller.Phase == MatchPhase.MatchOver,
+                    controller.Phase == MatchPhase.RoundResults ||
+                    controller.Phase == MatchPhase.MatchResults,
                     ShortFarmSeconds);
 
                 if (controller.IsMatchOver) break;
             }
 
-            yield return WaitFor(() => controller.Phase == MatchPhase.MatchOver, ShortFarmSeconds);
+            yield return WaitFor(() => controller.Phase == MatchPhase.MatchResults, ShortFarmSeconds);
 
             // The player must be the match winner.
-            Check(controller.Phase == MatchPhase.MatchOver && controller.IsMatchOver &&
+            Check(controller.Phase == MatchPhase.MatchResults && controller.IsMatchOver &&
                 controller.Duels.Match.Winner?.Id == _player.Id,
                 "match over, winner: " + (controller.Duels.Match.Winner?.DisplayName ?? "none"));
             // Over three rounds the player must have fought two duels and watched one.

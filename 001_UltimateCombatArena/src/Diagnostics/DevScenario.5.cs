@@ -258,9 +258,9 @@ namespace UltimateCombatArena.Diagnostics
             if (!own && _watchWinner != null)
             {
                 // One gold over the cap, sent straight to the host for duel 0, must be refused
-                // with AboveBetMaximum and leave the balance untouched.
+                // with AboveMaximum and leave the balance untouched.
                 var overLimit = c.Duels.PlaceBet(_player, 0, _watchWinner.Value, (int)limit + 1);
-                Check(overLimit == BetFailure.AboveBetMaximum
+                Check(overLimit == BetFailure.AboveMaximum
                     && c.Rewards.Ledger.GetBalance(_player.Id) == before,
                     $"a bet of {limit + 1} (one above {c.Settings.Get(UcaSettings.Betting.MaxBetPercent)}% of the gold) is refused by the host: {overLimit}");
             }
@@ -332,8 +332,97 @@ namespace UltimateCombatArena.Diagnostics
                     yield return OwnDuel(c, a.Participant == _player ? a : b, a.Participant == _player ? b : a, round);
                 else
                     yield return WatchDuel(c, a, b);
-                // Waits for the teleport phase to end before the next duel's countdown is awaited.
-                yield return WaitFor(() => c.Phase != MatchPhase.DuelTeleport, TeleportThreshold);
+                // Waits for the duel results, which send the duelists back to the hub, to end
+                // before the next duel's countdown is awaited.
+                yield return WaitFor(() => c.Phase != MatchPhase.DuelResults, TeleportThreshold);
+            }
+        }
+
+        /// <summary>
+        /// The player's own duel, entered at its countdown: the player kills his opponent once the
+        /// fight is on, so the duel is his. The settlement must name him the winner and pay the
+        /// legendary bonus Lobby expects, and back in the hub his full health must be what Lobby
+        /// stored before the duel.
+        /// </summary>
+        private IEnumerator OwnDuel(UcaMatchController c, Duelist mine, Duelist other, int round)
+        {
+            _ownDuels++;
+            var ledger = c.Rewards.Ledger;
+            // Read before the fight, so only the bonus of this duel is compared.
+            var legendaryBefore = ledger.GetTotal(_player.Id, GoldReason.BetLegendaryWin);
+            yield return WaitFor(() => c.Phase == MatchPhase.DuelActive, 10f);
+            var mineBody = mine.Body;
+            var otherBody = other.Body;
+            // Both tests catch a missing body and one Unity has already destroyed.
+            if (c.Phase != MatchPhase.DuelActive || otherBody == null || !otherBody)
+            {
+                Fail($"round {round}: own duel against {other.Participant.Core.DisplayName} did not start (phase {c.Phase})");
+                yield break;
+            }
+            // The player's body as killer and inflictor credits the kill to him, as in KillSome.
+            otherBody.healthComponent.godMode = false;
+            if (mineBody != null && mineBody)
+                otherBody.healthComponent.Suicide(mineBody.gameObject, mineBody.gameObject);
+            else
+                otherBody.healthComponent.Suicide();
+            yield return WaitFor(() => c.Phase != MatchPhase.DuelActive, ShortFarmSeconds);
+            var outcome = c.Duels.LastSettlement?.Outcome;
+            Check(outcome != null && outcome.Winner == _player.Id,
+                $"round {round}: own duel against {other.Participant.Core.DisplayName} won by the player: {outcome?.ToString() ?? "no result"}");
+            // Only the duel whose lobby placed the bet against the player expects a bonus; it is
+            // cleared after the check, so a later own duel expects none.
+            if (_legendaryExpected > 0)
+            {
+                var legendary = ledger.GetTotal(_player.Id, GoldReason.BetLegendaryWin) - legendaryBefore;
+                Check(legendary == _legendaryExpected,
+                    $"round {round}: the win against the bets paid the player a legendary {legendary} (expected {_legendaryExpected})");
+                _legendaryExpected = 0;
+            }
+            // The duel's health bonus is taken back with the duel, so one real second after the
+            // return to the hub the full health must be within 1 % of the value before it.
+            yield return new WaitForSecondsRealtime(1f);
+            var back = _player.Body;
+            var fullHealth = back != null && back ? back.healthComponent.fullHealth : -1f;
+            Check(fullHealth > 0f && Mathf.Abs(fullHealth - _hpBeforeDuel) <= _hpBeforeDuel * 0.01f,
+                $"round {round}: after the duel the player's full health is back to {fullHealth:0} (before the duel {_hpBeforeDuel:0})");
+        }
+
+        /// <summary>
+        /// A duel without the player, entered at its countdown: the pick Lobby watched wins, the
+        /// other side is killed once the fight is on. When Lobby placed the player's bet on this
+        /// pair, the win must pay the player back more than the stake took from him.
+        /// </summary>
+        private IEnumerator WatchDuel(UcaMatchController c, Duelist a, Duelist b)
+        {
+            _watchedDuels++;
+            var ledger = c.Rewards.Ledger;
+            // The watched pick wins when he fights here; otherwise side A does.
+            var pick = _watchWinner.HasValue && (a.Participant.Id == _watchWinner.Value || b.Participant.Id == _watchWinner.Value)
+                ? _watchWinner.Value : a.Participant.Id;
+            var loser = a.Participant.Id == pick ? b : a;
+            var betHere = _betOn.HasValue && _betOn.Value.Contains(a.Participant.Id) && _betOn.Value.Contains(b.Participant.Id);
+            var payoutBefore = ledger.GetTotal(_player.Id, GoldReason.BetPayout);
+            yield return WaitFor(() => c.Phase == MatchPhase.DuelActive, 10f);
+            var loserBody = loser.Body;
+            if (c.Phase != MatchPhase.DuelActive || loserBody == null || !loserBody)
+            {
+                Fail($"watched duel {a.Participant.Core.DisplayName} vs {b.Participant.Core.DisplayName} did not start (phase {c.Phase})");
+                yield break;
+            }
+            loserBody.healthComponent.godMode = false;
+            loserBody.healthComponent.Suicide();
+            yield return WaitFor(() => c.Phase != MatchPhase.DuelActive, ShortFarmSeconds);
+            var outcome = c.Duels.LastSettlement?.Outcome;
+            Check(outcome != null && outcome.Winner == pick,
+                $"watched duel {a.Participant.Core.DisplayName} vs {b.Participant.Core.DisplayName}: {outcome?.ToString() ?? "no result"}");
+            if (betHere)
+            {
+                // The balance after the stake is the base; the payout must be on top of it.
+                var payout = ledger.GetTotal(_player.Id, GoldReason.BetPayout) - payoutBefore;
+                var gold = ledger.GetBalance(_player.Id);
+                Check(outcome != null && outcome.Winner == pick && payout > 0 && gold >= _betGoldBefore + payout,
+                    $"the bet on {pick} won: +{payout} gold, gold {_betGoldBefore} -> {gold}");
+                _betOn = null;
             }
         }
 
@@ -348,7 +437,7 @@ namespace UltimateCombatArena.Diagnostics
             // Gives the return to the hub 1.5 s to settle.
             yield return new WaitForSecondsRealtime(1.5f);
             var playerBody = _player?.Body;
-            Check(c.Phase == MatchPhase.Lobby && c.Round == 1
+            Check(c.Phase == MatchPhase.Preparation && c.Round == 1
                 && playerBody != null && ArenaWorld.IsInHub(playerBody.footPosition),
                 $"after farming the player is back in the hub (phase {c.Phase}, round {c.Round}, at {(playerBody != null ? playerBody.footPosition.ToString() : "no body")})");
 
@@ -378,8 +467,8 @@ namespace UltimateCombatArena.Diagnostics
             // the lobby early.
             var remaining = ClientMatchState.Remaining - (Time.unscaledTime - ClientMatchState.ReceivedAt);
             ShopMenu.ToggleReady();
-            yield return WaitFor(() => c.Phase != MatchPhase.Lobby, 5f);
-            Check(c.Phase != MatchPhase.Lobby && remaining > 10f,
+            yield return WaitFor(() => c.Phase != MatchPhase.Preparation, 5f);
+            Check(c.Phase != MatchPhase.Preparation && remaining > 10f,
                 $"ready ended the lobby after round 1 early ({remaining:0} s were left): phase now {c.Phase}");
             // Tells the caller that the lobby routine has finished.
             state.Done = true;
@@ -401,6 +490,13 @@ namespace UltimateCombatArena.Diagnostics
             // An unknown item name gives ItemIndex.None and counts as not owned.
             return index != ItemIndex.None && inventory.GetItemCountPermanent(index) > 0;
         }
+
+        /// <summary>
+        /// The legendary entries are the equipment kinds: Owns checks them against the one
+        /// equipment slot, not the item stacks.
+        /// </summary>
+        private static bool IsLegendary(DropCategory category)
+            => category == DropCategory.Equipment || category == DropCategory.LunarEquipment;
 
         /// <summary>
         /// Gives -1 when there is no local user or event system.

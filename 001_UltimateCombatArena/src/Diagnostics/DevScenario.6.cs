@@ -344,7 +344,7 @@ namespace UltimateCombatArena.Diagnostics
 
         /// <summary>
         /// Called repeatedly during a round. The first call that sees a bot's arena finished stores
-        /// that time in finishedAt; once DebriefSeconds + 0.5 s have passed, each bot is judged
+        /// that time in finishedAt; once FarmDoneDelay + 0.5 s have passed, each bot is judged
         /// once and recorded in sentHome.
         /// </summary>
         private void CheckSentHome(UcaMatchController c, List<MatchParticipant> bots, int round,
@@ -357,20 +357,20 @@ namespace UltimateCombatArena.Diagnostics
             foreach (var pair in finishedAt)
             {
                 MatchParticipant p = pair.Key;
-                // With a debrief of 5 s, a bot seen finished at t = 100 is judged from t = 105.5
+                // With a delay of 3 s, a bot seen finished at t = 100 is judged from t = 103.5
                 // onward.
-                if (sentHome.Contains(p) || now - pair.Value < UcaModInfo.DebriefSeconds + 0.5f) continue;
+                if (sentHome.Contains(p) || now - pair.Value < UcaMatchController.FarmDoneDelay + 0.5f) continue;
                 // Leaves the loop without marking the remaining bots, so they stay unjudged for a
                 // later call.
-                if (c.Phase != MatchPhase.ArenasOpen) break;   // the match moved on; the next farm is judged then
+                if (c.Phase != MatchPhase.Farming) break;   // the match moved on; the next farm is judged then
                 sentHome.Add(p);
                 CharacterBody body = p.Body;
                 bool atHub = body != null && body && ArenaWorld.IsInHub(body.footPosition);
                 LiveEntry live = ClientLiveBoard.Find(p.Id.Value);
-                Check(c.IsDoneFarming(p) & atHub && live?.Activity == ParticipantActivity.Spectating,
+                Check(c.IsDoneFarming(p) & atHub && live?.Activity == (byte)ParticipantActivity.FarmCleared,
                     $"round {round}: {p.Core.DisplayName} cleared every wave and went back to the lobby "
-                    + $"{UcaModInfo.DebriefSeconds:0} s later "
-                    + $"(done {c.IsDoneFarming(p)}, in the hub {atHub}, live board: {(live?.Activity.ToString() ?? "none")})");
+                    + $"{UcaMatchController.FarmDoneDelay:0} s later "
+                    + $"(done {c.IsDoneFarming(p)}, in the hub {atHub}, live board: {(live != null ? ((ParticipantActivity)live.Activity).ToString() : "none")})");
             }
         }
 
@@ -384,8 +384,8 @@ namespace UltimateCombatArena.Diagnostics
             CharacterBody own = _player.Body;
             CameraRigController rig = LocalUserManager.GetFirstLocalUser()?.cameraRigController;
             // Wait until there is a farmer to watch, or the farm is over.
-            yield return WaitFor(() => DuelSpectator.FarmTargets > 0 || c.Phase != MatchPhase.ArenasOpen, 3f);
-            if (c.Phase != MatchPhase.ArenasOpen || own == null || !own || rig == null)
+            yield return WaitFor(() => DuelSpectator.FarmTargets > 0 || c.Phase != MatchPhase.Farming, 3f);
+            if (c.Phase != MatchPhase.Farming || own == null || !own || rig == null)
             {
                 Line("     farm spectating: the farm ended before the check (not checked)");
                 yield break;
@@ -403,7 +403,7 @@ namespace UltimateCombatArena.Diagnostics
             var watched = new List<string>();
             // The i-th press must make slot i + 1 active. The check is skipped for a farmer who
             // has already left farming, and the loop stops early if the farm phase ends.
-            for (int i = 0; i < targets && c.Phase == MatchPhase.ArenasOpen; i++)
+            for (int i = 0; i < targets && c.Phase == MatchPhase.Farming; i++)
             {
                 DuelSpectator.Cycle();
                 yield return new WaitForSecondsRealtime(0.5f);

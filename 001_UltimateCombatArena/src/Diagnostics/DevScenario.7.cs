@@ -359,7 +359,7 @@ namespace UltimateCombatArena.Diagnostics
             CharacterBody? body = client.Body;
             switch (match.Phase)
             {
-                case MatchPhase.Hub:
+                case MatchPhase.Preparation:
                     // ExpectPlace returns true once a verdict exists, whether it passed or failed,
                     // so the ban check and a single ready request follow even after a failed hub
                     // check.
@@ -376,13 +376,13 @@ namespace UltimateCombatArena.Diagnostics
                     // false and the check fails once TeleportThreshold seconds have passed.
                     ExpectPlace(body, $"farming round {match.Round}", $"its arena {client.Arena}", p => own != null && own.Contains(p, ArenaWorld.Template, 1.0f), TeleportThreshold, "client body (host copy)");
                     break;
-                case MatchPhase.PvpCountdown:
-                case MatchPhase.PvpFight:
+                case MatchPhase.DuelCountdown:
+                case MatchPhase.DuelActive:
                     // The kill needs a duel verdict, more than 2 s in the fight phase and no
                     // earlier kill. godMode is lifted first because the loop above sets it on
                     // every frame until _mpKilled is true.
                     if (ExpectPlace(body, "duel", "the duel arena", ArenaWorld.IsInPvp, 12f, "client body (host copy)")
-                        && match.Phase == MatchPhase.PvpFight && _mpPhaseTime > 2f && !_mpKilled && body != null && body)
+                        && match.Phase == MatchPhase.DuelActive && _mpPhaseTime > 2f && !_mpKilled && body != null && body)
                     {
                         _mpKilled = true;
                         Line("the host kills the client's body: the duel and the match end");
@@ -458,7 +458,7 @@ namespace UltimateCombatArena.Diagnostics
             int round = ClientMatchState.Round;
             switch (ClientMatchState.Phase)
             {
-                case MatchPhase.Hub:
+                case MatchPhase.Preparation:
                     // Round 0 also needs the client's one-time ban and roster checks to finish
                     // before ready is sent; later hub rounds need only the place verdict.
                     if (ExpectPlace(body, $"lobby round {round}", "the hub", ArenaWorld.IsInHub, 30f, "own body (client)")
@@ -473,8 +473,8 @@ namespace UltimateCombatArena.Diagnostics
                     // arena that contains the body.
                     ExpectPlace(body, $"farming round {round}", "a farming arena", p => ArenaWorld.FindContaining(p) != null, TeleportThreshold, "own body (client)");
                     break;
-                case MatchPhase.PvpCountdown:
-                case MatchPhase.PvpFight:
+                case MatchPhase.DuelCountdown:
+                case MatchPhase.DuelActive:
                     ExpectPlace(body, "duel", "the duel arena", ArenaWorld.IsInPvp, 12f, "own body (client)");
                     break;
             }

@@ -42,7 +42,7 @@ namespace UltimateCombatArena.Diagnostics
         private float _mpRosterOpenFor = -1f;
         private static readonly string[] BotBodies = { "MercBody", "HuntressBody", "EngiBody" };
         private static readonly string[] LongMatchAwards = { "goldCollector", "damageOverlord", "healingMachine", "eliteHunter", "arenaDominator", "monsterSlayer", "ironWall", "speedDemon", "treasureHunter", "punchingBag" };
-        private static readonly ChestType[] ShopOrder = { ChestType.Small, ChestType.Medium, ChestType.Large, ChestType.Drop, ChestType.BonusDrop };
+        private static readonly ChestType[] ShopOrder = { ChestType.Small, ChestType.Medium, ChestType.Large, ChestType.Equipment, ChestType.Lunar };
         private static readonly string[] KnownVanillaErrors = { "A connection has already been set as ready", "Failed to confine the cursor", "ActivityManager::CurrentSurvivor property unable to determine survivor", "There is already a player at that playerControllerId for this connection", "SteamworksLobbyDataGenerator.RebuildLobbyData" };
         private static readonly string[] SettingPages = { "General", "Timers", "Economy", "Waves", "Elites", "Chests", "Betting", "PvP", "Bots", "FarmingArena" };
         private static readonly string[] ExpectedPlaces = { "lobby round 0", "farming round 1", "lobby round 1", "duel" };
@@ -312,8 +312,8 @@ namespace UltimateCombatArena.Diagnostics
                 }
             }
 
-            // A frame inside a wall only counts while Engaged is set or during the Epilogue phase.
-            List<CeremonyFrame> inWall = ceremony.Where(x => x.InWall && (x.Engaged || x.Phase == MatchPhase.Epilogue)).ToList();
+            // A frame inside a wall only counts while Engaged is set or during the Celebration phase.
+            List<CeremonyFrame> inWall = ceremony.Where(x => x.InWall && (x.Engaged || x.Phase == MatchPhase.Celebration)).ToList();
             Check(cuts == 0, string.Format("no camera cuts while the dungeon is visible: {0} {1}", cuts, cuts > 0 ? "(last: " + firstCut + ")" : string.Empty));
             Check(biggestSpeed <= 12f && biggestTurn <= 90f,
                 string.Format("camera speed at most {0:0.0} m/s ({1}, limit 12), turn at most {2:0} °/s ({3}, limit 90)",

@@ -169,7 +169,7 @@ namespace UltimateCombatArena.Diagnostics
             /// </summary>
             internal bool IsHubReady()
             {
-                return (UnityEngine.Object)(c = UcaMatchController.Instance) != (UnityEngine.Object)null && c.Registry != null && c.Phase == MatchPhase.Hub;
+                return (UnityEngine.Object)(c = UcaMatchController.Instance) != (UnityEngine.Object)null && c.Registry != null && c.Phase == MatchPhase.Farming;
             }
 
             internal bool IsMatchFinished()
@@ -178,11 +178,12 @@ namespace UltimateCombatArena.Diagnostics
             }
 
             /// <summary>
-            /// True for DoNotDisturb, Finale, or any phase that compares at or above Ceremony.
+            /// True for StatisticsFinalization, CeremonyTransition, or any phase that compares at or
+            /// above CeremonyIntroduction.
             /// </summary>
             internal bool IsFinaleOrLater()
             {
-                return c.Phase == MatchPhase.DoNotDisturb || c.Phase == MatchPhase.Finale || !(c.Phase < MatchPhase.Ceremony);
+                return c.Phase == MatchPhase.StatisticsFinalization || c.Phase == MatchPhase.CeremonyTransition || !(c.Phase < MatchPhase.CeremonyIntroduction);
             }
 
             /// <summary>
@@ -215,7 +216,7 @@ namespace UltimateCombatArena.Diagnostics
 
             internal bool IsCeremony()
             {
-                return c.Phase == MatchPhase.Ceremony;
+                return c.Phase == MatchPhase.CeremonyIntroduction;
             }
 
             /// <summary>
@@ -238,27 +239,27 @@ namespace UltimateCombatArena.Diagnostics
 
             internal bool IsNotCeremony()
             {
-                return c.Phase != MatchPhase.Ceremony;
+                return c.Phase != MatchPhase.CeremonyIntroduction;
             }
 
             internal bool IsReturnRace()
             {
-                return c.Phase == MatchPhase.ReturnRace;
+                return c.Phase == MatchPhase.AwardsPresentation;
             }
 
             internal bool IsCooldown()
             {
-                return c.Phase == MatchPhase.Cooldown;
+                return c.Phase == MatchPhase.FinalRanking;
             }
 
             internal bool IsPayout()
             {
-                return c.Phase == MatchPhase.Payout;
+                return c.Phase == MatchPhase.ChampionReveal;
             }
 
             internal bool IsMuseum()
             {
-                return c.Phase == MatchPhase.Museum;
+                return c.Phase == MatchPhase.PodiumPresentation;
             }
 
             internal bool IsCleanup()
@@ -296,6 +297,10 @@ namespace UltimateCombatArena.Diagnostics
         }
         private sealed partial class FarmChecks
         {
+            public UcaMatchController c;
+
+            public int byTimer;
+
             /// <summary>
             /// A missing runner means no live monsters. Only masters that still have a body count,
             /// so dead masters that remain listed are ignored.
@@ -381,12 +386,12 @@ namespace UltimateCombatArena.Diagnostics
             public Func<Bet, bool> botBetCheck;
 
             /// <summary>
-            /// Both the phase and the round number must match, so a fight from an earlier round
-            /// doesn't pass.
+            /// Both the phase and the round number must match, so a preparation from an earlier
+            /// round doesn't pass.
             /// </summary>
             internal bool IsFightOfRound()
             {
-                return c.Phase == MatchPhase.Fight && c.Round == round;
+                return c.Phase == MatchPhase.Preparation && c.Round == round;
             }
 
             internal int Purchases(MatchParticipant b)
@@ -549,7 +554,7 @@ namespace UltimateCombatArena.Diagnostics
 
             internal bool IsHub()
             {
-                return c.Phase == MatchPhase.Hub;
+                return c.Phase == MatchPhase.Farming;
             }
 
             /// <summary>
@@ -563,7 +568,7 @@ namespace UltimateCombatArena.Diagnostics
 
             internal bool IsFight()
             {
-                return c.Phase == MatchPhase.Fight;
+                return c.Phase == MatchPhase.Preparation;
             }
 
             internal bool AllRowsShown()
@@ -599,7 +604,7 @@ namespace UltimateCombatArena.Diagnostics
 
             internal bool IsNotFight()
             {
-                return c.Phase != MatchPhase.Fight;
+                return c.Phase != MatchPhase.Preparation;
             }
 
             internal bool HasAutoPick()

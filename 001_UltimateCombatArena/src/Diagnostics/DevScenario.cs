@@ -19,6 +19,7 @@ using UltimateCombatArena.Arenas;
 using UltimateCombatArena.Bots;
 using UltimateCombatArena.Core.Arenas;
 using UltimateCombatArena.Core.Bots;
+using UltimateCombatArena.Core.Configuration;
 using UltimateCombatArena.Core.Economy;
 using UltimateCombatArena.Core.Match;
 using UltimateCombatArena.Core.Players;
@@ -56,7 +57,7 @@ namespace UltimateCombatArena.Diagnostics
         private const float SampleInterval = 0.5f;
         /// <summary>
         /// Serves as a 15-second timeout for the wait on PreGameController and for leaving
-        /// RoundOver after a duel.
+        /// DuelResults after a duel.
         /// </summary>
         private const float TeleportThreshold = 15f;
 
@@ -162,8 +163,8 @@ namespace UltimateCombatArena.Diagnostics
         {
             // The barrier plane sits at origin.x + half; with SizeX 60, half is 30, and every x
             // position below is measured against that.
-            float half = template.SizeX / 2f;
-            float wall = template.WallHeight;
+            float half = (float)template.SizeX / 2f;
+            float wall = (float)template.WallHeight;
             // The starting foot position, so the body can be returned there once all probes are
             // done.
             Vector3 back = body.footPosition;
@@ -290,9 +291,9 @@ namespace UltimateCombatArena.Diagnostics
         /// </summary>
         private System.Collections.IEnumerator BotRoutine(ShopCheck state)
         {
-            // Waits up to 90 s for the match length to reach LongMatchRounds (8); the null checks
+            // Waits up to 90 s for the match's round limit to read LongMatchRounds (8); the null checks
             // below catch a match that never got going.
-            yield return WaitFor(() => Difficulty.MatchLength == LongMatchRounds, 90f);
+            yield return WaitFor(() => UcaMatchController.Instance?.Settings.Get(UcaSettings.General.MaxRounds) == LongMatchRounds, 90f);
             UcaMatchController controller = UcaMatchController.Instance;
             // Any missing piece fails the scenario and sets Done, so whoever waits on the shared
             // state stops waiting.
@@ -335,8 +336,8 @@ namespace UltimateCombatArena.Diagnostics
             yield return new WaitForSecondsRealtime(1.5f);
             // One press after 1.5 s; the bots are expected to be ready already.
             ShopMenu.ToggleReady();
-            yield return WaitFor(() => controller.Phase != MatchPhase.OpeningLobby, 5f);
-            Check(controller.Phase != MatchPhase.OpeningLobby,
+            yield return WaitFor(() => controller.Phase != MatchPhase.Preparation, 5f);
+            Check(controller.Phase != MatchPhase.Preparation,
                 $"the player's ready ended the opening lobby (bots do not block it): phase {controller.Phase}");
 
             // Round by round: farming, the lobby, then the duel.
@@ -367,9 +368,9 @@ namespace UltimateCombatArena.Diagnostics
                 if (controller.IsMatchOver)
                 {
                     // The match was decided on the farm: no lobby wait.
-                    yield return WaitFor(() => controller.Phase == MatchPhase.MatchOver
-                            || controller.Phase == MatchPhase.ResultsReady, 5f);
-                    Check(controller.Phase == MatchPhase.MatchOver || controller.Phase == MatchPhase.ResultsReady,
+                    yield return WaitFor(() => controller.Phase == MatchPhase.MatchEnding
+                            || controller.Phase == MatchPhase.MatchResults, 5f);
+                    Check(controller.Phase == MatchPhase.MatchEnding || controller.Phase == MatchPhase.MatchResults,
                         $"round {r}: the match was decided on the farm — no lobby wait, phase {controller.Phase}");
                     break;
                 }
@@ -387,8 +388,8 @@ namespace UltimateCombatArena.Diagnostics
                 yield return BotDuel(controller, r);
                 // Waits up to ShortFarmSeconds for the match to end; if it goes on, the loop moves
                 // to the next round's farming wait.
-                yield return WaitFor(() => controller.Phase == MatchPhase.MatchOver
-                    || controller.Phase == MatchPhase.ResultsReady, ShortFarmSeconds);
+                yield return WaitFor(() => controller.Phase == MatchPhase.MatchEnding
+                    || controller.Phase == MatchPhase.MatchResults, ShortFarmSeconds);
                 if (controller.IsMatchOver)
                 {
                     break;
@@ -401,7 +402,7 @@ namespace UltimateCombatArena.Diagnostics
             }
 
             // A failed round still reaches these final checks after the break.
-            yield return WaitFor(() => controller.Phase == MatchPhase.ResultsReady, ShortFarmSeconds);
+            yield return WaitFor(() => controller.Phase == MatchPhase.MatchResults, ShortFarmSeconds);
             Check(controller.IsMatchOver && controller.Duels.Match.Winner != null,
                 $"match over, winner: {controller.Duels.Match.Winner?.DisplayName ?? "none"} after {lastRound} rounds");
             Line("bot diagnostics at the end of the match (uca_bots):");
@@ -441,7 +442,7 @@ namespace UltimateCombatArena.Diagnostics
                 {
                     seen.Add(c.Phase);
                 }
-                return c.Phase == MatchPhase.DuelCountdown || c.Phase == MatchPhase.DuelFight;
+                return c.Phase == MatchPhase.DuelCountdown || c.Phase == MatchPhase.DuelActive;
             }, 30f);
             // Null duelists mean no duel started within the 30 s.
             Duelist a = c.Duels.A, b = c.Duels.B;
@@ -467,7 +468,7 @@ namespace UltimateCombatArena.Diagnostics
             Line($"     round {round} duel: {a.Participant.Core.DisplayName} vs {b.Participant.Core.DisplayName}" +
                 (playerFights ? " (the player stays passive)" : string.Empty));
             // Waits up to 10 s for the countdown to turn into the fight.
-            yield return WaitFor(() => c.Phase == MatchPhase.DuelFight, 10f);
+            yield return WaitFor(() => c.Phase == MatchPhase.DuelActive, 10f);
 
             // Six seconds of observation with nothing pressed; a player who does not fight spectates the duel.
             if (!playerFights)
@@ -482,10 +483,10 @@ namespace UltimateCombatArena.Diagnostics
             float activeEnd = -1f;
             float watchUntil = activeStart + 6f;
             // Polls every frame in real time for 6 s, recording the first moment the phase leaves
-            // DuelFight.
+            // DuelActive.
             while (Time.realtimeSinceStartup < watchUntil)
             {
-                if (activeEnd < 0f && c.Phase != MatchPhase.DuelFight)
+                if (activeEnd < 0f && c.Phase != MatchPhase.DuelActive)
                 {
                     activeEnd = Time.realtimeSinceStartup;
                 }
@@ -497,7 +498,7 @@ namespace UltimateCombatArena.Diagnostics
                 yield return Capture(round == 1 ? "17-bot-duel" : "18-bot-duel");
             }
             // Waits up to 60 s for the fight to finish.
-            yield return WaitFor(() => c.Phase != MatchPhase.DuelFight, 60f);
+            yield return WaitFor(() => c.Phase != MatchPhase.DuelActive, 60f);
             // A fight that ended inside the window is measured to that moment, for example 2.5 s;
             // a longer fight is measured up to now, after the 60 s wait.
             float activeSeconds = (activeEnd < 0f ? Time.realtimeSinceStartup : activeEnd) - activeStart;
@@ -552,8 +553,8 @@ namespace UltimateCombatArena.Diagnostics
                 Check(Run.instance && !Run.instance.isGameOverServer && !GameOverController.instance,
                     "the player lost its duel to a bot: no vanilla game over, the match goes on");
             }
-            // Waits up to 15 s for the round-over phase to end before the caller goes on.
-            yield return WaitFor(() => c.Phase != MatchPhase.RoundOver, TeleportThreshold);
+            // Waits up to 15 s for the duel-results phase to end before the caller goes on.
+            yield return WaitFor(() => c.Phase != MatchPhase.DuelResults, TeleportThreshold);
         }
 
         /// <summary>

@@ -8,5 +8,7 @@ namespace UltimateCombatArena.Core.Arenas;
 public enum PvpArenaKind
 {
     /// <summary>A flat floor of medium size; the settings default.</summary>
-    MediumFlat
+    MediumFlat,
+    /// <summary>A large flat floor; the next kind after MediumFlat in the match builder.</summary>
+    LargeFlat
 }

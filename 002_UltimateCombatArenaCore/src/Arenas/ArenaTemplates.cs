@@ -38,12 +38,11 @@ public static class ArenaTemplates
 
     /// <summary>
     /// The duel arena: flat, 4 m walls, start mark 0 in the west and 1 in the east, each a quarter
-    /// of the width from the centre. MediumFlat, the only kind named so far, is 100 m wide, and
-    /// any other value gets the same size.
+    /// of the width from the centre. MediumFlat is 100 m wide, LargeFlat 150 m.
     /// </summary>
     public static ArenaTemplate PvpFlat(PvpArenaKind kind)
     {
-        const double size = 100;
+        double size = kind == PvpArenaKind.LargeFlat ? 150 : 100;
         var starts = new[] { new Vec3(-size / 4, 0, 0), new Vec3(size / 4, 0, 0) };
         return Build("pvp." + kind.ToString().ToLowerInvariant(), size, 4, Array.Empty<ArenaObstacle>(), starts);
     }

@@ -14,7 +14,11 @@ public enum DropCategory
     Red,
     LunarItem,
     Equipment,
-    LunarEquipment
+    LunarEquipment,
+    /// <summary>No chest rolls it; the plug-in's dev self-test names it (IsArtifactOrScrap).</summary>
+    ExclusiveArtifact,
+    /// <summary>No chest rolls it; the plug-in's dev self-test names it (IsArtifactOrScrap).</summary>
+    Scrap
 }
 
 /// <summary>

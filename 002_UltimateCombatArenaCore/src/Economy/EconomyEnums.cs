@@ -31,5 +31,7 @@ public enum GoldReason
     /// <summary>Gold the game gave a body through an item's effect, taken into the ledger.</summary>
     ItemEffect,
     /// <summary>A debit that brings the ledger down to gold a body lost outside the mode.</summary>
-    Corrected
+    Corrected,
+    /// <summary>Gold the plug-in's dev self-test credits so its checks can buy and bet.</summary>
+    DevBonus
 }

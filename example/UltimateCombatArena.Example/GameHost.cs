@@ -1,0 +1,173 @@
+/*
+ * Does the loader's and the game's part of starting the plug-in, on the stand-ins: sets the
+ * loader's paths, puts a little of the game's content into its catalogs, creates the plug-in's
+ * object and plug-in component as the loader does, adds the game application, raises the load
+ * event and runs frames. Console lines then go through the game's console, with frames between.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace UltimateCombatArena.Example
+{
+    /// <summary>The loader and the game around one plug-in.</summary>
+    public static class GameHost
+    {
+        /// <summary>Frames run after the load event and after each console line.</summary>
+        private const int FramesPerStep = 30;
+        private const float FrameSeconds = 1f / 30f;
+
+        /// <summary>The content registered at start: a few items of each tier, by name.</summary>
+        private static readonly (ItemTier Tier, string[] Names)[] Items =
+        {
+            (ItemTier.Tier1, new[] { "Syringe", "Hoof", "SharpStone", "IronBand" }),
+            (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade" }),
+            (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart" }),
+            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone" }),
+            (ItemTier.Boss, new[] { "TitanShard" }),
+        };
+
+        /// <summary>Hidden items the game keeps for its own rules.</summary>
+        private static readonly string[] HiddenItems = { "BoostDamage", "BoostHp", "CutHp", "LevelBonus" };
+
+        private static readonly (string Name, bool Lunar)[] Equipment =
+        {
+            ("Fruit", false), ("BlastCharge", false), ("Jetpack", false), ("CursedLens", true),
+        };
+
+        private static readonly string[] Survivors = { "Ranger", "Brawler", "Engineer" };
+
+        private static readonly string[] Elites = { "Blazing", "Frozen" };
+
+        private static readonly string[] Scenes = { "title", "lobby", "testscene", "golemplains" };
+
+        /// <summary>
+        /// Sets the loader's folders under <paramref name="folder"/>, registers the content, loads
+        /// every plug-in in the plug-in's assembly and raises the game's load event.
+        /// </summary>
+        public static void Start(string folder)
+        {
+            Paths.BepInExRootPath = Path.GetFullPath(folder);
+            Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
+            Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+
+            // The loader: one object holds every plug-in found in the assembly.
+            var loaded = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(loaded);
+            foreach (Type type in Assembly.Load(new AssemblyName("UltimateCombatArena")).GetTypes()
+                         .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
+            {
+                loaded.AddComponent(type);
+            }
+
+            // The game: its application, its content, then the load event.
+            new GameObject("Application").AddComponent<RoR2Application>();
+            RegisterContent();
+            RoR2Application.onLoad?.Invoke();
+            RunFrames(FramesPerStep);
+        }
+
+        /// <summary>Runs one typed console line, then frames; false once the game has quit.</summary>
+        public static bool Submit(string line)
+        {
+            RoR2.Console.instance.SubmitCmd(null, line);
+            RunFrames(FramesPerStep);
+            return !Engine.QuitRequested;
+        }
+
+        public static void RunFrames(int count)
+        {
+            for (int i = 0; i < count && !Engine.QuitRequested; i++)
+            {
+                Engine.Step(FrameSeconds);
+            }
+        }
+
+        private static void RegisterContent()
+        {
+            // Prefabs sit under an inactive holder so they stay asleep while their copies wake.
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(prefabs);
+
+            ItemTierCatalog.SetEntries(Items.Select(t => Def<ItemTierDef>(t.Tier + "Def", d => d.tier = t.Tier)).ToArray());
+            var items = Items.SelectMany(t => t.Names.Select(n => Def<ItemDef>(n, d =>
+                {
+                    d.tier = t.Tier;
+                    d.nameToken = "ITEM_" + n.ToUpperInvariant() + "_NAME";
+                })))
+                .Concat(HiddenItems.Select(n => Def<ItemDef>(n, d => d.hidden = true)))
+                .ToArray();
+            ItemCatalog.SetEntries(items);
+            var equipment = Equipment.Select(e => Def<EquipmentDef>(e.Name, d =>
+            {
+                d.isLunar = e.Lunar;
+                d.nameToken = "EQUIPMENT_" + e.Name.ToUpperInvariant() + "_NAME";
+            })).ToArray();
+            EquipmentCatalog.SetEntries(equipment);
+
+            var elites = Elites.Select(n => Def<EliteDef>(n, d => d.eliteEquipmentDef =
+                Def<EquipmentDef>("Affix" + n, a => a.canDrop = false))).ToArray();
+            EliteCatalog.SetEntries(elites);
+            CombatDirector.SetEliteTiers(new CombatDirector.EliteTierDef { costMultiplier = 6f, eliteTypes = elites });
+
+            var bodies = Survivors.Select(n => Prefab(prefabs, n + "Body", o =>
+            {
+                o.AddComponent<CharacterBody>().baseNameToken = n.ToUpperInvariant() + "_BODY_NAME";
+                foreach (string slot in new[] { "Primary", "Secondary", "Utility", "Special" })
+                {
+                    o.AddComponent<GenericSkill>().skillName = slot;
+                }
+            })).ToArray();
+            BodyCatalog.SetEntries(bodies);
+            SurvivorCatalog.SetEntries(Survivors.Select((n, i) => Def<SurvivorDef>(n, d =>
+            {
+                d.bodyPrefab = bodies[i];
+                d.displayNameToken = n.ToUpperInvariant() + "_BODY_NAME";
+            })).ToArray());
+            MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master",
+                o => o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body"))).ToArray());
+
+            SceneCatalog.SetEntries(Scenes.Select(n => Def<SceneDef>(n, d => { })).ToArray());
+            var classic = Prefab(prefabs, "ClassicRun", o => o.AddComponent<NetworkIdentity>());
+            GameModeCatalog.SetEntries(classic.AddComponent<Run>());
+            ContentManager.SetEntries(new ReadOnlyContentPack("RoR2.BaseContent", items, equipment));
+
+            RoR2Content.Items.BoostDamage = Find(items, "BoostDamage");
+            RoR2Content.Items.BoostHp = Find(items, "BoostHp");
+            RoR2Content.Items.CutHp = Find(items, "CutHp");
+            RoR2Content.Items.LevelBonus = Find(items, "LevelBonus");
+            RoR2Content.Items.Hoof = Find(items, "Hoof");
+            RoR2Content.Items.Syringe = Find(items, "Syringe");
+            RoR2Content.Equipment.Fruit = equipment[0];
+            RoR2Content.Buffs.HiddenInvincibility = Def<BuffDef>("HiddenInvincibility", d => { });
+            RoR2Content.GameEndings.StandardLoss = Def<GameEndingDef>("StandardLoss", d => { });
+        }
+
+        private static T Def<T>(string name, Action<T> fill) where T : ScriptableObject
+        {
+            T def = ScriptableObject.CreateInstance<T>();
+            def.name = name;
+            fill(def);
+            return def;
+        }
+
+        private static GameObject Prefab(GameObject holder, string name, Action<GameObject> fill)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            fill(prefab);
+            return prefab;
+        }
+
+        private static ItemDef Find(ItemDef[] items, string name) => items.First(i => i.name == name);
+    }
+}
