@@ -49,8 +49,9 @@ namespace UltimateCombatArena.Diagnostics
             // Rejects the call when no chest type is given, before any parsing happens.
             args.CheckArgumentCount(1);
             // Parsing ignores case, so "Large" and "large" both map to the enum. Enum.TryParse
-            // also accepts a numeric string.
-            if (!Enum.TryParse(args.GetArgString(0), true, out ChestType type))
+            // also accepts a numeric string, even one that names no chest type, so "7" is
+            // refused by the IsDefined check.
+            if (!Enum.TryParse(args.GetArgString(0), true, out ChestType type) || !Enum.IsDefined(typeof(ChestType), type))
             {
                 Debug.LogWarning("Unknown chest type. Use small, medium, large, equipment or lunar.");
                 return;

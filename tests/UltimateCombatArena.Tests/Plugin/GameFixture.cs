@@ -1,0 +1,95 @@
+/*
+ * The game started once for the in-process plug-in tests: the example's GameHost does the
+ * loader's and the game's part on the stand-ins in a temp folder, as the program does. The
+ * stand-ins keep global state, so the load runs once per test run and every in-process test sits
+ * in the "Game" collection. Scenarios that need another config at start run the built example as
+ * a child process instead (RunExample).
+ */
+using System.Diagnostics;
+using UltimateCombatArena.Example;
+using Xunit;
+
+namespace UltimateCombatArena.Tests.Plugin;
+
+public sealed class GameFixture : IDisposable
+{
+    public const string ConfigName = "com.pelnorio.UltimateCombatArena.cfg";
+
+    public GameFixture()
+    {
+        Folder = NewFolder();
+        LoadLog = Capture(() => GameHost.Start(Folder));
+    }
+
+    public string Folder { get; }
+
+    /// <summary>Everything the load printed: the loader's log lines and the engine's.</summary>
+    public string LoadLog { get; }
+
+    /// <summary>Runs one console line as the program does and returns what it printed.</summary>
+    public string Submit(string line) => Capture(() => GameHost.Submit(line));
+
+    /// <summary>What the action printed; the stand-ins' logs write to the console.</summary>
+    public static string Capture(Action action)
+    {
+        TextWriter previous = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(writer);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(previous);
+        }
+        return writer.ToString();
+    }
+
+    /// <summary>
+    /// Runs the built example in a fresh folder whose config file holds <paramref name="config"/>,
+    /// hands its output and the folder to <paramref name="check"/>, then removes the folder.
+    /// </summary>
+    public static void RunExample(string config, Action<string, string> check, params string[] lines)
+    {
+        string folder = NewFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "config"));
+        File.WriteAllText(Path.Combine(folder, "config", ConfigName), config);
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UltimateCombatArena.Example.dll"));
+        start.ArgumentList.Add(folder);
+        foreach (string line in lines)
+        {
+            start.ArgumentList.Add(line);
+        }
+        using Process process = Process.Start(start)!;
+        process.StandardInput.Close();
+        Task<string> error = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        Assert.True(process.WaitForExit(60_000), "the example did not end");
+        Assert.True(process.ExitCode == 0, "exit " + process.ExitCode + ": " + error.Result);
+        try
+        {
+            check(output + error.Result, folder);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(Folder, true);
+
+    private static string NewFolder() => Path.Combine(Path.GetTempPath(), "uca-test-" + Guid.NewGuid().ToString("N"));
+}
+
+[CollectionDefinition("Game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture>
+{
+}
