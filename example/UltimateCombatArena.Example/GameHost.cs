@@ -10,9 +10,15 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using RoR2;
+using RoR2.CharacterAI;
 using RoR2.ContentManagement;
+using RoR2.Navigation;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.AddressableAssets.ResourceLocators;
 using UnityEngine.Networking;
+using UnityEngine.ResourceManagement.ResourceLocations;
+using UnityEngine.SceneManagement;
 
 namespace UltimateCombatArena.Example
 {
@@ -43,6 +49,16 @@ namespace UltimateCombatArena.Example
 
         private static readonly string[] Survivors = { "Ranger", "Brawler", "Engineer" };
 
+        /// <summary>The monsters the game's content holds: spawn card path, body name, cost, health, flying.</summary>
+        private static readonly (string Path, string Name, int Cost, float Health, bool Flying)[] Monsters =
+        {
+            ("RoR2/Base/Characters/BeetleGroup/Beetle/cscBeetle.asset", "Beetle", 10, 80f, false),
+            ("RoR2/Base/Characters/Lemurian/cscLemurian.asset", "Lemurian", 11, 80f, false),
+            ("RoR2/Base/Characters/Wisp/cscLesserWisp.asset", "Wisp", 10, 35f, true),
+            ("RoR2/Base/Characters/Golem/cscGolem.asset", "Golem", 40, 480f, false),
+            ("RoR2/Base/Characters/BeetleGroup/BeetleQueen/cscBeetleQueen.asset", "BeetleQueen", 600, 2100f, false),
+        };
+
         private static readonly string[] Elites = { "Blazing", "Frozen" };
 
         private static readonly string[] Scenes = { "title", "lobby", "testscene", "golemplains" };
@@ -72,6 +88,7 @@ namespace UltimateCombatArena.Example
             new GameObject("Application").AddComponent<RoR2Application>();
             RegisterContent();
             RoR2Application.onLoad?.Invoke();
+            SceneManager.LoadScene("title");
             RunFrames(FramesPerStep);
         }
 
@@ -119,15 +136,9 @@ namespace UltimateCombatArena.Example
             EliteCatalog.SetEntries(elites);
             CombatDirector.SetEliteTiers(new CombatDirector.EliteTierDef { costMultiplier = 6f, eliteTypes = elites });
 
-            var bodies = Survivors.Select(n => Prefab(prefabs, n + "Body", o =>
-            {
-                o.AddComponent<CharacterBody>().baseNameToken = n.ToUpperInvariant() + "_BODY_NAME";
-                foreach (string slot in new[] { "Primary", "Secondary", "Utility", "Special" })
-                {
-                    o.AddComponent<GenericSkill>().skillName = slot;
-                }
-            })).ToArray();
-            BodyCatalog.SetEntries(bodies);
+            var bodies = Survivors.Select(n => Body(prefabs, n, 110f, false)).ToArray();
+            var monsters = Monsters.Select(m => (m.Path, m.Cost, m.Flying, Body: Body(prefabs, m.Name, m.Health, m.Flying))).ToArray();
+            BodyCatalog.SetEntries(bodies.Concat(monsters.Select(m => m.Body)).ToArray());
             SurvivorCatalog.SetEntries(Survivors.Select((n, i) => Def<SurvivorDef>(n, d =>
             {
                 d.bodyPrefab = bodies[i];
@@ -135,6 +146,27 @@ namespace UltimateCombatArena.Example
             })).ToArray());
             MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master",
                 o => o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body"))).ToArray());
+
+            // The game's addressable content: the monsters' spawn cards and the training dummy's body.
+            var assets = new ResourceLocationMap();
+            foreach (var monster in monsters)
+            {
+                GameObject master = Prefab(prefabs, monster.Body.name.Replace("Body", "Master"), o =>
+                {
+                    o.AddComponent<NetworkIdentity>();
+                    o.AddComponent<CharacterMaster>().bodyPrefab = monster.Body;
+                    o.AddComponent<Inventory>();
+                    o.AddComponent<BaseAI>();
+                });
+                Asset(assets, monster.Path, Def<CharacterSpawnCard>(Path.GetFileNameWithoutExtension(monster.Path), c =>
+                {
+                    c.prefab = master;
+                    c.directorCreditCost = monster.Cost;
+                    c.nodeGraphType = monster.Flying ? MapNodeGroup.GraphType.Air : MapNodeGroup.GraphType.Ground;
+                }));
+            }
+            Asset(assets, "RoR2/Base/Characters/Golem/GolemBody.prefab", monsters.First(m => m.Body.name == "GolemBody").Body);
+            Addressables.AddResourceLocator(assets);
 
             SceneCatalog.SetEntries(Scenes.Select(n => Def<SceneDef>(n, d => { })).ToArray());
             var classic = Prefab(prefabs, "ClassicRun", o => o.AddComponent<NetworkIdentity>());
@@ -167,6 +199,35 @@ namespace UltimateCombatArena.Example
             fill(prefab);
             return prefab;
         }
+
+        /// <summary>A body prefab with the components a character has.</summary>
+        private static GameObject Body(GameObject holder, string name, float health, bool flying) =>
+            Prefab(holder, name + "Body", o =>
+            {
+                o.AddComponent<NetworkIdentity>();
+                CharacterBody body = o.AddComponent<CharacterBody>();
+                body.baseNameToken = name.ToUpperInvariant() + "_BODY_NAME";
+                body.baseMaxHealth = health;
+                o.AddComponent<HealthComponent>();
+                o.AddComponent<TeamComponent>();
+                o.AddComponent<InputBankTest>();
+                if (!flying)
+                {
+                    o.AddComponent<CharacterMotor>();
+                }
+                SkillLocator skills = o.AddComponent<SkillLocator>();
+                GenericSkill[] slots = new[] { "Primary", "Secondary", "Utility", "Special" }.Select(slot =>
+                {
+                    GenericSkill skill = o.AddComponent<GenericSkill>();
+                    skill.skillName = slot;
+                    return skill;
+                }).ToArray();
+                (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);
+            });
+
+        /// <summary>Puts an asset at its path in the addressable content.</summary>
+        private static void Asset(ResourceLocationMap map, string path, UnityEngine.Object asset) =>
+            map.Locations[path] = new IResourceLocation[] { new ResourceLocationBase(path, path, "", asset.GetType()) { Data = asset } };
 
         private static ItemDef Find(ItemDef[] items, string name) => items.First(i => i.name == name);
     }

@@ -642,13 +642,18 @@ namespace RoR2
     {
     }
 
-    /// <summary>Movement state of a walking body; nothing is simulated.</summary>
+    /// <summary>Movement of a walking body: each fixed step moves it by its velocity (no gravity or contact).</summary>
     public class CharacterMotor : BaseCharacterController
     {
         public float mass = 100f;
         public Vector3 velocity;
 
         public bool isGrounded => true;
+
+        private void FixedUpdate()
+        {
+            transform.position += velocity * Time.fixedDeltaTime;
+        }
     }
 
     /// <summary>Where a body's model sits and its scale.</summary>

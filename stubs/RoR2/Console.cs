@@ -11,7 +11,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using RoR2.Networking;
 using UnityEngine;
+using UnityEngine.Networking;
 
 [assembly: HG.Reflection.SearchableAttribute.OptIn]
 
@@ -316,6 +318,11 @@ namespace RoR2
             {
                 throw new ConCommandException("A lobby or run is already open.");
             }
+            // The server starts, the host's own client connects and starts, its player is seated.
+            NetworkServer.Listen(7777);
+            NetworkClient client = ClientScene.ConnectLocalServer();
+            NetworkManagerSystem.StartClient(client);
+            LocalUserManager.AddUser(NetworkUser.Create(NetworkServer.connections[client.connection.connectionId]));
             PreGameController.Open();
         }
 

@@ -2,12 +2,14 @@
  * Stand-in for the game, holding only what the plug-in calls.
  * The life of a game: the application (its load signal), the lobby, the run with its stopwatch
  * and game over, the stage, and the players (network users, their masters, local users).
- * A run is started from the lobby by copying the chosen game mode prefab; it gives every network
- * user a master, opens a stage and spawns the players' bodies there.
+ * A run is started from the lobby by copying the chosen game mode prefab; it loads the first scene
+ * of its starting group, gives every network user a master, opens a stage and spawns the players'
+ * bodies there. When a hosted run ends, the lobby comes back.
  */
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using RoR2.ExpansionManagement;
 using RoR2.Navigation;
@@ -15,6 +17,7 @@ using RoR2.Networking;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 
 namespace RoR2
 {
@@ -87,9 +90,10 @@ namespace RoR2
 
         public GameModeIndex gameModeIndex { get; set; } = GameModeIndex.Invalid;
 
-        /// <summary>Opens a lobby on a new object.</summary>
+        /// <summary>Loads the lobby scene and opens a lobby on a new object.</summary>
         internal static PreGameController Open()
         {
+            SceneManager.LoadScene("lobby");
             GameObject lobby = new GameObject("PreGameController");
             lobby.AddComponent<NetworkIdentity>();
             return lobby.AddComponent<PreGameController>();
@@ -174,6 +178,11 @@ namespace RoR2
 
         private void Start()
         {
+            // The run begins on the first scene of its starting group.
+            if (startingSceneGroup && startingSceneGroup.sceneEntries.Length > 0)
+            {
+                SceneManager.LoadScene(startingSceneGroup.sceneEntries[0].sceneDef.name);
+            }
             world = new GameObject("RunWorld");
             world.AddComponent<TeamManager>();
             foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
@@ -182,7 +191,10 @@ namespace RoR2
                 CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
                 masterObject.AddComponent<Inventory>();
                 masterObject.AddComponent<PlayerCharacterMasterController>().networkUser = user;
-                master.bodyPrefab = BodyCatalog.GetBodyPrefab(user.bodyIndexPreference);
+                // A user who picked no survivor plays the first one.
+                master.bodyPrefab = user.bodyIndexPreference != BodyIndex.None
+                    ? BodyCatalog.GetBodyPrefab(user.bodyIndexPreference)
+                    : SurvivorCatalog.orderedSurvivorDefs.First().bodyPrefab;
                 master.teamIndex = TeamIndex.Player;
                 master.destroyOnBodyDeath = false;
                 master.preventGameOver = false;
@@ -220,6 +232,11 @@ namespace RoR2
             if (GameOverController.instance)
             {
                 Destroy(GameOverController.instance.gameObject);
+            }
+            // While hosting, the lobby comes back.
+            if (NetworkServer.active && !Engine.QuitRequested)
+            {
+                PreGameController.Open();
             }
         }
 
@@ -381,6 +398,17 @@ namespace RoR2
         {
             instancesList.Remove(this);
             localPlayers.Remove(this);
+        }
+
+        /// <summary>A player's network user on the server, linked to the player's client connection.</summary>
+        internal static NetworkUser Create(NetworkConnection connectionToClient)
+        {
+            GameObject userObject = new GameObject("NetworkUser");
+            DontDestroyOnLoad(userObject);
+            userObject.AddComponent<NetworkIdentity>();
+            NetworkUser user = userObject.AddComponent<NetworkUser>();
+            NetworkServer.AddPlayerForConnection(connectionToClient, userObject, 0);
+            return user;
         }
 
         public void CallCmdSetBodyPreference(BodyIndex newBodyIndexPreference)

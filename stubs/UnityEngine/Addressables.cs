@@ -1,9 +1,9 @@
 /*
- * Stand-in for the engine's Addressables package, holding only what the plug-in calls. There is no
- * content: LoadAssetAsync gives a handle that has already completed with a blank placeholder of
- * the asked type named after the key (missing art is a blank placeholder), and Completed is raised
- * as soon as a handler subscribes. The resource locators are the ones the host adds
- * (AddResourceLocator).
+ * Stand-in for the engine's Addressables package, holding only what the plug-in calls. The
+ * resource locators are the ones the host adds (AddResourceLocator); LoadAssetAsync gives a handle
+ * that has already completed with the asset a location of the key carries (ResourceLocationBase
+ * .Data, the game's content), or else with a blank placeholder of the asked type named after the
+ * key (missing art is a blank placeholder). Completed is raised as soon as a handler subscribes.
  */
 using System;
 using System.Collections;
@@ -80,6 +80,22 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 
         string PrimaryKey { get; }
     }
+
+    /// <summary>A location the host adds; Data holds the asset the game's content puts there.</summary>
+    public class ResourceLocationBase : IResourceLocation
+    {
+        public ResourceLocationBase(string name, string id, string providerId, Type t)
+        {
+            PrimaryKey = name;
+            InternalId = id;
+        }
+
+        public string InternalId { get; }
+
+        public string PrimaryKey { get; }
+
+        public object? Data { get; set; }
+    }
 }
 
 namespace UnityEngine.AddressableAssets.ResourceLocators
@@ -123,9 +139,25 @@ namespace UnityEngine.AddressableAssets
 
         public static void AddResourceLocator(IResourceLocator locator) => locators.Add(locator);
 
-        /// <summary>A completed handle holding a blank placeholder of type TObject named after the key.</summary>
+        /// <summary>
+        /// A completed handle holding the asset a location of the key carries, or else a blank
+        /// placeholder of type TObject named after the key.
+        /// </summary>
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
+            foreach (var locator in locators)
+            {
+                if (key != null && locator.Locate(key, typeof(TObject), out var locations))
+                {
+                    foreach (var location in locations)
+                    {
+                        if (location is ResourceLocationBase { Data: TObject asset })
+                        {
+                            return new AsyncOperationHandle<TObject>(asset, AsyncOperationStatus.Succeeded);
+                        }
+                    }
+                }
+            }
             var name = key?.ToString() ?? "";
             var placeholder = Placeholder(typeof(TObject), name);
             return placeholder is TObject result

@@ -358,6 +358,16 @@ namespace UnityEngine.Networking
             ClientScene.spawned[identity.netIdValue] = obj;
         }
 
+        /// <summary>Makes the object the player of a client connection and spawns it.</summary>
+        public static bool AddPlayerForConnection(NetworkConnection conn, GameObject player, short playerControllerId)
+        {
+            var identity = player.GetComponent<NetworkIdentity>();
+            identity.connectionToClient = conn;
+            identity.isLocalPlayer = ClientScene.readyConnection != null && conn.connectionId == ClientScene.readyConnection.connectionId;
+            Spawn(player);
+            return true;
+        }
+
         public static void Destroy(GameObject obj)
         {
             var identity = obj ? obj.GetComponent<NetworkIdentity>() : null;
