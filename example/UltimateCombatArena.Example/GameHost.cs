@@ -47,7 +47,14 @@ namespace UltimateCombatArena.Example
             ("Fruit", false), ("BlastCharge", false), ("Jetpack", false), ("CursedLens", true),
         };
 
-        private static readonly string[] Survivors = { "Ranger", "Brawler", "Engineer" };
+        private static readonly string[] Survivors = { "Huntress", "Merc", "Engi", "Commando" };
+
+        /// <summary>The minions the game's skills summon, by their master's address.</summary>
+        private static readonly (string Path, string Name)[] Turrets =
+        {
+            ("RoR2/Base/Characters/Engi/EngiTurret/EngiTurretMaster.prefab", "EngiTurret"),
+            ("RoR2/Base/Characters/Engi/EngiTurret/EngiWalkerTurretMaster.prefab", "EngiWalkerTurret"),
+        };
 
         /// <summary>The monsters the game's content holds: spawn card path, body name, cost, health, flying.</summary>
         private static readonly (string Path, string Name, int Cost, float Health, bool Flying)[] Monsters =
@@ -138,26 +145,21 @@ namespace UltimateCombatArena.Example
 
             var bodies = Survivors.Select(n => Body(prefabs, n, 110f, false)).ToArray();
             var monsters = Monsters.Select(m => (m.Path, m.Cost, m.Flying, Body: Body(prefabs, m.Name, m.Health, m.Flying))).ToArray();
-            BodyCatalog.SetEntries(bodies.Concat(monsters.Select(m => m.Body)).ToArray());
+            var turrets = Turrets.Select(t => (t.Path, Body: Body(prefabs, t.Name, 200f, false))).ToArray();
+            BodyCatalog.SetEntries(bodies.Concat(monsters.Select(m => m.Body)).Concat(turrets.Select(t => t.Body)).ToArray());
             SurvivorCatalog.SetEntries(Survivors.Select((n, i) => Def<SurvivorDef>(n, d =>
             {
                 d.bodyPrefab = bodies[i];
                 d.displayNameToken = n.ToUpperInvariant() + "_BODY_NAME";
             })).ToArray());
-            MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master",
-                o => o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body"))).ToArray());
+            var aiMasters = bodies.Select(b => AiMaster(prefabs, b)).ToArray();
+            MasterCatalog.SetEntries(aiMasters);
 
             // The game's addressable content: the monsters' spawn cards and the training dummy's body.
             var assets = new ResourceLocationMap();
             foreach (var monster in monsters)
             {
-                GameObject master = Prefab(prefabs, monster.Body.name.Replace("Body", "Master"), o =>
-                {
-                    o.AddComponent<NetworkIdentity>();
-                    o.AddComponent<CharacterMaster>().bodyPrefab = monster.Body;
-                    o.AddComponent<Inventory>();
-                    o.AddComponent<BaseAI>();
-                });
+                GameObject master = AiMaster(prefabs, monster.Body);
                 Asset(assets, monster.Path, Def<CharacterSpawnCard>(Path.GetFileNameWithoutExtension(monster.Path), c =>
                 {
                     c.prefab = master;
@@ -166,6 +168,11 @@ namespace UltimateCombatArena.Example
                 }));
             }
             Asset(assets, "RoR2/Base/Characters/Golem/GolemBody.prefab", monsters.First(m => m.Body.name == "GolemBody").Body);
+            Asset(assets, "RoR2/Base/Characters/Commando/CommandoMonsterMaster.prefab", aiMasters.First(m => m.name == "CommandoMonsterMaster"));
+            foreach (var turret in turrets)
+            {
+                Asset(assets, turret.Path, AiMaster(prefabs, turret.Body));
+            }
             Addressables.AddResourceLocator(assets);
 
             SceneCatalog.SetEntries(Scenes.Select(n => Def<SceneDef>(n, d => { })).ToArray());
@@ -199,6 +206,16 @@ namespace UltimateCombatArena.Example
             fill(prefab);
             return prefab;
         }
+
+        /// <summary>A master the game's AI drives, named after its body as the game names them.</summary>
+        private static GameObject AiMaster(GameObject holder, GameObject body) =>
+            Prefab(holder, body.name.Replace("Body", Survivors.Any(n => n + "Body" == body.name) ? "MonsterMaster" : "Master"), o =>
+            {
+                o.AddComponent<NetworkIdentity>();
+                o.AddComponent<CharacterMaster>().bodyPrefab = body;
+                o.AddComponent<Inventory>();
+                o.AddComponent<BaseAI>();
+            });
 
         /// <summary>A body prefab with the components a character has.</summary>
         private static GameObject Body(GameObject holder, string name, float health, bool flying) =>

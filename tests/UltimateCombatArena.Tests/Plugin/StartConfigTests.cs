@@ -38,8 +38,8 @@ public class StartConfigTests
             Assert.Contains("[DevScenario] RESULT: PASS", output);
             string catalog = File.ReadAllText(file);
             Assert.Contains("## Survivors (3)", catalog);
-            Assert.Contains("survivor Ranger body=RangerBody ", catalog);
-            Assert.Contains("  ai master EngineerMaster", catalog);
+            Assert.Contains("survivor Huntress body=HuntressBody ", catalog);
+            Assert.Contains("  ai master EngiMonsterMaster", catalog);
             Assert.Contains("equipment Fruit 'EQUIPMENT_FRUIT_NAME' ", catalog);
             Assert.DoesNotContain("[SelfTest]", output);
         });
