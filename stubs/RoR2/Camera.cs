@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game, holding only what the plug-in calls.
  * Camera rigs: each follows a target or, while one is set, an override camera that supplies the
- * pose. Nothing is rendered.
+ * pose. During a run the camera manager gives the local player a rig on its body and a HUD.
+ * Nothing is rendered.
  */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -92,12 +93,36 @@ namespace RoR2
         }
     }
 
-    /// <summary>Keeps a camera rig for each local player during a run.</summary>
+    /// <summary>
+    /// Keeps a camera rig for each local player during a run, with the player's HUD, and points
+    /// the rig at the player's body.
+    /// </summary>
     public class RunCameraManager : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
+            LocalUser user = LocalUserManager.GetFirstLocalUser();
+            if (user == null)
+            {
+                return;
+            }
+            if (!user.cameraRigController)
+            {
+                GameObject rigObject = new GameObject("CameraRig");
+                rigObject.transform.SetParent(transform, false);
+                CameraRigController rig = rigObject.AddComponent<CameraRigController>();
+                rig.sceneCam = rigObject.AddComponent<Camera>();
+                rig.localUserViewer = user;
+                user.cameraRigController = rig;
+                GameObject hud = new GameObject("HUD");
+                hud.transform.SetParent(transform, false);
+                hud.AddComponent<UI.HUD>().scoreboardPanel = new GameObject("ScoreboardPanel");
+                hud.GetComponent<UI.HUD>().scoreboardPanel.transform.SetParent(hud.transform, false);
+                hud.GetComponent<UI.HUD>().scoreboardPanel.SetActive(false);
+            }
+            CharacterBody body = user.cachedBody;
+            user.cameraRigController.target = body ? body.gameObject : null;
         }
     }
 }

@@ -185,6 +185,7 @@ namespace RoR2
             }
             world = new GameObject("RunWorld");
             world.AddComponent<TeamManager>();
+            world.AddComponent<RunCameraManager>();
             foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
             {
                 GameObject masterObject = new GameObject("PlayerMaster");
@@ -466,7 +467,7 @@ namespace RoR2
 
         public NetworkUser currentNetworkUser { get; internal set; }
 
-        public MPEventSystem eventSystem => null;
+        public MPEventSystem eventSystem { get; internal set; }
 
         public CharacterMaster cachedMaster
         {
@@ -498,10 +499,12 @@ namespace RoR2
     {
         private static readonly List<LocalUser> localUsers = new List<LocalUser>();
 
-        /// <summary>Seats a network user at this machine (the starter's part).</summary>
+        /// <summary>Seats a network user at this machine, with the player's own event system.</summary>
         public static LocalUser AddUser(NetworkUser networkUser)
         {
-            LocalUser user = new LocalUser { currentNetworkUser = networkUser };
+            GameObject events = new GameObject("MPEventSystem");
+            UnityEngine.Object.DontDestroyOnLoad(events);
+            LocalUser user = new LocalUser { currentNetworkUser = networkUser, eventSystem = events.AddComponent<MPEventSystem>() };
             networkUser.MarkLocal();
             localUsers.Add(user);
             return user;

@@ -591,6 +591,8 @@ namespace UnityEngine
 
         public GameObject gameObject => gameObjectValue;
 
+        internal override Object NameOwner => gameObjectValue != null ? gameObjectValue : this;
+
         public Transform transform => gameObjectValue.transform;
 
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();

@@ -93,7 +93,7 @@ namespace UltimateCombatArena.UI
         private static ChestOpening _instance;
 
         /// <summary>Something is open and not yet dismissed.</summary>
-        public static bool IsVisible => _instance != null && _instance._state != State.Idle;
+        public static bool IsVisible => _instance != null && _instance._state is State.Spinning or State.Choosing;
 
         /// <summary>The cards are up and the player has not picked yet.</summary>
         public static bool IsChoosing => _instance != null && _instance._state == State.Choosing
