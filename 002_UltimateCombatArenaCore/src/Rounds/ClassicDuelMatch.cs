@@ -47,7 +47,9 @@ public sealed class ClassicDuelMatch
         && _next < Pairing.Pairs.Count;
     public int StartedInRound => _next;
     public IReadOnlyList<DuelSettlement> History => _history;
-    public bool IsMatchOver => Rules.DuelsEnabled && _lives.IsMatchOver(Round, Rules.MaxRounds);
+    /// <summary>One player left, or the round limit's round has played all its duels.</summary>
+    public bool IsMatchOver => Rules.DuelsEnabled && (_lives.IsMatchOver(Round, 0)
+        || !HasPendingDuel && !Current.HasValue && _lives.IsMatchOver(Round, Rules.MaxRounds));
     public Participant? Winner => _lives.GetWinner(Round, Rules.MaxRounds);
     public IReadOnlyList<Participant> Standings => _lives.Standings();
     public DuelRecord RecordOf(ParticipantId id) => _records[id];

@@ -84,6 +84,8 @@ public class DuelTests
         Assert.True(match.ApplyFarmingDeath(C, 1, 5));
         Assert.False(match.ApplyFarmingDeath(C, 1, 5));
         match.PlanRound(1);
+        Assert.False(match.IsMatchOver);
+        match.Complete(DuelOutcome.Cancelled(match.StartNextDuel(), DuelEndReason.HostAbort));
         Assert.True(match.IsMatchOver);
         Assert.Equal(A, match.Winner!.Id);
         Assert.Equal(new[] { A, B, C }, match.Standings.Select(p => p.Id));
