@@ -37,7 +37,7 @@ public class StartConfigTests
             Assert.Contains($"[DevScenario] Catalog written: {file} (", output);
             Assert.Contains("[DevScenario] RESULT: PASS", output);
             string catalog = File.ReadAllText(file);
-            Assert.Contains("## Survivors (3)", catalog);
+            Assert.Contains("## Survivors (4)", catalog);
             Assert.Contains("survivor Huntress body=HuntressBody ", catalog);
             Assert.Contains("  ai master EngiMonsterMaster", catalog);
             Assert.Contains("equipment Fruit 'EQUIPMENT_FRUIT_NAME' ", catalog);
