@@ -13,6 +13,8 @@ using RoR2;
 using RoR2.CharacterAI;
 using RoR2.ContentManagement;
 using RoR2.Navigation;
+using RoR2.Skills;
+using EntityStates;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.AddressableAssets.ResourceLocators;
@@ -33,19 +35,27 @@ namespace UltimateCombatArena.Example
         private static readonly (ItemTier Tier, string[] Names)[] Items =
         {
             (ItemTier.Tier1, new[] { "Syringe", "Hoof", "SharpStone", "IronBand" }),
-            (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade" }),
-            (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart" }),
+            (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade", "HealingPotion" }),
+            (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart", "ExtraLife", "GoldOnHit" }),
             (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone" }),
             (ItemTier.Boss, new[] { "TitanShard" }),
         };
 
         /// <summary>Hidden items the game keeps for its own rules.</summary>
-        private static readonly string[] HiddenItems = { "BoostDamage", "BoostHp", "CutHp", "LevelBonus" };
+        private static readonly string[] HiddenItems =
+            { "BoostDamage", "BoostHp", "CutHp", "LevelBonus", "ExtraLifeConsumed", "HealingPotionConsumed" };
 
         private static readonly (string Name, bool Lunar)[] Equipment =
         {
-            ("Fruit", false), ("BlastCharge", false), ("Jetpack", false), ("CursedLens", true),
+            ("Fruit", false), ("BlastCharge", false), ("Jetpack", false), ("CursedLens", true), ("BossHunter", false),
         };
+
+        /// <summary>Equipment that only the game hands out: the used-up forms.</summary>
+        private static readonly string[] UsedUpEquipment = { "BossHunterConsumed" };
+
+        /// <summary>The skill slots of a survivor and the seconds each needs to recharge.</summary>
+        private static readonly (string Slot, float Recharge)[] SkillSlots =
+            { ("Primary", 0.5f), ("Secondary", 4f), ("Utility", 8f), ("Special", 12f) };
 
         private static readonly string[] Survivors = { "Huntress", "Merc", "Engi", "Commando" };
 
@@ -117,6 +127,7 @@ namespace UltimateCombatArena.Example
 
         private static void RegisterContent()
         {
+            Language.collectLanguageRootFolders += folders => folders.Add(Path.Combine(AppContext.BaseDirectory, "Language"));
             // Prefabs sit under an inactive holder so they stay asleep while their copies wake.
             var prefabs = new GameObject("Prefabs");
             prefabs.SetActive(false);
@@ -135,7 +146,7 @@ namespace UltimateCombatArena.Example
             {
                 d.isLunar = e.Lunar;
                 d.nameToken = "EQUIPMENT_" + e.Name.ToUpperInvariant() + "_NAME";
-            })).ToArray();
+            })).Concat(UsedUpEquipment.Select(n => Def<EquipmentDef>(n, d => d.canDrop = false))).ToArray();
             EquipmentCatalog.SetEntries(equipment);
 
             var elites = Elites.Select(n => Def<EliteDef>(n, d => d.eliteEquipmentDef =
@@ -152,6 +163,11 @@ namespace UltimateCombatArena.Example
                 d.bodyPrefab = bodies[i];
                 d.displayNameToken = n.ToUpperInvariant() + "_BODY_NAME";
             })).ToArray());
+            var turretMasters = turrets.Select(t => AiMaster(prefabs, t.Body)).ToArray();
+            foreach (GameObject body in bodies)
+            {
+                GiveSkills(body, body.name == "EngiBody" ? turretMasters[0] : null);
+            }
             var aiMasters = bodies.Select(b => AiMaster(prefabs, b)).ToArray();
             MasterCatalog.SetEntries(aiMasters);
 
@@ -169,9 +185,9 @@ namespace UltimateCombatArena.Example
             }
             Asset(assets, "RoR2/Base/Characters/Golem/GolemBody.prefab", monsters.First(m => m.Body.name == "GolemBody").Body);
             Asset(assets, "RoR2/Base/Characters/Commando/CommandoMonsterMaster.prefab", aiMasters.First(m => m.name == "CommandoMonsterMaster"));
-            foreach (var turret in turrets)
+            for (int i = 0; i < turrets.Length; i++)
             {
-                Asset(assets, turret.Path, AiMaster(prefabs, turret.Body));
+                Asset(assets, turrets[i].Path, turretMasters[i]);
             }
             Addressables.AddResourceLocator(assets);
 
@@ -207,6 +223,30 @@ namespace UltimateCombatArena.Example
             return prefab;
         }
 
+        /// <summary>
+        /// One skill per slot, named after the survivor and the slot; the special summons
+        /// <paramref name="summoned"/> when given (the Engineer's turret).
+        /// </summary>
+        private static void GiveSkills(GameObject body, GameObject summoned)
+        {
+            string survivor = body.name.Replace("Body", "");
+            GenericSkill[] slots = body.GetComponents<GenericSkill>();
+            for (int i = 0; i < slots.Length; i++)
+            {
+                (string slot, float recharge) = SkillSlots[i];
+                SkillDef skill = Def<SkillDef>(survivor + slot, d =>
+                {
+                    d.skillName = survivor + slot;
+                    d.activationState = new SerializableEntityStateType("EntityStates." + survivor + "." + slot);
+                    d.activationStateMachineName = "Weapon";
+                    d.baseRechargeInterval = recharge;
+                    d.summonedMasterPrefab = slot == "Special" ? summoned : null;
+                });
+                slots[i].skillFamily = Def<SkillFamily>(survivor + slot + "Family",
+                    f => f.variants = new[] { new SkillFamily.Variant { skillDef = skill } });
+            }
+        }
+
         /// <summary>A master the game's AI drives, named after its body as the game names them.</summary>
         private static GameObject AiMaster(GameObject holder, GameObject body) =>
             Prefab(holder, body.name.Replace("Body", Survivors.Any(n => n + "Body" == body.name) ? "MonsterMaster" : "Master"), o =>
@@ -228,6 +268,9 @@ namespace UltimateCombatArena.Example
                 o.AddComponent<HealthComponent>();
                 o.AddComponent<TeamComponent>();
                 o.AddComponent<InputBankTest>();
+                var model = new GameObject("mdl" + name);
+                model.transform.SetParent(o.transform, false);
+                o.AddComponent<ModelLocator>().modelTransform = model.transform;
                 if (!flying)
                 {
                     o.AddComponent<CharacterMotor>();

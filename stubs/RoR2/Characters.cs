@@ -278,6 +278,29 @@ namespace RoR2
         {
             onSkillActivatedServer?.Invoke(skill);
         }
+
+        /// <summary>The body's main state: a held skill button runs its skill when it is ready.</summary>
+        private void FixedUpdate()
+        {
+            InputBankTest input = inputBank;
+            SkillLocator skills = skillLocator;
+            if (!input || !skills || !healthComponent || !healthComponent.alive)
+            {
+                return;
+            }
+            (bool Down, GenericSkill Skill)[] slots =
+            {
+                (input.skill1.down, skills.primary), (input.skill2.down, skills.secondary),
+                (input.skill3.down, skills.utility), (input.skill4.down, skills.special),
+            };
+            foreach ((bool down, GenericSkill skill) in slots)
+            {
+                if (down && skill)
+                {
+                    skill.ExecuteIfReady();
+                }
+            }
+        }
     }
 
     /// <summary>Health of a body; damage lowers it and reaching zero kills the body.</summary>
@@ -650,9 +673,13 @@ namespace RoR2
 
         public bool isGrounded => true;
 
+        /// <summary>Moves by its velocity and by the input's move vector at the body's speed.</summary>
         private void FixedUpdate()
         {
-            transform.position += velocity * Time.fixedDeltaTime;
+            InputBankTest input = GetComponent<InputBankTest>();
+            CharacterBody body = GetComponent<CharacterBody>();
+            Vector3 walk = input && body ? input.moveVector * body.baseMoveSpeed : Vector3.zero;
+            transform.position += (velocity + walk) * Time.fixedDeltaTime;
         }
     }
 
@@ -819,7 +846,70 @@ namespace RoR2
             }
         }
 
-        public bool CanExecute() => skillDef != null;
+        private float readyAt;
+
+        public bool CanExecute() => skillDef != null && Time.time >= readyAt;
+
+        /// <summary>
+        /// Runs a ready skill and starts its cooldown. Its plain effect: the master its state
+        /// summons for the user, or else one hit of the user's damage on the first enemy body along
+        /// the aim.
+        /// </summary>
+        public bool ExecuteIfReady()
+        {
+            CharacterBody user = GetComponent<CharacterBody>();
+            if (!CanExecute() || !user)
+            {
+                return false;
+            }
+            readyAt = Time.time + skillDef.baseRechargeInterval;
+            user.RaiseSkillActivated(this);
+            InputBankTest input = user.inputBank;
+            Vector3 aim = input ? input.aimDirection.normalized : transform.forward;
+            if (skillDef.summonedMasterPrefab)
+            {
+                new MasterSummon
+                {
+                    masterPrefab = skillDef.summonedMasterPrefab,
+                    position = user.footPosition + aim * 2f,
+                    summonerBodyObject = user.gameObject,
+                    ignoreTeamMemberLimit = true,
+                }.Perform();
+                return true;
+            }
+            Vector3 origin = input ? input.aimOrigin : user.corePosition;
+            TeamIndex team = user.teamComponent ? user.teamComponent.teamIndex : TeamIndex.None;
+            HealthComponent hit = null;
+            float nearest = float.MaxValue;
+            foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList)
+            {
+                CharacterBody other = master.GetBody();
+                if (!other || other == user || !other.healthComponent || !other.healthComponent.alive
+                    || (other.teamComponent && other.teamComponent.teamIndex == team))
+                {
+                    continue;
+                }
+                Vector3 to = other.corePosition - origin;
+                float along = Vector3.Dot(to, aim);
+                if (along >= 0f && along < nearest && (to - aim * along).magnitude <= other.radius + 1f)
+                {
+                    hit = other.healthComponent;
+                    nearest = along;
+                }
+            }
+            if (hit)
+            {
+                hit.TakeDamage(new DamageInfo
+                {
+                    attacker = user.gameObject,
+                    inflictor = user.gameObject,
+                    damage = user.baseDamage,
+                    position = hit.body.corePosition,
+                    procCoefficient = 1f,
+                });
+            }
+            return true;
+        }
     }
 
     /// <summary>The chosen skill variants of a master, per body.</summary>

@@ -28,6 +28,9 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public int stockToConsume = 1;
+
+        /// <summary>The master the skill's state summons for its user, if any (the starter's part).</summary>
+        public GameObject summonedMasterPrefab;
     }
 
     /// <summary>The skills a slot can hold.</summary>

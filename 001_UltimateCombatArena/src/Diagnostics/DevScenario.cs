@@ -291,9 +291,10 @@ namespace UltimateCombatArena.Diagnostics
         /// </summary>
         private System.Collections.IEnumerator BotRoutine(ShopCheck state)
         {
-            // Waits up to 90 s for the match's round limit to read LongMatchRounds (8); the null checks
-            // below catch a match that never got going.
-            yield return WaitFor(() => UcaMatchController.Instance?.Settings.Get(UcaSettings.General.MaxRounds) == LongMatchRounds, 90f);
+            // Waits up to 90 s for the opening lobby of a match whose round limit reads
+            // LongMatchRounds (8); the null checks below catch a match that never got going.
+            yield return WaitFor(() => UcaMatchController.Instance?.Settings.Get(UcaSettings.General.MaxRounds) == LongMatchRounds
+                && UcaMatchController.Instance.Phase == MatchPhase.Preparation, 90f);
             UcaMatchController controller = UcaMatchController.Instance;
             // Any missing piece fails the scenario and sets Done, so whoever waits on the shared
             // state stops waiting.

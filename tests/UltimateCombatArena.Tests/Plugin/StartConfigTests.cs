@@ -17,7 +17,7 @@ public class StartConfigTests
         {
             int loaded = output.IndexOf("Game mode 'UcaRun' registered (index ", StringComparison.Ordinal);
             Assert.InRange(loaded, 0, output.IndexOf("[SelfTest] Ultimate Combat Arena 0.16.1 ", StringComparison.Ordinal));
-            Assert.Contains("[SelfTest] Drop catalog:\nWhite: 4 droppable, 4 excluded", output);
+            Assert.Contains("[SelfTest] Drop catalog:\nWhite: 4 droppable, 6 excluded", output);
             foreach (ChestType type in Enum.GetValues<ChestType>())
             {
                 Assert.Contains($"[SelfTest] {type} chest x20000, price rounds 1-5: ", output);
