@@ -55,7 +55,7 @@ namespace UltimateCombatArena.Example
 
         /// <summary>The skill slots of a survivor and the seconds each needs to recharge.</summary>
         private static readonly (string Slot, float Recharge)[] SkillSlots =
-            { ("Primary", 0.5f), ("Secondary", 4f), ("Utility", 8f), ("Special", 12f) };
+            { ("Primary", 0.2f), ("Secondary", 4f), ("Utility", 8f), ("Special", 12f) };
 
         private static readonly string[] Survivors = { "Huntress", "Merc", "Engi", "Commando" };
 

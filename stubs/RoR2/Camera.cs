@@ -122,7 +122,7 @@ namespace RoR2
                 hud.GetComponent<UI.HUD>().scoreboardPanel.SetActive(false);
             }
             CharacterBody body = user.cachedBody;
-            user.cameraRigController.target = body ? body.gameObject : null;
+            user.cameraRigController.nextTarget = body ? body.gameObject : null;
         }
     }
 }

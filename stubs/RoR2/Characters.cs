@@ -99,6 +99,10 @@ namespace RoR2
             {
                 return null;
             }
+            if (NetworkServer.active && bodyObject.GetComponent<NetworkIdentity>())
+            {
+                NetworkServer.Spawn(bodyObject);
+            }
             newBody.master = this;
             if (newBody.teamComponent)
             {
@@ -975,6 +979,10 @@ namespace RoR2
             {
                 UnityEngine.Object.Destroy(masterObject);
                 return null;
+            }
+            if (NetworkServer.active && masterObject.GetComponent<NetworkIdentity>())
+            {
+                NetworkServer.Spawn(masterObject);
             }
             CharacterBody summoner = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
             if (teamIndexOverride.HasValue)

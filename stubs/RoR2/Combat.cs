@@ -130,17 +130,19 @@ namespace RoR2
             }
         }
 
-        /// <summary>Runs the on-hit effects of items; none are rebuilt here.</summary>
-        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
-        {
-        }
+        /// <summary>Runs the on-hit effects of items.</summary>
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => ProcessHitEnemy(damageInfo, victim);
 
+        /// <summary>The one on-hit effect rebuilt: each Brittle Crown (GoldOnHit) pays the attacker 2 gold.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ProcessHitEnemy(DamageInfo damageInfo, GameObject victim)
         {
-            if (instance)
+            CharacterBody attacker = damageInfo != null && damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            int crowns = attacker && attacker.inventory && damageInfo.procCoefficient > 0f
+                ? attacker.inventory.GetItemCountPermanent(ItemCatalog.FindItemIndex("GoldOnHit")) : 0;
+            if (crowns > 0)
             {
-                instance.OnHitEnemy(damageInfo, victim);
+                attacker.master.GiveMoney((uint)(2 * crowns));
             }
         }
 

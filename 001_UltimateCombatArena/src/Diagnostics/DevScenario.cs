@@ -387,6 +387,11 @@ namespace UltimateCombatArena.Diagnostics
                 // Bots ready up instantly, so the lobby always waits for one human readiness signal.
                 ShopMenu.ToggleReady();
                 yield return BotDuel(controller, r);
+                // Used-up items are handed out once, after round 1's duel and before round 2 starts.
+                if (r == 1 && !controller.IsMatchOver)
+                {
+                    GiveUsedUpItems(controller);
+                }
                 // Waits up to ShortFarmSeconds for the match to end; if it goes on, the loop moves
                 // to the next round's farming wait.
                 yield return WaitFor(() => controller.Phase == MatchPhase.MatchEnding
@@ -394,11 +399,6 @@ namespace UltimateCombatArena.Diagnostics
                 if (controller.IsMatchOver)
                 {
                     break;
-                }
-                // Used-up items are handed out once, after round 1's duel.
-                if (r == 1)
-                {
-                    GiveUsedUpItems(controller);
                 }
             }
 

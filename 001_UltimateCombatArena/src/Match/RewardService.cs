@@ -152,7 +152,7 @@ internal sealed class RewardService : IDisposable
     public long RoundKillValue(MatchParticipant participant) =>
         _roundKillValue.TryGetValue(participant.Id.Value, out var gold) ? gold : 0L;
 
-    /// <summary>This round's gold and xp that came from farmed kills.</summary>
+    /// <summary>This round's gold (kills and wave clears) and xp (kills) that came from farming.</summary>
     public long RoundFarmedGold(MatchParticipant participant) =>
         _roundFarmGold.TryGetValue(participant.Id.Value, out var gold) ? gold : 0L;
 
@@ -187,7 +187,7 @@ internal sealed class RewardService : IDisposable
         // Gold of zero or less returns 0 without touching the ledger or the round totals.
         if (gold <= 0) return 0;
         // Farm gold paid now still counts toward this round's farmed total.
-        if (reason == GoldReason.MonsterKill && !Ledger.HasProcessed(key)) Add(_roundFarmGold, participant.Id.Value, gold);
+        if (reason is GoldReason.MonsterKill or GoldReason.FarmWaveClear && !Ledger.HasProcessed(key)) Add(_roundFarmGold, participant.Id.Value, gold);
         var given = Ledger.Credit(participant.Id, gold, reason, key);
         SyncMoney(participant);
         return given;
