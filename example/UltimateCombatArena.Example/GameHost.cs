@@ -13,6 +13,7 @@ using RoR2;
 using RoR2.CharacterAI;
 using RoR2.ContentManagement;
 using RoR2.Navigation;
+using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.AddressableAssets.ResourceLocators;
@@ -220,6 +221,16 @@ namespace UltimateCombatArena.Example
                 {
                     GenericSkill skill = o.AddComponent<GenericSkill>();
                     skill.skillName = slot;
+                    // Each slot chooses from a family; the utility slot offers two variants.
+                    skill.skillFamily = Def<SkillFamily>(name + slot + "Family", f => f.variants =
+                        (slot == "Utility" ? new[] { "A", "B" } : new[] { "A" }).Select(v => new SkillFamily.Variant
+                        {
+                            skillDef = Def<SkillDef>(name + slot + v, d =>
+                            {
+                                d.skillName = name + slot + v;
+                                d.skillNameToken = (name + "_" + slot + "_" + v + "_NAME").ToUpperInvariant();
+                            }),
+                        }).ToArray());
                     return skill;
                 }).ToArray();
                 (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);

@@ -593,6 +593,8 @@ namespace UnityEngine
 
         public Transform transform => gameObjectValue.transform;
 
+        internal override Object NameOwner => gameObjectValue ?? (Object)this;
+
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
 
         public T[] GetComponents<T>() => gameObjectValue.GetComponents<T>();

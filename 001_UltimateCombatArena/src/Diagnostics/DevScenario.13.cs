@@ -309,7 +309,7 @@ namespace UltimateCombatArena.Diagnostics
             var startRun = typeof(PreGameController).GetMethod(
                 "StartRun", BindingFlags.Instance | BindingFlags.NonPublic);
             startRun?.Invoke(PreGameController.instance, null);
-            yield return WaitFor(() => UcaMatchController.Instance != null, 90f);
+            yield return WaitFor(() => UcaMatchController.Instance?.Registry != null, 90f);
             var match = UcaMatchController.Instance;
             // If the match did not start, the routine sets state.Done before it stops, so its
             // caller still sees it as finished.
