@@ -421,7 +421,7 @@ namespace UltimateCombatArena.Diagnostics
             // The participants menu: a row per participant; the detail line of a bot starts with its id,
             // lives and gold.
             RosterMenu.Open();
-            yield return WaitFor(() => RosterMenu.IsOpen, 5f);
+            yield return WaitFor(() => RosterMenu.IsOpen && RosterMenu.RowsShown > 0, 5f);
             Check(RosterMenu.IsOpen && RosterMenu.RowsShown == match.Registry.Count,
                 "participants menu: " + RosterMenu.RowsShown + " rows of " + match.Registry.Count + " participants");
             // The selected entry is bots[0], picked by its id; the expected prefix is built from
