@@ -466,7 +466,7 @@ namespace RoR2
 
         public NetworkUser currentNetworkUser { get; internal set; }
 
-        public MPEventSystem eventSystem => null;
+        public MPEventSystem eventSystem { get; internal set; }
 
         public CharacterMaster cachedMaster
         {
@@ -501,7 +501,10 @@ namespace RoR2
         /// <summary>Seats a network user at this machine (the starter's part).</summary>
         public static LocalUser AddUser(NetworkUser networkUser)
         {
-            LocalUser user = new LocalUser { currentNetworkUser = networkUser };
+            // Each seated player gets an event system of its own for the pointer and the UI selection.
+            var events = new GameObject("MPEventSystem Player" + localUsers.Count);
+            UnityEngine.Object.DontDestroyOnLoad(events);
+            LocalUser user = new LocalUser { currentNetworkUser = networkUser, eventSystem = events.AddComponent<MPEventSystem>() };
             networkUser.MarkLocal();
             localUsers.Add(user);
             return user;

@@ -87,8 +87,13 @@ namespace UnityEngine
 
         public int sortingOrder { get; set; }
 
+        /// <summary>Lays out every live canvas now (the update the engine makes before drawing).</summary>
         public static void ForceUpdateCanvases()
         {
+            foreach (var canvas in FindObjectsOfType<Canvas>())
+            {
+                UnityEngine.UI.LayoutGroup.Rebuild((RectTransform)canvas.transform);
+            }
         }
     }
 

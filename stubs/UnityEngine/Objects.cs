@@ -909,21 +909,54 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A transform with a rectangle: anchors, pivot, size and anchored position.</summary>
+    /// <summary>
+    /// A transform with a rectangle: anchors, pivot, size and anchored position. The anchored
+    /// position is the pivot's offset from the point the anchors mark in the parent's rectangle;
+    /// changing the rectangle keeps the anchored positions of it and of the rectangles below.
+    /// </summary>
     public sealed class RectTransform : Transform
     {
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        private Vector2 anchorMinValue = new Vector2(0.5f, 0.5f);
+        private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
+        private Vector2 pivotValue = new Vector2(0.5f, 0.5f);
+        private Vector2 sizeDeltaValue = new Vector2(100f, 100f);
 
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMin
+        {
+            get { return anchorMinValue; }
+            set { Change(() => anchorMinValue = value); }
+        }
 
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax
+        {
+            get { return anchorMaxValue; }
+            set { Change(() => anchorMaxValue = value); }
+        }
 
-        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Vector2 pivot
+        {
+            get { return pivotValue; }
+            set { Change(() => pivotValue = value); }
+        }
+
+        public Vector2 sizeDelta
+        {
+            get { return sizeDeltaValue; }
+            set { Change(() => sizeDeltaValue = value); }
+        }
 
         public Vector2 anchoredPosition
         {
-            get { return new Vector2(localPositionValue.x, localPositionValue.y); }
-            set { localPositionValue = new Vector3(value.x, value.y, localPositionValue.z); }
+            get
+            {
+                var anchor = AnchorPoint();
+                return new Vector2(localPositionValue.x - anchor.x, localPositionValue.y - anchor.y);
+            }
+            set
+            {
+                var anchor = AnchorPoint();
+                localPositionValue = new Vector3(value.x + anchor.x, value.y + anchor.y, localPositionValue.z);
+            }
         }
 
         /// <summary>The rectangle in local space: size from sizeDelta plus the anchored share of the parent's size.</summary>
@@ -935,6 +968,42 @@ namespace UnityEngine
                 var span = anchorMax - anchorMin;
                 var size = sizeDelta + new Vector2(span.x * parentSize.x, span.y * parentSize.y);
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        /// <summary>Where in the parent's space the pivot sits at a zero anchored position.</summary>
+        private Vector2 AnchorPoint()
+        {
+            if (!(parentValue is RectTransform p))
+            {
+                return Vector2.zero;
+            }
+            var r = p.rect;
+            return new Vector2(
+                r.x + r.width * (anchorMinValue.x + (anchorMaxValue.x - anchorMinValue.x) * pivotValue.x),
+                r.y + r.height * (anchorMinValue.y + (anchorMaxValue.y - anchorMinValue.y) * pivotValue.y));
+        }
+
+        private void Change(Action change)
+        {
+            var kept = new List<(RectTransform Rect, Vector2 Position)>();
+            Keep(this, kept);
+            change();
+            foreach (var (rect, position) in kept)
+            {
+                rect.anchoredPosition = position;
+            }
+        }
+
+        private static void Keep(RectTransform rect, List<(RectTransform, Vector2)> kept)
+        {
+            kept.Add((rect, rect.anchoredPosition));
+            foreach (var child in rect.children)
+            {
+                if (child is RectTransform r)
+                {
+                    Keep(r, kept);
+                }
             }
         }
     }

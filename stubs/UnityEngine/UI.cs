@@ -1,12 +1,15 @@
 /*
  * Stand-in for the engine, holding only what the plug-in calls: uGUI (UnityEngine.UI), UnityEvents
  * (UnityEngine.Events) and the event system (UnityEngine.EventSystems). Components hold what is
- * set on them; nothing is laid out or drawn. UnityEvents invoke their listeners, a Button invokes
- * onClick when clicked through ExecuteEvents, and a Slider raises onValueChanged. UI components
- * give their GameObject a RectTransform when added.
+ * set on them; nothing is drawn. UnityEvents invoke their listeners, a Button invokes onClick when
+ * clicked through ExecuteEvents, and a Slider raises onValueChanged. UI components give their
+ * GameObject a RectTransform when added. The canvas update stacks the children of vertical layout
+ * groups and fits content to them; the event system's raycast finds the graphics of screen-space
+ * canvases under a point.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -181,7 +184,79 @@ namespace UnityEngine.EventSystems
 
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
+        /// <summary>
+        /// The raycast targets under the position on the screen-space canvases that have a
+        /// GraphicRaycaster, topmost first: by canvas sorting order, then by drawing order. Masks
+        /// clip, and canvas groups that block no raycasts let the point through.
+        /// </summary>
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            Canvas.ForceUpdateCanvases();
+            var hits = new List<(int Order, int Depth, GameObject Target)>();
+            foreach (var raycaster in FindObjectsOfType<UnityEngine.UI.GraphicRaycaster>())
+            {
+                var canvas = raycaster.GetComponent<Canvas>();
+                if (raycaster.enabled && canvas != null && canvas.enabled && canvas.renderMode != RenderMode.WorldSpace)
+                {
+                    var depth = 0;
+                    Collect(raycaster.transform, raycaster.transform, eventData.position, canvas.sortingOrder, ref depth, hits);
+                }
+            }
+            foreach (var hit in hits.OrderByDescending(h => h.Order).ThenByDescending(h => h.Depth))
+            {
+                raycastResults.Add(new RaycastResult { gameObject = hit.Target });
+            }
+        }
+
+        private static void Collect(Transform root, Transform node, Vector2 point, int order, ref int depth,
+            List<(int, int, GameObject)> hits)
+        {
+            depth++;
+            var graphic = node.GetComponent<UnityEngine.UI.Graphic>();
+            if (graphic != null && graphic.enabled && graphic.raycastTarget && Under(root, node, point))
+            {
+                hits.Add((order, depth, node.gameObject));
+            }
+            foreach (var child in node.children)
+            {
+                // A nested canvas is raycast by its own raycaster.
+                if (child.gameObject.activeSelf && child.GetComponent<Canvas>() == null)
+                {
+                    Collect(root, child, point, order, ref depth, hits);
+                }
+            }
+        }
+
+        /// <summary>Whether the point is in the node's rectangle and in every masking rectangle above it.</summary>
+        private static bool Under(Transform root, Transform node, Vector2 point)
+        {
+            for (var t = node; t != null; t = t.parentValue)
+            {
+                var group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && !group.blocksRaycasts)
+                {
+                    return false;
+                }
+                var mask = t.GetComponent<UnityEngine.UI.RectMask2D>();
+                if ((t == node || mask != null && mask.enabled) && !Inside((RectTransform)t, point))
+                {
+                    return false;
+                }
+                if (t == root)
+                {
+                    break;
+                }
+            }
+            return true;
+        }
+
+        private static bool Inside(RectTransform rect, Vector2 point)
+        {
+            var local = rect.InverseTransformPoint(new Vector3(point.x, point.y, 0f));
+            var r = rect.rect;
+            return local.x >= r.x && local.x <= r.x + r.width && local.y >= r.y && local.y <= r.y + r.height;
+        }
 
         private void OnEnable()
         {
@@ -488,6 +563,59 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public TextAnchor childAlignment { get; set; }
+
+        /// <summary>
+        /// Lays out the rectangle's subtree, the deepest first: a vertical group stacks its active
+        /// children at their own sizes from the top (the plug-in leaves their sizes to them), and a
+        /// content size fitter set to the preferred height makes the rectangle as tall as the stack.
+        /// </summary>
+        internal static void Rebuild(RectTransform rect)
+        {
+            foreach (var child in rect.children)
+            {
+                if (child is RectTransform r && child.gameObject.activeSelf)
+                {
+                    Rebuild(r);
+                }
+            }
+            var group = rect.GetComponent<VerticalLayoutGroup>();
+            if (group == null || !group.enabled)
+            {
+                return;
+            }
+            var items = new List<RectTransform>();
+            foreach (var child in rect.children)
+            {
+                if (child is RectTransform r && child.gameObject.activeSelf)
+                {
+                    items.Add(r);
+                }
+            }
+            var total = 0f;
+            foreach (var item in items)
+            {
+                total += item.rect.height;
+            }
+            total += group.spacing * Math.Max(0, items.Count - 1);
+            var fitter = rect.GetComponent<ContentSizeFitter>();
+            if (fitter != null && fitter.enabled && fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
+            {
+                var parentHeight = rect.parentValue is RectTransform p ? p.rect.height : 0f;
+                rect.sizeDelta = new Vector2(rect.sizeDelta.x, total - parentHeight * (rect.anchorMax.y - rect.anchorMin.y));
+            }
+            var area = rect.rect;
+            var across = (int)group.childAlignment % 3 * 0.5f;
+            var y = area.y + area.height - (area.height - total) * ((int)group.childAlignment / 3 * 0.5f);
+            foreach (var item in items)
+            {
+                var size = item.rect.size;
+                item.localPosition = new Vector3(
+                    area.x + (area.width - size.x) * across + size.x * item.pivot.x,
+                    y - size.y * (1f - item.pivot.y),
+                    item.localPosition.z);
+                y -= size.y + group.spacing;
+            }
+        }
     }
 
     /// <summary>A row or column layout.</summary>
