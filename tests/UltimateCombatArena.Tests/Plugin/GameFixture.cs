@@ -50,7 +50,14 @@ public sealed class GameFixture : IDisposable
     /// Runs the built example in a fresh folder whose config file holds <paramref name="config"/>,
     /// hands its output and the folder to <paramref name="check"/>, then removes the folder.
     /// </summary>
-    public static void RunExample(string config, Action<string, string> check, params string[] lines)
+    public static void RunExample(string config, Action<string, string> check, params string[] lines) =>
+        RunExample(config, check, 60, lines);
+
+    /// <summary>Runs the built example with --until-quit: the game runs until it quits by itself.</summary>
+    public static void RunUntilQuit(string config, Action<string, string> check, int waitSeconds) =>
+        RunExample(config, check, waitSeconds, new[] { "--until-quit" });
+
+    private static void RunExample(string config, Action<string, string> check, int waitSeconds, string[] lines)
     {
         string folder = NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "config"));
@@ -71,12 +78,16 @@ public sealed class GameFixture : IDisposable
         using Process process = Process.Start(start)!;
         process.StandardInput.Close();
         Task<string> error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60_000), "the example did not end");
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(waitSeconds * 1000))
+        {
+            process.Kill(true);
+            Assert.Fail("the example did not end in " + waitSeconds + " s");
+        }
         Assert.True(process.ExitCode == 0, "exit " + process.ExitCode + ": " + error.Result);
         try
         {
-            check(output + error.Result, folder);
+            check(output.Result + error.Result, folder);
         }
         finally
         {
