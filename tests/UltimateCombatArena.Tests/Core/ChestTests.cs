@@ -1,6 +1,7 @@
 /*
  * Chests (C05, C06): rules from settings, drop pools, rolls, the validator and the purchase
- * service, built the way the plug-in's chest shop builds them.
+ * service, built the way the plug-in's chest shop builds them; the item list and rarity edits the
+ * match builder's item page makes.
  */
 using UltimateCombatArena.Core.Chests;
 using UltimateCombatArena.Core.Common;
@@ -144,5 +145,24 @@ public class ChestTests
             "chest.largeWhite", "chest.sumNot100" }, codes);
         rules.Enabled = false;
         Assert.Empty(ChestRulesValidator.Validate(rules));
+    }
+
+    [Fact]
+    public void ItemEditsTouchOnlyTheirEntryAndARarityStaysWithinItsKind()
+    {
+        Assert.Equal("IronBand, hoof, Syringe", KeyListParser.WithKey("IronBand; hoof, IronBand", "Syringe", true));
+        Assert.Equal("IronBand", KeyListParser.WithKey("IronBand, SYRINGE", "Syringe", false));
+        Assert.Equal(new[] { DropCategory.Equipment, DropCategory.LunarEquipment }, ItemRarity.ChoicesFor(DropCategory.LunarEquipment));
+        Assert.Equal(4, ItemRarity.ChoicesFor(DropCategory.White).Count);
+
+        Assert.Equal("Hoof:Red, IronBand:Green", ItemRarity.With("IronBand:Green", "Hoof", DropCategory.White, DropCategory.Red));
+        Assert.Equal("IronBand:Green", ItemRarity.With("IronBand:Green, Hoof:Red", "hoof", DropCategory.White, DropCategory.White));
+        Assert.Equal("IronBand:Green", ItemRarity.With("IronBand:Green", "Hoof", DropCategory.White, DropCategory.Equipment));
+        Assert.Equal("IronBand:Green", ItemRarity.With("IronBand:Green, Hoof:Red", "Hoof", DropCategory.White, null));
+
+        var overrides = ItemRarity.Parse("Hoof:Red; Fruit:Red, Syringe:5, Band:Purple, :Green");
+        Assert.Equal(new[] { "Fruit", "Hoof" }, overrides.Keys.OrderBy(key => key));
+        Assert.Equal(DropCategory.Red, ItemRarity.Effective(DropCategory.White, "HOOF", overrides));
+        Assert.Equal(DropCategory.Equipment, ItemRarity.Effective(DropCategory.Equipment, "Fruit", overrides));
     }
 }
