@@ -502,7 +502,7 @@ namespace RoR2
         public static LocalUser AddUser(NetworkUser networkUser)
         {
             // Each seated player gets an event system of its own for the pointer and the UI selection.
-            var events = new GameObject("MPEventSystem Player" + localUsers.Count);
+            GameObject events = new GameObject("MPEventSystem Player" + localUsers.Count);
             UnityEngine.Object.DontDestroyOnLoad(events);
             LocalUser user = new LocalUser { currentNetworkUser = networkUser, eventSystem = events.AddComponent<MPEventSystem>() };
             networkUser.MarkLocal();

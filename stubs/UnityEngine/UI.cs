@@ -187,7 +187,8 @@ namespace UnityEngine.EventSystems
         /// <summary>
         /// The raycast targets under the position on the screen-space canvases that have a
         /// GraphicRaycaster, topmost first: by canvas sorting order, then by drawing order. Masks
-        /// clip, and canvas groups that block no raycasts let the point through.
+        /// clip, and canvas groups that block no raycasts let the point through. The canvases are
+        /// laid out first, as the frame's canvas update has done before a pointer event.
         /// </summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
