@@ -35,7 +35,7 @@ namespace UltimateCombatArena.Example
             (ItemTier.Tier1, new[] { "Syringe", "Hoof", "SharpStone", "IronBand" }),
             (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade" }),
             (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart" }),
-            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone" }),
+            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone", "BrittleCrown" }),
             (ItemTier.Boss, new[] { "TitanShard" }),
         };
 
@@ -120,6 +120,7 @@ namespace UltimateCombatArena.Example
                 {
                     d.tier = t.Tier;
                     d.nameToken = "ITEM_" + n.ToUpperInvariant() + "_NAME";
+                    d.pickupIconSprite = Icon(n);
                 })))
                 .Concat(HiddenItems.Select(n => Def<ItemDef>(n, d => d.hidden = true)))
                 .ToArray();
@@ -128,6 +129,7 @@ namespace UltimateCombatArena.Example
             {
                 d.isLunar = e.Lunar;
                 d.nameToken = "EQUIPMENT_" + e.Name.ToUpperInvariant() + "_NAME";
+                d.pickupIconSprite = Icon(e.Name);
             })).ToArray();
             EquipmentCatalog.SetEntries(equipment);
 
@@ -224,6 +226,14 @@ namespace UltimateCombatArena.Example
                 }).ToArray();
                 (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);
             });
+
+        /// <summary>A pickup icon: the art is missing, so a blank sprite.</summary>
+        private static Sprite Icon(string name)
+        {
+            Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            icon.name = "tex" + name;
+            return icon;
+        }
 
         /// <summary>Puts an asset at its path in the addressable content.</summary>
         private static void Asset(ResourceLocationMap map, string path, UnityEngine.Object asset) =>

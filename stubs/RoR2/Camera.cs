@@ -120,6 +120,9 @@ namespace RoR2
                 hud.AddComponent<UI.HUD>().scoreboardPanel = new GameObject("ScoreboardPanel");
                 hud.GetComponent<UI.HUD>().scoreboardPanel.transform.SetParent(hud.transform, false);
                 hud.GetComponent<UI.HUD>().scoreboardPanel.SetActive(false);
+                GameObject level = new GameObject("AmbientLevel");
+                level.transform.SetParent(hud.transform, false);
+                level.AddComponent<UI.AmbientLevelDisplay>().text = level.AddComponent<TMPro.TextMeshProUGUI>();
             }
             CharacterBody body = user.cachedBody;
             user.cameraRigController.target = body ? body.gameObject : null;

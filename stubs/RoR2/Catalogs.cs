@@ -97,12 +97,12 @@ namespace RoR2
             List<PickupDef> defs = new List<PickupDef>();
             foreach (ItemDef item in ItemCatalog.allItemDefs)
             {
-                defs.Add(new PickupDef { nameToken = item.nameToken, itemIndex = item.itemIndex });
+                defs.Add(new PickupDef { nameToken = item.nameToken, iconSprite = item.pickupIconSprite, itemIndex = item.itemIndex });
             }
             for (int i = 0; i < EquipmentCatalog.equipmentCount; i++)
             {
                 EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef((EquipmentIndex)i);
-                defs.Add(new PickupDef { nameToken = equipment.nameToken, equipmentIndex = equipment.equipmentIndex });
+                defs.Add(new PickupDef { nameToken = equipment.nameToken, iconSprite = equipment.pickupIconSprite, equipmentIndex = equipment.equipmentIndex });
             }
             pickupDefs = defs.ToArray();
         }

@@ -82,6 +82,7 @@ namespace RoR2
     {
         public bool hidden;
         public string nameToken;
+        public Sprite pickupIconSprite;
         public string pickupToken;
         public ExpansionDef requiredExpansion;
         public ItemTag[] tags = Array.Empty<ItemTag>();
@@ -113,6 +114,7 @@ namespace RoR2
         public bool isLunar;
         public string nameToken;
         public BuffDef passiveBuffDef;
+        public Sprite pickupIconSprite;
         public string pickupToken;
         public ExpansionDef requiredExpansion;
 

@@ -58,6 +58,14 @@ namespace RoR2.UI
     public class AmbientLevelDisplay : MonoBehaviour
     {
         public TextMeshProUGUI text;
+
+        private void Update()
+        {
+            if (text && Run.instance)
+            {
+                text.text = "Lv. " + Run.instance.ambientLevelFloor;
+            }
+        }
     }
 
     /// <summary>A text that shows the resolved text of a token.</summary>
