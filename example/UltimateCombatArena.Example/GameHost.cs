@@ -147,7 +147,11 @@ namespace UltimateCombatArena.Example
                 d.displayNameToken = n.ToUpperInvariant() + "_BODY_NAME";
             })).ToArray());
             MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master",
-                o => o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body"))).ToArray());
+                o =>
+                {
+                    o.AddComponent<NetworkIdentity>();
+                    o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body");
+                })).ToArray());
 
             // The game's addressable content: the monsters' spawn cards and the training dummy's body.
             var assets = new ResourceLocationMap();

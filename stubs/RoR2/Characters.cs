@@ -99,6 +99,7 @@ namespace RoR2
             {
                 return null;
             }
+            NetworkServer.Spawn(bodyObject);
             newBody.master = this;
             if (newBody.teamComponent)
             {
@@ -886,6 +887,7 @@ namespace RoR2
                 UnityEngine.Object.Destroy(masterObject);
                 return null;
             }
+            NetworkServer.Spawn(masterObject);
             CharacterBody summoner = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
             if (teamIndexOverride.HasValue)
             {

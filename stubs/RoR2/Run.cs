@@ -189,6 +189,7 @@ namespace RoR2
             foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
             {
                 GameObject masterObject = new GameObject("PlayerMaster");
+                masterObject.AddComponent<NetworkIdentity>();
                 CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
                 masterObject.AddComponent<Inventory>();
                 masterObject.AddComponent<PlayerCharacterMasterController>().networkUser = user;
@@ -199,6 +200,7 @@ namespace RoR2
                 master.teamIndex = TeamIndex.Player;
                 master.destroyOnBodyDeath = false;
                 master.preventGameOver = false;
+                NetworkServer.Spawn(masterObject);
                 playerMasters.Add(masterObject);
             }
             GameObject stage = new GameObject("Stage");

@@ -623,11 +623,12 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
     }
 
-    /// <summary>Screenshots; nothing renders, so no file is written.</summary>
+    /// <summary>Screenshots; nothing renders, so the file written is a blank image.</summary>
     public static class ScreenCapture
     {
         public static void CaptureScreenshot(string filename)
         {
+            System.IO.File.WriteAllBytes(filename, new Texture2D(1, 1).EncodeToPNG());
         }
     }
 }

@@ -593,6 +593,8 @@ namespace UltimateCombatArena.UI
 
             _state = State.Picked;
             _time = 0;
+            // The choice is made: the overlay no longer needs the cursor while the pick shows.
+            SetCursor(false);
             // Shows the cards at once, even mid-fade, and stops further clicks.
             _cardsGroup.alpha = 1f;
             _cardsGroup.interactable = false;
