@@ -20,9 +20,9 @@ public class ConsoleCommandTests
 
     [Theory]
     [InlineData("uca_version", "Ultimate Combat Arena 0.16.1 |Game build: 1.5.1-stand-in (tested: yes)",
-        "Network entry: com.pelnorio.UltimateCombatArena;0.16.1|Survivors: 3, items: 16, equipment: 4, elites: 2")]
+        "Network entry: com.pelnorio.UltimateCombatArena;0.16.1|Survivors: 3, items: 17, equipment: 4, elites: 2")]
     [InlineData("uca_catalog", "White: 4 droppable, 4 excluded, 0 DLC, 0 modded\n   Syringe, Hoof, SharpStone, IronBand",
-        "Green: 3 droppable|Red: 2 droppable|LunarItem: 2 droppable|Equipment: 3 droppable|LunarEquipment: 1 droppable, 0 excluded, 0 DLC, 0 modded\n   CursedLens")]
+        "Green: 3 droppable|Red: 2 droppable|LunarItem: 3 droppable|Equipment: 3 droppable|LunarEquipment: 1 droppable, 0 excluded, 0 DLC, 0 modded\n   CursedLens")]
     [InlineData("uca_chest_sim large 2000 7", "Large chest x2000, price rounds 1-5: 150 / 165 / 180 / 195 / 210",
         "  pool Green: 3 items, configured 60%|  pool Red: 2 items, configured 40%|  failures: 0; distinct items: 5; top: ")]
     [InlineData("uca_bots", "No bots are running (bots exist only on the host during a UCA match; setting bots.count).", "")]

@@ -3,7 +3,7 @@
  * loader's and the game's part on the stand-ins in a temp folder, as the program does. The
  * stand-ins keep global state, so the load runs once per test run and every in-process test sits
  * in the "Game" collection. Scenarios that need another config at start run the built example as
- * a child process instead (RunExample).
+ * a child process instead (RunExample; RunUntilQuit for a dev scenario that quits the game).
  */
 using System.Diagnostics;
 using UltimateCombatArena.Example;
@@ -50,11 +50,25 @@ public sealed class GameFixture : IDisposable
     /// Runs the built example in a fresh folder whose config file holds <paramref name="config"/>,
     /// hands its output and the folder to <paramref name="check"/>, then removes the folder.
     /// </summary>
-    public static void RunExample(string config, Action<string, string> check, params string[] lines)
+    public static void RunExample(string config, Action<string, string> check, params string[] lines) =>
+        RunExample(config, null, 60_000, check, lines);
+
+    /// <summary>
+    /// Runs the built example with <c>--until-quit</c> until the game quits by itself (a dev
+    /// scenario with QuitAfterScenario), the host's preset file holding <paramref name="preset"/>.
+    /// </summary>
+    public static void RunUntilQuit(string config, string preset, Action<string, string> check) =>
+        RunExample(config, preset, 300_000, check, new[] { "--until-quit" });
+
+    private static void RunExample(string config, string preset, int waitMs, Action<string, string> check, string[] lines)
     {
         string folder = NewFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "config"));
+        Directory.CreateDirectory(Path.Combine(folder, "config", "UltimateCombatArena"));
         File.WriteAllText(Path.Combine(folder, "config", ConfigName), config);
+        if (preset != null)
+        {
+            File.WriteAllText(Path.Combine(folder, "config", "UltimateCombatArena", "match-preset.txt"), preset);
+        }
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardInput = true,
@@ -72,7 +86,7 @@ public sealed class GameFixture : IDisposable
         process.StandardInput.Close();
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
-        Assert.True(process.WaitForExit(60_000), "the example did not end");
+        Assert.True(process.WaitForExit(waitMs), "the example did not end");
         Assert.True(process.ExitCode == 0, "exit " + process.ExitCode + ": " + error.Result);
         try
         {

@@ -1,11 +1,10 @@
 /*
- * The message layer over the engine's in-process server and client: the host's own client is
- * connected and started as the game does, a client request goes out through UcaClient, the host's
- * request handler answers and the reply reaches the client on the following frames. Then the
- * rules it rests on: a repeated request gets the stored reply, and the client takes match state
- * only from a host of its protocol and never moves back to an older phase.
+ * The message layer over the engine's in-process server and client: the game hosts (`host 0`),
+ * which connects and starts the host's own client, a client request goes out through UcaClient,
+ * the host's request handler answers and the reply reaches the client on the following frames.
+ * Then the rules it rests on: a repeated request gets the stored reply, and the client takes
+ * match state only from a host of its protocol and never moves back to an older phase.
  */
-using RoR2.Networking;
 using UltimateCombatArena.Example;
 using UltimateCombatArena.Networking;
 using UnityEngine.Networking;
@@ -20,9 +19,7 @@ public class MessageLayerTests
     {
         if (ClientScene.readyConnection == null)
         {
-            NetworkServer.Listen(0);
-            NetworkClient client = ClientScene.ConnectLocalServer();
-            NetworkManagerSystem.StartClient(client);
+            game.Submit("host 0");
         }
     }
 
