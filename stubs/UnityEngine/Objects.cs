@@ -428,6 +428,11 @@ namespace UnityEngine
                 return transform;
             }
             var component = Attach(componentType);
+            if (component is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null)
+            {
+                // An emitter always comes with its renderer.
+                Attach(typeof(ParticleSystemRenderer));
+            }
             if (component is MonoBehaviour mb && IsLive)
             {
                 mb.Activate();
