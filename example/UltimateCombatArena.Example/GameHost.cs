@@ -36,7 +36,7 @@ namespace UltimateCombatArena.Example
             (ItemTier.Tier1, new[] { "Syringe", "Hoof", "SharpStone", "IronBand" }),
             (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade" }),
             (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart" }),
-            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone" }),
+            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone", "BrittleCrown" }),
             (ItemTier.Boss, new[] { "TitanShard" }),
         };
 
@@ -121,6 +121,7 @@ namespace UltimateCombatArena.Example
                 {
                     d.tier = t.Tier;
                     d.nameToken = "ITEM_" + n.ToUpperInvariant() + "_NAME";
+                    d.pickupIconSprite = Icon(n);
                 })))
                 .Concat(HiddenItems.Select(n => Def<ItemDef>(n, d => d.hidden = true)))
                 .ToArray();
@@ -129,6 +130,7 @@ namespace UltimateCombatArena.Example
             {
                 d.isLunar = e.Lunar;
                 d.nameToken = "EQUIPMENT_" + e.Name.ToUpperInvariant() + "_NAME";
+                d.pickupIconSprite = Icon(e.Name);
             })).ToArray();
             EquipmentCatalog.SetEntries(equipment);
 
@@ -145,11 +147,13 @@ namespace UltimateCombatArena.Example
                 d.bodyPrefab = bodies[i];
                 d.displayNameToken = n.ToUpperInvariant() + "_BODY_NAME";
             })).ToArray());
-            MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master", o =>
-            {
-                o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body");
-                o.AddComponent<Inventory>();
-            })).ToArray());
+            MasterCatalog.SetEntries(Survivors.Select(n => Prefab(prefabs, n + "Master",
+                o =>
+                {
+                    o.AddComponent<NetworkIdentity>();
+                    o.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(n + "Body");
+                    o.AddComponent<Inventory>();
+                })).ToArray());
 
             // The game's addressable content: the monsters' spawn cards and the training dummy's body.
             var assets = new ResourceLocationMap();
@@ -238,6 +242,14 @@ namespace UltimateCombatArena.Example
                 }).ToArray();
                 (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);
             });
+
+        /// <summary>A pickup icon: the art is missing, so a blank sprite.</summary>
+        private static Sprite Icon(string name)
+        {
+            Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            icon.name = "tex" + name;
+            return icon;
+        }
 
         /// <summary>Puts an asset at its path in the addressable content.</summary>
         private static void Asset(ResourceLocationMap map, string path, UnityEngine.Object asset) =>

@@ -185,9 +185,11 @@ namespace RoR2
             }
             world = new GameObject("RunWorld");
             world.AddComponent<TeamManager>();
+            world.AddComponent<RunCameraManager>();
             foreach (NetworkUser user in NetworkUser.readOnlyInstancesList)
             {
                 GameObject masterObject = new GameObject("PlayerMaster");
+                masterObject.AddComponent<NetworkIdentity>();
                 CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
                 masterObject.AddComponent<Inventory>();
                 masterObject.AddComponent<PlayerCharacterMasterController>().networkUser = user;
@@ -198,6 +200,7 @@ namespace RoR2
                 master.teamIndex = TeamIndex.Player;
                 master.destroyOnBodyDeath = false;
                 master.preventGameOver = false;
+                NetworkServer.Spawn(masterObject);
                 playerMasters.Add(masterObject);
             }
             GameObject stage = new GameObject("Stage");
@@ -498,11 +501,10 @@ namespace RoR2
     {
         private static readonly List<LocalUser> localUsers = new List<LocalUser>();
 
-        /// <summary>Seats a network user at this machine (the starter's part).</summary>
+        /// <summary>Seats a network user at this machine, with the player's own event system.</summary>
         public static LocalUser AddUser(NetworkUser networkUser)
         {
-            // Each seated player gets an event system of its own for the pointer and the UI selection.
-            GameObject events = new GameObject("MPEventSystem Player" + localUsers.Count);
+            GameObject events = new GameObject("MPEventSystem");
             UnityEngine.Object.DontDestroyOnLoad(events);
             LocalUser user = new LocalUser { currentNetworkUser = networkUser, eventSystem = events.AddComponent<MPEventSystem>() };
             networkUser.MarkLocal();

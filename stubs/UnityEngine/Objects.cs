@@ -428,6 +428,11 @@ namespace UnityEngine
                 return transform;
             }
             var component = Attach(componentType);
+            if (component is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null)
+            {
+                // An emitter always comes with its renderer.
+                Attach(typeof(ParticleSystemRenderer));
+            }
             if (component is MonoBehaviour mb && IsLive)
             {
                 mb.Activate();
@@ -591,9 +596,9 @@ namespace UnityEngine
 
         public GameObject gameObject => gameObjectValue;
 
-        public Transform transform => gameObjectValue.transform;
+        internal override Object NameOwner => gameObjectValue != null ? gameObjectValue : this;
 
-        internal override Object NameOwner => gameObjectValue ?? (Object)this;
+        public Transform transform => gameObjectValue.transform;
 
         public T GetComponent<T>() => gameObjectValue.GetComponent<T>();
 

@@ -93,7 +93,7 @@ namespace UltimateCombatArena.UI
         private static ChestOpening _instance;
 
         /// <summary>Something is open and not yet dismissed.</summary>
-        public static bool IsVisible => _instance != null && _instance._state != State.Idle;
+        public static bool IsVisible => _instance != null && _instance._state is State.Spinning or State.Choosing;
 
         /// <summary>The cards are up and the player has not picked yet.</summary>
         public static bool IsChoosing => _instance != null && _instance._state == State.Choosing
@@ -593,6 +593,8 @@ namespace UltimateCombatArena.UI
 
             _state = State.Picked;
             _time = 0;
+            // The choice is made: the overlay no longer needs the cursor while the pick shows.
+            SetCursor(false);
             // Shows the cards at once, even mid-fade, and stops further clicks.
             _cardsGroup.alpha = 1f;
             _cardsGroup.interactable = false;

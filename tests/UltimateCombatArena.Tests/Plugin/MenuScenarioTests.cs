@@ -1,19 +1,20 @@
 /*
- * The plug-in's dev scenarios started as a user starts them: the config selects the scenario and
- * the quit after it, and the built example runs until the game quits. The report lines are the
- * jobs the scenario shows working.
+ * The lobby and the match settings as a user drives them: the built example with DevScenario =
+ * MenuTest and QuitAfterScenario, run until the game quits. The report lines are the jobs the
+ * scenario shows working: the pre-game panel, the settings window and its editors, the presets,
+ * the saved preset in the match, and the participants menu.
  */
 using Xunit;
 
 namespace UltimateCombatArena.Tests.Plugin;
 
-public class ScenarioTests
+public class MenuScenarioTests
 {
     [Fact]
     public void MenuTestDrivesTheLobbyAndTheMatchBuilderAndTheMatchGetsTheValues()
     {
         const string config = "[Diagnostics]\nDevScenario = MenuTest\nQuitAfterScenario = true\n";
-        GameFixture.RunUntilQuit(config, (output, folder) =>
+        GameFixture.RunUntilQuit(config, null, (output, folder) =>
         {
             int start = output.IndexOf("[DevScenario] MenuTest report", StringComparison.Ordinal);
             Assert.True(start >= 0, "no report: " + output);
@@ -74,6 +75,6 @@ public class ScenarioTests
             Assert.DoesNotContain("Timed out in step", report);
             Assert.DoesNotContain("Scenario exception", report);
             Assert.Contains("[DevScenario] Quitting the game in 3 s.", output);
-        }, 300);
+        });
     }
 }
