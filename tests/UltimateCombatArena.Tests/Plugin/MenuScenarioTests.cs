@@ -72,6 +72,19 @@ public class MenuScenarioTests
             Assert.All(jobs, line => Assert.Contains(line, report));
             Assert.Equal(2, report.Split('\n').Count(line => line.StartsWith("  OK   ", StringComparison.Ordinal)
                 && line.Contains("(Bot): round credited as a full clear", StringComparison.Ordinal)));
+            // What stays FAIL needs the game's whole item and survivor tables, another language
+            // of the plug-in's texts, or physics contact.
+            string[] fails = report.Split('\n').Where(line => line.StartsWith("  FAIL", StringComparison.Ordinal)).ToArray();
+            string[] expected =
+            {
+                "  FAIL items tab: ",
+                "  FAIL characters tab: 3 survivors, ",
+                "  FAIL characters tab: the search field finds 0 survivor for 'Commando'",
+                "  FAIL search 'волн' lists ",
+                "  FAIL farming arena: pushed outward at 45 m/s above the stone wall",
+            };
+            Assert.Equal(expected.Length, fails.Length);
+            Assert.All(expected.Zip(fails), pair => Assert.StartsWith(pair.First, pair.Second));
             Assert.DoesNotContain("Timed out in step", report);
             Assert.DoesNotContain("Scenario exception", report);
             Assert.Contains("[DevScenario] Quitting the game in 3 s.", output);
