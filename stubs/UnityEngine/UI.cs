@@ -602,7 +602,11 @@ namespace UnityEngine.UI
             if (fitter != null && fitter.enabled && fitter.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
             {
                 var parentHeight = rect.parentValue is RectTransform p ? p.rect.height : 0f;
-                rect.sizeDelta = new Vector2(rect.sizeDelta.x, total - parentHeight * (rect.anchorMax.y - rect.anchorMin.y));
+                var height = total - parentHeight * (rect.anchorMax.y - rect.anchorMin.y);
+                if (rect.sizeDelta.y != height)
+                {
+                    rect.sizeDelta = new Vector2(rect.sizeDelta.x, height);
+                }
             }
             var area = rect.rect;
             var across = (int)group.childAlignment % 3 * 0.5f;
