@@ -36,8 +36,8 @@ namespace UltimateCombatArena.Example
         {
             (ItemTier.Tier1, new[] { "Syringe", "Hoof", "SharpStone", "IronBand" }),
             (ItemTier.Tier2, new[] { "WarmCloak", "SparkPlug", "TwinBlade", "HealingPotion" }),
-            (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart", "ExtraLife", "GoldOnHit" }),
-            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone" }),
+            (ItemTier.Tier3, new[] { "GoldenCrown", "StormHeart", "ExtraLife" }),
+            (ItemTier.Lunar, new[] { "GlassEye", "HeavyStone", "BrittleCrown", "GoldOnHit" }),
             (ItemTier.Boss, new[] { "TitanShard" }),
         };
 
@@ -138,6 +138,7 @@ namespace UltimateCombatArena.Example
                 {
                     d.tier = t.Tier;
                     d.nameToken = "ITEM_" + n.ToUpperInvariant() + "_NAME";
+                    d.pickupIconSprite = Icon(n);
                 })))
                 .Concat(HiddenItems.Select(n => Def<ItemDef>(n, d => d.hidden = true)))
                 .ToArray();
@@ -146,6 +147,7 @@ namespace UltimateCombatArena.Example
             {
                 d.isLunar = e.Lunar;
                 d.nameToken = "EQUIPMENT_" + e.Name.ToUpperInvariant() + "_NAME";
+                d.pickupIconSprite = Icon(e.Name);
             })).Concat(UsedUpEquipment.Select(n => Def<EquipmentDef>(n, d => d.canDrop = false))).ToArray();
             EquipmentCatalog.SetEntries(equipment);
 
@@ -224,26 +226,24 @@ namespace UltimateCombatArena.Example
         }
 
         /// <summary>
-        /// One skill per slot, named after the survivor and the slot; the special summons
-        /// <paramref name="summoned"/> when given (the Engineer's turret).
+        /// What the survivor's skills run: a state named after the survivor and the slot, the
+        /// slot's recharge, and for the special <paramref name="summoned"/> when given (the
+        /// Engineer's turret).
         /// </summary>
         private static void GiveSkills(GameObject body, GameObject summoned)
         {
-            string survivor = body.name.Replace("Body", "");
             GenericSkill[] slots = body.GetComponents<GenericSkill>();
             for (int i = 0; i < slots.Length; i++)
             {
                 (string slot, float recharge) = SkillSlots[i];
-                SkillDef skill = Def<SkillDef>(survivor + slot, d =>
+                foreach (SkillFamily.Variant variant in slots[i].skillFamily.variants)
                 {
-                    d.skillName = survivor + slot;
-                    d.activationState = new SerializableEntityStateType("EntityStates." + survivor + "." + slot);
-                    d.activationStateMachineName = "Weapon";
-                    d.baseRechargeInterval = recharge;
-                    d.summonedMasterPrefab = slot == "Special" ? summoned : null;
-                });
-                slots[i].skillFamily = Def<SkillFamily>(survivor + slot + "Family",
-                    f => f.variants = new[] { new SkillFamily.Variant { skillDef = skill } });
+                    variant.skillDef.activationState = new SerializableEntityStateType(
+                        "EntityStates." + body.name.Replace("Body", "") + "." + slot);
+                    variant.skillDef.activationStateMachineName = "Weapon";
+                    variant.skillDef.baseRechargeInterval = recharge;
+                    variant.skillDef.summonedMasterPrefab = slot == "Special" ? summoned : null;
+                }
             }
         }
 
@@ -280,10 +280,28 @@ namespace UltimateCombatArena.Example
                 {
                     GenericSkill skill = o.AddComponent<GenericSkill>();
                     skill.skillName = slot;
+                    // Each slot chooses from a family; the utility slot offers two variants.
+                    skill.skillFamily = Def<SkillFamily>(name + slot + "Family", f => f.variants =
+                        (slot == "Utility" ? new[] { "A", "B" } : new[] { "A" }).Select(v => new SkillFamily.Variant
+                        {
+                            skillDef = Def<SkillDef>(name + slot + v, d =>
+                            {
+                                d.skillName = name + slot + v;
+                                d.skillNameToken = (name + "_" + slot + "_" + v + "_NAME").ToUpperInvariant();
+                            }),
+                        }).ToArray());
                     return skill;
                 }).ToArray();
                 (skills.primary, skills.secondary, skills.utility, skills.special) = (slots[0], slots[1], slots[2], slots[3]);
             });
+
+        /// <summary>A pickup icon: the art is missing, so a blank sprite.</summary>
+        private static Sprite Icon(string name)
+        {
+            Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            icon.name = "tex" + name;
+            return icon;
+        }
 
         /// <summary>Puts an asset at its path in the addressable content.</summary>
         private static void Asset(ResourceLocationMap map, string path, UnityEngine.Object asset) =>

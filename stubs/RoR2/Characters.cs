@@ -99,10 +99,7 @@ namespace RoR2
             {
                 return null;
             }
-            if (NetworkServer.active && bodyObject.GetComponent<NetworkIdentity>())
-            {
-                NetworkServer.Spawn(bodyObject);
-            }
+            NetworkServer.Spawn(bodyObject);
             newBody.master = this;
             if (newBody.teamComponent)
             {
@@ -980,10 +977,7 @@ namespace RoR2
                 UnityEngine.Object.Destroy(masterObject);
                 return null;
             }
-            if (NetworkServer.active && masterObject.GetComponent<NetworkIdentity>())
-            {
-                NetworkServer.Spawn(masterObject);
-            }
+            NetworkServer.Spawn(masterObject);
             CharacterBody summoner = summonerBodyObject ? summonerBodyObject.GetComponent<CharacterBody>() : null;
             if (teamIndexOverride.HasValue)
             {

@@ -309,7 +309,7 @@ namespace UltimateCombatArena.Diagnostics
             var startRun = typeof(PreGameController).GetMethod(
                 "StartRun", BindingFlags.Instance | BindingFlags.NonPublic);
             startRun?.Invoke(PreGameController.instance, null);
-            yield return WaitFor(() => UcaMatchController.Instance != null, 90f);
+            yield return WaitFor(() => UcaMatchController.Instance?.Registry != null, 90f);
             var match = UcaMatchController.Instance;
             // If the match did not start, the routine sets state.Done before it stops, so its
             // caller still sees it as finished.
@@ -421,7 +421,7 @@ namespace UltimateCombatArena.Diagnostics
             // The participants menu: a row per participant; the detail line of a bot starts with its id,
             // lives and gold.
             RosterMenu.Open();
-            yield return WaitFor(() => RosterMenu.IsOpen, 5f);
+            yield return WaitFor(() => RosterMenu.IsOpen && RosterMenu.RowsShown > 0, 5f);
             Check(RosterMenu.IsOpen && RosterMenu.RowsShown == match.Registry.Count,
                 "participants menu: " + RosterMenu.RowsShown + " rows of " + match.Registry.Count + " participants");
             // The selected entry is bots[0], picked by its id; the expected prefix is built from
