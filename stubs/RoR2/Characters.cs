@@ -211,7 +211,8 @@ namespace RoR2
             get
             {
                 TeamIndex team = teamComponent ? teamComponent.teamIndex : TeamIndex.None;
-                return TeamManager.instance ? TeamManager.instance.GetTeamLevel(team) : 1f;
+                int bonus = inventory && RoR2Content.Items.LevelBonus ? inventory.GetItemCountPermanent(RoR2Content.Items.LevelBonus) : 0;
+                return (TeamManager.instance ? TeamManager.instance.GetTeamLevel(team) : 1f) + bonus;
             }
         }
 
@@ -847,6 +848,9 @@ namespace RoR2
             }
         }
 
+        /// <summary>How far a skill's hit reaches.</summary>
+        private const float Reach = 60f;
+
         private float readyAt;
 
         public bool CanExecute() => skillDef != null && Time.time >= readyAt;
@@ -854,7 +858,7 @@ namespace RoR2
         /// <summary>
         /// Runs a ready skill and starts its cooldown. Its plain effect: the master its state
         /// summons for the user, or else one hit of the user's damage on the first enemy body along
-        /// the aim.
+        /// the aim within its reach.
         /// </summary>
         public bool ExecuteIfReady()
         {
@@ -892,7 +896,7 @@ namespace RoR2
                 }
                 Vector3 to = other.corePosition - origin;
                 float along = Vector3.Dot(to, aim);
-                if (along >= 0f && along < nearest && (to - aim * along).magnitude <= other.radius + 1f)
+                if (along >= 0f && along < Mathf.Min(nearest, Reach) && (to - aim * along).magnitude <= other.radius + 1f)
                 {
                     hit = other.healthComponent;
                     nearest = along;

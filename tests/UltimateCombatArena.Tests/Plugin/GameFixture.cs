@@ -51,16 +51,19 @@ public sealed class GameFixture : IDisposable
     /// hands its output and the folder to <paramref name="check"/>, then removes the folder.
     /// </summary>
     public static void RunExample(string config, Action<string, string> check, params string[] lines) =>
-        RunExample(config, null, 60_000, check, lines);
+        RunExample(config, null, 60_000, null, check, lines);
 
     /// <summary>
     /// Runs the built example with <c>--until-quit</c> until the game quits by itself (a dev
     /// scenario with QuitAfterScenario), the host's preset file holding <paramref name="preset"/>.
     /// </summary>
-    public static void RunUntilQuit(string config, string preset, Action<string, string> check) =>
-        RunExample(config, preset, 300_000, check, new[] { "--until-quit" });
+    /// <param name="typed">A console line typed into standard input once the output shows its cue.</param>
+    public static void RunUntilQuit(string config, string preset, Action<string, string> check,
+        (string Cue, string Line)? typed = null) =>
+        RunExample(config, preset, 600_000, typed, check, new[] { "--until-quit" });
 
-    private static void RunExample(string config, string preset, int waitMs, Action<string, string> check, string[] lines)
+    private static void RunExample(string config, string preset, int waitMs, (string Cue, string Line)? typed,
+        Action<string, string> check, string[] lines)
     {
         string folder = NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "config", "UltimateCombatArena"));
@@ -83,9 +86,24 @@ public sealed class GameFixture : IDisposable
             start.ArgumentList.Add(line);
         }
         using Process process = Process.Start(start)!;
-        process.StandardInput.Close();
+        if (typed == null)
+        {
+            process.StandardInput.Close();
+        }
         Task<string> error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
+        var read = new System.Text.StringBuilder();
+        string? printed;
+        while ((printed = process.StandardOutput.ReadLine()) != null)
+        {
+            read.AppendLine(printed);
+            if (typed != null && printed.Contains(typed.Value.Cue, StringComparison.Ordinal))
+            {
+                process.StandardInput.WriteLine(typed.Value.Line);
+                process.StandardInput.Close();
+                typed = null;
+            }
+        }
+        string output = read.ToString();
         Assert.True(process.WaitForExit(waitMs), "the example did not end");
         Assert.True(process.ExitCode == 0, "exit " + process.ExitCode + ": " + error.Result);
         try
