@@ -1,6 +1,7 @@
 /*
  * Does the loader's and the game's part of starting the plug-in, on the stand-ins: sets the
- * loader's paths, puts a little of the game's content into its catalogs, creates the plug-in's
+ * loader's paths, puts a little of the game's content into its catalogs (with its English texts
+ * from Language/en), creates the plug-in's
  * object and plug-in component as the loader does, adds the game application, raises the load
  * event and runs frames. Console lines then go through the game's console, with frames between.
  */

@@ -2,7 +2,9 @@
  * Stand-in for the game, holding only what the plug-in calls.
  * Characters: the master (the lasting controller with inventory, money and team), the body it
  * spawns (stats, buffs, components), health with damage and death, and the smaller components
- * on a body. Bodies are spawned by copying the master's body prefab; nothing moves or animates.
+ * on a body. Bodies are spawned by copying the master's body prefab and on the network; nothing
+ * animates. A body walks by its input's move vector and runs a ready skill while its button is
+ * held: the skill summons its master, or hits the first enemy along the aim.
  */
 using System;
 using System.Collections.Generic;
