@@ -183,6 +183,7 @@ namespace RoR2
         public float baseRadius = 1f;
 
         private List<BuffDef> buffs = new List<BuffDef>();
+        private float knownMaxHealth;
 
         public static event Action<CharacterBody> onBodyStartGlobal;
 
@@ -283,9 +284,18 @@ namespace RoR2
             onSkillActivatedServer?.Invoke(skill);
         }
 
-        /// <summary>The body's main state: a held skill button runs its skill when it is ready.</summary>
+        /// <summary>
+        /// The body's main state: health gained with a higher maximum (a level up) is added, and a
+        /// held skill button runs its skill when it is ready.
+        /// </summary>
         private void FixedUpdate()
         {
+            HealthComponent health = healthComponent;
+            if (health && health.alive && knownMaxHealth > 0f && maxHealth > knownMaxHealth)
+            {
+                health.health += maxHealth - knownMaxHealth;
+            }
+            knownMaxHealth = maxHealth;
             InputBankTest input = inputBank;
             SkillLocator skills = skillLocator;
             if (!input || !skills || !healthComponent || !healthComponent.alive)

@@ -72,7 +72,7 @@ public class DuelScenarioTests
 
     /// <summary>
     /// Three requested bots, the round limit of eight and two lives; the player's survivor is
-    /// banned for players. uca_bots is typed in once round 2 farms.
+    /// banned for players. uca_bots is typed in while round 1 farms.
     /// </summary>
     [Fact]
     public void BotTestPlaysTheBotsThroughTheMatchAndUcaBotsReportsThem()
@@ -92,7 +92,8 @@ public class DuelScenarioTests
             Assert.All(new[] { "Mercenary (Bot) — MercBody, Normal; mode ", "Huntress (Bot) — HuntressBody, Normal; mode ",
                     "Engineer (Bot) — EngiBody, Normal; mode " },
                 bot => Assert.Contains(bot, typed));
-            Assert.Contains("        skill uses: Primary ", typed);
+            Assert.Contains("  target: monster ", typed);
+            Assert.Contains("  skill uses: Primary ", typed);
             AssertReport(Report(output, "BotTest"), new[]
             {
                 // P48: spawned with their own brain, the game's AI off, on the player team, in the hub, strength.
@@ -128,6 +129,6 @@ public class DuelScenarioTests
                 ") stayed on its own arena (", ": no bot fell out of its arena",
                 " farming: no hit across arenas or against players",
             });
-        }, ("[Server] Phase RoundInitialization -> Farming (completed), round 2.", "uca_bots"));
+        }, ("Wave 2/3 started on Arena(4)", "uca_bots"));
     }
 }
