@@ -665,10 +665,10 @@ namespace UltimateCombatArena.UI
         private void Podium(CeremonyOutcome outcome, CeremonyView view)
         {
             // The last-place card needs a prisoner; without one the WorstDramatic beat shows no
-            // title.
-            if (view.Podium == PodiumBeat.WorstDramatic && outcome.Prisoner != null)
+            // title. Once revealed it stays while the cage drops and locks.
+            if (view.Podium >= PodiumBeat.WorstDramatic && outcome.Prisoner != null)
             {
-                float reveal = Mathf.Clamp01((float)view.BeatProgress * 3.0f);
+                float reveal = view.Podium == PodiumBeat.WorstDramatic ? Mathf.Clamp01((float)view.BeatProgress * 3.0f) : 1f;
                 ShowTitle(Language.GetString("UCA_CER_LAST_PLACE").ToUpperInvariant(), outcome.Prisoner.Name, ShameColor, reveal);
                 return;
             }
