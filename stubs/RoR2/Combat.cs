@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game, holding only what the plug-in calls.
  * Damage (what a hit carries and what it did), the game's damage and death events with one item's
- * on-hit gold, hurt boxes, and the directors. Directors spend nothing here: they only hold the state the plug-in reads
- * and raise the scene event it listens to.
+ * on-hit gold, hurt boxes, and the directors. Directors spend nothing here: they only hold the
+ * state the plug-in reads and raise the scene event it listens to.
  */
 using System;
 using System.Collections.Generic;

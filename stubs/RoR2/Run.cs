@@ -506,7 +506,11 @@ namespace RoR2
         {
             GameObject events = new GameObject("MPEventSystem");
             UnityEngine.Object.DontDestroyOnLoad(events);
-            LocalUser user = new LocalUser { currentNetworkUser = networkUser, eventSystem = events.AddComponent<MPEventSystem>() };
+            LocalUser user = new LocalUser
+            {
+                currentNetworkUser = networkUser,
+                eventSystem = events.AddComponent<MPEventSystem>(),
+            };
             networkUser.MarkLocal();
             localUsers.Add(user);
             return user;
