@@ -117,9 +117,10 @@ namespace RoR2
                 user.cameraRigController = rig;
                 GameObject hud = new GameObject("HUD");
                 hud.transform.SetParent(transform, false);
-                hud.AddComponent<UI.HUD>().scoreboardPanel = new GameObject("ScoreboardPanel");
-                hud.GetComponent<UI.HUD>().scoreboardPanel.transform.SetParent(hud.transform, false);
-                hud.GetComponent<UI.HUD>().scoreboardPanel.SetActive(false);
+                GameObject scoreboard = new GameObject("ScoreboardPanel");
+                scoreboard.transform.SetParent(hud.transform, false);
+                scoreboard.SetActive(false);
+                hud.AddComponent<UI.HUD>().scoreboardPanel = scoreboard;
                 GameObject level = new GameObject("AmbientLevel");
                 level.transform.SetParent(hud.transform, false);
                 level.AddComponent<UI.AmbientLevelDisplay>().text = level.AddComponent<TMPro.TextMeshProUGUI>();
