@@ -270,17 +270,23 @@ namespace UltimateCombatArena.Diagnostics
 
             // RespawnCharacter settles the body on its own schedule; wait for
             // the replacement instead of reading its position immediately.
+            var waited = 0f;
             var body = master.GetBody();
-            // The position read right after the respawn is where the game itself put the body. It
-            // counts as outside only if no hub, PvP arena or arena contains it.
+            while (waited < 8f && (!body || body == old))
+            {
+                yield return new WaitForFixedUpdate();
+                waited += Time.fixedDeltaTime;
+                body = master.GetBody();
+            }
+            // The position read as soon as the replacement appears is where the game itself put the
+            // body. It counts as outside only if no hub, PvP arena or arena contains it.
             var spawnedAt = body ? body.footPosition : Vector3.zero;
             var outside = body && !ArenaWorld.IsInHub(spawnedAt) &&
                 !ArenaWorld.IsInPvp(spawnedAt) &&
                 ArenaWorld.FindContaining(spawnedAt) == null;
 
-            // Polls once per fixed step for up to 8 seconds, re-reading the body each step because
-            // the replacement may appear later. At a 0.02 s step that is up to 400 polls.
-            var waited = 0f;
+            // Polls once per fixed step for up to 8 seconds in total, re-reading the body each step
+            // because the replacement may move later. At a 0.02 s step that is up to 400 polls.
             while (waited < 8f && (!body || !placed(body)))
             {
                 yield return new WaitForFixedUpdate();
