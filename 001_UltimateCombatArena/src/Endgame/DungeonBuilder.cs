@@ -129,7 +129,7 @@ internal static class DungeonBuilder
                 var rib = Block(hall, "Rib", Polar(bearing, mid.x) + Vector3.up * (mid.y - 0.3f), new Vector3(0.8f, 0.6f, length + 0.2f), wall, bearing);
                 // Replaces the plain yaw that Block applied with the same yaw plus the segment's
                 // pitch.
-                rib.transform.localRotation = Quaternion.Euler(-tilt, bearing, 0f);
+                rib.transform.localRotation = Quaternion.Euler(tilt, bearing, 0f);
             }
         }
         // The cornice profile reaches from just outside the dome's rim to 1.4 inside it, 1.2 to 0

@@ -2,8 +2,12 @@
  * The endgame as a user starts it: the built example with DevScenario = CeremonyTest,
  * QuitAfterScenario and CeremonyBotsAsPlayers, a host preset with five bots of one life and the
  * ten nominations of the scenario's long match, run until the game quits. The report must follow
- * the ceremony stage by stage back to the lobby, and the telemetry file must be written.
+ * the ceremony stage by stage back to the lobby, and the telemetry file must be written. The
+ * dungeon's vault ribs must follow the vault down to the walls.
  */
+using UltimateCombatArena.Core.Endgame.Ceremony;
+using UltimateCombatArena.Endgame;
+using UnityEngine;
 using Xunit;
 
 namespace UltimateCombatArena.Tests.Plugin;
@@ -55,5 +59,22 @@ public class CeremonyScenarioTests
             Assert.DoesNotContain("Timed out in step", output);
             Assert.True(new FileInfo(Path.Combine(folder, "UCA-screens", "ceremony-telemetry.csv")).Length > 0);
         });
+    }
+}
+
+/// <summary>The dungeon as the ceremony builds it, on the stand-ins in this process.</summary>
+[Collection("Game")]
+public class DungeonTests
+{
+    [Fact]
+    public void TheDungeonsVaultRibsSlopeDownOutwardLikeTheVault()
+    {
+        Transform root = new GameObject("UCA_Dungeon").transform;
+        DungeonBuilder.Build(root, new CeremonyOutcome(), new DungeonOptions());
+        Transform[] ribs = root.GetComponentsInChildren<Transform>().Where(t => t.name == "Rib").ToArray();
+        Assert.Equal(48, ribs.Length);
+        // A rib's length runs outward along its forward axis, so its outer end must lie lower.
+        Assert.All(ribs, rib => Assert.True(rib.forward.y < 0f, $"the rib at {rib.localPosition} rises outward"));
+        UnityEngine.Object.Destroy(root.gameObject);
     }
 }
