@@ -279,7 +279,7 @@ internal static class MatchAnnouncer
             // The loser's lives are read from the registry when this runs, so they show the count
             // after the settlement was applied to that entry.
             Send("UCA_CHAT_DUEL_WIN", Name(outcome.Winner!.Value), Name(outcome.Loser!.Value),
-                 registry.Get(outcome.Loser.Value)!.Core.Lives.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                 registry.Get(outcome.Loser.Value)?.Core.Lives.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty);
         }
         else
         {
