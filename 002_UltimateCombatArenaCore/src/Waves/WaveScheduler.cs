@@ -78,7 +78,7 @@ public sealed class WaveScheduler
             return Elapsed + 1e-9 >= _firstDelay + _plan.Waves[next].StartTime;
 
         // AllClear / FastFromStart: the very first wave always waits for its start offset
-        if (next == 0) return Elapsed + 1e-9 >= _firstDelay;
+        if (next == 0) return Elapsed + 1e-9 >= _firstDelay + _plan.Waves[0].StartTime;
         return allActiveArenasCleared(next - 1)
                || Elapsed - _lastStartTime + 1e-9 >= _maxWaitSeconds;
     }
