@@ -1,5 +1,5 @@
 /*
- * Bets on one duel (C09): BetBook with rules from BetBook.RulesFromSettings, paying through the
+ * Bets on one duel: BetBook with rules from BetBook.RulesFromSettings, paying through the
  * gold ledger, and the payout figures the betting boards show.
  */
 using UltimateCombatArena.Core.Betting;

@@ -1,5 +1,5 @@
 /*
- * Bots: combat decisions (C13) and the bot economy, lineup and strength (C14), with tuning,
+ * Bots: combat decisions and the bot economy, lineup and strength, with tuning,
  * lineup and strength read from settings as the plug-in's bot code reads them.
  */
 using UltimateCombatArena.Core.Bots;

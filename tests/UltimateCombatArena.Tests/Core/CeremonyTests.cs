@@ -1,6 +1,6 @@
 /*
- * The ceremony: its wire lines from host to clients (C18) and its timing, beats, celebration
- * rules and hall layout (C19), with the settings read as the plug-in's ceremony reads them.
+ * The ceremony: its wire lines from host to clients and its timing, beats, celebration
+ * rules and hall layout, with the settings read as the plug-in's ceremony reads them.
  */
 using UltimateCombatArena.Core.Configuration;
 using UltimateCombatArena.Core.Endgame;

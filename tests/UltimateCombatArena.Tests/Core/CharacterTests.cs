@@ -1,5 +1,5 @@
 /*
- * Character bans and used-up items (C12): bans from settings never leave a choice empty, and
+ * Character bans and used-up items: bans from settings never leave a choice empty, and
  * consumed devices pair with the item they stand for.
  */
 using UltimateCombatArena.Core.Characters;

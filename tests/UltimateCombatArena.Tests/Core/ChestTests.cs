@@ -1,5 +1,5 @@
 /*
- * Chests (C05, C06): rules from settings, drop pools, rolls, the validator and the purchase
+ * Chests: rules from settings, drop pools, rolls, the validator and the purchase
  * service, built the way the plug-in's chest shop builds them; the item list and rarity edits the
  * match builder's item page makes.
  */

@@ -1,5 +1,5 @@
 /*
- * Duels (C08): pairing, outcomes, lives and the end of a classic match, driven the way the
+ * Duels: pairing, outcomes, lives and the end of a classic match, driven the way the
  * plug-in's duel service drives ClassicDuelMatch with DuelMatchRules.FromSettings.
  */
 using UltimateCombatArena.Core.Common;

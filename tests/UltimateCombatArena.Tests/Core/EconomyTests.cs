@@ -1,5 +1,5 @@
 /*
- * Economy (C07): the gold ledger, reroll tokens, farm rewards and the outsider rule, with the
+ * Economy: the gold ledger, reroll tokens, farm rewards and the outsider rule, with the
  * rules read from settings as the plug-in's reward service reads them.
  */
 using UltimateCombatArena.Core.Configuration;

@@ -1,6 +1,6 @@
 /*
- * The end of a match: statistics and trophies (C15), awards (C16) and the final ranking with the
- * ceremony outcome (C17), with the rules read from settings as the plug-in's ceremony reads them.
+ * The end of a match: statistics and trophies, awards and the final ranking with the
+ * ceremony outcome, with the rules read from settings as the plug-in's ceremony reads them.
  */
 using UltimateCombatArena.Core.Chests;
 using UltimateCombatArena.Core.Configuration;

@@ -1,5 +1,5 @@
 /*
- * Icon drawing (C20): shapes cover the pixels they describe, and the icons the plug-in turns into
+ * Icon drawing: shapes cover the pixels they describe, and the icons the plug-in turns into
  * sprites are drawn inside their canvas.
  */
 using UltimateCombatArena.Core.Chests;

@@ -1,5 +1,5 @@
 /*
- * The match clock and its phase rules (C10) and who may hurt whom (C11), as the plug-in's match
+ * The match clock and its phase rules and who may hurt whom, as the plug-in's match
  * controller drives MatchStateMachine and asks RelationRules on every hit.
  */
 using UltimateCombatArena.Core.Match;

@@ -1,5 +1,5 @@
 /*
- * Presets (C02): the text format, share codes, migrations and PresetApplier, as the plug-in loads
+ * Presets: the text format, share codes, migrations and PresetApplier, as the plug-in loads
  * the built-in list and the files players write or paste.
  */
 using UltimateCombatArena.Core.Configuration;

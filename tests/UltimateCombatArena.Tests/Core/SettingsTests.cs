@@ -1,5 +1,5 @@
 /*
- * Settings (C01): the store the plug-in builds with UcaSettings.CreateDefaultStore, text values
+ * Settings: the store the plug-in builds with UcaSettings.CreateDefaultStore, text values
  * set from the manager and the preset files, and the manager's page layout.
  */
 using UltimateCombatArena.Core.Chests;

@@ -1,6 +1,6 @@
 /*
- * Wave planning: every peer must build the same plan from the same seed and round. Wave timing
- * (C04): when waves open, how many queued spawns may appear under the caps, and who cleared first.
+ * Wave planning: every peer must build the same plan from the same seed and round. Wave timing:
+ * when waves open, how many queued spawns may appear under the caps, and who cleared first.
  */
 using UltimateCombatArena.Core.Configuration;
 using UltimateCombatArena.Core.Players;

@@ -35,19 +35,19 @@ public class CeremonyScenarioTests
                 Assert.Single(report, l => l.StartsWith("  FAIL", StringComparison.Ordinal)));
             foreach (string job in new[]
             {
-                // P39 and P40: statistics and trophies, the outcome computed and sent.
+                // Statistics and trophies, the outcome computed and sent.
                 "the bots died on the farm with 1 life: the match is over", "\"Match complete\" on screen",
                 "statistics frozen, the ceremony computed", "places: 1. Player", "champion (rule Trophy): Player",
                 "the cage: Cage, prisoner ", "the long match: 10 nominations presented (expected 10), 6 different winners",
-                // P41: the dungeon, the client's confirmation, the players placed.
+                // The dungeon, the client's confirmation, the players placed.
                 "the ceremony reached this game and the dungeon is built (serial 1, masters 6)",
                 "everybody moved into the dungeon: 6 bodies", "the player stands in the dungeon",
-                // P42: camera, HUD texts, cage, celebration.
+                // Camera, HUD texts, cage, celebration.
                 "cinematic camera True, dungeon light True", "the first nomination card: \"Gold Collector\"",
                 "the final ranking is on screen", "champion title: \"CHAMPION\"", "name plates over the players: 6",
                 "the cage came down on the last place", "last place title: \"LAST PLACE\"",
                 "celebration: the camera is the player's again", "the host released the prisoner: the cage door is open",
-                // P43 and P44: the results window with its tabs, then back to the lobby.
+                // The results window with its tabs, then back to the lobby.
                 "the host ended the celebration: final results on screen (FinalResults)",
                 "results tab overview: 6 rows", "results tab awards: 10 rows", "results tab duels: 24 rows",
                 "in the lobby the curtain lifted smoothly", "after the ceremony: back in the lobby, the dungeon removed (True)",

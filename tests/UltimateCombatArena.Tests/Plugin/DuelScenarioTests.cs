@@ -45,17 +45,17 @@ public class DuelScenarioTests
             Assert.Contains("Match preset 'Duels' applied: 3 values.", output);
             AssertReport(Report(output, "DuelTest"), new[]
             {
-                // P22 and P31: pairing, bets placed in the bets tab, refused above the limit, paid out.
+                // Pairing, bets placed in the bets tab, refused above the limit, paid out.
                 "the player plays Engineer (EngiBody", ": one duel planned (", "bets board for round 1: 1 duel",
                 "bet limit: 50% of ", "(one above 50% of the gold) is refused by the host: AboveMaximum",
                 "bet on the own duel refused: DuelistCannotBet", "a win pays the player a legendary 20",
                 "won by the player: P1 vs P", "the win against the bets paid the player a legendary 20 (expected 20)",
                 "accepted: gold ", "watched duel Phantom ", "won: +", "after the duel the player's full health is back to",
                 "outsider: Phantom ",
-                // P25 and P47: the relation rules and the turrets as the player's minions.
+                // The relation rules and the turrets as the player's minions.
                 "turrets: 2 spawned, owned by the player, classified as the player's minions",
                 "a hit on a monster of another arena is blocked",
-                // P23 and P33: the match decided, the standings, the run ended and the lobby back.
+                // The match decided, the standings, the run ended and the lobby back.
                 "match over, winner: Player", "one duel per round: 3 rounds, the player fought 2 and watched 1",
                 "final screen with the standings: Player 3 (2/0/0)",
                 "after the final screen the run ended by itself; lobby with mode UcaRun",
@@ -83,11 +83,11 @@ public class DuelScenarioTests
         GameFixture.RunUntilQuit(config, preset, (output, folder) =>
         {
             Assert.Contains("Match preset 'Bots' applied: 6 values.", output);
-            // P24: the banned survivor is swapped for another at the match start.
+            // The banned survivor is swapped for another at the match start.
             var ban = Regex.Match(output, @"\[Bans\] Player: HuntressBody→(\w+)\.");
             Assert.True(ban.Success && ban.Groups[1].Value != "HuntressBody", "no replacement body");
             Assert.Contains("[Chat] Player: Huntress is banned in this match, playing ", output);
-            // P09: uca_bots typed in during the match lists every running bot's status.
+            // uca_bots typed in during the match lists every running bot's status.
             string typed = output[output.IndexOf("> uca_bots", StringComparison.Ordinal)..];
             Assert.All(new[] { "Mercenary (Bot) — MercBody, Normal; mode ", "Huntress (Bot) — HuntressBody, Normal; mode ",
                     "Engineer (Bot) — EngiBody, Normal; mode " },
@@ -96,27 +96,27 @@ public class DuelScenarioTests
             Assert.Contains("  skill uses: Primary ", typed);
             AssertReport(Report(output, "BotTest"), new[]
             {
-                // P48: spawned with their own brain, the game's AI off, on the player team, in the hub, strength.
+                // Spawned with their own brain, the game's AI off, on the player team, in the hub, strength.
                 "3 bots in the match: ", "requested survivors: ",
                 "Mercenary (Bot): own brain yes, game AI off yes, team Player, in the hub",
                 "Huntress (Bot): own brain yes, game AI off yes, team Player, in the hub",
                 "Engineer (Bot): own brain yes, game AI off yes, team Player, in the hub",
                 "bot health 100%", "the player keeps the normal health and income",
-                // P49: targets, tactics, skills pressed on the body.
+                // Targets, tactics, skills pressed on the body.
                 "round 2: Huntress (Bot) farmed its arena: ", "ranged bot (Huntress) keeps its distance",
                 "Engineer bot places turrets: ", "round 1 duel finished: ", " skill slots in ",
-                // P50: chests bought and bets weighed in the lobbies.
+                // Chests bought and bets weighed in the lobbies.
                 "round 1 lobby: Mercenary (Bot) finished shopping: chests ", "bots evaluated the round's duel for a bet",
-                // P37: hub boards and the training dummy.
+                // Hub boards and the training dummy.
                 "lobby stand: 2 screens", "participants board lists everybody with health and lives",
                 "duel board shows the next pair and the bets on it", "training dummy: 20 hits with 5 Brittle Crowns pay no gold",
                 "training dummy: its meter counted 21 hits", "training dummy: pushed 4 m away it is put back on its spot",
                 "training dummy: a small golem below its screen",
-                // P21 and P34: a death on the farm, its compensation and respawn; watching the farmers.
+                // A death on the farm, its compensation and respawn; watching the farmers.
                 "death on the farm, compensation at once", "death on the farm: out of this round's farming, lives 2 -> 1",
                 "the player came back in the lobby, not on the arena", "the farm HUD shows the compensation",
                 "farm spectating: press 1 follows ", "the key returns to the own camera",
-                // P23: the match decided, the run ended, the lobby back with the mode.
+                // The match decided, the run ended, the lobby back with the mode.
                 "match over, winner: ", "after the final screen the run ended by itself; back in the lobby with the UCA mode",
             }, new[]
             {

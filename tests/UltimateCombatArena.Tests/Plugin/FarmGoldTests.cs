@@ -1,5 +1,5 @@
 /*
- * The round's farmed gold that the farm-death compensation (P21) and the bots' income check rest
+ * The round's farmed gold that the farm-death compensation and the bots' income check rest
  * on: kill gold and wave-clear gold paid now both count, each key once, so a farmer who cleared a
  * wave and then died is owed only the rest of the round.
  */
