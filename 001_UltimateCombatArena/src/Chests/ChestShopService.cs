@@ -39,8 +39,8 @@ namespace UltimateCombatArena.Chests
         /// NetworkServer.SendToClient; a client reads them only through handlers registered under
         /// the same ids.
         /// </summary>
-        private const short WalletMessageId = 21833;
-        private const short ChestOfferMessageId = 21832;
+        private const short WalletMessageId = UcaMsg.Wallet;
+        private const short ChestOfferMessageId = UcaMsg.ChestOffer;
 
         private readonly ParticipantRegistry _registry;
         private readonly RewardService _rewards;

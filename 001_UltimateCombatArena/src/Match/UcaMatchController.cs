@@ -155,23 +155,23 @@ namespace UltimateCombatArena.Match
         /// Message type ids for the server-to-client messages, each paired with one message class
         /// in the sends below.
         /// </summary>
-        private const short MatchStateMsgType = 21827;
-        private const short SettingsMsgType = 21828;
-        private const short ArenaSetupMsgType = 21831;
-        private const short DuelStateMsgType = 21834;
-        private const short StandingsMsgType = 21835;
-        private const short BetsMsgType = 21836;
-        private const short FarmStatusMsgType = 21837;
-        private const short RosterMsgType = 21838;
-        private const short CeremonyMsgType = 21839;
-        private const short CeremonyEventMsgType = 21840;
-        private const short LiveBoardMsgType = 21841;
+        private const short MatchStateMsgType = UcaMsg.MatchState;
+        private const short SettingsMsgType = UcaMsg.SettingsSnapshot;
+        private const short ArenaSetupMsgType = UcaMsg.ArenaSetup;
+        private const short DuelStateMsgType = UcaMsg.DuelState;
+        private const short StandingsMsgType = UcaMsg.Standings;
+        private const short BetsMsgType = UcaMsg.Bets;
+        private const short FarmStatusMsgType = UcaMsg.FarmStatus;
+        private const short RosterMsgType = UcaMsg.Roster;
+        private const short CeremonyMsgType = UcaMsg.Ceremony;
+        private const short CeremonyEventMsgType = UcaMsg.CeremonyEvent;
+        private const short LiveBoardMsgType = UcaMsg.LiveBoard;
         /// <summary>
         /// Kind values carried by CeremonyEventMessage: release opens the cage and failed tells the
         /// clients to drop the ceremony.
         /// </summary>
-        private const byte CeremonyEventRelease = 2;
-        private const byte CeremonyEventFailed = 3;
+        private const byte CeremonyEventRelease = (byte)CeremonyEventKind.CageOpened;
+        private const byte CeremonyEventFailed = (byte)CeremonyEventKind.Failed;
 
         /// <summary>Damage type flags a win hit in the ceremony must not carry.</summary>
         private const DamageType WinStrippedDamageTypes = (DamageType)0x80050000u;

@@ -226,7 +226,7 @@ internal static class HostPresetFile
         builder.AppendLine("# Ultimate Combat Arena: example match preset (rewritten on every start).");
         builder.AppendLine("# Copy to match-preset.txt next to this file and change values. Only the host's file is used.");
         builder.AppendLine("# Listed below: every setting that currently affects the game, with its default value.");
-        builder.AppendLine("@format=" + 3.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        builder.AppendLine("@format=" + Preset.CurrentFormatVersion.ToString(System.Globalization.CultureInfo.InvariantCulture));
         builder.AppendLine("@name=My match");
 
         // Lists only definitions whose Status is Active. Each one gets a line with its Affects

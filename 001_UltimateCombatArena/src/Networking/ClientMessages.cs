@@ -181,9 +181,9 @@ namespace UltimateCombatArena.Networking
         internal static void Apply(MatchStateMessage msg)
         {
             MessagesReceived++;
-            if (msg.Protocol != 14)
+            if (msg.Protocol != UcaProtocol.Version)
             {
-                Log.Error("Host uses protocol " + msg.Protocol + ", this client " + 14 +
+                Log.Error("Host uses protocol " + msg.Protocol + ", this client " + UcaProtocol.Version +
                           ". Versions must match.");
                 return;
             }
@@ -289,7 +289,7 @@ namespace UltimateCombatArena.Networking
             long id = ++_nextRequestId;
             // The type number matches the host's HandleRequest. The message carries the client's
             // current phase serial, which is -1 before any state has arrived.
-            connection.Send(21829, new ClientRequestMessage
+            connection.Send(UcaMsg.ClientRequest, new ClientRequestMessage
             {
                 Type = (byte)type,
                 RequestId = id,
@@ -380,21 +380,21 @@ namespace UltimateCombatArena.Networking
         /// The attribute's msgType must equal the number the host sends under, and client = true
         /// registers the method as a client-side handler.
         /// </summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21827, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.MatchState, client = true)]
         private static void HandleMatchState(NetworkMessage netMsg) =>
             ClientMatchState.Apply(netMsg.ReadMessage<MatchStateMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21828, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.SettingsSnapshot, client = true)]
         private static void HandleSettings(NetworkMessage netMsg)
         {
             ClientMatchState.ApplySettings(netMsg.ReadMessage<SettingsSnapshotMessage>());
             ClientChestView.Warm();
         }
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21830, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.RequestReply, client = true)]
         private static void HandleReply(NetworkMessage netMsg) =>
             UcaClient.OnReply(netMsg.ReadMessage<RequestReplyMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21831, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ArenaSetup, client = true)]
         private static void HandleArenaSetup(NetworkMessage netMsg)
         {
             var msg = netMsg.ReadMessage<ArenaSetupMessage>();
@@ -406,7 +406,7 @@ namespace UltimateCombatArena.Networking
             }
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21832, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ChestOffer, client = true)]
         private static void HandleChestOffer(NetworkMessage netMsg)
         {
             var msg = netMsg.ReadMessage<ChestOfferMessage>();
@@ -425,17 +425,17 @@ namespace UltimateCombatArena.Networking
             ChestOpening.OnOfferMessage(msg);
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21834, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.DuelState, client = true)]
         private static void HandleDuelState(NetworkMessage netMsg) => ClientDuelState.Apply(netMsg.ReadMessage<DuelStateMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21835, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Standings, client = true)]
         private static void HandleStandings(NetworkMessage netMsg) => ClientDuelState.ApplyStandings(netMsg.ReadMessage<StandingsMessage>());
 
         /// <summary>
         /// The wallet message is where the client learns its own participant id; until one arrives,
         /// LocalParticipantId stays -1.
         /// </summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21833, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Wallet, client = true)]
         private static void HandleWallet(NetworkMessage netMsg)
         {
             WalletMessage msg = netMsg.ReadMessage<WalletMessage>();
@@ -443,31 +443,31 @@ namespace UltimateCombatArena.Networking
             ClientMatchState.LocalParticipantId = msg.ParticipantId;
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21837, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.FarmStatus, client = true)]
         private static void HandleFarmStatus(NetworkMessage netMsg)
         {
             ClientDuelState.Farm = netMsg.ReadMessage<FarmStatusMessage>();
             ClientDuelState.FarmReceivedAt = Time.unscaledTime;
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21836, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Bets, client = true)]
         private static void HandleBets(NetworkMessage netMsg) =>
             ClientDuelState.ApplyBets(netMsg.ReadMessage<BetsMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21838, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Roster, client = true)]
         private static void HandleRoster(NetworkMessage netMsg) => ClientRoster.Apply(netMsg.ReadMessage<RosterMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21841, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.LiveBoard, client = true)]
         private static void HandleLiveBoard(NetworkMessage netMsg) => ClientLiveBoard.Apply(netMsg.ReadMessage<LiveBoardMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21839, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Ceremony, client = true)]
         private static void HandleCeremony(NetworkMessage netMsg) => CeremonyClient.Apply(netMsg.ReadMessage<CeremonyMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21840, client = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.CeremonyEvent, client = true)]
         private static void HandleCeremonyEvent(NetworkMessage netMsg) => CeremonyClient.ApplyEvent(netMsg.ReadMessage<CeremonyEventMessage>());
 
         /// <summary>The host's way in for client requests.</summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = 21829, server = true)]
+        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ClientRequest, server = true)]
         private static void HandleRequest(NetworkMessage netMsg) =>
             UcaServerRequests.OnRequest(netMsg.conn, netMsg.ReadMessage<ClientRequestMessage>());
     }

@@ -26,7 +26,7 @@ namespace UltimateCombatArena.Networking
         public int ReadyCount;
         public int ParticipantCount;
         public float Remaining = -1f;
-        public int Protocol = 14;
+        public int Protocol = UcaProtocol.Version;
 
         public override void Serialize(NetworkWriter writer)
         {

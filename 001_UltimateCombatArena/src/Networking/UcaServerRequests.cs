@@ -40,7 +40,7 @@ namespace UltimateCombatArena.Networking
                 reply.RequestId = request.RequestId;
                 Handled[key] = reply;
             }
-            conn.Send(21830, reply);
+            conn.Send(UcaMsg.RequestReply, reply);
         }
 
         public static void Reset() => Handled.Clear();
