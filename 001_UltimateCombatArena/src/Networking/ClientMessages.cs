@@ -21,7 +21,6 @@ using UltimateCombatArena.Core.Match;
 using UltimateCombatArena.Diagnostics;
 using UltimateCombatArena.Endgame;
 using UltimateCombatArena.UI;
-using VanillaNetworking = RoR2.Networking;
 
 namespace UltimateCombatArena.Networking
 {
@@ -380,21 +379,21 @@ namespace UltimateCombatArena.Networking
         /// The attribute's msgType must equal the number the host sends under, and client = true
         /// registers the method as a client-side handler.
         /// </summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.MatchState, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.MatchState, client = true)]
         private static void HandleMatchState(NetworkMessage netMsg) =>
             ClientMatchState.Apply(netMsg.ReadMessage<MatchStateMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.SettingsSnapshot, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.SettingsSnapshot, client = true)]
         private static void HandleSettings(NetworkMessage netMsg)
         {
             ClientMatchState.ApplySettings(netMsg.ReadMessage<SettingsSnapshotMessage>());
             ClientChestView.Warm();
         }
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.RequestReply, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.RequestReply, client = true)]
         private static void HandleReply(NetworkMessage netMsg) =>
             UcaClient.OnReply(netMsg.ReadMessage<RequestReplyMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ArenaSetup, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.ArenaSetup, client = true)]
         private static void HandleArenaSetup(NetworkMessage netMsg)
         {
             var msg = netMsg.ReadMessage<ArenaSetupMessage>();
@@ -406,7 +405,7 @@ namespace UltimateCombatArena.Networking
             }
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ChestOffer, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.ChestOffer, client = true)]
         private static void HandleChestOffer(NetworkMessage netMsg)
         {
             var msg = netMsg.ReadMessage<ChestOfferMessage>();
@@ -425,17 +424,17 @@ namespace UltimateCombatArena.Networking
             ChestOpening.OnOfferMessage(msg);
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.DuelState, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.DuelState, client = true)]
         private static void HandleDuelState(NetworkMessage netMsg) => ClientDuelState.Apply(netMsg.ReadMessage<DuelStateMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Standings, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.Standings, client = true)]
         private static void HandleStandings(NetworkMessage netMsg) => ClientDuelState.ApplyStandings(netMsg.ReadMessage<StandingsMessage>());
 
         /// <summary>
         /// The wallet message is where the client learns its own participant id; until one arrives,
         /// LocalParticipantId stays -1.
         /// </summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Wallet, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.Wallet, client = true)]
         private static void HandleWallet(NetworkMessage netMsg)
         {
             WalletMessage msg = netMsg.ReadMessage<WalletMessage>();
@@ -443,31 +442,31 @@ namespace UltimateCombatArena.Networking
             ClientMatchState.LocalParticipantId = msg.ParticipantId;
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.FarmStatus, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.FarmStatus, client = true)]
         private static void HandleFarmStatus(NetworkMessage netMsg)
         {
             ClientDuelState.Farm = netMsg.ReadMessage<FarmStatusMessage>();
             ClientDuelState.FarmReceivedAt = Time.unscaledTime;
         }
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Bets, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.Bets, client = true)]
         private static void HandleBets(NetworkMessage netMsg) =>
             ClientDuelState.ApplyBets(netMsg.ReadMessage<BetsMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Roster, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.Roster, client = true)]
         private static void HandleRoster(NetworkMessage netMsg) => ClientRoster.Apply(netMsg.ReadMessage<RosterMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.LiveBoard, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.LiveBoard, client = true)]
         private static void HandleLiveBoard(NetworkMessage netMsg) => ClientLiveBoard.Apply(netMsg.ReadMessage<LiveBoardMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.Ceremony, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.Ceremony, client = true)]
         private static void HandleCeremony(NetworkMessage netMsg) => CeremonyClient.Apply(netMsg.ReadMessage<CeremonyMessage>());
 
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.CeremonyEvent, client = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.CeremonyEvent, client = true)]
         private static void HandleCeremonyEvent(NetworkMessage netMsg) => CeremonyClient.ApplyEvent(netMsg.ReadMessage<CeremonyEventMessage>());
 
         /// <summary>The host's way in for client requests.</summary>
-        [VanillaNetworking.NetworkMessageHandler(msgType = UcaMsg.ClientRequest, server = true)]
+        [RoR2.Networking.NetworkMessageHandler(msgType = UcaMsg.ClientRequest, server = true)]
         private static void HandleRequest(NetworkMessage netMsg) =>
             UcaServerRequests.OnRequest(netMsg.conn, netMsg.ReadMessage<ClientRequestMessage>());
     }
