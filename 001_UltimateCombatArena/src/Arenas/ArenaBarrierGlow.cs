@@ -82,8 +82,7 @@ internal sealed class ArenaBarrierGlow : UnityEngine.MonoBehaviour
             _framePatches = 0;
         }
 
-        var first = RoR2.LocalUserManager.GetFirstLocalUser();
-        var body = first?.cachedBody;
+        var body = RoR2.LocalUserManager.GetFirstLocalUser()?.cachedBody;
         // A null material means the shader lookup failed, and then every patch stays hidden.
         var material = SharedMaterial();
         if (body == null || !body || material == null)
@@ -243,13 +242,12 @@ internal sealed class ArenaBarrierGlow : UnityEngine.MonoBehaviour
             return null;
         }
 
-        var material = new UnityEngine.Material(shader)
+        _material = new UnityEngine.Material(shader)
         {
             name = "UCA_BarrierGlow",
             mainTexture = HexTexture(),
             renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent,
         };
-        _material = material;
         return _material;
     }
 

@@ -63,10 +63,8 @@ namespace UltimateCombatArena.Match
                 count += held;
                 if (tell)
                 {
-                    ItemIndex replaced = consumed;
-                    ItemIndex restored = original;
                     Notify(() => CharacterMasterNotificationQueue.SendTransformNotification(
-                        master, replaced, restored, CharacterMasterNotificationQueue.TransformationType.Default));
+                        master, consumed, original, CharacterMasterNotificationQueue.TransformationType.Default));
                 }
             }
             // Checks every slot in every equipment set, not just the active one; each swapped
@@ -87,10 +85,8 @@ namespace UltimateCombatArena.Match
                         count++;
                         if (tell)
                         {
-                            EquipmentIndex replaced = consumed;
-                            EquipmentIndex restored = original;
                             Notify(() => CharacterMasterNotificationQueue.SendTransformNotification(
-                                master, replaced, restored, CharacterMasterNotificationQueue.TransformationType.Default));
+                                master, consumed, original, CharacterMasterNotificationQueue.TransformationType.Default));
                         }
                     }
                 }

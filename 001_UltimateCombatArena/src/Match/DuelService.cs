@@ -566,7 +566,7 @@ namespace UltimateCombatArena.Match
         {
             // Clears currentEnemy on every live AI component of the master.
             foreach (RoR2.CharacterAI.BaseAI ai in master.AiComponents)
-                if ((bool)ai) ai.currentEnemy.Reset();
+                if (ai) ai.currentEnemy.Reset();
         }
 
         /// <summary>

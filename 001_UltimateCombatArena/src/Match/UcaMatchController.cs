@@ -533,7 +533,7 @@ namespace UltimateCombatArena.Match
                 Masters = o.Entrants
                     .Select(e => (id: e.Id, master: Registry?.Get(e.Id)?.Master))
                     .Where(x => x.master != null && x.master && x.master.netId.Value != 0)
-                    .Select(x => new KeyValuePair<int, uint>(x.id.Value, (uint)x.master.netId.Value))
+                    .Select(x => new KeyValuePair<int, uint>(x.id.Value, x.master.netId.Value))
                     .ToList()
             };
             // Clearing all ceremony state here keeps confirmations, placements and spots from an
@@ -2178,7 +2178,7 @@ namespace UltimateCombatArena.Match
                     Id = p.Id.Value,
                     Name = p.Core.DisplayName,
                     IsBot = p.IsBot,
-                    Body = (uint)(netIdentity != null && netIdentity ? netIdentity.netId.Value : 0),
+                    Body = netIdentity != null && netIdentity ? netIdentity.netId.Value : 0u,
                     Health = alive ? Mathf.CeilToInt(health.combinedHealth) : 0,
                     MaxHealth = alive ? Mathf.CeilToInt(health.fullCombinedHealth) : 0,
                     Lives = p.Core.Lives,
