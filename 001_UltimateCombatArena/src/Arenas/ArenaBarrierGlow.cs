@@ -149,7 +149,7 @@ internal sealed class ArenaBarrierGlow : UnityEngine.MonoBehaviour
         // second; with radius 5 it restarts about every 2.7 seconds.
         var ring = UnityEngine.Mathf.Repeat(time * speed, radius * 1.2f);
         // True only when the patch reaches down to the wall top, and only then is the seam drawn.
-        var fresh = bottom <= _wallTop + 0.01f;
+        var reachesWallTop = bottom <= _wallTop + 0.01f;
         var faceMax = 0f;
         for (var y = 0; y < Rows; y++)
         {
@@ -182,7 +182,7 @@ internal sealed class ArenaBarrierGlow : UnityEngine.MonoBehaviour
                 var sweep = UnityEngine.Mathf.Exp(-(distance - ring) * (distance - ring) / 0.30f) * 0.35f * (1f - distance / radius);
                 // Seam strength falls linearly from 0.55 at the wall top to 0 at SeamHeight above
                 // it, so 0.7 above the top gives 0.275.
-                var seam = fresh && v - _wallTop < SeamHeight
+                var seam = reachesWallTop && v - _wallTop < SeamHeight
                     ? (1f - (v - _wallTop) / SeamHeight) * 0.55f
                     : 0f;
                 // Everything is scaled by proximity, clamped to 1 and then multiplied by MaxAlpha,
@@ -309,11 +309,11 @@ internal sealed class ArenaBarrierGlow : UnityEngine.MonoBehaviour
                 // off is 0 on the outline and grows to the apothem at the cell centre.
                 var off = UnityEngine.Mathf.Max(0f, apothem - hex);
                 var edge = UnityEngine.Mathf.Exp(-(off * off) / bandSquared);
-                var spoke = UnityEngine.Mathf.Exp(-off / soft) * 0.45f;
+                var innerGlow = UnityEngine.Mathf.Exp(-off / soft) * 0.45f;
                 // The outline peaks near 1, a softer glow spreads inward, and a floor of 0.08
                 // keeps every cell faintly visible: at a cell centre alpha is about 0.08, or byte
                 // 20.
-                var alpha = UnityEngine.Mathf.Clamp01(edge + spoke + 0.08f);
+                var alpha = UnityEngine.Mathf.Clamp01(edge + innerGlow + 0.08f);
                 pixels[row * w + col] = new UnityEngine.Color32(255, 255, 255, (byte)(alpha * 255f));
             }
         }

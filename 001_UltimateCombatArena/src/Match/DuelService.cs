@@ -245,9 +245,9 @@ namespace UltimateCombatArena.Match
             B = new Duelist(_registry.Get(pair.B), 1, TeamB);
 
             // Both duelists get the same stack count, derived from this round's bonus percent.
-            double health = DuelBalance.HealthBonusPercent(Match.Round, _settings);
-            HealthBoostStacks = DuelBalance.BoostHpStacks(health);
-            Log.Info($"Duel health bonus for round {Match.Round}: +{health:0.#}% ({HealthBoostStacks} BoostHp stacks).");
+            double healthBonusPercent = DuelBalance.HealthBonusPercent(Match.Round, _settings);
+            HealthBoostStacks = DuelBalance.BoostHpStacks(healthBonusPercent);
+            Log.Info($"Duel health bonus for round {Match.Round}: +{healthBonusPercent:0.#}% ({HealthBoostStacks} BoostHp stacks).");
             // Between fights a team can be left at another level: the duel is always level 1.
             SetTeamLevel(TeamA);
             SetTeamLevel(TeamB);

@@ -218,9 +218,9 @@ internal sealed class RewardService : IDisposable
         long credited;
         if (!Ledger.HasProcessed(key))
         {
-            _roundKillValue.TryGetValue(owner.Id.Value, out var kv);
+            _roundKillValue.TryGetValue(owner.Id.Value, out var killValue);
             // A negative spawn value adds nothing to the kill total.
-            _roundKillValue[owner.Id.Value] = kv + Math.Max(0, spawned.Spawn.Value);
+            _roundKillValue[owner.Id.Value] = killValue + Math.Max(0, spawned.Spawn.Value);
             Add(_roundFarmGold, owner.Id.Value, spawned.Spawn.GoldReward);
             Add(_roundFarmXp, owner.Id.Value, spawned.Spawn.XpReward);
         }

@@ -63,14 +63,14 @@ internal sealed class TrainingDummy
         _sinceHit = 0f;
         Hits++;
         // Record when each master that is not someone's minion last hit it.
-        var who = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
-        var master = who != null && who ? who.master : null;
+        var attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+        var master = attackerBody != null && attackerBody ? attackerBody.master : null;
         if (master != null && master)
         {
             // Masters that have an owner master (minions) are not recorded; only direct hits by
             // top-level masters set a time.
             if (!master.minionOwnership || !master.minionOwnership.ownerMaster)
-                _ownHits[master] = Time.time;
+                _lastHitTimes[master] = Time.time;
         }
     }
 
@@ -87,7 +87,7 @@ internal sealed class TrainingDummy
         // Passes null when the root owner has no recorded hit; the rule for the time itself is in
         // HubLayout.
         return HubLayout.HelperMayAttackDummy(
-            owner is not null && dummy._ownHits.TryGetValue(owner, out var at) ? at : null,
+            owner is not null && dummy._lastHitTimes.TryGetValue(owner, out var at) ? at : null,
             Time.time);
     }
 
@@ -164,7 +164,7 @@ internal sealed class TrainingDummy
         _current = null;
         _active = null;
         // Clearing the hit times means a new dummy starts with no recorded hits.
-        _ownHits.Clear();
+        _lastHitTimes.Clear();
     }
 
     /// <summary>
@@ -247,7 +247,7 @@ internal sealed class TrainingDummy
     }
 
     // When each master last hit the dummy.
-    private readonly Dictionary<CharacterMaster, float> _ownHits = new();
+    private readonly Dictionary<CharacterMaster, float> _lastHitTimes = new();
     private RoR2.CharacterBody? _body;
     private float _sinceHit;
     private float _respawnWait;

@@ -612,10 +612,10 @@ internal static class OwnershipService
 
         // Checked before the owner chain, so a master the runner tracks is always a Monster. Its
         // arena comes from the runner, and it gets no owner and no owner arena.
-        if (runner is not null && runner.TryGetArena(master, out var onMarker))
+        if (runner is not null && runner.TryGetArena(master, out var monsterArena))
         {
             return new UltimateCombatArena.Core.Ownership.EntityInfo(
-                UltimateCombatArena.Core.Ownership.EntityKind.Monster, null, onMarker, null);
+                UltimateCombatArena.Core.Ownership.EntityKind.Monster, null, monsterArena, null);
         }
 
         var root = RootOwner(master);

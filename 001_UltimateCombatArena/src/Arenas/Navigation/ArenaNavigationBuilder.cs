@@ -209,24 +209,24 @@ namespace UltimateCombatArena.Arenas.Navigation
                 perArena.Add(arena);
             }
 
-            var origin0 = perArena[0];
-            var origin0List = origin0.AsReadOnly();
+            var firstCopy = perArena[0];
+            var firstCopyView = firstCopy.AsReadOnly();
             // BuildLinks sees only the first copy's nodes, so every link target lies in that copy,
             // which is why the indexInArena lookup below always finds it.
-            foreach (var node in origin0)
-                node.BuildLinks(origin0List, type);
+            foreach (var node in firstCopy)
+                node.BuildLinks(firstCopyView, type);
 
             var indexInArena = new Dictionary<MapNode, int>();
-            for (var i = 0; i < origin0.Count; i++) indexInArena[origin0[i]] = i;
+            for (var i = 0; i < firstCopy.Count; i++) indexInArena[firstCopy[i]] = i;
             // Each other copy takes hulls, flags and links from the first-copy node with the same
             // index; a link to first-copy node k is redirected to this copy's node k, with every
             // other link field carried over unchanged.
             for (var arena = 1; arena < perArena.Count; arena++)
             {
                 var copy = perArena[arena];
-                for (var i = 0; i < origin0.Count; i++)
+                for (var i = 0; i < firstCopy.Count; i++)
                 {
-                    var source = origin0[i];
+                    var source = firstCopy[i];
                     var target = copy[i];
                     target.forbiddenHulls = source.forbiddenHulls;
                     target.flags = source.flags;
@@ -244,7 +244,7 @@ namespace UltimateCombatArena.Arenas.Navigation
 
             // Line of sight is symmetric, so the matrix is per ARENA and shared by every copy,
             // stacked across arenas in one global block at Assemble.
-            var nodes = origin0.Count;
+            var nodes = firstCopy.Count;
             // Only pairs above the diagonal are tested and then mirrored, and each node sees
             // itself; e.g. 100 nodes take 4,950 TestLineOfSight calls instead of 10,000.
             var los = new bool[nodes, nodes];
@@ -252,11 +252,11 @@ namespace UltimateCombatArena.Arenas.Navigation
             {
                 los[a, a] = true;
                 for (var b = a + 1; b < nodes; b++)
-                    los[a, b] = los[b, a] = origin0[a].TestLineOfSight(origin0[b]);
+                    los[a, b] = los[b, a] = firstCopy[a].TestLineOfSight(firstCopy[b]);
             }
 
             // Counts the first copy's links; every copy has the same number.
-            return new Block(perArena, los, origin0.Sum(node => node.links.Count));
+            return new Block(perArena, los, firstCopy.Sum(node => node.links.Count));
         }
 
         /// <summary>
