@@ -42,7 +42,7 @@ namespace UltimateCombatArena.Core.Endgame.Awards
         public bool IsJoke { get { return Category == AwardCategory.Joke; } }
 
         /// <summary>The interface's key: the upper-case id behind the
-        /// UCA_AWARD_ prefix (Part 54).</summary>
+        /// UCA_AWARD_ prefix.</summary>
         public string Token { get { return "UCA_AWARD_" + Id.ToUpperInvariant(); } }
 
         public bool Qualifies(double value)

@@ -11,7 +11,7 @@ using UltimateCombatArena.Core.Endgame.Awards;
 namespace UltimateCombatArena.Core.Endgame.Ceremony
 {
     /// <summary>
-    /// The ceremony's beats (Part 54): the intro, award, champion and podium
+    /// The ceremony's beats: the intro, award, champion and podium
     /// phases split at fixed fractions of their length.
     /// </summary>
     public static class CeremonyBeats

@@ -18,7 +18,7 @@ using UltimateCombatArena.Core.Players;
 namespace UltimateCombatArena.Core.Endgame.Ceremony
 {
     /// <summary>
-    /// The ceremony's telegram lines (Part 54): one line per record, with a
+    /// The ceremony's telegram lines: one line per record, with a
     /// letter at the front as its tag.
     /// </summary>
     public static class CeremonyCodec

@@ -31,7 +31,7 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
     }
 
     /// <summary>
-    /// The Gladiators' Vault's stage, as numbers (Part 54, Part 55): the hall,
+    /// The Gladiators' Vault's stage, as numbers: the hall,
     /// the altar, the throne's dais, the podia, the cage and the corridor.
     /// </summary>
     public static class DungeonLayout

@@ -8,7 +8,7 @@ using UltimateCombatArena.Core.Configuration;
 namespace UltimateCombatArena.Core.Endgame.Ceremony
 {
     /// <summary>
-    /// The ceremony's settings (Part 54).
+    /// The ceremony's settings.
     /// </summary>
     public sealed class CeremonySettings
     {

@@ -12,7 +12,7 @@ using UltimateCombatArena.Core.Players;
 namespace UltimateCombatArena.Core.Endgame.Ceremony
 {
     /// <summary>
-    /// The phase lengths (Part 48): the ceremony measures its own beats and
+    /// The phase lengths: the ceremony measures its own beats and
     /// writes them into the match's phase timings.
     /// </summary>
     public static class CeremonyTimeline
@@ -21,11 +21,11 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
         public const double ReturnSeconds = 3;
 
         /// <summary>The podium's length: longer when a cage verdict is
-        /// shown (Part 54).</summary>
+        /// shown.</summary>
         public static double PodiumSeconds(bool cage) { return cage ? 13 : 8; }
 
         /// <summary>The trophy beats' total: one per-award dwell for each
-        /// award (Part 54).</summary>
+        /// award.</summary>
         public static double AwardsSeconds(int awards, double perAward)
         {
             // A negative count gives zero seconds, and the dwell per award is at least one second.
@@ -34,7 +34,7 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
         }
 
         /// <summary>Ascension: 2 s for the leader, 1.5 s for each rung
-        /// below (Part 54).</summary>
+        /// below.</summary>
         public static double RankingSeconds(int players)
         {
             // For example, 5 players give 2 + 1.5 × 4 = 8 s.
@@ -57,7 +57,7 @@ namespace UltimateCombatArena.Core.Endgame.Ceremony
         }
 
         /// <summary>How many places of the ascension are lit at a moment:
-        /// the first after one second, then one more each 1.5 s (Part 54).</summary>
+        /// the first after one second, then one more each 1.5 s.</summary>
         public static int PlacesRevealed(double timeInPhase, int players)
         {
             // Nothing is lit during the first second.

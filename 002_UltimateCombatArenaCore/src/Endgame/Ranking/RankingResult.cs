@@ -69,7 +69,7 @@ namespace UltimateCombatArena.Core.Endgame.Ranking
         /// </summary>
         public RankedPlayer? LastPlace => Players.Count > 1 ? Players[Players.Count - 1] : null;
 
-        /// <summary>The last-survivor decorative award (checklist III.34).</summary>
+        /// <summary>The last-survivor decorative award.</summary>
         public ParticipantId? LastSurvivor { get; }
 
         public ParticipantId? MatchWinner { get; }

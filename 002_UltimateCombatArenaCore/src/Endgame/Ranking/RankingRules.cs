@@ -26,7 +26,7 @@ namespace UltimateCombatArena.Core.Endgame.Ranking
 
         public double HybridLivesWeight { get; set; } = 1;
 
-        /// <remarks>Survival rank is appended, since a round finish is always decisive (65.1).</remarks>
+        /// <remarks>Survival rank is appended, since a round finish is always decisive.</remarks>
         public IReadOnlyList<TiebreakCriterion> Tiebreak { get; set; } = ParseTiebreak(null);
 
         public bool JokesCount { get; set; }
@@ -49,8 +49,8 @@ namespace UltimateCombatArena.Core.Endgame.Ranking
         /// <remarks>
         /// <see cref="TiebreakCriterion.Survival"/> is appended if absent,
         /// because a round is finished the moment survival rank is decided and
-        /// a tie-break that stopped short would contradict that (checklist
-        /// 65.1). Unknown tokens are ignored, so a stale value in
+        /// a tie-break that stopped short would contradict that. Unknown
+        /// tokens are ignored, so a stale value in
         /// <c>uca.tiebreak</c> cannot break the ranking.
         /// </remarks>
         public static IReadOnlyList<TiebreakCriterion> ParseTiebreak(string? text)

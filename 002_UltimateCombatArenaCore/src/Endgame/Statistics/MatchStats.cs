@@ -15,7 +15,7 @@ using UltimateCombatArena.Core.Players;
 
 namespace UltimateCombatArena.Core.Endgame.Statistics
 {
-    /// <summary>A duel for the rivalry dictionary (checklist III.28).</summary>
+    /// <summary>A duel for the rivalry dictionary.</summary>
     public sealed class DuelLogEntry
     {
         public DuelLogEntry(int round, ParticipantId a, ParticipantId b, ParticipantId? winner, bool draw,
@@ -55,7 +55,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
     }
 
     /// <summary>
-    /// Records the general statistics (checklist III.28).
+    /// Records the general statistics.
     /// </summary>
     /// <remarks>
     /// Luck is the average value of the offered chest's contents minus the
@@ -93,7 +93,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
 
         public bool IsFrozen { get; private set; }
 
-        /// <summary>Increments that arrived after the match was frozen (III.18).</summary>
+        /// <summary>Increments that arrived after the match was frozen.</summary>
         public int IgnoredAfterFreeze { get; private set; }
 
         public int Duplicates { get; private set; }
@@ -154,7 +154,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
 
         /// <summary>
         /// Counts a cleared wave once, however many times the engine calls
-        /// back (checklist 58.2).
+        /// back.
         /// </summary>
         public void RecordWaveCleared(ParticipantId id, double seconds, string key,
             ControlSource source = ControlSource.Self)
@@ -199,7 +199,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
                 // when a score was measured.
                 Add(id, StatKind.ChestLuckSamples, 1);
             }
-            // null = unmeasured; it is left out of the average, not zero (61.6).
+            // null = unmeasured; it is left out of the average, not zero.
         }
 
         public void RecordItem(ParticipantId id, DropCategory category, string key)
@@ -267,13 +267,13 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
             if (seconds <= 0 || metres <= 0.01) return false;
             // For example, 300 metres in 2 seconds is 150 per second and is rejected, while 20
             // metres in 2 seconds is 10 per second and is recorded.
-            if (metres / seconds > 120) return false;        // a teleport is not walking (III.37)
+            if (metres / seconds > 120) return false;        // a teleport is not walking
             return Add(id, StatKind.Distance, metres, source);
         }
 
         /// <param name="economy">
         /// Earned/spent/left in integer money units, supplied by the economy
-        /// layer (III.35/36). The statistics layer does not own the currency.
+        /// layer. The statistics layer does not own the currency.
         /// </param>
         public StatsSnapshot Freeze(
             IEnumerable<ParticipantId> participants,
@@ -396,7 +396,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
         }
     }
 
-    /// <summary>Money per metric (checklist III.35/36), supplied by the economy.</summary>
+    /// <summary>Money per metric, supplied by the economy.</summary>
     public readonly struct EconomyTotals
     {
         public EconomyTotals(long earned, long spent, long left)
@@ -411,7 +411,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
         public long Left { get; }
     }
 
-    /// <summary>One participant's complete set of raw values (checklist III.13).</summary>
+    /// <summary>One participant's complete set of raw values.</summary>
     public sealed class StatLine
     {
         private readonly double[] _values;
@@ -440,7 +440,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
                 : null;
 
         /// <summary>
-        /// Deaths per round or duel played, for the death-rate ranking (III.26).
+        /// Deaths per round or duel played, for the death-rate ranking.
         /// </summary>
         public double? DeathRate
             => (this[StatKind.RoundsPlayed] + this[StatKind.DuelsPlayed]) > 0
@@ -507,7 +507,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
 
     /// <summary>
     /// Luck of a chest: the average category value minus the expected value of
-    /// its lottery (checklist III.29, <c>L(c)</c>).
+    /// its lottery.
     /// </summary>
     public static class ChestLuck
     {
