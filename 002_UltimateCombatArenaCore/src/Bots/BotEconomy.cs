@@ -216,16 +216,16 @@ public static class BotEconomy
 
         double quality = BotTuning.Clamp01(tuning.ItemQuality);
         int bestIndex = 0;
-        double bestScore = double.NegativeInfinity, bestBaked = 0;
+        double bestScore = double.NegativeInfinity, bestRawScore = 0;
         for (int i = 0; i < options.Count; i++)
         {
             double score = ScoreItem(options[i], style, hasEquipment);
-            // Noise is uniform in ±1.5 × (1 - quality) and only ranks the options. bestBaked keeps
+            // Noise is uniform in ±1.5 × (1 - quality) and only ranks the options. bestRawScore keeps
             // the chosen option's raw score, which the reroll test and the reason use. Because the
             // comparison is strict, a tie keeps the earlier option.
             double noise = (rng.NextDouble() * 2 - 1) * (1 - quality) * 1.5;
             double baked = score + noise;
-            if (baked > bestScore) { bestScore = baked; bestIndex = i; bestBaked = score; }
+            if (baked > bestScore) { bestScore = baked; bestIndex = i; bestRawScore = score; }
         }
 
         // The floor is three quarters of the chosen option's own category value, so only options
@@ -235,10 +235,10 @@ public static class BotEconomy
         // A reroll needs permission, a token and a score under the floor, and then happens with a
         // 30 % to 90 % chance by quality. rng is drawn here only if the first three conditions
         // hold.
-        if (rerollAllowed && tokens > 0 && bestBaked < floor && rng.Chance(0.3 + 0.6 * quality))
-            return new ItemPick(bestIndex, true, bestBaked,
-                $"best option scores {bestBaked:0.00} < {floor:0.00}: reroll");
-        return new ItemPick(bestIndex, false, bestBaked, $"{options[bestIndex].Key} scores {bestBaked:0.00}");
+        if (rerollAllowed && tokens > 0 && bestRawScore < floor && rng.Chance(0.3 + 0.6 * quality))
+            return new ItemPick(bestIndex, true, bestRawScore,
+                $"best option scores {bestRawScore:0.00} < {floor:0.00}: reroll");
+        return new ItemPick(bestIndex, false, bestRawScore, $"{options[bestIndex].Key} scores {bestRawScore:0.00}");
     }
 
     public static BetDecision ChooseBet(double strengthA, double strengthB, int gold, int minBet, int maxBet,

@@ -364,10 +364,10 @@ namespace UltimateCombatArena.Core.Match
         public static int ShareOfA(long onA, long onB)
         {
             // Negative amounts count as zero on both sides before summing.
-            var on = Math.Max(0L, onA) + Math.Max(0L, onB);
+            var total = Math.Max(0L, onA) + Math.Max(0L, onB);
             // Midpoints round away from zero: 1 on A against 7 on B is 12.5% and shows 13, 1
             // against 2 is 33.33% and shows 33, and -5 against 10 shows 0.
-            return on <= 0 ? 50 : (int)Math.Round(100.0 * Math.Max(0L, onA) / on, MidpointRounding.AwayFromZero);
+            return total <= 0 ? 50 : (int)Math.Round(100.0 * Math.Max(0L, onA) / total, MidpointRounding.AwayFromZero);
         }
     }
 
@@ -704,7 +704,7 @@ namespace UltimateCombatArena.Core.Match
         /// Round-0 Preparation uses OpeningLobby (30 s by default) instead of Preparation (60 s);
         /// every other phase goes through DurationOf.
         /// </summary>
-        private double? CurrentDuration() => IsOpeningLobby ? (double?)Timings.OpeningLobby : Timings.DurationOf(Phase);
+        private double? CurrentDuration() => IsOpeningLobby ? Timings.OpeningLobby : Timings.DurationOf(Phase);
 
         /// <summary>Begins the match from the lobby. Error: a match is already under way.</summary>
         public void StartMatch()

@@ -247,11 +247,11 @@ namespace UltimateCombatArena.Core.Visuals
             var bytes = new byte[Size * Size * 4];
             for (int row = 0; row < Size; row++)
             {
-                // src is the output row: with bottomUp, buffer row 0 lands in the last output row.
-                int src = bottomUp ? Size - 1 - row : row;
+                // outRow is the output row: with bottomUp, buffer row 0 lands in the last output row.
+                int outRow = bottomUp ? Size - 1 - row : row;
                 for (int x = 0; x < Size; x++)
                 {
-                    int from = (row * Size + x) * 4, to = (src * Size + x) * 4;
+                    int from = (row * Size + x) * 4, to = (outRow * Size + x) * 4;
                     double a = _px[from + 3];
                     // Straight alpha divides by alpha, e.g. alpha 0.5 with stored R 0.2 exports R
                     // 0.4, byte 102, where premultiplied keeps 0.2, byte 51; fully transparent

@@ -45,7 +45,7 @@ public static class AwardSelection
         // Random picks fill the remaining slots from the rest of the pool, by weight.
         if (rules.Selection != AwardSelectionMode.Standard)
         {
-            var seed = SeedDeriver.Create(rootSeed, "uca.awards", 0);
+            var rng = SeedDeriver.Create(rootSeed, "uca.awards", 0);
             var weights = AwardCatalog.ParseWeights(rules.Weights);
             // Already-chosen ids are removed here, so a random draw can never repeat a manual
             // pick.
@@ -55,7 +55,7 @@ public static class AwardSelection
                 // Weights are rebuilt on each pass because rest shrinks; an award without a
                 // configured weight counts as 1.0.
                 var w = rest.Select(a => weights.TryGetValue(a.Id, out var v) ? v : 1.0).ToList();
-                var index = seed.PickWeightedIndex(w);
+                var index = rng.PickWeightedIndex(w);
                 // A negative index ends the draws early, which can leave fewer awards than the
                 // count.
                 if (index < 0) break;

@@ -105,14 +105,14 @@ namespace UltimateCombatArena.Core.Endgame.Ranking
             // Taken from the unfiltered standings, so a non-human participant at the head can be
             // reported here; for an empty list the id is null, the bot flag false and the name
             // empty.
-            var last = standingsBestFirst.FirstOrDefault();
+            var matchWinner = standingsBestFirst.FirstOrDefault();
             // The second argument is the first human in survival order, or null when no human took
             // part.
             return new RankingOutcome(players,
                 entrants.Count > 0 ? (ParticipantId?)entrants[0].Id : null,
-                last?.Id,
-                last != null && !AwardEligibility.IsRealPlayer(last),
-                last?.Name ?? "");
+                matchWinner?.Id,
+                matchWinner != null && !AwardEligibility.IsRealPlayer(matchWinner),
+                matchWinner?.Name ?? "");
         }
 
         /// <summary>

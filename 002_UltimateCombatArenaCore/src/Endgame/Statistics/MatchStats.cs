@@ -322,7 +322,7 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
         {
             // current tracks the running win streak and curLoss the running loss streak.
             int wins = 0, losses = 0, draws = 0, longest = 0, current = 0,
-                curLoss = 0, longestLossRun = 0, greatest = 0, close = 0;
+                curLoss = 0, longestLossRun = 0, lowHealthWins = 0, cleanWins = 0;
 
             foreach (var d in _duels.Where(d => d.Involves(id)))
             {
@@ -337,8 +337,8 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
                     var min = d.MinHealthOf(id);
                     // A win at 0.75 minimum health or above counts as a CleanWin, and one at 0.2
                     // or below as a LowHealthWin. A win in between counts as neither.
-                    if (min >= 0.75) close++;
-                    if (min <= 0.2) greatest++;
+                    if (min >= 0.75) cleanWins++;
+                    if (min <= 0.2) lowHealthWins++;
                 }
                 else
                 {
@@ -353,8 +353,8 @@ namespace UltimateCombatArena.Core.Endgame.Statistics
             values[(int)StatKind.Draws] = draws;
             values[(int)StatKind.DuelsPlayed] = wins + losses + draws;
             values[(int)StatKind.BestWinStreak] = longest;
-            values[(int)StatKind.CleanWins] = close;
-            values[(int)StatKind.LowHealthWins] = greatest;
+            values[(int)StatKind.CleanWins] = cleanWins;
+            values[(int)StatKind.LowHealthWins] = lowHealthWins;
             values[(int)StatKind.LongestLossRun] = longestLossRun;
         }
 
