@@ -155,10 +155,9 @@ namespace UltimateCombatArena.Core.Visuals
                 c.Fill((u, v) => Sdf.Intersect(Sdf.RoundBox(u, v, sx, 141, 9, 80, 2), Silhouette(u, v)), steel);
                 foreach (double ry in new[] { 88.0, 160, 196 })
                 {
-                    double rivetY = ry;
                     // Rivets at y 88 on the lid and 160 and 196 on the body, in a darker shade of
                     // the metal.
-                    c.Fill((u, v) => Sdf.Circle(u, v, sx, rivetY, 3.2), metal.Times(0.55));
+                    c.Fill((u, v) => Sdf.Circle(u, v, sx, ry, 3.2), metal.Times(0.55));
                 }
             }
             // Band over the lid/body seam at y 128; it is not clipped, so with half-width 96 and a

@@ -235,7 +235,7 @@ public static class WavePlanGenerator
         double rewardMul = (spawn.IsElite ? s.EliteRewardMultiplier : 1.0) * (spawn.IsBoss ? s.BossRewardMultiplier : 1.0);
         spawn.GoldReward = Math.Max(0, (int)Math.Round(def.BaseCost * s.GoldPerCost * rewardMul, MidpointRounding.AwayFromZero));
         spawn.XpReward = Math.Max(0, (int)Math.Round(def.BaseCost * s.XpPerCost * rewardMul, MidpointRounding.AwayFromZero));
-        spawn.Value = Math.Max(0, (int)Math.Round(def.BaseCost * 0.5 * rewardMul, MidpointRounding.AwayFromZero));
+        spawn.Value = Math.Max(0, (int)Math.Round(def.BaseCost * WaveGenerationSettings.StandardGoldPerCost * rewardMul, MidpointRounding.AwayFromZero));
     }
 
     private static MonsterDefinition PickMonster(DeterministicRandom rng, IReadOnlyList<MonsterDefinition> list)

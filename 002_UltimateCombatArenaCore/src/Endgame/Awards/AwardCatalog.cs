@@ -64,7 +64,7 @@ public static class AwardCatalog
         // The nullable comparison is false when `DuelsPlayed` is missing, so the score is null and
         // the player is not a candidate; at least two duels are needed before the clean-win share
         // is scored at all.
-        Add("untouchable", AwardCategory.Combat, s => s[StatKind.DuelsPlayed] >= 2 ? s.CleanWinShare : (double?)null, true, 0.01, 0.5, AwardValueFormat.Percent, "Play_UI_shrineActivate"); // clean wins: at least half
+        Add("untouchable", AwardCategory.Combat, s => s[StatKind.DuelsPlayed] >= 2 ? s.CleanWinShare : null, true, 0.01, 0.5, AwardValueFormat.Percent, "Play_UI_shrineActivate"); // clean wins: at least half
         Add("winStreak", AwardCategory.Combat, s => Stat(s, StatKind.BestWinStreak), true, 2, 3, AwardValueFormat.Integer, "Play_UI_achievementUnlock_enhanced"); // win streak: three in a row
 
         // Farming.
@@ -74,17 +74,17 @@ public static class AwardCatalog
         Add("waveMaster", AwardCategory.Farming, s => Stat(s, StatKind.WavesCleared), true, 1, 9, AwardValueFormat.Integer, "Play_UI_shrineActivate");            // waves completed: nine
         // Passes false for the higher flag, so a smaller average wave time is the better score
         // here. Players with fewer than three waves cleared, or no wave count, get no score.
-        Add("speedFarmer", AwardCategory.Farming, s => s[StatKind.WavesCleared] >= 3 ? s.AverageWaveSeconds : (double?)null, false, 600, 25, AwardValueFormat.Seconds, "Play_UI_shrineActivate"); // average wave time: at most 600 s, solo 25 s
+        Add("speedFarmer", AwardCategory.Farming, s => s[StatKind.WavesCleared] >= 3 ? s.AverageWaveSeconds : null, false, 600, 25, AwardValueFormat.Seconds, "Play_UI_shrineActivate"); // average wave time: at most 600 s, solo 25 s
 
         // Economy.
         Add("goldCollector", AwardCategory.Economy, s => Stat(s, StatKind.GoldEarned), true, 1, 2_000, AwardValueFormat.Integer, "Play_UI_coin"); // gold ever gained: 2000
         Add("bigSpender", AwardCategory.Economy, s => Stat(s, StatKind.GoldSpent), true, 1, 1_500, AwardValueFormat.Integer, "Play_UI_coin");       // gold spent: 1500
         Add("treasureHunter", AwardCategory.Economy, s => Stat(s, StatKind.ChestsOpened), true, 1, 8, AwardValueFormat.Integer, "Play_UI_coin");      // chests opened: eight
         Add("legendaryCollector", AwardCategory.Economy, s => Stat(s, StatKind.ItemsRed), true, 1, 2, AwardValueFormat.Integer, "Play_UI_item_land_tier3");   // Red items: two
-        Add("fortunesFavorite", AwardCategory.Economy, s => s[StatKind.ChestLuckSamples] >= 3 ? s.AverageLuck : (double?)null, true, 0.01, 0.25, AwardValueFormat.Decimal, "Play_UI_coin"); // chest luck: at least a quarter
+        Add("fortunesFavorite", AwardCategory.Economy, s => s[StatKind.ChestLuckSamples] >= 3 ? s.AverageLuck : null, true, 0.01, 0.25, AwardValueFormat.Decimal, "Play_UI_coin"); // chest luck: at least a quarter
 
         // Survival.
-        Add("immortal", AwardCategory.Survival, s => s[StatKind.RoundsPlayed] + s[StatKind.DuelsPlayed] >= 3 ? s.DeathRate : (double?)null, false, 1, 0, AwardValueFormat.Decimal, "Play_UI_shrineActivate"); // death rate: 0
+        Add("immortal", AwardCategory.Survival, s => s[StatKind.RoundsPlayed] + s[StatKind.DuelsPlayed] >= 3 ? s.DeathRate : null, false, 1, 0, AwardValueFormat.Decimal, "Play_UI_shrineActivate"); // death rate: 0
         Add("ironWall", AwardCategory.Survival, s => Stat(s, StatKind.DamagePrevented), true, 1, 6_000, AwardValueFormat.Integer, "Play_UI_item_land_tier3"); // damage prevented: 6k
         Add("healingMachine", AwardCategory.Survival, s => Stat(s, StatKind.Healing), true, 1, 8_000, AwardValueFormat.Integer, "Play_UI_shrineActivate");   // healing done: 8k
         Add("lastStand", AwardCategory.Survival, s => Stat(s, StatKind.LowHealthWins), true, 1, 1, AwardValueFormat.Integer, "Play_UI_achievementUnlock_enhanced"); // comebacks: one

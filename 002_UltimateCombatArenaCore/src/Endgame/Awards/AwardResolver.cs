@@ -55,7 +55,7 @@ public static class AwardResolver
                 // A participant with no stat line, a null score, NaN or infinity is left out
                 // entirely, so they neither rank nor appear in the standings.
                 var line = stats.Of(participant.Id);
-                var score = line == null ? (double?)null : award.Score(line);
+                var score = line == null ? null : award.Score(line);
                 if (score.HasValue && !double.IsNaN(score.Value) && !double.IsInfinity(score.Value))
                     candidates.Add(new AwardStanding(participant.Id, score.Value));
             }
