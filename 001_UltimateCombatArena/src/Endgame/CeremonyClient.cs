@@ -20,7 +20,7 @@ using UltimateCombatArena.Networking;
 namespace UltimateCombatArena.Endgame
 {
     /// <summary>
-    /// The finished match, as one machine (project rules §5.2).
+    /// The finished match, as one machine.
     /// </summary>
     internal sealed class CeremonyView
     {
@@ -57,10 +57,10 @@ namespace UltimateCombatArena.Endgame
         public static IReadOnlyDictionary<ParticipantId, uint> Masters { get; private set; } =
             new Dictionary<ParticipantId, uint>();
 
-        /// <summary>The server's phase durations, adopted as received (project rules §5.4).</summary>
+        /// <summary>The server's phase durations, adopted as received.</summary>
         public static PhaseTimings Timings { get; private set; } = new PhaseTimings();
 
-        /// <summary>True once the dungeon failed to build; the plain results stay up (project rules §7.4).</summary>
+        /// <summary>True once the dungeon failed to build; the plain results stay up.</summary>
         public static bool Failed { get; private set; }
         /// <summary>True once the server reported the support cage open.</summary>
         public static bool CageOpened { get; private set; }
@@ -119,7 +119,7 @@ namespace UltimateCombatArena.Endgame
             // failure sends.
             Log.Info($"[Client] Ceremony {msg.Serial}: {outcome.Entrants.Count} real players, {outcome.Presented.Count} awards, " +
                      $"cage {outcome.Cage}; dungeon {(built ? "ready" : "FAILED")}.");
-            // Tells the server whether the dungeon is ready here (project rules §8.4).
+            // Tells the server whether the dungeon is ready here.
             UcaClient.Send(ClientRequestType.CeremonyReady, msg.Serial.ToString(CultureInfo.InvariantCulture) + (built ? string.Empty : ":0"));
             Changed?.Invoke();
         }
@@ -154,8 +154,7 @@ namespace UltimateCombatArena.Endgame
         }
 
         /// <summary>
-        /// Where the phase clock is, and the server's announced duration of the phase behind it
-        /// (project rules §5.4).
+        /// Where the phase clock is, and the server's announced duration of the phase behind it.
         /// </summary>
         public static (double Fraction, double Elapsed, double? Duration) PhaseClock()
         {

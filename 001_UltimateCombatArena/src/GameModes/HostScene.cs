@@ -10,7 +10,7 @@ namespace UltimateCombatArena.GameModes
 {
     /// <summary>
     /// The room the testing mode is carried through. It contributes no enemies, teleporter, portals or
-    /// hazards (project rules §4.10); only its walls, ground and lights are used.
+    /// hazards; only its walls, ground and lights are used.
     ///
     /// Every candidate is checked against the scene catalog; the first one found is used.
     /// </summary>

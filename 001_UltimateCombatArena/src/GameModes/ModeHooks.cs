@@ -19,7 +19,7 @@ namespace UltimateCombatArena.GameModes
 {
     /// <summary>
     /// Hooks that run only while the mode is installed; once removed, the client-side match state is
-    /// reset as well (project rules §8.1).
+    /// reset as well.
     /// </summary>
     internal static class ModeHooks
     {
@@ -102,8 +102,7 @@ namespace UltimateCombatArena.GameModes
         }
 
         /// <summary>
-        /// Nothing from the host scene itself: no teleporter, no interactables and no monster credit
-        /// (project rules §4.10).
+        /// Nothing from the host scene itself: no teleporter, no interactables and no monster credit.
         /// </summary>
         private static void OnPrePopulateSceneServer(SceneDirector director)
         {

@@ -128,7 +128,7 @@ namespace UltimateCombatArena.GameModes
             return true;
         }
 
-        /// <summary>Gives the prefab a single-scene collection holding the host scene (project rules §4.10).</summary>
+        /// <summary>Gives the prefab a single-scene collection holding the host scene.</summary>
         private static void ConfigureHostScene()
         {
             if (Prefab == null) return;
@@ -173,7 +173,7 @@ namespace UltimateCombatArena.GameModes
 
         /// <summary>
         /// ClassicRun with a stable identity. The MD5 of a fixed UCA key becomes the NetworkHash128 the
-        /// game serializes (project rules §4.2).
+        /// game serializes.
         ///
         /// The copy is parented under an inactive holder that survives scene loads; the original is never
         /// modified.

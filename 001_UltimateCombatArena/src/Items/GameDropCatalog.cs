@@ -14,7 +14,7 @@ using UltimateCombatArena.Diagnostics;
 namespace UltimateCombatArena.Items
 {
     /// <summary>
-    /// The game's defs, described for the drop picker (game layer, project rules §1.1): which everything
+    /// The game's defs, described for the drop picker (game layer): which everything
     /// exists, in which rarity, from which mod, and whether it may leave a chest at all.
     /// </summary>
     internal static class GameDropCatalog
@@ -62,7 +62,7 @@ namespace UltimateCombatArena.Items
             return entries;
         }
 
-        /// <summary>The pool an item belongs in, by the game's own tier (project rules §1.1).</summary>
+        /// <summary>The pool an item belongs in, by the game's own tier.</summary>
         public static DropCategory? CategoryOf(ItemDef item)
         {
             // Example: a Tier2 item lands in ItemUncommon and a Lunar item in ItemVeryRare; any
@@ -101,7 +101,7 @@ namespace UltimateCombatArena.Items
             return item != null ? CategoryOf(item) : (DropCategory?)null;
         }
 
-        /// <summary>Which content pack each def came from; everything else is vanilla (project rules §4.9).</summary>
+        /// <summary>Which content pack each def came from; everything else is vanilla.</summary>
         private static Dictionary<UnityEngine.Object, string> BuildOriginMap()
         {
             Dictionary<UnityEngine.Object, string> map = new Dictionary<UnityEngine.Object, string>();

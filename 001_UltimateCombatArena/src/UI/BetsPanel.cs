@@ -21,7 +21,7 @@ using UnityEngine.UI;
 namespace UltimateCombatArena.UI
 {
     // Arena Bets page: one place to inspect duels, back a fighter with $ and watch
-    // the pools. No double buttons (UCA-int-034): one confirmation label per panel.
+    // the pools. No double buttons: one confirmation label per panel.
     internal sealed class BetsPanel
     {
         /// <summary>
@@ -91,12 +91,12 @@ namespace UltimateCombatArena.UI
             label.color = UiKit.TextMuted;
             _slider = UiKit.Slider("Stake", v, new Vector2(760f, 36f), new Vector2(-40f, -125f), UiKit.Gold, OnSlider);
             _stakeText = UiKit.Text("StakeValue", v, new Vector2(200f, 44f), new Vector2(480f, -125f), 34f, FontStyles.Bold, TextAlignmentOptions.Right);
-            // Put BET buttons UNDER each fighter (UCA-int-035).
+            // Put BET buttons UNDER each fighter.
             _a.Button = UiKit.Button("BetA", v, new Vector2(560f, 58f), new Vector2(-330f, -195f), UiKit.Darken(ColorA, 0.5f), string.Empty, 22f,
                 () => PlaceSelected(true));
             _b.Button = UiKit.Button("BetB", v, new Vector2(560f, 58f), new Vector2(330f, -195f), UiKit.Darken(ColorB, 0.5f), string.Empty, 22f,
                 () => PlaceSelected(false));
-            // The action label is the ONLY confirmation (UCA-int-034).
+            // The action label is the ONLY confirmation.
             _status = UiKit.Text("Status", v, new Vector2(1200f, 30f), new Vector2(0f, -248f), 20f, FontStyles.Bold);
             // Parented to the panel rather than the duel view, so it stays visible when Refresh
             // hides the duel view.
@@ -196,7 +196,7 @@ namespace UltimateCombatArena.UI
             _slider.minValue = rules.MinBet;
             _slider.maxValue = Mathf.Max(rules.MinBet, cap);
             _slider.interactable = canBet;
-            int stake = Stake(money); // keep the held default (UCA-int-037)
+            int stake = Stake(money); // keep the held default
             _slider.value = stake;
             _updatingSlider = false;
             _stakeText.text = "<color=#e5c962>$</color>" + stake.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -229,7 +229,7 @@ namespace UltimateCombatArena.UI
             }
         }
 
-        // The stake survives re-renders and is clamped to the allowed range (UCA-int-037).
+        // The stake survives re-renders and is clamped to the allowed range.
         private int Stake(uint money)
         {
             var rules = BetBook.RulesFromSettings(ClientSettings.Store);

@@ -306,7 +306,7 @@ internal sealed class HubBoards : MonoBehaviour
         return rect;
     }
 
-    /// SCREEN_SKIN: every board screen sits on a hard dark plate with a thin top sheen, so
+    /// Every board screen sits on a hard dark plate with a thin top sheen, so
     /// the letters read against real glass instead of against whatever the arena is drawing.
     private static RectTransform ScreenCanvas(string name, Transform parent, Vector3 position, Quaternion rotation, float scale, float width, float height)
     {
@@ -462,7 +462,7 @@ internal sealed class HubBoards : MonoBehaviour
     private sealed class ParticipantsBoard
     {
         private const int MaxRows = 16;
-        /// SCREEN_SKIN: the rows a screenful are made out of, fitted into a band that stops
+        /// The rows a screenful are made out of, fitted into a band that stops
         /// above the bottom edge — this screen is lower on its stand than the room's
         /// readouts, and rows that run off the bezel are rows nobody reads.
         private const float RowsTop = 200f;
@@ -521,7 +521,7 @@ internal sealed class HubBoards : MonoBehaviour
             // Entries whose Activity is 4 sink to the bottom; within each group, most lives come
             // first. OrderBy is stable, so ties keep the server's order.
             List<LiveEntry> ordered = board.Entries.OrderBy(e => e.Activity == 4 ? 1 : 0).ThenByDescending(e => e.Lives).ToList();
-            /// SCREEN_SKIN: rows shrink to fit the band once a room fills, so a full room's
+            /// Rows shrink to fit the band once a room fills, so a full room's
             /// entries top to bottom instead of escaping past the bezel — and the overflow
             /// line moves up onto the last row in that case.
             int shown = Mathf.Min(ordered.Count, MaxRows);
@@ -643,7 +643,7 @@ internal sealed class HubBoards : MonoBehaviour
                 return (Language.GetString("UCA_BOARD_LOBBY"), UiKit.TextMuted);
             }
 
-            // SCREEN_SKIN: every row element is named, so the computed scale reaches all of
+            // Every row element is named, so the computed scale reaches all of
             // them — autosizing BOUNDS every label to the rowHeight that was current when
             // each first rendered, so the overflow note's full-size text still printed after
             // its Place had shrunk the box it had to fit.
