@@ -59,14 +59,14 @@ namespace UltimateCombatArena.Diagnostics
             if(round == 1)
                 StartCoroutine(PlayerDeathOnFarm(c));
 
-            var sentHome = new Dictionary<MatchParticipant, float>();
+            var finishedAt = new Dictionary<MatchParticipant, float>();
             var returned = new HashSet<MatchParticipant>();
             var monsterLevelSeen = false;
 
             // One pass every 0.5 s of real time, so a 30 s farm gives about 60 samples per bot.
             while(c.Phase == MatchPhase.Farming)
             {
-                CheckSentHome(c, bots, round, sentHome, returned);
+                CheckSentHome(c, bots, round, finishedAt, returned);
 
                 // The monster level next to the timer, checked once while monsters are alive.
                 if(!monsterLevelSeen && Time.realtimeSinceStartup - farmStart > 7f && c.Registry.All.Any(p => p.Core.IsActive && p.Body))
@@ -112,7 +112,7 @@ namespace UltimateCombatArena.Diagnostics
             // Bots that were sent home but are not in returned are reported as finishing too late
             // to check.
             Line($"     round {round}: {returned.Count} bot(s) cleared every wave while others farmed and went back to the lobby" +
-                (sentHome.Count > returned.Count ? $" ({sentHome.Count - returned.Count} finished too close to the end of the farm to check)" : ""));
+                (finishedAt.Count > returned.Count ? $" ({finishedAt.Count - returned.Count} finished too close to the end of the farm to check)" : ""));
 
             Check(c.BlockedHits == blockedStart, $"round {round} farming: no hit across arenas or against players ({c.BlockedHits - blockedStart} blocked)");
             if(c.BlockedHits != blockedStart)
@@ -173,8 +173,7 @@ namespace UltimateCombatArena.Diagnostics
                 // was taken.
                 var newKills = (_botKills.TryGetValue(bot, out var killsNow) ? killsNow : 0) - kills[bot];
                 var gained = c.Rewards.Ledger.GetBalance(bot.Id) - gold[bot];
-                var usesNow = Uses(bot);
-                var newUses = Diff(usesNow, skillUses[bot]);
+                var newUses = Diff(Uses(bot), skillUses[bot]);
 
                 // -1 stands for no target seen in any sample.
                 var avgDist = sample.Distances.Count > 0 ? sample.Distances.Average() : -1f;

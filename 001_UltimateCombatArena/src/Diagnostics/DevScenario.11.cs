@@ -61,9 +61,9 @@ internal sealed partial class DevScenario : MonoBehaviour
         }
         var bets = c.Duels.Bets;
         // The number of bets in a book that were placed by the bots of this lobby.
-        int BetWorth(BetBook book) => book.Bets.Count(placed => bots.Any(b => b.Id == placed.Bettor));
+        int BotBetCount(BetBook book) => book.Bets.Count(placed => bots.Any(b => b.Id == placed.Bettor));
         // When there are no bets, the total is 0 and outOfTheDuel is false.
-        var bet = bets?.Books.Sum(BetWorth) ?? 0;
+        var bet = bets?.Books.Sum(BotBetCount) ?? 0;
         // A book whose pair leaves out one of the bots marks a bot as out of the duel.
         var outOfTheDuel = bets != null && bets.Books.Any(book => bots.Any(b => book.Pair.A != b.Id && book.Pair.B != b.Id));
         Line($"     round {round} bets by bots: {bet} ({(outOfTheDuel ? "a bot is not in the duel" : "every bot fights")})");

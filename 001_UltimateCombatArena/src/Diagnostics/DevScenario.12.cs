@@ -31,25 +31,25 @@ internal sealed partial class DevScenario : MonoBehaviour
 {
     private IEnumerator CeremonyRoutine(ShopCheck state)
     {
-        UcaMatchController? farm = null;
-        // The lambda assigns farm on every poll, so farm holds the last instance it saw. Only a
-        // controller with a registry in the Farming phase ends the wait.
-        yield return WaitFor(() => (farm = UcaMatchController.Instance) != null && farm.Registry != null && farm.Phase == MatchPhase.Farming, 120);
+        UcaMatchController? controller = null;
+        // The lambda assigns controller on every poll, so controller holds the last instance it
+        // saw. Only a controller with a registry in the Farming phase ends the wait.
+        yield return WaitFor(() => (controller = UcaMatchController.Instance) != null && controller.Registry != null && controller.Phase == MatchPhase.Farming, 120);
         // WaitFor can return with its condition still false, so the phase is tested again before
-        // anything relies on farm.
-        if (farm == null || farm.Phase != MatchPhase.Farming)
+        // anything relies on controller.
+        if (controller == null || controller.Phase != MatchPhase.Farming)
         {
-            Fail($"the first farm did not start (phase {farm?.Phase})");
+            Fail($"the first farm did not start (phase {controller?.Phase})");
             state.Done = true;
             yield break;
         }
         // The first human becomes _player, and the later champion, dungeon and inventory checks
         // are made against this field.
-        _player = farm.Registry.Humans.FirstOrDefault();
+        _player = controller.Registry.Humans.FirstOrDefault();
         // Exactly five bots plus the player makes the six entrants that the places, winners and
         // moved-bodies checks expect.
-        Check(_player is not null && farm.Registry.All.Count(p => p.IsBot) == 5 && UcaMatchController.DevBotsCountAsPlayers,
-            $"1 player and {farm.Registry.All.Count(p => p.IsBot)} bots; bots count as real players for this check: {UcaMatchController.DevBotsCountAsPlayers}");
+        Check(_player is not null && controller.Registry.All.Count(p => p.IsBot) == CeremonyBots && UcaMatchController.DevBotsCountAsPlayers,
+            $"1 player and {controller.Registry.All.Count(p => p.IsBot)} bots; bots count as real players for this check: {UcaMatchController.DevBotsCountAsPlayers}");
         // Realtime seconds, so the wait holds even if the game's time scale changes.
         yield return new WaitForSecondsRealtime(6f);
         if (_player?.Body != null)
@@ -73,12 +73,12 @@ internal sealed partial class DevScenario : MonoBehaviour
                 $"the player carries {VisibleItems(inventory)} items and the {inventory.currentEquipmentIndex} equipment before the ceremony");
         }
         // Runs while the match is still live, before any bot is killed.
-        SeedLongMatch(farm);
+        SeedLongMatch(controller);
         // Started alongside this routine and not awaited, so it runs in parallel with the checks
         // below.
         StartCoroutine(RecordCeremony());
         // the bots die on the farm (1 life): the ceremony starts on its own, their bodies are not among the survivors
-        foreach (var bot in farm.Registry.All.Where(p => p.IsBot).ToList())
+        foreach (var bot in controller.Registry.All.Where(p => p.IsBot).ToList())
         {
             var body = bot.Body;
             // The second test uses Unity's overloaded bool, which also catches a destroyed body
@@ -93,20 +93,20 @@ internal sealed partial class DevScenario : MonoBehaviour
         }
         // Any finished phase ends the wait, and the check then insists on MatchEnding in
         // particular.
-        yield return WaitFor(() => PhaseRules.IsMatchFinished(farm.Phase), 30);
-        Check(farm.Phase == MatchPhase.MatchEnding,
-            $"the bots died on the farm with 1 life: the match is over, phase {farm.Phase} (expected MatchEnding)");
+        yield return WaitFor(() => PhaseRules.IsMatchFinished(controller.Phase), 30);
+        Check(controller.Phase == MatchPhase.MatchEnding,
+            $"the bots died on the farm with 1 life: the match is over, phase {controller.Phase} (expected MatchEnding)");
         yield return new WaitForSecondsRealtime(1f);
         yield return Capture("c00-match-complete");
 
-        // C5: the match-ending beat shows the titles
+        // The match-ending beat shows the titles
         Check(CeremonyHud.TitleText.Length > 0, $"\"{CeremonyHud.TitleText}\" on screen");
 
-        // C6: the ceremony computed its fixed long-match story
-        yield return WaitFor(() => farm.Ceremony is not null && farm.Phase == MatchPhase.CeremonyTransition, 40);
-        var outcome = farm.Ceremony;
-        Check(farm.Phase == MatchPhase.CeremonyTransition && outcome is not null,
-            $"statistics frozen, the ceremony computed: phase {farm.Phase}");
+        // The ceremony computed its fixed long-match story
+        yield return WaitFor(() => controller.Ceremony is not null && controller.Phase == MatchPhase.CeremonyTransition, 40);
+        var outcome = controller.Ceremony;
+        Check(controller.Phase == MatchPhase.CeremonyTransition && outcome is not null,
+            $"statistics frozen, the ceremony computed: phase {controller.Phase}");
         // Every check below dereferences the outcome, so a missing ceremony ends the routine here.
         if (outcome is null)
         {
@@ -134,15 +134,15 @@ internal sealed partial class DevScenario : MonoBehaviour
             $"the long match: {outcome.Presented.Count} nominations presented (expected {LongMatchAwards.Length}), {differentNamed} different winners, "
             + $"shared: {string.Join(", ", outcome.Presented.Where(a => a.Winners.Count > 1).Select(a => a.AwardId))}");
 
-        // C7: the dungeon is built, everybody really moved there, items and equipment are gone
+        // The dungeon is built, everybody really moved there, items and equipment are gone
         yield return WaitFor(() => CeremonyClient.Outcome?.Serial == outcome.Serial && DungeonWorld.Root != null && DungeonWorld.Built >= 1, 10);
         // A matching serial shows the client holds the same outcome the controller computed.
         Check(CeremonyClient.Outcome?.Serial == outcome.Serial && DungeonWorld.Root != null && DungeonWorld.Built >= 1,
             $"the ceremony reached this game and the dungeon is built (serial {CeremonyClient.Outcome?.Serial}, masters {CeremonyClient.Masters.Count})");
         // KillAtSecond serves as the timeout for the bodies to be moved into the dungeon.
-        yield return WaitFor(() => farm.Phase == MatchPhase.CeremonyIntroduction && farm.CeremonyBodiesMoved >= 6, KillAtSecond);
-        Check(farm.Phase == MatchPhase.CeremonyIntroduction && farm.CeremonyBodiesMoved >= 6,
-            $"everybody moved into the dungeon: {farm.CeremonyBodiesMoved} bodies, phase {farm.Phase}");
+        yield return WaitFor(() => controller.Phase == MatchPhase.CeremonyIntroduction && controller.CeremonyBodiesMoved >= 6, KillAtSecond);
+        Check(controller.Phase == MatchPhase.CeremonyIntroduction && controller.CeremonyBodiesMoved >= 6,
+            $"everybody moved into the dungeon: {controller.CeremonyBodiesMoved} bodies, phase {controller.Phase}");
         var player = _player!.Body;
         Check(player != null && DungeonWorld.Contains(player.corePosition), $"the player stands in the dungeon ({(player != null ? DungeonWorld.ToLocal(player.corePosition).ToString() : "no body")})");
         // Builds one "name count/equipment" entry per entrant for the message, using -1 and "-"
@@ -158,32 +158,32 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(CeremonyDirector.CameraEngaged && CeremonyDirector.AtmosphereActive && CeremonyDirector.View.Cinematic,
             $"cinematic camera {CeremonyDirector.CameraEngaged}, dungeon light {CeremonyDirector.AtmosphereActive}");
 
-        // C9: the walk through the dungeon, corridor to hall
-        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.33);
+        // The walk through the dungeon, corridor to hall
+        yield return WaitBeat(controller, MatchPhase.CeremonyIntroduction, 0.33);
         yield return Capture("c01-intro-corridor");
-        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.53);
+        yield return WaitBeat(controller, MatchPhase.CeremonyIntroduction, 0.53);
         yield return Capture("c02-intro-hall");
-        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.68);
+        yield return WaitBeat(controller, MatchPhase.CeremonyIntroduction, 0.68);
         yield return Capture("c03-intro-materialize");
-        yield return WaitBeat(farm, MatchPhase.CeremonyIntroduction, 0.9);
+        yield return WaitBeat(controller, MatchPhase.CeremonyIntroduction, 0.9);
         yield return Capture("c04-intro-title");
 
-        // C10: the nominations, one per beat, the winners named
-        yield return WaitFor(() => farm.Phase == MatchPhase.AwardsPresentation, 30);
+        // The nominations, one per beat, the winners named
+        yield return WaitFor(() => controller.Phase == MatchPhase.AwardsPresentation, 30);
         var nominations = outcome.Presented.Count;
         if (nominations > 0)
         {
-            Check(farm.Phase == MatchPhase.AwardsPresentation, $"nominations: {nominations} presented, phase {farm.Phase}");
+            Check(controller.Phase == MatchPhase.AwardsPresentation, $"nominations: {nominations} presented, phase {controller.Phase}");
             // Each nomination gets an equal slice of the Awards phase. With 10 nominations, length
             // is 0.1, so the title, winner and trophy shots fall at 0.03, 0.05 and 0.068. All of
             // these lie inside the first card, which is why AwardIndex is expected to be 0.
             var length = 1.0 / nominations;
-            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.3);
+            yield return WaitBeat(controller, MatchPhase.AwardsPresentation, length * 0.3);
             Check(CeremonyHud.CardName.Length > 0 && CeremonyDirector.View.AwardIndex == 0, $"the first nomination card: \"{CeremonyHud.CardName}\"");
             yield return Capture("c05-award-title");
-            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.5);
+            yield return WaitBeat(controller, MatchPhase.AwardsPresentation, length * 0.5);
             yield return Capture("c06-award-winner");
-            yield return WaitBeat(farm, MatchPhase.AwardsPresentation, length * 0.68);
+            yield return WaitBeat(controller, MatchPhase.AwardsPresentation, length * 0.68);
             yield return Capture("c07-award-trophy");
         }
         else
@@ -191,51 +191,51 @@ internal sealed partial class DevScenario : MonoBehaviour
             // With no nominations presented, the three award screenshots are skipped.
             Line("no nomination had a winner in this short match");
         }
-        yield return WaitFor(() => farm.Phase == MatchPhase.FinalRanking, 120);
-        yield return WaitBeat(farm, MatchPhase.FinalRanking, 0.9);
+        yield return WaitFor(() => controller.Phase == MatchPhase.FinalRanking, 120);
+        yield return WaitBeat(controller, MatchPhase.FinalRanking, 0.9);
         Check(CeremonyHud.RankingVisible, "the final ranking is on screen");
         yield return Capture("c08-ranking");
 
-        // C11: the champion named, the door and the relic
-        yield return WaitFor(() => farm.Phase == MatchPhase.ChampionReveal, 30);
-        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.33);
+        // The champion named, the door and the relic
+        yield return WaitFor(() => controller.Phase == MatchPhase.ChampionReveal, 30);
+        yield return WaitBeat(controller, MatchPhase.ChampionReveal, 0.33);
         yield return Capture("c09-champion-door");
-        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.62);
+        yield return WaitBeat(controller, MatchPhase.ChampionReveal, 0.62);
         yield return Capture("c10-champion-relic");
-        yield return WaitBeat(farm, MatchPhase.ChampionReveal, 0.85);
+        yield return WaitBeat(controller, MatchPhase.ChampionReveal, 0.85);
         Check(CeremonyHud.TitleText.Length > 0, $"champion title: \"{CeremonyHud.TitleText}\"");
         yield return Capture("c11-champion-title");
 
-        // C12: name plates over the players, the cage comes down on the last place
-        yield return WaitFor(() => farm.Phase == MatchPhase.PodiumPresentation, 30);
-        yield return WaitBeat(farm, MatchPhase.PodiumPresentation, 0.3);
+        // Name plates over the players, the cage comes down on the last place
+        yield return WaitFor(() => controller.Phase == MatchPhase.PodiumPresentation, 30);
+        yield return WaitBeat(controller, MatchPhase.PodiumPresentation, 0.3);
         Check(CeremonyHud.PlatesVisible >= 3, $"name plates over the players: {CeremonyHud.PlatesVisible}");
         yield return Capture("c12-podium");
-        yield return WaitBeat(farm, MatchPhase.PodiumPresentation, 0.95);
+        yield return WaitBeat(controller, MatchPhase.PodiumPresentation, 0.95);
         // The scene is kept in a variable because the cage-open check later reuses it.
         var dungeon = DungeonWorld.Scene;
         var prisoner = outcome.Prisoner is null ? null : CeremonyDirector.BodyOf(outcome.Prisoner.Id);
-        var prisonerUnderCage = DungeonWorld.ToWorld(DungeonLayout.Cage);
+        var cagePosition = DungeonWorld.ToWorld(DungeonLayout.Cage);
         // The cage counts as lowered when its local height is under 1.5. The prisoner counts as
         // under it when within 2.5 m horizontally, with both heights set to 0. The message reports
         // the full 3D distance, so it can exceed 2.5 even when the check passes.
         Check(dungeon != null && dungeon!.Cage != null && dungeon.Cage.localPosition.y < 1.5f
-              && prisoner != null && Vector3.Distance(new Vector3(prisoner.footPosition.x, 0, prisoner.footPosition.z), new Vector3(prisonerUnderCage.x, 0, prisonerUnderCage.z)) < 2.5f,
+              && prisoner != null && Vector3.Distance(new Vector3(prisoner.footPosition.x, 0, prisoner.footPosition.z), new Vector3(cagePosition.x, 0, cagePosition.z)) < 2.5f,
             $"the cage came down on the last place (cage y {(dungeon?.Cage != null ? dungeon.Cage.localPosition.y : -1f):0.0}, prisoner at "
-            + $"{(prisoner != null ? Vector3.Distance(prisoner.footPosition, prisonerUnderCage) : -1f):0.0} m from the cage)");
+            + $"{(prisoner != null ? Vector3.Distance(prisoner.footPosition, cagePosition) : -1f):0.0} m from the cage)");
         Check(CeremonyHud.TitleText.Length > 0, $"last place title: \"{CeremonyHud.TitleText}\"");
         yield return Capture("c13-cage");
 
-        // C14: the celebration on his own body
-        yield return WaitFor(() => farm.Phase == MatchPhase.Celebration, 30);
+        // The celebration on his own body
+        yield return WaitFor(() => controller.Phase == MatchPhase.Celebration, 30);
         yield return new WaitForSecondsRealtime(1.5f);
         // In the celebration the cinematic camera must have let go, so the player's own camera is
         // back.
-        Check(farm.Phase == MatchPhase.Celebration && !CeremonyDirector.CameraEngaged,
-            $"celebration: the camera is the player's again (phase {farm.Phase})");
+        Check(controller.Phase == MatchPhase.Celebration && !CeremonyDirector.CameraEngaged,
+            $"celebration: the camera is the player's again (phase {controller.Phase})");
         yield return Capture("c14-celebration");
 
-        // C15: the host releases the prisoner, the cage opens, then results, then return
+        // The host releases the prisoner, the cage opens, then results, then return
         UcaClient.Send(ClientRequestType.CeremonyHostAction, "release");
         // The client flag is awaited first, then a short realtime pause passes before the
         // dungeon's own door flag is checked and captured.
@@ -244,10 +244,10 @@ internal sealed partial class DevScenario : MonoBehaviour
         Check(CeremonyClient.CageOpened && dungeon != null && dungeon!.CageOpened, "the host released the prisoner: the cage door is open");
         yield return Capture("c15-cage-open");
         UcaClient.Send(ClientRequestType.CeremonyHostAction, "results");
-        yield return WaitFor(() => farm.Phase == MatchPhase.FinalResults, 5);
+        yield return WaitFor(() => controller.Phase == MatchPhase.FinalResults, 5);
         yield return new WaitForSecondsRealtime(1f);
-        Check(farm.Phase == MatchPhase.FinalResults && FinalResultsPanel.Visible,
-            $"the host ended the celebration: final results on screen ({farm.Phase})");
+        Check(controller.Phase == MatchPhase.FinalResults && FinalResultsPanel.Visible,
+            $"the host ended the celebration: final results on screen ({controller.Phase})");
         // The array position is the tab index passed to SelectTab, so the order must follow the
         // panel's tabs. The screenshots are named c16-results-1-overview through
         // c16-results-7-duels.
@@ -272,7 +272,7 @@ internal sealed partial class DevScenario : MonoBehaviour
         // fully black.
         var curtainAtPhaseChange = CeremonyHud.CurtainAlpha;
 
-        // C17/18: black until the lobby is there, then the curtain is gone and the lobby stands ready
+        // Black until the lobby is there, then the curtain is gone and the lobby stands ready
         var floorUntilLobbyUp = curtainAtPhaseChange;
         // A 40-second unscaled deadline bounds the wait for the run to end and the pre-game
         // controller to appear.

@@ -351,19 +351,19 @@ namespace UltimateCombatArena.Diagnostics
             // Bot 0 plays the first survivor, whose default variant in the multi-variant slot was
             // banned. With no master, unchecked (uint)-1 gives uint.MaxValue, which fails the
             // range check. The name lookup then prints "?" instead of indexing out of range.
-            var bannedBodyIndex = BodyCatalog.FindBodyIndex(firstSurvivor);
-            var pickedVariant = bots[0].Master != null ? bots[0].Master.loadout.bodyLoadoutManager.GetSkillVariant(bannedBodyIndex, multi.SlotIndex) : unchecked((uint)-1);
+            var firstSurvivorBodyIndex = BodyCatalog.FindBodyIndex(firstSurvivor);
+            var pickedVariant = bots[0].Master != null ? bots[0].Master.loadout.bodyLoadoutManager.GetSkillVariant(firstSurvivorBodyIndex, multi.SlotIndex) : unchecked((uint)-1);
             Check(pickedVariant != multi.DefaultVariant && pickedVariant < multi.Variants.Count,
                 "bot " + firstSurvivor + ": slot " + multi.SlotIndex + " uses variant " + pickedVariant + " ('"
                 + (pickedVariant < multi.Variants.Count ? multi.Variants[(int)pickedVariant].Name : "?") + "'), not the banned default");
 
             // The chest shop pools drop only the item of their category: the banned syringe is in no pool,
             // the hoof (red rarity) is a legendary item.
-            var burnPool = match.Shop?.Purchases.PoolOf(ChestType.Small);
+            var smallPool = match.Shop?.Purchases.PoolOf(ChestType.Small);
             var legendaryPool = match.Shop?.Purchases.PoolOf(ChestType.Large);
-            Check(burnPool != null && legendaryPool != null && !burnPool.Contains("Syringe") && !legendaryPool.Contains("Syringe")
+            Check(smallPool != null && legendaryPool != null && !smallPool.Contains("Syringe") && !legendaryPool.Contains("Syringe")
                   && legendaryPool.GetCandidates(DropCategory.Red).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof)))
-                  && !burnPool.GetCandidates(DropCategory.White).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof))),
+                  && !smallPool.GetCandidates(DropCategory.White).Any(candidate => IsNameEntry(candidate.Key, nameof(RoR2.RoR2Content.Items.Hoof))),
                 "chest pools: the banned syringe never drops, the hoof drops as a legendary item");
 
             yield return RunTimerAndScoreboardCheck("lobby before round 1");
@@ -376,12 +376,12 @@ namespace UltimateCombatArena.Diagnostics
 
             // The barrier check needs both a body and an arena for the first human; otherwise it
             // is recorded as a failure instead of being skipped.
-            var humans = match.Registry.Humans.FirstOrDefault();
-            var hostArena = humans != null ? ArenaWorld.Get(humans.Arena) : null;
-            if (humans?.Body != null && hostArena != null)
+            var firstHuman = match.Registry.Humans.FirstOrDefault();
+            var hostArena = firstHuman != null ? ArenaWorld.Get(firstHuman.Arena) : null;
+            if (firstHuman?.Body != null && hostArena != null)
             {
                 // The barrier around the host's farming arena.
-                yield return BarrierCheck(humans.Body, hostArena, ArenaWorld.Template, "farming arena", "25b-farm-barrier");
+                yield return BarrierCheck(firstHuman.Body, hostArena, ArenaWorld.Template, "farming arena", "25b-farm-barrier");
             }
             else Fail("farming arena barrier check: the host has no body or arena");
             // After eight seconds of real time into farming, every bot must still stand in the hub
@@ -427,17 +427,17 @@ namespace UltimateCombatArena.Diagnostics
             // The selected entry is bots[0], picked by its id; the expected prefix is built from
             // the same id, lives and ledger balance. For id 3 with 2 lives and 150 gold, the
             // summary must start with "3|2|150|".
-            var host = bots[0];
-            RosterMenu.Select(host.Id.Value);
-            var expected = host.Id.Value + "|" + host.Core.Lives + "|" + match.Rewards.Ledger.GetBalance(host.Id) + "|";
+            var selectedBot = bots[0];
+            RosterMenu.Select(selectedBot.Id.Value);
+            var expected = selectedBot.Id.Value + "|" + selectedBot.Core.Lives + "|" + match.Rewards.Ledger.GetBalance(selectedBot.Id) + "|";
             // The detail line may update a frame or more after Select, so it is polled for up to
             // five seconds before the final check.
             yield return WaitFor(() => RosterMenu.DetailSummary.StartsWith(expected, StringComparison.Ordinal), 5f);
             Check(RosterMenu.DetailSummary.StartsWith(expected, StringComparison.Ordinal),
-                "participants menu: " + host.Core.DisplayName + " shows '" + RosterMenu.DetailSummary + "' (id|lives|gold|tokens|item stacks|equipment), expected '" + expected + "…'");
+                "participants menu: " + selectedBot.Core.DisplayName + " shows '" + RosterMenu.DetailSummary + "' (id|lives|gold|tokens|item stacks|equipment), expected '" + expected + "…'");
             // Counts distinct item indexes in acquisition order that still have a permanent count
             // and a non-hidden definition. With no master it counts 0.
-            var watchedInventory = host.Master != null ? host.Master.inventory : null;
+            var watchedInventory = selectedBot.Master != null ? selectedBot.Master.inventory : null;
             var inventoryItems = watchedInventory != null
                 ? watchedInventory.itemAcquisitionOrder.Count(index => watchedInventory.GetItemCountPermanent(index) > 0 && ItemCatalog.GetItemDef(index) is { hidden: false })
                 : 0;

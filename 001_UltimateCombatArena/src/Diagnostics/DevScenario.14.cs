@@ -96,8 +96,8 @@ namespace UltimateCombatArena.Diagnostics
             string readyKeyHint = $"[{ShopMenu.ReadyKey}]";
             yield return new WaitForSecondsRealtime(0.3f);
 
-            // The 0.15.0 lobby banner: the shop hints the ready key instead
-            // of a ready button.
+            // The lobby banner: the shop hints the ready key instead of a
+            // ready button.
             Check(
                 ShopMenu.HintText.Contains(readyKeyHint),
                 $"0.15.0: the lobby banner names the ready key {readyKeyHint}: '{ShopMenu.HintText}'");

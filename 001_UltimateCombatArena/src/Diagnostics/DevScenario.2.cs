@@ -294,13 +294,13 @@ internal sealed partial class DevScenario : MonoBehaviour
         // -- Totals per entrant: the board has every column, winners and losers alike. ----------
         double[] damage = { 184000, 120000, 96000, 88000, 143000, 101000 };
         double[] healing = { 9000, 4000, 21000, 6000, 12000, 3000 };
-        double[] hits = { 28, 34, 12, 19, 22, 34 };
+        double[] damageTaken = { 28, 34, 12, 19, 22, 34 };
         double[] gold = { 380, 290, 205, 260, 412, 330 };
-        double[] trapTriggers = { 7000, 2000, 9000, 4000, 6000, 15500 };
-        double[] controlPointQuadDamage = { 8200, 9800, 5100, 6100, 7000, 4300 };
-        double[] controlQuadSeconds = { 18, 9, 14, 16, 23, 11 };
-        double[] wards = { 30000, 42000, 39000, 61000, 35000, 28000 };
-        long[] spentGold = { 36000, 22000, 25000, 41000, 30000, 19000 };
+        double[] damageToMonsters = { 7000, 2000, 9000, 4000, 6000, 15500 };
+        double[] damageToParticipants = { 8200, 9800, 5100, 6100, 7000, 4300 };
+        double[] eliteKills = { 18, 9, 14, 16, 23, 11 };
+        double[] distance = { 30000, 42000, 39000, 61000, 35000, 28000 };
+        long[] creditedGold = { 36000, 22000, 25000, 41000, 30000, 19000 };
         // Each table is indexed by entrant in the order of all, so every table needs exactly six
         // entries.
         for (int index = 0; index < all.Count; index++)
@@ -310,23 +310,23 @@ internal sealed partial class DevScenario : MonoBehaviour
             // Blocked damage is 18% of damage dealt, rounded: 184000 gives 33120.
             e.Recorder.Add(id, StatKind.DamagePrevented, Math.Round(damage[index] * 0.18));
             e.Recorder.Add(id, StatKind.Healing, healing[index]);
-            e.Recorder.Add(id, StatKind.DamageTaken, hits[index]);
+            e.Recorder.Add(id, StatKind.DamageTaken, damageTaken[index]);
             e.Recorder.Add(id, StatKind.GoldEarned, gold[index]);
-            e.Recorder.Add(id, StatKind.DamageToMonsters, trapTriggers[index]);
-            e.Recorder.Add(id, StatKind.DamageToParticipants, controlPointQuadDamage[index]);
-            e.Recorder.Add(id, StatKind.EliteKills, controlQuadSeconds[index]);
+            e.Recorder.Add(id, StatKind.DamageToMonsters, damageToMonsters[index]);
+            e.Recorder.Add(id, StatKind.DamageToParticipants, damageToParticipants[index]);
+            e.Recorder.Add(id, StatKind.EliteKills, eliteKills[index]);
             // Friendly fire is floored: 18 control seconds give 10 dealt and 5 taken.
-            e.Recorder.Add(id, StatKind.ChestsOpened, Math.Floor(controlQuadSeconds[index] * 0.6));
-            e.Recorder.Add(id, StatKind.BossKills, Math.Floor(controlQuadSeconds[index] * 0.3));
-            e.Recorder.Add(id, StatKind.Distance, wards[index]);
+            e.Recorder.Add(id, StatKind.ChestsOpened, Math.Floor(eliteKills[index] * 0.6));
+            e.Recorder.Add(id, StatKind.BossKills, Math.Floor(eliteKills[index] * 0.3));
+            e.Recorder.Add(id, StatKind.Distance, distance[index]);
             e.Recorder.Add(id, StatKind.EffectiveAbilityUses, 12 + index);
             // Hits grow by one and the largest hit by a fixed step per index: index 0 gives 12
             // hits and 480, index 5 gives 17 hits and 17 × 55 = 935.
             e.Recorder.Add(id, StatKind.MonsterKills, (12 + index) * (40 + 3 * index));
             // The credit is followed by a debit of 60% of that amount, so entrant 0 spends 21600
             // of 36000 and keeps 14400.
-            ledger.Credit(id, spentGold[index], GoldReason.MonsterKill, $"longmatch-gold:{index}");
-            ledger.TryDebit(id, spentGold[index] * 6 / 10, GoldReason.ChestPurchase, $"longmatch-spent:{index}");
+            ledger.Credit(id, creditedGold[index], GoldReason.MonsterKill, $"longmatch-gold:{index}");
+            ledger.TryDebit(id, creditedGold[index] * 6 / 10, GoldReason.ChestPurchase, $"longmatch-spent:{index}");
         }
         Line($"the long match: {8} rounds, {duels.Length} duels, statistics and gold for {all.Count} entrants written before the bots die");
     }

@@ -318,8 +318,8 @@ internal sealed partial class DevScenario : MonoBehaviour
                         bool ok = FarmHud.Visible && f != null && f.Waves == UcaMatchController.Instance?.Runner?.Plan.Waves.Count && f.Wave >= 1;
                         Check(ok, $"farm HUD: '{FarmHud.Text}' (wave {f?.Wave}/{f?.Waves}, left {f?.Remaining})");
                         // The monster level line.
-                        UcaMatchController lvl = UcaMatchController.Instance;
-                        if (lvl != null) CheckMonsterLevelHud(lvl, lvl.Round, farming: true);
+                        UcaMatchController controller = UcaMatchController.Instance;
+                        if (controller != null) CheckMonsterLevelHud(controller, controller.Round, farming: true);
                         // A screenshot of the farm HUD.
                         StartCoroutine(Capture("15-farm-hud"));
                     }
@@ -351,7 +351,7 @@ internal sealed partial class DevScenario : MonoBehaviour
                     // least one wave started, so the round-2 plan and spawns exist before they are
                     // evaluated.
                     if (round2 != null && round2.Phase == MatchPhase.Farming && round2.Round == 2 && round2.Runner != null
-                        && _stepTime > 6f && round2.Runner.StartedWaves > 0)
+                        && _stepTime > Round2ObserveSeconds && round2.Runner.StartedWaves > 0)
                     {
                         EvaluateRound2(round2);
                         // one round is enough to prove the points across rounds; then to the pass's conclusion
@@ -411,7 +411,7 @@ internal sealed partial class DevScenario : MonoBehaviour
         // A countdown in unscaled time; after each sample it resets to 0.5 s.
         _sampleTimer -= Time.unscaledDeltaTime;
         if (_sampleTimer > 0f || _player == null) return;
-        _sampleTimer = 0.5f;
+        _sampleTimer = SampleInterval;
         UcaMatchController match = UcaMatchController.Instance;
         CharacterBody body = _player.Body;
         ArenaInstance own = ArenaWorld.Get(_player.Arena);
@@ -470,7 +470,7 @@ internal sealed partial class DevScenario : MonoBehaviour
         // every monster of the first wave, topped up to four from the later ones: the
         // job is to prove rewards, not to play out a round by hand
         List<SpawnedMonster> pick = alive.Where(m => m.Wave == 0).ToList();
-        pick.AddRange(alive.Where(m => m.Wave != 0).Take(Math.Max(0, 4 - pick.Count)));
+        pick.AddRange(alive.Where(m => m.Wave != 0).Take(Math.Max(0, KillsToMake - pick.Count)));
         foreach (SpawnedMonster monster in pick)
         {
             CharacterBody monsterBody = monster.Master.GetBody();

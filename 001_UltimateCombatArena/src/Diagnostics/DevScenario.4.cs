@@ -48,7 +48,7 @@ namespace UltimateCombatArena.Diagnostics
 
             // Every arena must have received the same spawns, number for
             // number as planned.
-            var referenceTypes = controller.Registry.All
+            var spawnsByArena = controller.Registry.All
                 .Select(p => (p, z: runner.History(p.Arena).OrderBy(r => r.Wave).ThenBy(r => r.Order).Select(r => r.ToString()).ToList()))
                 .ToList();
             // Only waves that actually started count toward the plan. For example, if 3 of 5 waves
@@ -57,23 +57,23 @@ namespace UltimateCombatArena.Diagnostics
                 .Sum(w => w.Spawns.Count);
             // The first registered participant's spawn list is the reference, so at least one
             // participant must be registered.
-            var reference = referenceTypes[0].z;
+            var reference = spawnsByArena[0].z;
             // SequenceEqual also compares order, so the same monster types spawned in a different
             // order count as not identical.
-            var identical = referenceTypes.All(entry => entry.z.SequenceEqual(reference));
+            var identical = spawnsByArena.All(entry => entry.z.SequenceEqual(reference));
             Check(runner.StartedWaves >= 2,
                 $"waves started: {runner.StartedWaves}/{runner.Plan.Waves.Count}");
             // Both the equality and the planned count must hold. The elite of each arena is only
             // printed, to help diagnose a failure.
             Check(identical && reference.Count == plannedMonsters,
-                $"identical spawns on {referenceTypes.Count} arenas: {(identical ? "yes" : "NO")}, {reference.Count} spawned per arena, plan says {plannedMonsters}; " +
+                $"identical spawns on {spawnsByArena.Count} arenas: {(identical ? "yes" : "NO")}, {reference.Count} spawned per arena, plan says {plannedMonsters}; " +
                 "elites per arena: " + string.Join("/",
                     controller.Registry.All.Select(p => runner.History(p.Arena).Count(r => r.Elite != null))));
             // On a mismatch, the first 12 types of every arena are printed so the point where they
             // diverge can be seen. Otherwise only an 8-type sample of the reference is printed.
             if (!identical)
             {
-                foreach (var entry in referenceTypes)
+                foreach (var entry in spawnsByArena)
                 {
                     Line($"   {entry.p.Arena}: {string.Join(" ", entry.z.Take(12))}");
                 }
@@ -115,9 +115,9 @@ namespace UltimateCombatArena.Diagnostics
             var earned = _rewards.Sum(r => r.Reward);
             var expected = _rewards.Sum(r => r.Spawn.Spawn.GoldReward);
             var killedValue = _rewards.Sum(r => r.Spawn.Spawn.Value);
-            // killValue holds the player's whole ledger balance, not only kill gold, and is
-            // compared against the sum of all gold sources.
-            var killValue = controller.Rewards.Ledger.GetBalance(_player.Id);
+            // The whole balance, not only kill gold, is compared against the sum of all gold
+            // sources.
+            var ledgerBalance = controller.Rewards.Ledger.GetBalance(_player.Id);
             // Every kill the test performed must have produced exactly one rewarded entry, and
             // there must be at least one kill.
             Check(rewarded.Count == _killedByTest.Count && _killedByTest.Count > 0 && ignored == 0,
@@ -168,10 +168,10 @@ namespace UltimateCombatArena.Diagnostics
             // The balance must equal the start gold plus every ledger reason listed. For example,
             // start 15 + kills 40 + waves 30 + consolation 20 + first clear 0 + outsider 0 must
             // give a ledger of 105.
-            Check(killValue == _goldAtStart + earned + waveLedger + consolationLedger + firstClearGold + outsiderGold &&
+            Check(ledgerBalance == _goldAtStart + earned + waveLedger + consolationLedger + firstClearGold + outsiderGold &&
                 earned == expected,
                 $"gold: start {_goldAtStart} + kills {earned} (plan {expected}) + waves {waveLedger} + consolation {consolationLedger} + first clear {firstClearGold} " +
-                $"+ outsider {outsiderGold} = ledger {killValue}");
+                $"+ outsider {outsiderGold} = ledger {ledgerBalance}");
 
             // After round 1 an outsider other than the player may be backed
             // with support gold, paid through the ledger.
@@ -195,8 +195,8 @@ namespace UltimateCombatArena.Diagnostics
                 $"(paid {(controller.Outsider != null ? ledger.GetTotal(controller.Outsider.Id, GoldReason.OutsiderSupport) : 0)}), not the player");
 
             // Master.money is a uint, so the ledger balance is cast before the HUD comparison.
-            Check(_player.Master != null && _player.Master.money == (uint) killValue,
-                $"HUD money {_player.Master?.money} mirrors ledger {killValue}");
+            Check(_player.Master != null && _player.Master.money == (uint) ledgerBalance,
+                $"HUD money {_player.Master?.money} mirrors ledger {ledgerBalance}");
             Check(_player.Experience > _xpAtStart,
                 $"experience {_xpAtStart} -> {_player.Experience}, level {RewardService.LevelForExperience(_player.Experience)}");
 

@@ -204,16 +204,16 @@ namespace UltimateCombatArena.Diagnostics
             _hpBeforeDuel = _player.Body != null ? _player.Body.healthComponent.fullHealth : 0f;
 
             // The outsider and its support.
-            var ledgerBefore = c.Rewards.Ledger;
+            var ledger = c.Rewards.Ledger;
             var outsider = c.LastOutsider;
             var outsiderPlayer = c.Outsider;
             Line($"round {round} outsider check: " + (outsider == null ? "none"
-                : string.Join(", ", outsider.Ranking.Select(x => $"{c.Registry.Get(x.Key)?.Core.DisplayName} {x.Value:0.00} ({OutsiderRule.Wealth(ledgerBefore, x.Key)}g)")))
+                : string.Join(", ", outsider.Ranking.Select(x => $"{c.Registry.Get(x.Key)?.Core.DisplayName} {x.Value:0.00} ({OutsiderRule.Wealth(ledger, x.Key)}g)")))
                 + $", average {outsider?.AverageStrength:0.00}");
             // Support counts as paid only when the ledger reports the key made of round and
             // outsider id as processed.
             var paid = outsiderPlayer != null && outsider != null && outsider.Outsider == outsiderPlayer.Id && outsider.Support > 0
-                && ledgerBefore.HasProcessed($"outsider:{round}:{outsiderPlayer.Id.Value}");
+                && ledger.HasProcessed($"outsider:{round}:{outsiderPlayer.Id.Value}");
             // Round 1 must name a phantom outsider and pay him; later rounds may name nobody, but
             // a named outsider must be paid. The player is never the outsider.
             Check(c.OutsiderRound == round && outsiderPlayer != _player
@@ -235,7 +235,7 @@ namespace UltimateCombatArena.Diagnostics
             // distinct.
             if (!own && rules.MaxStake(goldBefore) < 50)
             {
-                ledgerBefore.Credit(_player.Id, 100 - goldBefore, GoldReason.DevBonus, $"devscenario:betgold:{round}");
+                ledger.Credit(_player.Id, 100 - goldBefore, GoldReason.DevBonus, $"devscenario:betgold:{round}");
                 // Pushes the credited ledger balance to the player's money.
                 c.Rewards.SyncMoney(_player);
             }
@@ -283,7 +283,7 @@ namespace UltimateCombatArena.Diagnostics
                 if (spectator != null)
                 {
                     // The spectator is credited 120 first, so he has gold for the 60 stake.
-                    ledgerBefore.Credit(spectator.Id, 120, GoldReason.DevBonus, $"devscenario:legendary:{round}");
+                    ledger.Credit(spectator.Id, 120, GoldReason.DevBonus, $"devscenario:legendary:{round}");
                     var fail = c.Duels.PlaceBet(spectator, 0, opponent, 60);
                     // The check expects 20 from a 60 stake, so it depends on the configured
                     // LegendaryWinPercent.

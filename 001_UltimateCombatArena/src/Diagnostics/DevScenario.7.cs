@@ -206,7 +206,7 @@ namespace UltimateCombatArena.Diagnostics
                 // most every 0.5 s how the pixels of the rendering camera are distributed.
                 if (engaged && level < 0.9f && DungeonWorld.Root != null && now >= nextProbe)
                 {
-                    nextProbe = now + 0.5f;
+                    nextProbe = now + ProbeEverySeconds;
                     // Passes the frame just added, so the sample shares its time, phase and
                     // position.
                     ProbeVoid(camera, _frames[_frames.Count - 1]);

@@ -224,7 +224,7 @@ namespace UltimateCombatArena.Diagnostics
 
             // Cuts: a move far faster than the camera can do, between two visible frames of the ceremony.
             int cuts = 0;
-            string firstCut = string.Empty;
+            string lastCut = string.Empty;
             for (int i = 1; i < frames.Count; i++)
             {
                 // Both frames of a pair must be visible, and the later one must be in a ceremony
@@ -241,9 +241,9 @@ namespace UltimateCombatArena.Diagnostics
                 if ((step > 1.5f && step / dt > 30f) || (turn > KillAtSecond && turn / dt > 360f))
                 {
                     cuts++;
-                    // Each cut overwrites firstCut, so after the loop it holds the latest cut,
+                    // Each cut overwrites lastCut, so after the loop it holds the latest cut,
                     // which the message labels as last.
-                    firstCut = string.Format("{0} at {1:0.00} s ({2:0.0} m, {3:0}°)", frames[i].Phase, frames[i].Time, step, turn);
+                    lastCut = string.Format("{0} at {1:0.00} s ({2:0.0} m, {3:0}°)", frames[i].Phase, frames[i].Time, step, turn);
                 }
             }
 
@@ -277,11 +277,11 @@ namespace UltimateCombatArena.Diagnostics
 
                 // Speed is the straight-line distance across the window divided by its length, so
                 // back-and-forth jitter inside the window cancels out.
-                Vector3 into = (ceremony[i].Position - ceremony[a].Position) / span;
+                Vector3 velocity = (ceremony[i].Position - ceremony[a].Position) / span;
                 float turn = Quaternion.Angle(ceremony[a].Rotation, ceremony[i].Rotation) / span;
-                if (into.magnitude > biggestSpeed)
+                if (velocity.magnitude > biggestSpeed)
                 {
-                    biggestSpeed = into.magnitude;
+                    biggestSpeed = velocity.magnitude;
                     speedAt = string.Format("{0} {1:0.0} s", ceremony[i].Phase, ceremony[i].Time);
                 }
                 if (turn > biggestTurn)
@@ -293,13 +293,13 @@ namespace UltimateCombatArena.Diagnostics
                 if (before < 0.2f || before > 0.4f)
                     continue;
 
-                Vector3 earlier = (ceremony[a].Position - ceremony[b].Position) / before;
-                float turn2 = Quaternion.Angle(ceremony[b].Rotation, ceremony[a].Rotation) / before;
+                Vector3 earlierVelocity = (ceremony[a].Position - ceremony[b].Position) / before;
+                float earlierTurn = Quaternion.Angle(ceremony[b].Rotation, ceremony[a].Rotation) / before;
                 // Acceleration is the change in velocity between the two windows divided by their
                 // mean length. Example: 10 m/s now and 4 m/s before, in the same direction, with
                 // both spans 0.25 s, gives 6 / 0.25 = 24 m/s², just under the limit of 25.
-                float accel = (into - earlier).magnitude / ((span + before) / 2f);
-                float turnAccel = Mathf.Abs(turn - turn2) / ((span + before) / 2f);
+                float accel = (velocity - earlierVelocity).magnitude / ((span + before) / 2f);
+                float turnAccel = Mathf.Abs(turn - earlierTurn) / ((span + before) / 2f);
                 if (accel > biggestAccel)
                 {
                     biggestAccel = accel;
@@ -314,7 +314,7 @@ namespace UltimateCombatArena.Diagnostics
 
             // A frame inside a wall only counts while Engaged is set or during the Celebration phase.
             List<CeremonyFrame> inWall = ceremony.Where(x => x.InWall && (x.Engaged || x.Phase == MatchPhase.Celebration)).ToList();
-            Check(cuts == 0, string.Format("no camera cuts while the dungeon is visible: {0} {1}", cuts, cuts > 0 ? "(last: " + firstCut + ")" : string.Empty));
+            Check(cuts == 0, string.Format("no camera cuts while the dungeon is visible: {0} {1}", cuts, cuts > 0 ? "(last: " + lastCut + ")" : string.Empty));
             Check(biggestSpeed <= 12f && biggestTurn <= 90f,
                 string.Format("camera speed at most {0:0.0} m/s ({1}, limit 12), turn at most {2:0} °/s ({3}, limit 90)",
                     biggestSpeed, speedAt, biggestTurn, turnAt));

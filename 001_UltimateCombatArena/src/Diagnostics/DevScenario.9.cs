@@ -85,19 +85,19 @@ namespace UltimateCombatArena.Diagnostics
             /// kill sets counts as a test kill, never as a player kill, and one found in neither
             /// counts as not killed.
             /// </summary>
-            internal bool WasKilledByTest((SpawnedMonster Body, long Key) r)
+            internal bool WasKilledByTest((SpawnedMonster Spawn, long Reward) r)
             {
-                return scenario._killedByTest.Contains(r.Body.Master);
+                return scenario._killedByTest.Contains(r.Spawn.Master);
             }
 
-            internal bool WasKilledByPlayer((SpawnedMonster Body, long Key) r)
+            internal bool WasKilledByPlayer((SpawnedMonster Spawn, long Reward) r)
             {
-                return !scenario._killedByTest.Contains(r.Body.Master) && scenario._killedByPlayer.Contains(r.Body.Master);
+                return !scenario._killedByTest.Contains(r.Spawn.Master) && scenario._killedByPlayer.Contains(r.Spawn.Master);
             }
 
-            internal bool WasNotKilled((SpawnedMonster Body, long Key) r)
+            internal bool WasNotKilled((SpawnedMonster Spawn, long Reward) r)
             {
-                return !scenario._killedByPlayer.Contains(r.Body.Master) && !scenario._killedByTest.Contains(r.Body.Master);
+                return !scenario._killedByPlayer.Contains(r.Spawn.Master) && !scenario._killedByTest.Contains(r.Spawn.Master);
             }
 
             /// <summary>
@@ -120,7 +120,7 @@ namespace UltimateCombatArena.Diagnostics
             /// </summary>
             internal string DescribeScore(KeyValuePair<ParticipantId, double> r)
             {
-                return string.Format("{0} {1:0.00} ({2}g)", (object)c.Registry.Get(r.Key)?.Core.DisplayName, (object)r.Value, (object)OutsiderRule.Wealth(ledger, r.Key));
+                return string.Format("{0} {1:0.00} ({2}g)", c.Registry.Get(r.Key)?.Core.DisplayName, r.Value, OutsiderRule.Wealth(ledger, r.Key));
             }
 
             internal int Remaining(MatchParticipant p)
@@ -169,7 +169,7 @@ namespace UltimateCombatArena.Diagnostics
             /// </summary>
             internal bool IsHubReady()
             {
-                return (UnityEngine.Object)(c = UcaMatchController.Instance) != (UnityEngine.Object)null && c.Registry != null && c.Phase == MatchPhase.Farming;
+                return (c = UcaMatchController.Instance) != null && c.Registry != null && c.Phase == MatchPhase.Farming;
             }
 
             internal bool IsMatchFinished()
@@ -210,8 +210,7 @@ namespace UltimateCombatArena.Diagnostics
             internal bool IsCeremonyShown()
             {
                 int? serial = CeremonyClient.Outcome?.Serial;
-                int num = outcome.Serial;
-                return serial.GetValueOrDefault() == num && serial.HasValue && DungeonWorld.Root != (UnityEngine.Object)null;
+                return serial.GetValueOrDefault() == outcome.Serial && serial.HasValue && DungeonWorld.Root != null;
             }
 
             internal bool IsCeremony()
@@ -242,22 +241,22 @@ namespace UltimateCombatArena.Diagnostics
                 return c.Phase != MatchPhase.CeremonyIntroduction;
             }
 
-            internal bool IsReturnRace()
+            internal bool IsAwardsPresentation()
             {
                 return c.Phase == MatchPhase.AwardsPresentation;
             }
 
-            internal bool IsCooldown()
+            internal bool IsFinalRanking()
             {
                 return c.Phase == MatchPhase.FinalRanking;
             }
 
-            internal bool IsPayout()
+            internal bool IsChampionReveal()
             {
                 return c.Phase == MatchPhase.ChampionReveal;
             }
 
-            internal bool IsMuseum()
+            internal bool IsPodiumPresentation()
             {
                 return c.Phase == MatchPhase.PodiumPresentation;
             }
@@ -336,7 +335,7 @@ namespace UltimateCombatArena.Diagnostics
             /// </summary>
             internal string DescribeProgress(MatchParticipant p)
             {
-                return string.Format("{0} {1}{2}", (object)p.Core.DisplayName, (object)c.Runner?.StartedWavesOn(p.Arena), (object)(c.IsOutOfFarming(p) ? " died" : string.Empty));
+                return string.Format("{0} {1}{2}", p.Core.DisplayName, c.Runner?.StartedWavesOn(p.Arena), c.IsOutOfFarming(p) ? " died" : string.Empty);
             }
 
             internal bool WonFirstClear(MatchParticipant p)
@@ -389,7 +388,7 @@ namespace UltimateCombatArena.Diagnostics
             /// Both the phase and the round number must match, so a preparation from an earlier
             /// round doesn't pass.
             /// </summary>
-            internal bool IsFightOfRound()
+            internal bool IsPreparationOfRound()
             {
                 return c.Phase == MatchPhase.Preparation && c.Round == round;
             }
@@ -541,7 +540,7 @@ namespace UltimateCombatArena.Diagnostics
             /// </summary>
             internal bool HostInHub()
             {
-                return hostMaster != (UnityEngine.Object)null && hostMaster.GetBody() != (UnityEngine.Object)null && ArenaWorld.IsInHub(hostMaster.GetBody().footPosition);
+                return hostMaster != null && hostMaster.GetBody() != null && ArenaWorld.IsInHub(hostMaster.GetBody().footPosition);
             }
 
             /// <summary>
@@ -552,7 +551,7 @@ namespace UltimateCombatArena.Diagnostics
                 return b.Bot?.Body != botBanned;
             }
 
-            internal bool IsHub()
+            internal bool IsFarming()
             {
                 return c.Phase == MatchPhase.Farming;
             }
@@ -566,7 +565,7 @@ namespace UltimateCombatArena.Diagnostics
                 return c.Runner.History(b.Arena).Count == 0 && !c.Runner.AliveOn(b.Arena).Any();
             }
 
-            internal bool IsFight()
+            internal bool IsPreparation()
             {
                 return c.Phase == MatchPhase.Preparation;
             }
@@ -602,7 +601,7 @@ namespace UltimateCombatArena.Diagnostics
 
             public List<KeyValuePair<string, DropCategory>> picked;
 
-            internal bool IsNotFight()
+            internal bool IsNotPreparation()
             {
                 return c.Phase != MatchPhase.Preparation;
             }

@@ -186,8 +186,8 @@ namespace UltimateCombatArena.Diagnostics
             // Puts the body's edge 1.2 m inside the barrier, at stone height plus 1.5 m when walls
             // are over 4 m, otherwise 0.3 m up; with half 30 and radius 0.5 the centre sits at x
             // 28.3 and the edge at 28.8.
-            Vector3 beyond = arena.Origin + new Vector3(half - body.radius - 1.2f, height, 0f);
-            MoveBody(body, beyond);
+            Vector3 besideBarrier = arena.Origin + new Vector3(half - body.radius - 1.2f, height, 0f);
+            MoveBody(body, besideBarrier);
             // Points the camera outward along +x and upward, so the screenshot faces the glowing
             // patch.
             LookAlong(new Vector3(1f, 0.45f, 0.35f));

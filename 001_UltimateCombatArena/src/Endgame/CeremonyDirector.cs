@@ -662,8 +662,8 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
                 ShowAllModels();
                 ClearFlying();
                 // Number of places shown so far, counted from the bottom of the ranking.
-                int placesLeft = CeremonyTimeline.PlacesRevealed(elapsed, outcome.Entrants.Count);
-                View.PlacesRevealed = placesLeft;
+                int placesRevealed = CeremonyTimeline.PlacesRevealed(elapsed, outcome.Entrants.Count);
+                View.PlacesRevealed = placesRevealed;
 
                 pose = Final(coreColor);
                 pose.NorthDoor = 0;
@@ -681,7 +681,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
                 {
                     // Only revealed places are lit, and the champion never is. For example, with 6
                     // entrants and 2 places revealed, places 5 and 6 are lit.
-                    if (e.Place > 1 && e.Place > count - placesLeft)
+                    if (e.Place > 1 && e.Place > count - placesRevealed)
                     {
                         highlights[e.Id] = PlaceColor(e, outcome);
                     }
@@ -690,7 +690,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
                 shot = Wide(scene, f);
                 // The key includes the count, so each new reveal clicks once. The key for zero
                 // reveals is consumed silently.
-                Cue("rank" + placesLeft, placesLeft > 0 ? "Play_UI_menuClick" : string.Empty, 0);
+                Cue("rank" + placesRevealed, placesRevealed > 0 ? "Play_UI_menuClick" : string.Empty, 0);
                 break;
                 #endregion
             }
@@ -1365,8 +1365,8 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
         // Without a champion, the move is built around the platforms' centre.
         UnityEngine.Vector3 top = champion != null ? TopOf(scene, champion.Id) : PlatformsCentre(scene);
 
-        UnityEngine.Vector3 hall = W(DungeonLayout.Altar);
-        UnityEngine.Vector3 front = hall - top;
+        UnityEngine.Vector3 altar = W(DungeonLayout.Altar);
+        UnityEngine.Vector3 front = altar - top;
         front.y = 0;
         front = front.sqrMagnitude < 0.01f ? UnityEngine.Vector3.forward : front.normalized;
         // Which side of the hall the champion's platform is on. It mirrors the angles, so the
@@ -2051,8 +2051,7 @@ internal sealed class CeremonyDirector : UnityEngine.MonoBehaviour
 
         // The first local user's body serves as the emitter when it is inside the dungeon.
         // Otherwise the dungeon root is used, and with neither, nothing plays.
-        LocalUser? user = LocalUserManager.GetFirstLocalUser();
-        CharacterBody? body = user?.cachedBody;
+        CharacterBody? body = LocalUserManager.GetFirstLocalUser()?.cachedBody;
         UnityEngine.GameObject? emitter = body != null && body && body.IsInDungeon()
             ? body.gameObject
             : DungeonWorld.Root;

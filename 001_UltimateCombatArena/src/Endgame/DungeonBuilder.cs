@@ -108,7 +108,7 @@ internal static class DungeonBuilder
         ];
         // Non-convex because a convex MeshCollider would take the dome's hull, a solid lid filling
         // the space under it; non-convex keeps collision on the curved surface itself.
-        Turned(hall, "Vault", MeshKit.Lathe(profile, 48, 0.2f, prefix: Token), wall, Vector3.zero, true)
+        Turned(hall, "Vault", MeshKit.Lathe(profile, 48, 0.2f, prefix: LatheMeshPrefix), wall, Vector3.zero, true)
             .GetComponent<MeshCollider>().convex = false;
         // Eight ribs 45 degrees apart, each built as one box per profile segment: six segments, so
         // 48 boxes.
@@ -269,17 +269,17 @@ internal static class DungeonBuilder
         var corridor = Group(root, "Corridor", Vector3.zero);
         const float corridorLength = 28f;
         float corridorNear = (float)DungeonLayout.Gate.Z - 2.5f;
-        // corridorNear is the end by the gate; corridorFar is the corridor's midpoint, 14 back,
+        // corridorNear is the end by the gate; corridorMid is the corridor's midpoint, 14 back,
         // where every full-length block is centred.
-        float corridorFar = corridorNear - corridorLength / 2f;
+        float corridorMid = corridorNear - corridorLength / 2f;
         // Ten wide and 30 long, a metre past the 28 span at each end.
-        Collider(corridor, "CorridorFloorCollider", new Vector3(0f, -0.5f, corridorFar),
+        Collider(corridor, "CorridorFloorCollider", new Vector3(0f, -0.5f, corridorMid),
             new Vector3(2 * halfWidth + 2f, 1f, corridorLength + 2f));
-        Block(corridor, "CorridorFloor", new Vector3(0f, -0.25f, corridorFar), new Vector3(2 * halfWidth + 1f, 0.5f, corridorLength + 1f), floor);
+        Block(corridor, "CorridorFloor", new Vector3(0f, -0.25f, corridorMid), new Vector3(2 * halfWidth + 1f, 0.5f, corridorLength + 1f), floor);
         // Walls centred at x = ±5 and 2 thick have their inner faces at ±4, the gate's half-width.
-        Block(corridor, "CorridorWallL", new Vector3(-halfWidth - 1f, 5f, corridorFar), new Vector3(2f, 10f, corridorLength + 1f), wall, 0f, true);
-        Block(corridor, "CorridorWallR", new Vector3(halfWidth + 1f, 5f, corridorFar), new Vector3(2f, 10f, corridorLength + 1f), wall, 0f, true);
-        Block(corridor, "CorridorCeiling", new Vector3(0f, 10.5f, corridorFar), new Vector3(2 * halfWidth + 4f, 1f, corridorLength + 1f), wall, 0f, true);
+        Block(corridor, "CorridorWallL", new Vector3(-halfWidth - 1f, 5f, corridorMid), new Vector3(2f, 10f, corridorLength + 1f), wall, 0f, true);
+        Block(corridor, "CorridorWallR", new Vector3(halfWidth + 1f, 5f, corridorMid), new Vector3(2f, 10f, corridorLength + 1f), wall, 0f, true);
+        Block(corridor, "CorridorCeiling", new Vector3(0f, 10.5f, corridorMid), new Vector3(2 * halfWidth + 4f, 1f, corridorLength + 1f), wall, 0f, true);
         // Closes the far end 28.5 back from corridorNear.
         Block(corridor, "CorridorEnd", new Vector3(0f, 5f, corridorNear - corridorLength - 0.5f), new Vector3(2 * halfWidth + 2f, 10f, 1f), wall, 0f, true);
         // Arches at 3.5, 10.5, 17.5 and 24.5 behind the near end, 7 apart.
@@ -498,13 +498,13 @@ internal static class DungeonBuilder
             new Vector3(0.5f, 0.6f, topZ - throatZ), carved, 0f).transform.localRotation = Quaternion.Euler(-slopeAngle, 0f, 0f);
 
         // The winner's platform, with its throne
-        var firstRoot = scene.PodiumRunes;
+        var podiumRunes = scene.PodiumRunes;
         // The ring starts at alpha 0, while the colour stored beside it keeps alpha 1.
         var firstRunes = Decal(dais, "FirstRunes", MeshKit.FlatQuad(3.4f), RuneCircle, new Color(1f, 0.8f, 0.3f, 0f),
             ToUnity(DungeonLayout.FirstPlace) + Vector3.up * 0.03f, Quaternion.identity);
-        // firstRoot is the scene's own list, so first place takes index 0 and PodiumBlock then
+        // podiumRunes is the scene's own list, so first place takes index 0 and PodiumBlock then
         // adds second and third.
-        firstRoot.Add((firstRunes, new Color(1f, 0.8f, 0.3f)));
+        podiumRunes.Add((firstRunes, new Color(1f, 0.8f, 0.3f)));
 
         scene.ThroneY = (float)DungeonLayout.Throne.Y;
         // The throne begins inside its block, so the rise reads as a woken statue rather than a platform materialising.
@@ -638,22 +638,22 @@ internal static class DungeonBuilder
                 Block(balconies, "Corbel", Polar(b, outer - 0.9f) + Vector3.up * (floorY - 1.4f), new Vector3(0.7f, 1.4f, 1.6f), wall, b);
             }
             // A curving stair of 24 risers, climbing along the wall up to the balcony's end.
-            const int risers = 24, aisleFirst = 152, aisle = 119;
-            float height = 6.5f, ascentRadius = outer - 1.45f;
+            const int risers = 24, aisleFirst = 152, aisleLast = 119;
+            float height = floorY, ascentRadius = outer - 1.45f;
             for (int r = 0; r < risers; r++)
             {
                 // Riser r sits at fraction (r + 0.5) / 24 of the sweep from 152° down to 119°, so
                 // the first is at about 151.3° and the last at about 119.7°, next to the balcony's
                 // end at 120°.
                 float t = (r + 0.5f) / risers;
-                float b = Mathf.Lerp(aisleFirst, aisle, t);
+                float b = Mathf.Lerp(aisleFirst, aisleLast, t);
                 b = side > 0f ? b : 360f - b;
                 // Heights rise 6.5 / 24 ≈ 0.27 per riser, so the 24th reaches the balcony floor at
                 // 6.5.
                 float h = height * (r + 1) / risers;
                 // The chord of one riser's 33 / 24 = 1.375° share at radius 28.75, about 0.69,
                 // plus 0.35 overlap; the mirrored bearings give the same 33° span.
-                float width = 2f * ascentRadius * Mathf.Sin(Mathf.Abs(Mathf.DeltaAngle(side > 0f ? aisleFirst : 360f - aisleFirst, side > 0f ? aisle : 360f - aisle)) / risers * 0.5f * Mathf.Deg2Rad) + 0.35f;
+                float width = 2f * ascentRadius * Mathf.Sin(Mathf.Abs(Mathf.DeltaAngle(side > 0f ? aisleFirst : 360f - aisleFirst, side > 0f ? aisleLast : 360f - aisleLast)) / risers * 0.5f * Mathf.Deg2Rad) + 0.35f;
                 // Like the dais stair, each riser is solid from the floor up.
                 Block(balconies, "BalconyStair", Polar(b, ascentRadius) + Vector3.up * (h / 2f), new Vector3(width, h, 2.6f), wall, b, true);
             }
@@ -666,11 +666,11 @@ internal static class DungeonBuilder
         Material iron, Material dark, Material gold)
     {
         var prison = Group(root, "Prison", Vector3.zero);
-        Vector3 fourth = ToUnity(DungeonLayout.Cage);
-        Vector3 bearing = new Vector3(fourth.x, 0f, fourth.z).normalized;
+        Vector3 cagePosition = ToUnity(DungeonLayout.Cage);
+        Vector3 direction = new Vector3(cagePosition.x, 0f, cagePosition.z).normalized;
         // The cage's horizontal direction as a bearing in Polar's convention (x from sine, z from
         // cosine), so the niche below is built in the wall straight behind the cage, 28.8 out.
-        float degrees = Mathf.Atan2(bearing.x, bearing.z) * Mathf.Rad2Deg;
+        float degrees = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
         Vector3 niche = Polar(degrees, 28.8f);
 
         // A niche in the outer wall: a floor and a grate of bars.
@@ -704,7 +704,7 @@ internal static class DungeonBuilder
         scene.CageHanging = options.HangingCage;
         // The group takes the cage's x and z but scene.CageHiddenY for its height, read from the
         // component.
-        var cage = Group(prison, "Cage", new Vector3(fourth.x, scene.CageHiddenY, fourth.z));
+        var cage = Group(prison, "Cage", new Vector3(cagePosition.x, scene.CageHiddenY, cagePosition.z));
         scene.Cage = cage;
         const float cageRadius = 1.9f, cageHeight = 4.2f;
         // BarsHittable picks between the world layer and the character-hull-only layer, and the
@@ -721,7 +721,7 @@ internal static class DungeonBuilder
             new Vector2(cageRadius + 0.05f, cageHeight + 0.05f), new Vector2(cageRadius + 0.05f, cageHeight - 0.1f)], 24), gold, Vector3.zero, false);
 
         // The door faces the second place podium and swings on a hinge to one side of it.
-        Vector3 toSecond = ToUnity(DungeonLayout.PodiumSpot(2).Position) - fourth;
+        Vector3 toSecond = ToUnity(DungeonLayout.PodiumSpot(2).Position) - cagePosition;
         // Flattened so the door bearing depends only on horizontal direction.
         toSecond.y = 0f;
         float doorBearing = Mathf.Atan2(toSecond.x, toSecond.z) * Mathf.Rad2Deg;
@@ -771,8 +771,8 @@ internal static class DungeonBuilder
         }
         // Red rune ring and light, both at alpha or intensity 0.
         scene.CageRunes = Decal(prison, "CageRunes", MeshKit.FlatQuad(cageRadius * 2f + 2.2f), RuneCircle,
-            new Color(1f, 0.15f, 0.1f, 0f), new Vector3(fourth.x, 0.04f, fourth.z), Quaternion.identity);
-        scene.CageLight = PointLight(prison, "CageLight", new Vector3(fourth.x, cageHeight + 1.5f, fourth.z), new Color(1f, 0.18f, 0.12f), 0f, range: 9f);
+            new Color(1f, 0.15f, 0.1f, 0f), new Vector3(cagePosition.x, 0.04f, cagePosition.z), Quaternion.identity);
+        scene.CageLight = PointLight(prison, "CageLight", new Vector3(cagePosition.x, cageHeight + 1.5f, cagePosition.z), new Color(1f, 0.18f, 0.12f), 0f, range: 9f);
     }
 
     // ------------------------------------------------------- decoration
@@ -1146,7 +1146,7 @@ internal static class DungeonBuilder
 
     // ------------------------------------------------------------ helpers
 
-    private const string Token = "UCA_Lathe";
+    private const string LatheMeshPrefix = "UCA_Lathe";
 
     /// <summary>
     /// These helpers forward to PropKit with the same arguments; only the Vec3 overload of Group

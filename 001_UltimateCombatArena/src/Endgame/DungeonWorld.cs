@@ -77,7 +77,7 @@ namespace UltimateCombatArena.Endgame
                 Fog = settings.Get(UcaSettings.Ceremony.Fog),
                 DynamicLights = settings.Get(UcaSettings.Ceremony.DynamicLights),
             };
-            var sw = DateTime.UtcNow;
+            var buildStart = DateTime.UtcNow;
             Root = new GameObject("UCA_DungeonOfChampions");
             Root.transform.position = origin;
             Origin = origin;
@@ -100,7 +100,7 @@ namespace UltimateCombatArena.Endgame
             int renderers = Root.GetComponentsInChildren<Renderer>(true).Length;
             int colliders = Root.GetComponentsInChildren<Collider>(true).Length;
             Log.Info($"[Dungeon] Built for ceremony {outcome.Serial} at {origin} in " +
-                     $"{(DateTime.UtcNow - sw).TotalMilliseconds:0} ms: {renderers} renderers, " +
+                     $"{(DateTime.UtcNow - buildStart).TotalMilliseconds:0} ms: {renderers} renderers, " +
                      $"{colliders} colliders, {outcome.Entrants.Count} platforms, " +
                      $"variant {options.Variant}, cage {outcome.Cage}.");
             return true;

@@ -201,8 +201,8 @@ namespace UltimateCombatArena.Endgame
             // -0.2, elapsed is 0.7 and the countdown resets to 0.5.
             _sample -= dt;
             if (_sample > 0f) return;
-            float elapsed = 0.5f - _sample;
-            _sample = 0.5f;
+            float elapsed = MovementSample - _sample;
+            _sample = MovementSample;
 
             foreach (var p in _registry.Embodied)
             {

@@ -47,7 +47,7 @@ namespace UltimateCombatArena.Endgame
             Color tint = art == TrophyArt.Bonus ? new Color(1f, 0.62f, 0.42f)
                        : art == TrophyArt.Joke ? new Color(0.75f, 0.85f, 0.6f)
                        : Color.white;
-            Material gold = Tinted(metal, tint);
+            Material cupMetal = Tinted(metal, tint);
             // Bonus glows violet, Main light blue and the rest orange. This colour feeds the
             // engraving, the crystal and the light.
             Color glow = art == TrophyArt.Bonus ? new Color(0.78f, 0.55f, 1f)
@@ -73,7 +73,7 @@ namespace UltimateCombatArena.Endgame
             if (art == TrophyArt.Joke) profile[9] = new Vector2(0.37f, 0.9f); // joke: flared lip
             // The chalice profile starts at height 0.2, the top of the base profile, so the two
             // meet without a gap.
-            Part(t, "Cup", MeshKit.Lathe(profile, 28, 1.5f, "UCA_Lathe"), gold);
+            Part(t, "Cup", MeshKit.Lathe(profile, 28, 1.5f, "UCA_Lathe"), cupMetal);
 
             // Loop handles, mirrored either side, when the art carries them.
             if (art != TrophyArt.Joke)
@@ -95,7 +95,7 @@ namespace UltimateCombatArena.Endgame
                         seg.transform.localRotation = Quaternion.Euler(0f, 0f, side * (a * Mathf.Rad2Deg));
                         seg.AddComponent<MeshFilter>().sharedMesh = MeshKit.Box(new Vector3(0.05f, 0.07f, 0.06f), 0.25f);
                         // Handles use the cup's material, so they carry the same metal and tint.
-                        seg.AddComponent<MeshRenderer>().sharedMaterial = gold;
+                        seg.AddComponent<MeshRenderer>().sharedMaterial = cupMetal;
                     }
 
             // Glowing band: an engraved ring where the award colour lives.
