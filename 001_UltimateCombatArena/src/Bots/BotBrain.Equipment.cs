@@ -31,7 +31,7 @@ namespace UltimateCombatArena.Bots
         {
             // The line of sight is tested from the aim origin against world geometry only, so
             // other bodies never block it.
-            var own = body.inputBank.aimOrigin;
+            var aimOrigin = body.inputBank.aimOrigin;
             var now = Time.time;
             var candidates = new List<TargetCandidate>();
             var byId = new Dictionary<long, CharacterBody>();
@@ -39,7 +39,7 @@ namespace UltimateCombatArena.Bots
             {
                 var id = enemy.GetInstanceID();
                 byId[id] = enemy;
-                var visible = !Physics.Linecast(own, enemy.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                var visible = !Physics.Linecast(aimOrigin, enemy.corePosition, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
                 // Only the first sighting is recorded, and entries are never reset here. A
                 // sighting therefore keeps counting even if the enemy later drops out of view.
                 if (visible && !_seenSince.ContainsKey(id))

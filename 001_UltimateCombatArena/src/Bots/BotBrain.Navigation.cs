@@ -251,7 +251,7 @@ namespace UltimateCombatArena.Bots
             }
 
             var feet = _sequence?.Rule.AimAtFeet == true;
-            var facesTarget = _sequence != null &&
+            var looksAway = _sequence != null &&
                               (_sequence.Rule.Role == SkillRole.Escape ||
                                _sequence.Rule.Role == SkillRole.Mobility && _tactic == Tactic.Retreat);
             var aimOrigin = body.inputBank.aimOrigin;
@@ -272,7 +272,7 @@ namespace UltimateCombatArena.Bots
                 return;
             }
 
-            if (facesTarget)
+            if (looksAway)
             {
                 // Movement skills, and control skills while fleeing, go where the bot looks, so it looks
                 // flat away from the target.

@@ -128,7 +128,7 @@ internal sealed class BotShopper
         // counts as no equipment, and an equipment index of -1 counts as none too.
         var hasEquipment = me.Master is not null
                            && me.Master && me.Master.inventory
-                           && (int)me.Master.inventory.currentEquipmentIndex != -1;
+                           && me.Master.inventory.currentEquipmentIndex != RoR2.EquipmentIndex.None;
 
         var views = shop.ViewFor(me);
         var decision = BotEconomy.ChooseChest(views, gold, hasEquipment,
@@ -179,7 +179,7 @@ internal sealed class BotShopper
         var master = me.Master;
         var hasEquipment = master is not null && master
                            && master.inventory
-                           && (int)master.inventory.currentEquipmentIndex != -1;
+                           && master.inventory.currentEquipmentIndex != RoR2.EquipmentIndex.None;
 
         var views = offer.Options.Select(o => View(o, master)).ToList();
         var rules = shop.Purchases.OfferRules;
@@ -283,8 +283,8 @@ internal sealed class BotShopper
                 continue;
             }
 
-            var on = decision.Side == DuelSide.A ? champion.Id : challenger.Id;
-            var result = controller.Duels.PlaceBet(me, i, on, decision.Amount);
+            var backedId = decision.Side == DuelSide.A ? champion.Id : challenger.Id;
+            var result = controller.Duels.PlaceBet(me, i, backedId, decision.Amount);
             // Only BetFailure.None counts as placed, and a failed bet is dropped without a log
             // line.
             if (result == Core.Betting.BetFailure.None)

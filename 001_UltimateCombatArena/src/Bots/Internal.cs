@@ -35,7 +35,7 @@ namespace UltimateCombatArena.Bots
         /// nothing pressed, so a long HoldSeconds or many confirm presses is cut off here.
         /// </summary>
         private const float MaxDuration = 4f;
-        private float _t;
+        private float _elapsed;
         private int _ticks;
 
         public PressSequence(SkillSlotKind slot, SkillRule rule)
@@ -49,13 +49,13 @@ namespace UltimateCombatArena.Bots
 
         /// <summary>
         /// Time and ticks advance before the mode is checked, so the first call sees _ticks == 1
-        /// and _t == dt.
+        /// and _elapsed == dt.
         /// </summary>
         public (bool Press, bool Release, bool Ended) Step(float dt)
         {
-            _t += dt;
+            _elapsed += dt;
             _ticks++;
-            if (_t > MaxDuration)
+            if (_elapsed > MaxDuration)
             {
                 return (false, false, true);
             }
@@ -69,13 +69,13 @@ namespace UltimateCombatArena.Bots
 
                 case PressMode.Charge:
                     // Charge keeps the button down for one second of accumulated time, then ends.
-                    return (_t < 1.0f, false, _t >= 1.0f);
+                    return (_elapsed < 1.0f, false, _elapsed >= 1.0f);
 
                 case PressMode.Hold:
                     // Hold ends one frame after pressing stops, which leaves a frame with the
                     // button up. For example, with HoldSeconds 0.5 and dt 0.1, the press runs
-                    // until _t reaches 0.5 and the sequence ends at 0.6.
-                    return (_t < Rule.HoldSeconds, false, _t >= Rule.HoldSeconds + dt);
+                    // until _elapsed reaches 0.5 and the sequence ends at 0.6.
+                    return (_elapsed < Rule.HoldSeconds, false, _elapsed >= Rule.HoldSeconds + dt);
 
                 case PressMode.Confirm:
                 {
@@ -88,23 +88,23 @@ namespace UltimateCombatArena.Bots
                         float t = 0.30f + i * 0.40f;
                         // Each pulse window is 1.5 frames wide, so at a steady frame rate at least
                         // one step lands in it.
-                        release |= _t >= t && _t < t + dt * 1.5f;
+                        release |= _elapsed >= t && _elapsed < t + dt * 1.5f;
                     }
 
                     // For example, with 2 confirm presses the pulses come at 0.30 and 0.70 s, and
                     // the sequence ends at 1.10 s.
-                    return (press, release, _t >= 0.30f + Rule.ConfirmPresses * 0.40f);
+                    return (press, release, _elapsed >= 0.30f + Rule.ConfirmPresses * 0.40f);
                 }
 
                 case PressMode.HoldConfirm:
                 {
                     // ReleaseCharged holds until hold + 0.25 s and pulses release at the hold
-                    // time. For example, with HoldSeconds 1 and dt 0.02, release is true while _t
+                    // time. For example, with HoldSeconds 1 and dt 0.02, release is true while _elapsed
                     // is in [1.00, 1.03), the press lasts until 1.25 s, and the sequence ends at
                     // 1.27 s.
                     float hold = (float)Rule.HoldSeconds;
-                    bool release = _t >= hold && _t < hold + dt * 1.5f;
-                    return (_t < hold + 0.25f, release, _t >= hold + 0.25f + dt);
+                    bool release = _elapsed >= hold && _elapsed < hold + dt * 1.5f;
+                    return (_elapsed < hold + 0.25f, release, _elapsed >= hold + 0.25f + dt);
                 }
 
                 default:

@@ -138,7 +138,7 @@ namespace UltimateCombatArena.Chests
             // A reply is sent whether or not the purchase succeeds; Kind 0 marks a buy, against 1
             // for reroll and 2 for pick in this class. Chest is set here so that a refused buy,
             // which has no offer, still names the chest.
-            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 0, Chest = (byte)chest, Success = result.Success, Failure = (byte)result.Failure }, result.Offer);
+            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = (byte)ChestOfferKind.Purchase, Chest = (byte)chest, Success = result.Success, Failure = (byte)result.Failure }, result.Offer);
             if (!result.Success)
             {
                 Log.Info($"{buyer.Core.DisplayName}: {chest} chest refused ({result.Failure}).");
@@ -185,7 +185,7 @@ namespace UltimateCombatArena.Chests
             var result = Purchases.TryReroll(buyer.Id, offerId, requestId, key => CountOwned(buyer, key));
             // Chest is left unset here; when the result carries an offer, Send fills it in from
             // that offer.
-            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 1, Success = result.Success, Failure = (byte)result.Failure }, result.Offer);
+            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = (byte)ChestOfferKind.Reroll, Success = result.Success, Failure = (byte)result.Failure }, result.Offer);
             Log.Info($"{buyer.Core.DisplayName}: reroll of offer {offerId} " +
                      $"{(result.Success ? $"-> {string.Join(", ", result.Offer.Options)}" : $"refused ({result.Failure})")}; tokens {Purchases.Tokens.Get(buyer.Id)}.");
             return result;
@@ -198,7 +198,7 @@ namespace UltimateCombatArena.Chests
             // itself, so only the failure branch sends here.
             var result = Purchases.TryPick(buyer.Id, offerId, index, requestId);
             if (result.Success) Deliver(buyer, result, automatic: false, requestId);
-            else Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 2, Success = false, Failure = (byte)result.Failure }, result.Offer);
+            else Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = (byte)ChestOfferKind.Picked, Success = false, Failure = (byte)result.Failure }, result.Offer);
             return result;
         }
 
@@ -274,7 +274,7 @@ namespace UltimateCombatArena.Chests
                 _rewards.SyncMoney(buyer);
                 Log.Warning($"Could not give {option.ItemKey} to {buyer.Core.DisplayName}; {offer.Price}g refunded.");
             }
-            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = 2, Success = granted, Failure = (byte)(granted ? OfferActionFailure.None : OfferActionFailure.InventoryFull) }, offer);
+            Send(buyer, new ChestOfferMessage { RequestId = requestId, Kind = (byte)ChestOfferKind.Picked, Success = granted, Failure = (byte)(granted ? OfferActionFailure.None : OfferActionFailure.InventoryFull) }, offer);
         }
 
         /// <summary>
@@ -351,10 +351,10 @@ namespace UltimateCombatArena.Chests
                     // position when there is no body, and is launched 6 units forward and 10 units
                     // up.
                     var from = body ? body.corePosition + Vector3.up * 1.5f : master.transform.position;
-                    var forward = (body ? body.transform.forward : Vector3.forward) * 6f + Vector3.up * 10f;
+                    var launchVelocity = (body ? body.transform.forward : Vector3.forward) * 6f + Vector3.up * 10f;
                     PickupDropletController.CreatePickupDroplet(
                         new GenericPickupController.CreatePickupInfo { position = from, rotation = Quaternion.identity, pickup = new UniquePickup(PickupCatalog.FindPickupIndex(current)) },
-                        from, forward);
+                        from, launchVelocity);
                 }
                 var location = inventory.activeEquipmentLocation;
                 // The new equipment is written to the inventory's active equipment location,

@@ -101,13 +101,13 @@ namespace UltimateCombatArena.Content
             var sw = Stopwatch.StartNew();
             // Ordinal comparison keeps path matching exact and independent of culture.
             var map = new Dictionary<string, object>(StringComparer.Ordinal);
-            foreach (var catalog in Addressables.ResourceLocators)
+            foreach (var locator in Addressables.ResourceLocators)
             {
                 // ResourceLocationMap keeps every catalog group locatable. ContentCatalogData only
                 // stores the builtin bundle, which would drop every RoR2 assets bundle.
-                if (catalog is ResourceLocationMap map2)
+                if (locator is ResourceLocationMap locationMap)
                 {
-                    foreach (var kv in map2.Locations)
+                    foreach (var kv in locationMap.Locations)
                     {
                         Add(map, kv.Key, kv.Value);
                     }
@@ -115,9 +115,9 @@ namespace UltimateCombatArena.Content
                 }
                 // Other locators are walked key by key. Locate with typeof(object) asks for the
                 // locations of each key without narrowing them to a particular asset type.
-                foreach (var key in catalog.Keys)
+                foreach (var key in locator.Keys)
                 {
-                    if (catalog.Locate(key, typeof(object), out var locations))
+                    if (locator.Locate(key, typeof(object), out var locations))
                     {
                         Add(map, key, locations);
                     }

@@ -77,13 +77,13 @@ namespace UltimateCombatArena.Localization
                 if (!name.StartsWith(Prefix, StringComparison.Ordinal)) continue;
                 // Resource layout: UCA.Language.<folder>/<file>, e.g. UCA.Language.common/english.txt.
                 // The folder is one directory; everything after it is the file name (dots preserved).
-                string kept = name.Substring(Prefix.Length).Replace('\\', '/');
-                int split = kept.IndexOf('/');
+                string relativePath = name.Substring(Prefix.Length).Replace('\\', '/');
+                int split = relativePath.IndexOf('/');
                 // A name with no slash, or with the slash in first place, has no folder part and
                 // is skipped.
                 if (split <= 0) continue;
-                string folder = kept.Substring(0, split);
-                string file = kept.Substring(split + 1);
+                string folder = relativePath.Substring(0, split);
+                string file = relativePath.Substring(split + 1);
                 string directory = System.IO.Path.Combine(root, folder);
                 Directory.CreateDirectory(directory);
                 using (Stream stream = assembly.GetManifestResourceStream(name))

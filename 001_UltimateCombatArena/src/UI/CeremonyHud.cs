@@ -286,8 +286,8 @@ namespace UltimateCombatArena.UI
                         // The alpha rises over the first third of the beat and falls over its last
                         // quarter. For example, progress 0.1 gives 0.3, progress 0.5 gives 1 and
                         // progress 0.9 gives 0.4.
-                        float title = Mathf.Clamp01((float)view.BeatProgress * 3.0f) * Mathf.Clamp01((1.0f - (float)view.BeatProgress) * 4.0f);
-                        ShowTitle(Language.GetString("UCA_CER_TITLE"), Language.GetString("UCA_CER_TITLE_SUB"), GoldColor, title);
+                        float titleAlpha = Mathf.Clamp01((float)view.BeatProgress * 3.0f) * Mathf.Clamp01((1.0f - (float)view.BeatProgress) * 4.0f);
+                        ShowTitle(Language.GetString("UCA_CER_TITLE"), Language.GetString("UCA_CER_TITLE_SUB"), GoldColor, titleAlpha);
                     }
                     else
                     {
@@ -404,11 +404,11 @@ namespace UltimateCombatArena.UI
             // since counts from the first CeremonyTransition frame, when _transitionStart latched.
             float since = now - _transitionStart;
             // The screen's own fade carries on from the entry darkness.
-            float held = _entryStart < 0.0f ? 1.0f : EntryDarkness(now - _entryStart);
+            float darkness = _entryStart < 0.0f ? 1.0f : EntryDarkness(now - _entryStart);
             // Takes the larger of the ongoing entry darkness and a 0.5 s ramp to black, so the
             // screen never lightens here. For example, since 0.25 gives a ramp of SmoothStep(0.5)
             // = 0.5.
-            _fade.color = new Color(0f, 0f, 0f, Mathf.Max(held, Mathf.SmoothStep(0.0f, 1.0f, since / 0.5f)));
+            _fade.color = new Color(0f, 0f, 0f, Mathf.Max(darkness, Mathf.SmoothStep(0.0f, 1.0f, since / 0.5f)));
             // The match-complete title fades linearly from 1 to 0 over 0.45 s, and then the
             // transition title fades in over the next 0.5 s.
             if (since < TitleSwapSeconds)

@@ -873,7 +873,7 @@ namespace UltimateCombatArena.UI
             var requested = pickup.Index;
             PickupIcons.Request(requested, sprite =>
             {
-                if (sprite != null && image && ShownIndex.TryGetValue(image, out var now) && now.Equals(requested))
+                if (sprite != null && image && ShownIndex.TryGetValue(image, out var wanted) && wanted.Equals(requested))
                 {
                     image.sprite = sprite;
                     image.color = Color.white;
@@ -905,10 +905,10 @@ namespace UltimateCombatArena.UI
 
                 // Fade both ends of the lane into the background.
                 var fade = UiKit.HorizontalFade();
-                var panel = new Color(0.02f, 0.022f, 0.03f, 1f);
-                UiKit.Image("FadeLeft", Root, new Vector2(140, 112), new Vector2(-ViewportWidth / 2 + 70, 0), panel, fade);
+                var panelColor = new Color(0.02f, 0.022f, 0.03f, 1f);
+                UiKit.Image("FadeLeft", Root, new Vector2(140, 112), new Vector2(-ViewportWidth / 2 + 70, 0), panelColor, fade);
                 // The right fade is the left one mirrored by a negative x scale.
-                UiKit.Image("FadeRight", Root, new Vector2(140, 112), new Vector2(ViewportWidth / 2 - 70, 0), panel, fade)
+                UiKit.Image("FadeRight", Root, new Vector2(140, 112), new Vector2(ViewportWidth / 2 - 70, 0), panelColor, fade)
                     .rectTransform.localScale = new Vector3(-1f, 1f, 1f);
                 Marker = UiKit.Image("Marker", Root, new Vector2(4, 112), Vector2.zero, new Color(1f, 0.82f, 0.32f, 1f));
             }

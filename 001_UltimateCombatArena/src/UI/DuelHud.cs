@@ -488,11 +488,11 @@ namespace UltimateCombatArena.UI
                 _trail = UiKit.Image("Trail", bar, new Vector2(BarWidth, BarHeight), barPos,
                     new Color(1f, 0.95f, 0.85f, 0.55f));
                 _fill = UiKit.Image("Fill", bar, new Vector2(BarWidth, BarHeight), barPos, color);
-                foreach (Image rect in new[] { _trail, _fill })
+                foreach (Image barImage in new[] { _trail, _fill })
                 {
                     // The pivot sits at the inner edge, e.g. for A centre -305 gives barPos x -90,
                     // so shrinking the width pulls the bar away from the middle.
-                    rect.rectTransform.pivot = new Vector2(dir < 0 ? 1f : 0f, 0.5f);
+                    barImage.rectTransform.pivot = new Vector2(dir < 0 ? 1f : 0f, 0.5f);
                 }
 
                 // A lit edge reads as depth.

@@ -164,7 +164,7 @@ namespace UltimateCombatArena.UI
             var identity = body != null && body ? body.GetComponent<NetworkIdentity>() : null;
             // 0 stands for no body, so a missing user, body or identity returns no entry instead
             // of matching entries whose Body is 0.
-            var netId = identity != null && identity ? (uint)identity.netId.Value : 0u;
+            var netId = identity != null && identity ? identity.netId.Value : 0u;
             return netId != 0u ? board.Entries.Find(e => e.Body == netId) : null;
         }
 

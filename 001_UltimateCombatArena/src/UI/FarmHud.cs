@@ -70,10 +70,10 @@ namespace UltimateCombatArena.UI
                 MonsterLevelHud.Level > 0 ? MonsterLevelHud.Level : 1);
 
             // Live countdown off the local clock since the farm status arrived.
-            var visibleIn = farm.NextWaveIn - (Time.unscaledTime - ClientDuelState.FarmReceivedAt);
+            var nextWaveIn = farm.NextWaveIn - (Time.unscaledTime - ClientDuelState.FarmReceivedAt);
             // Rounded up, so 0.2 seconds left still reads 1 and 0 appears only once the time has
             // run out.
-            var countdown = Mathf.CeilToInt(Mathf.Max(0f, visibleIn)
+            var countdown = Mathf.CeilToInt(Mathf.Max(0f, nextWaveIn)
                 ).ToString(System.Globalization.CultureInfo.InvariantCulture);
             // States are tested in the order 2, 3, 4, 1; any other value falls through to wave
             // timing, where a raw NextWaveIn below 0 means no further wave, reading cleared when

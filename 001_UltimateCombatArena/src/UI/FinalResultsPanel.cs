@@ -675,8 +675,7 @@ namespace UltimateCombatArena.UI
                 var buttonData = UiKit.Button("Tab" + Tabs[i], panel, new Vector2(spacing - 8f, RowHeight),
                     new Vector2(-Width / 2f + 40f + spacing * (i + 0.5f), Height / 2f - 138f), UiKit.CardDark,
                     Language.GetString("UCA_RES_TAB_" + Tabs[i]), 18f, () => _tab = index);
-                var buttonImage = buttonData.Item2;
-                var label = buttonData.Item3; _tabs.Add((buttonImage, label));
+                _tabs.Add((buttonData.image, buttonData.label));
             }
 
             // The header row sits at y = 250 above a 550-unit scroll list centred at y = -38;
@@ -695,8 +694,7 @@ namespace UltimateCombatArena.UI
                     new Vector2(-620f + i * 262, barY), action == "return" ? UiKit.Darken(UiKit.Gold, 0.5f) : UiKit.CardDark,
                     Language.GetString("UCA_RES_HOST_" + action.ToUpperInvariant()), 18f,
                     () => UcaClient.Send(ClientRequestType.CeremonyHostAction, action));
-                var button = buttonData.Item1;
-                var label = buttonData.Item3; _hostButtons.Add((button, label, action));
+                _hostButtons.Add((buttonData.button, buttonData.label, action));
             }
 
             _timer = UiKit.Text("Timer", panel, new Vector2(420f, 40f), new Vector2(540f, barY),

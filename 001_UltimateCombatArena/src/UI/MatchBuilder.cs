@@ -823,13 +823,13 @@ namespace UltimateCombatArena.UI
             // cell is 280 wide, and the centres sit at -420, -140, 140 and 420.
             AddHeader(L("UCA_SETSECTION_CHEST_PICK"));
             var row = UiKit.Row("ChestPicker", _list, new Vector2(ListWidth, 56f));
-            var sized = (ChestType[])Enum.GetValues(typeof(ChestType));
-            var cell = ListWidth / sized.Length;
-            for (var i = 0; i < sized.Length; i++)
+            var chestTypes = (ChestType[])Enum.GetValues(typeof(ChestType));
+            var cell = ListWidth / chestTypes.Length;
+            for (var i = 0; i < chestTypes.Length; i++)
             {
                 // Copied into a local so each button's lambda captures its own chest, not the loop
                 // counter.
-                var type = sized[i];
+                var type = chestTypes[i];
                 var selected = type == _chest;
                 var (_, _, label) = UiKit.Button("Chest_" + type, row, new Vector2(cell - 8f, 50f), new Vector2(-ListWidth / 2f + cell * (i + 0.5f), 0f),
                     selected ? UiKit.Darken(UiKit.Gold, 0.45f) : UiKit.CardDark, L("UCA_CHEST_" + type.ToString().ToUpperInvariant(), type.ToString()), 18f,
@@ -930,32 +930,32 @@ namespace UltimateCombatArena.UI
             // left out.
             if (_itemEntries != null) return _itemEntries;
             var entries = new List<ItemEntry>();
-            foreach (var catalog in GameDropCatalog.Build().Where(e => !e.NeverDrop))
+            foreach (var dropEntry in GameDropCatalog.Build().Where(e => !e.NeverDrop))
             {
-                var equipment = ItemRarity.IsEquipment(catalog.Category);
+                var equipment = ItemRarity.IsEquipment(dropEntry.Category);
                 // The key is the fallback name when the game has no definition for it. The
                 // description then stays empty.
-                var name = catalog.Key;
+                var name = dropEntry.Key;
                 var description = string.Empty;
                 if (equipment)
                 {
-                    var def = EquipmentCatalog.GetEquipmentDef(EquipmentCatalog.FindEquipmentIndex(catalog.Key));
+                    var def = EquipmentCatalog.GetEquipmentDef(EquipmentCatalog.FindEquipmentIndex(dropEntry.Key));
                     if (def != null) { name = Language.GetString(def.nameToken); description = Language.GetString(def.pickupToken); }
                 }
                 else
                 {
-                    var def = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(catalog.Key));
+                    var def = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(dropEntry.Key));
                     if (def != null) { name = Language.GetString(def.nameToken); description = Language.GetString(def.pickupToken); }
                 }
                 entries.Add(new ItemEntry
                 {
-                    Key = catalog.Key,
-                    Natural = catalog.Category,
+                    Key = dropEntry.Key,
+                    Natural = dropEntry.Category,
                     Name = name,
                     Description = description,
-                    Index = PickupIcons.IndexFor(catalog.Key, catalog.Category),
-                    IsDlc = catalog.IsDlc,
-                    IsModded = catalog.IsModded,
+                    Index = PickupIcons.IndexFor(dropEntry.Key, dropEntry.Category),
+                    IsDlc = dropEntry.IsDlc,
+                    IsModded = dropEntry.IsModded,
                 });
             }
             // Sorted by natural rarity, in the enum's numeric order, then by name in the current
@@ -1012,7 +1012,7 @@ namespace UltimateCombatArena.UI
             foreach (var filter in ItemFilters)
             {
                 var selected = filter == _itemFilter;
-                var (_, button, label) = UiKit.Button("ItemFilter_" + filter, _custom, new Vector2(116f, 38f), new Vector2(x, 150f),
+                var (_, _, label) = UiKit.Button("ItemFilter_" + filter, _custom, new Vector2(116f, 38f), new Vector2(x, 150f),
                     selected ? UiKit.Darken(UiKit.Gold, 0.45f) : UiKit.CardDark, FilterLabel(filter), 15f,
                     () => { _itemFilter = filter; ShowPage(ItemsPage); });
                 label.enableAutoSizing = true;
@@ -1260,9 +1260,9 @@ namespace UltimateCombatArena.UI
             if (entry == null) return;
             // The default ban state is whether the item is on the default blacklist. An item
             // banned by default is banned again, not allowed.
-            var vanilla = KeyListParser.ParseKeys(UcaSettings.Chests.Blacklist.DefaultValue).Contains(entry.Key);
+            var bannedByDefault = KeyListParser.ParseKeys(UcaSettings.Chests.Blacklist.DefaultValue).Contains(entry.Key);
             SetRaw(UcaSettings.Chests.Blacklist, KeyListParser.WithKey(
-                _store.Get(UcaSettings.Chests.Blacklist), entry.Key, vanilla));
+                _store.Get(UcaSettings.Chests.Blacklist), entry.Key, bannedByDefault));
             // A null rarity removes the item's override, which brings back its natural rarity.
             SetRaw(UcaSettings.Chests.ItemRarity, ItemRarity.With(
                 _store.Get(UcaSettings.Chests.ItemRarity), entry.Key, entry.Natural, null));
@@ -1317,7 +1317,7 @@ namespace UltimateCombatArena.UI
             // Only survivors allowed for bots. The survivor cycler steps through this list, so a
             // banned survivor can never be chosen.
             var allowed = CharacterBans.FromSettings(_store).AllowedBodies(survivors.Select(s => s.Body).ToList(), true).ToList();
-            var bannable = survivors.Where(s => allowed.Contains(s.Body)).ToList();
+            var allowedSurvivors = survivors.Where(s => allowed.Contains(s.Body)).ToList();
             for (var i = 0; i < count; i++)
             {
                 // Copied into a local so each row's lambdas edit their own slot, not the final
@@ -1329,21 +1329,20 @@ namespace UltimateCombatArena.UI
                 number.text = Format("UCA_UI_BOT_N", (i + 1).ToString(CultureInfo.InvariantCulture));
                 // A lineup may hold a survivor that is banned for bots; show it struck rather than
                 // hiding it, so the stale entry is visible and cyclable away.
-                var labelName = slots[i].Body == null
+                var picked = slots[i].Body == null
                     ? L("UCA_UI_RANDOM")
                     : survivors.FirstOrDefault(s => s.Body.Equals(slots[i].Body, StringComparison.OrdinalIgnoreCase)).Name
                         ?? slots[i].Body;
-                var picked = labelName;
                 if (slots[i].Body != null && !allowed.Contains(slots[i].Body, StringComparer.OrdinalIgnoreCase))
                     picked = "<color=#e9493a><s>" + picked + "</s></color>";
                 AddCycler(row, "BotBody_" + i, picked, new Vector2(-40f, 0f), dir =>
                 {
                     // Past the last survivor, "random" sits between the ends.
-                    var next = (slots[index].Body == null ? -1 : bannable.FindIndex(s => s.Body.Equals(slots[index].Body, StringComparison.OrdinalIgnoreCase))) + dir;
+                    var next = (slots[index].Body == null ? -1 : allowedSurvivors.FindIndex(s => s.Body.Equals(slots[index].Body, StringComparison.OrdinalIgnoreCase))) + dir;
                     // With 3 allowed survivors: going forward from 2 gives 3, which wraps to -1
                     // (random); going back from -1 gives -2, which wraps to 2.
-                    next = next < -1 ? bannable.Count - 1 : next >= bannable.Count ? -1 : next;
-                    slots[index] = new BotSlot(next < 0 ? null : bannable[next].Body, slots[index].Difficulty);
+                    next = next < -1 ? allowedSurvivors.Count - 1 : next >= allowedSurvivors.Count ? -1 : next;
+                    slots[index] = new BotSlot(next < 0 ? null : allowedSurvivors[next].Body, slots[index].Difficulty);
                     SaveLineup(slots);
                 });
                 AddCycler(row, "BotDifficulty_" + i, L("UCA_ENUM_BOTDIFFICULTY_" + slots[i].Difficulty.ToString().ToUpperInvariant()), new Vector2(380f, 0f), dir =>
@@ -1696,10 +1695,9 @@ namespace UltimateCombatArena.UI
             var changed = UiKit.Image("Changed", row, new Vector2(4f, height), new Vector2(-(ListWidth / 2f - 2f), 0f), UiKit.Gold);
 
             // Reset one: back to the default value.
-            var (reset, _, _) = UiKit.Button("Reset_" + def.Key, row, new Vector2(76f, 36f), new Vector2(510f, 0f),
+            var (resetButton, _, _) = UiKit.Button("Reset_" + def.Key, row, new Vector2(76f, 36f), new Vector2(510f, 0f),
                 new Color(0.25f, 0.25f, 0.3f, 1f), L("UCA_UI_RESET_ONE"), 14f,
                 () => SetValue(def, def.FormatBoxed(def.DefaultValueBoxed)));
-            var resetButton = reset;
             // Shows the stripe and the reset button only while the value differs from the default.
             // It runs again with every refresh.
             Action markChanged = () =>

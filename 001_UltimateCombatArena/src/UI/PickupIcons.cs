@@ -133,7 +133,7 @@ namespace UltimateCombatArena.UI
         {
             // Walks every DropCategory value, so candidates of every category in the pool are
             // warmed.
-            foreach (DropCategory category in (DropCategory[])Enum.GetValues(typeof(DropCategory)))
+            foreach (DropCategory category in Enum.GetValues(typeof(DropCategory)))
             {
                 foreach (DropCandidate candidate in pool.GetCandidates(category))
                 {

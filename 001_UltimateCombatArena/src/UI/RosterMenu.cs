@@ -423,10 +423,10 @@ namespace UltimateCombatArena.UI
             if (entry.Eliminated)
             {
                 // Shown only for eliminated participants, in the same red as a lit life pip.
-                TextMeshProUGUI out_ = UiKit.Text("Eliminated", _detail, new Vector2(240f, 40f), new Vector2(320f, 290f), 24f,
+                TextMeshProUGUI eliminatedLabel = UiKit.Text("Eliminated", _detail, new Vector2(240f, 40f), new Vector2(320f, 290f), 24f,
                     FontStyles.Bold, TextAlignmentOptions.Right);
-                out_.text = Language.GetString("UCA_ROSTER_OUT").ToUpperInvariant();
-                out_.color = LifeOn;
+                eliminatedLabel.text = Language.GetString("UCA_ROSTER_OUT").ToUpperInvariant();
+                eliminatedLabel.color = LifeOn;
             }
 
             // Four 214-wide cards centred 226 apart, symmetric about the panel centre.
@@ -573,9 +573,9 @@ namespace UltimateCombatArena.UI
             // cell.
             if (count > 1)
             {
-                Image plate2 = UiKit.Image("CountPlate", plate.transform, new Vector2(38f, 20f), new Vector2(size / 2f - 19f, -size / 2f + 12f),
+                Image countPlate = UiKit.Image("CountPlate", plate.transform, new Vector2(38f, 20f), new Vector2(size / 2f - 19f, -size / 2f + 12f),
                     new Color(0f, 0f, 0f, 0.7f));
-                TextMeshProUGUI text = UiKit.Text("Count", plate2.transform, new Vector2(38f, 20f), Vector2.zero, 15f, FontStyles.Bold,
+                TextMeshProUGUI text = UiKit.Text("Count", countPlate.transform, new Vector2(38f, 20f), Vector2.zero, 15f, FontStyles.Bold,
                     TextAlignmentOptions.Center);
                 text.text = "x" + count.ToString(CultureInfo.InvariantCulture);
             }

@@ -395,7 +395,7 @@ namespace UltimateCombatArena.UI
             CharacterMaster master = LocalUserManager.GetFirstLocalUser()?.cachedMaster;
             // The implicit bool check also catches a destroyed master; without a master the gold
             // reads 0.
-            var money = (uint)(master != null && master ? master.money : 0);
+            var money = master != null && master ? master.money : 0u;
 
             // Invariant culture keeps the number free of locale-specific separators.
             _gold.text = "<color=#e5c962>$</color> " + money.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -681,8 +681,7 @@ namespace UltimateCombatArena.UI
                     }
 
                     float width = (float)parts[i].Value / total * Inner;
-                    UltimateCombatArena.Core.Chests.DropCategory category = parts[i].Key;
-                    UnityEngine.ColorUtility.TryParseHtmlString("#" + UltimateCombatArena.Chests.RarityColors.Hex(category), out Color color);
+                    UnityEngine.ColorUtility.TryParseHtmlString("#" + UltimateCombatArena.Chests.RarityColors.Hex(parts[i].Key), out Color color);
                     segment.enabled = true;
                     segment.color = color;
                     // Two pixels are taken off each segment as a gap, but it stays at least 1
