@@ -518,9 +518,9 @@ internal sealed class HubBoards : MonoBehaviour
                 return _empty.text;
             }
             _empty.text = string.Empty;
-            // Entries whose Activity is 4 sink to the bottom; within each group, most lives come
-            // first. OrderBy is stable, so ties keep the server's order.
-            List<LiveEntry> ordered = board.Entries.OrderBy(e => e.Activity == 4 ? 1 : 0).ThenByDescending(e => e.Lives).ToList();
+            // Eliminated entries sink to the bottom; within each group, most lives come first.
+            // OrderBy is stable, so ties keep the server's order.
+            List<LiveEntry> ordered = board.Entries.OrderBy(e => e.Activity == (byte)ParticipantActivity.Eliminated ? 1 : 0).ThenByDescending(e => e.Lives).ToList();
             /// Rows shrink to fit the band once a room fills, so a full room's
             /// entries top to bottom instead of escaping past the bezel — and the overflow
             /// line moves up onto the last row in that case.
