@@ -169,7 +169,7 @@ namespace UltimateCombatArena.Bots
             {
                 var def = EquipmentCatalog.GetEquipmentDef(slot.equipmentIndex);
                 // The role comes from the equipment's name and whether it can be randomly
-                // triggered. A missing def is treated as Consumable.
+                // triggered. A missing def is treated as Ignore.
                 var role = def
                     ? BotEquipment.Role(def.name, def.canBeRandomlyTriggered)
                     : EquipmentRole.Ignore;

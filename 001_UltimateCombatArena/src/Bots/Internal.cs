@@ -98,7 +98,7 @@ namespace UltimateCombatArena.Bots
 
                 case PressMode.HoldConfirm:
                 {
-                    // ReleaseCharged holds until hold + 0.25 s and pulses release at the hold
+                    // HoldConfirm holds until hold + 0.25 s and pulses release at the hold
                     // time. For example, with HoldSeconds 1 and dt 0.02, release is true while _elapsed
                     // is in [1.00, 1.03), the press lasts until 1.25 s, and the sequence ends at
                     // 1.27 s.

@@ -65,7 +65,7 @@ namespace UltimateCombatArena.Items
         /// <summary>The pool an item belongs in, by the game's own tier.</summary>
         public static DropCategory? CategoryOf(ItemDef item)
         {
-            // Example: a Tier2 item lands in ItemUncommon and a Lunar item in ItemVeryRare; any
+            // Example: a Tier2 item lands in Green and a Lunar item in LunarItem; any
             // other tier yields null, and Build skips that item.
             switch (item.tier)
             {

@@ -440,7 +440,7 @@ namespace UltimateCombatArena.Match
                 MatchParticipant p = _registry.Get(gain.Key);
                 if (p == null) continue;
                 // Each gain gets a key from round, history count and participant id, such as
-                // duel:3:5:7. The reason is DuelWin only for the outcome's winner, DuelLoss for
+                // duel:3:5:7. The reason is DuelWin only for the outcome's winner, DuelCompensation for
                 // everyone else.
                 _rewards.Ledger.Credit(p.Id, gain.Value, outcome.Winner == gain.Key ? GoldReason.DuelWin : GoldReason.DuelCompensation, $"duel:{Match.Round}:{Match.History.Count}:{gain.Key.Value}");
                 _rewards.SyncMoney(p);

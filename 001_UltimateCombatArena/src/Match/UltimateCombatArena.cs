@@ -229,7 +229,7 @@ internal static class HostPresetFile
         builder.AppendLine("@format=" + Preset.CurrentFormatVersion.ToString(System.Globalization.CultureInfo.InvariantCulture));
         builder.AppendLine("@name=My match");
 
-        // Lists only definitions whose Status is Active. Each one gets a line with its Affects
+        // Lists only definitions whose Status is InGame. Each one gets a line with its Affects
         // text, then a key=value line read through GetAsString.
         foreach (var definition in UcaSettings.Schema.All.Where(d => d.Status == ImplementationStatus.InGame))
         {
@@ -246,7 +246,7 @@ internal static class MatchAnnouncer
 {
     public static void Phase(MatchPhase phase, int round)
     {
-        // Only Farming and Preparing produce a message; every other phase sends nothing.
+        // Only Farming and Preparation produce a message; every other phase sends nothing.
         switch (phase)
         {
             case MatchPhase.Farming: Send("UCA_CHAT_FARMING", round.ToString(System.Globalization.CultureInfo.InvariantCulture)); break;
@@ -283,7 +283,7 @@ internal static class MatchAnnouncer
         }
         else
         {
-            // Every kind other than Decided and Draw sends the cancelled token.
+            // Every kind other than Win and Draw sends the cancelled token.
             Send(outcome.Kind == UltimateCombatArena.Core.Rounds.DuelResultKind.Draw ? "UCA_CHAT_DUEL_DRAW" : "UCA_CHAT_DUEL_CANCELLED",
                  Name(outcome.Pair.A), Name(outcome.Pair.B));
         }
@@ -630,7 +630,7 @@ internal static class OwnershipService
         // in it.
         var ownerArena = controller.Registry?.Get(owner.Value)?.Arena ?? ArenaId.None;
 
-        // Participant when the master is its own root owner; Summon when the chain led to someone
+        // Participant when the master is its own root owner; Minion when the chain led to someone
         // else.
         return new UltimateCombatArena.Core.Ownership.EntityInfo(
             root == master ? UltimateCombatArena.Core.Ownership.EntityKind.Participant

@@ -67,7 +67,7 @@ namespace UltimateCombatArena.Spawning
             _plan = plan;
             _registry = registry;
             _perArena = syncMode == WaveSyncMode.PerArena;
-            // In per-arena mode the shared scheduler is built as Sync and is never ticked, but
+            // In per-arena mode the shared scheduler is built as AllClear and is never ticked, but
             // SecondsUntilNextWave still reads it.
             _scheduler = new WaveScheduler(plan, _perArena ? WaveSyncMode.AllClear : syncMode, maxWaitSeconds, firstWaveDelay);
             _maxAlivePerArena = maxAlivePerArena;

@@ -73,7 +73,7 @@ namespace UltimateCombatArena.Spawning
 
                 bool noElites = card is CharacterSpawnCard character && character.noElites;
                 // Champions and cards with a BeetleQueen hull are Huge, cards with a Golem hull
-                // are Large, and all others are Medium.
+                // are Large, and all others are Small.
                 MonsterSize size = champion || card.hullSize == HullClassification.BeetleQueen ? MonsterSize.Huge
                     : card.hullSize == HullClassification.Golem ? MonsterSize.Large
                     : MonsterSize.Small;
