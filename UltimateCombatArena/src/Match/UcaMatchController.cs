@@ -1834,22 +1834,23 @@ namespace UltimateCombatArena.Match
         /// </summary>
         private void SendStateToNewConnections()
         {
-            // A slot that is empty or not ready forgets its id, so a later connection reusing the
-            // id is caught up and must confirm the arena layout and the dungeon again.
             var connections = NetworkServer.connections;
             for (int i = 0; i < connections.Count; i++)
             {
-                var slot = connections[i];
-                if (slot != null && slot.isReady) continue;
-                int id = slot != null ? slot.connectionId : i;
-                _knownConnections.Remove(id);
-                _arenaReadyConnections.Remove(id);
-                _ceremonyReady.Remove(id);
-                _ceremonyNoDungeon.Remove(id);
-            }
-            foreach (var conn in NetworkServer.connections)
-            {
-                if (conn == null || !conn.isReady || !_knownConnections.Add(conn.connectionId)) continue;
+                var conn = connections[i];
+                if (conn == null || !conn.isReady)
+                {
+                    // A slot that is empty or not ready forgets its id, so a later connection
+                    // reusing the id is caught up and must confirm the arena layout and the
+                    // dungeon again.
+                    int id = conn != null ? conn.connectionId : i;
+                    _knownConnections.Remove(id);
+                    _arenaReadyConnections.Remove(id);
+                    _ceremonyReady.Remove(id);
+                    _ceremonyNoDungeon.Remove(id);
+                    continue;
+                }
+                if (!_knownConnections.Add(conn.connectionId)) continue;
                 NetworkServer.SendToClient(conn.connectionId, SettingsMsgType, BuildSettingsMessage());
                 if (ArenaWorld.Serial > 0)
                     NetworkServer.SendToClient(conn.connectionId, ArenaSetupMsgType, BuildArenaMessage());
