@@ -277,7 +277,7 @@ namespace UltimateCombatArena.Example
                     o.AddComponent<CharacterMotor>();
                 }
                 SkillLocator skills = o.AddComponent<SkillLocator>();
-                GenericSkill[] slots = new[] { "Primary", "Secondary", "Utility", "Special" }.Select(slot =>
+                GenericSkill[] slots = SkillSlots.Select(s => s.Slot).Select(slot =>
                 {
                     GenericSkill skill = o.AddComponent<GenericSkill>();
                     skill.skillName = slot;
