@@ -572,25 +572,19 @@ namespace UnityEngine.UI
         /// </summary>
         internal static void Rebuild(RectTransform rect)
         {
+            var items = new List<RectTransform>();
             foreach (var child in rect.children)
             {
                 if (child is RectTransform r && child.gameObject.activeSelf)
                 {
                     Rebuild(r);
+                    items.Add(r);
                 }
             }
             var group = rect.GetComponent<VerticalLayoutGroup>();
             if (group == null || !group.enabled)
             {
                 return;
-            }
-            var items = new List<RectTransform>();
-            foreach (var child in rect.children)
-            {
-                if (child is RectTransform r && child.gameObject.activeSelf)
-                {
-                    items.Add(r);
-                }
             }
             var total = 0f;
             foreach (var item in items)
