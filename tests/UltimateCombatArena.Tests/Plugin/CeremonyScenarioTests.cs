@@ -26,9 +26,7 @@ public class CeremonyScenarioTests
     {
         GameFixture.RunUntilQuit(Config, Preset, (output, folder) =>
         {
-            Assert.Contains("[DevScenario] CeremonyTest report", output);
-            string[] report = output[output.IndexOf("[DevScenario] CeremonyTest report", StringComparison.Ordinal)..]
-                .Split('\n');
+            string[] report = GameFixture.Report(output, "CeremonyTest");
             // The one check the stand-ins leave failing: it wants the bodies in the dungeon to have
             // no inventory, while a body reads its master's (emptied) inventory.
             Assert.StartsWith("  FAIL nobody keeps items or equipment in the dungeon (items/equipment): Player 0/None",

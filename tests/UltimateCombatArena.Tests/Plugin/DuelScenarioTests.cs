@@ -11,13 +11,6 @@ namespace UltimateCombatArena.Tests.Plugin;
 
 public class DuelScenarioTests
 {
-    /// <summary>The report's lines, from its title on.</summary>
-    private static string[] Report(string output, string name)
-    {
-        Assert.Contains($"[DevScenario] {name} report", output);
-        return output[output.IndexOf($"[DevScenario] {name} report", StringComparison.Ordinal)..].Split('\n');
-    }
-
     /// <summary>Every job line is reported OK, and every FAIL line holds one of the allowed ones.</summary>
     private static void AssertReport(string[] report, string[] jobs, string[] allowedFails)
     {
@@ -43,7 +36,7 @@ public class DuelScenarioTests
         GameFixture.RunUntilQuit(config, preset, (output, folder) =>
         {
             Assert.Contains("Match preset 'Duels' applied: 3 values.", output);
-            AssertReport(Report(output, "DuelTest"), new[]
+            AssertReport(GameFixture.Report(output, "DuelTest"), new[]
             {
                 // Pairing, bets placed in the bets tab, refused above the limit, paid out.
                 "the player plays Engineer (EngiBody", ": one duel planned (", "bets board for round 1: 1 duel",
@@ -94,7 +87,7 @@ public class DuelScenarioTests
                 bot => Assert.Contains(bot, typed));
             Assert.Contains("  target: monster ", typed);
             Assert.Contains("  skill uses: Primary ", typed);
-            AssertReport(Report(output, "BotTest"), new[]
+            AssertReport(GameFixture.Report(output, "BotTest"), new[]
             {
                 // Spawned with their own brain, the game's AI off, on the player team, in the hub, strength.
                 "3 bots in the match: ", "requested survivors: ",

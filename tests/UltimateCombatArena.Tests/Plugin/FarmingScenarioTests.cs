@@ -21,9 +21,7 @@ public class FarmingScenarioTests
             Assert.Contains("Match preset 'Farming' applied: 2 values.", output);
             Assert.Contains("Game mode 'UcaRun' registered", output);
             Assert.Contains("[Chat] Round 1: farming has begun.", output);
-            Assert.Contains("[DevScenario] FarmingTest report", output);
-            string[] report = output[output.IndexOf("[DevScenario] FarmingTest report", StringComparison.Ordinal)..]
-                .Split('\n');
+            string[] report = GameFixture.Report(output, "FarmingTest");
             string[] fails = report.Where(l => l.StartsWith("  FAIL", StringComparison.Ordinal)).ToArray();
             Assert.StartsWith("  FAIL lobby: pushed outward at 45 m/s above the stone wall", Assert.Single(fails));
             foreach (string job in new[]

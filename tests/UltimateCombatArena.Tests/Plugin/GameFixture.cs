@@ -46,6 +46,13 @@ public sealed class GameFixture : IDisposable
         return writer.ToString();
     }
 
+    /// <summary>The lines of a dev scenario's report in the output, from its title on.</summary>
+    public static string[] Report(string output, string name)
+    {
+        Assert.Contains($"[DevScenario] {name} report", output);
+        return output[output.IndexOf($"[DevScenario] {name} report", StringComparison.Ordinal)..].Split('\n');
+    }
+
     /// <summary>
     /// Runs the built example in a fresh folder whose config file holds <paramref name="config"/>,
     /// hands its output and the folder to <paramref name="check"/>, then removes the folder.
